@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using CoreVideo;
+
+namespace BrideNor.iOS.Remote
+{
+    public class PixelBufferPool : IDisposable
+    {
+        private List<CVPixelBuffer> BufferPool;
+        private bool disposedValue;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public PixelBufferPool()
+        {
+            BufferPool = new List<CVPixelBuffer>();
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void CopyPlane(IntPtr src, int bytesPerRowSrc, IntPtr dest, int bytesPerRowDest, int height)
+        {
+            int bytesToCopy = Math.Max(0, Math.Min(bytesPerRowSrc, bytesPerRowDest));
+            byte[] row = new byte[bytesToCopy];
+            int num = 0;
+            while (num < height)
+            {
+                Marshal.Copy(src, row, 0, bytesToCopy);
+                Marshal.Copy(row, 0, dest, bytesToCopy);
+                src = src + bytesPerRowSrc;
+                dest = dest + bytesPerRowDest;
+                num = num + 1;
+            }
+
+            return;
+        }
+
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void Copy(CVPixelBuffer src, CVPixelBuffer dest)
+        {
+            if (src.PixelFormatType != dest.PixelFormatType)
+            {
+                throw new InvalidOperationException();
+            }
+            else
+            {
+                dest.Lock(CVPixelBufferLock.None);
+                src.Lock(CVPixelBufferLock.None);
+                if (src.IsPlanar)
+                {
+                    int num2 = 0;
+                    while (num2 < src.PlaneCount)
+                    {
+                        this.CopyPlane(src.GetBaseAddress(num2), (int)src.GetBytesPerRowOfPlane(num2), dest.GetBaseAddress(num2), (int)dest.GetBytesPerRowOfPlane(num2), (int)src.GetHeightOfPlane(num2));
+                        num2 = num2 + 1;
+                    }
+                }
+                else
+                {
+                    this.CopyPlane(src.BaseAddress, (int)src.BytesPerRow, dest.BaseAddress, (int)dest.BytesPerRow, (int)src.Height);
+                }
+
+                src.Unlock(CVPixelBufferLock.None);
+                dest.Unlock(CVPixelBufferLock.None);
+            }
+
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!this.disposedValue)
+            {
+                this.disposedValue = true;
+            }
+
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Dispose()
+        {
+            this.Dispose(true);
+            return;
+        }
+    }
+}

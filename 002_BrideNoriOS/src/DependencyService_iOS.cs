@@ -1,0 +1,4 @@
+namespace BrideNor.iOS
+{
+    public sealed class DependencyService_iOS : IDependencyService { }
+}

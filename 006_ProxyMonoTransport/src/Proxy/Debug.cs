@@ -1,0 +1,15 @@
+using System.Runtime.CompilerServices;
+
+using Proxy.Mono.Transport.Security;
+using Proxy.Mono.Utility;
+
+// Debug class - defines debugging behavior for the mono data transport layer.
+
+namespace Proxy {
+    internal static class Debug {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static Debug () { }
+
+        internal static PrxLog.Logger Log;
+    }
+}

@@ -1,0 +1,10 @@
+using BrideNor.Interfaces;
+
+namespace BrideNor
+{
+    public interface IDependencyService
+    {
+        IScreenSharingServices GetScreenSharingServices();
+        IPlatformServices GetPlatformServices();
+    }
+}

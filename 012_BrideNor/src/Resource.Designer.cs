@@ -1,0 +1,5 @@
+namespace BrideNor;
+
+public class Resource : global::_Microsoft.Android.Resource.Designer.Resource
+{
+}

@@ -1,0 +1,20 @@
+using System;
+using BrideNor.Host;
+using BrideNor.Interfaces;
+
+namespace BrideNor.Droid
+{
+	internal class DependencyService_Android: Java.Lang.Object, IDependencyService
+	{
+		public IPlatformServices GetPlatformServices()
+		{
+			return ScreenSharingMgr.Current.PlatformServices;
+		}
+
+		public IScreenSharingServices GetScreenSharingServices()
+		{	
+			return ScreenSharingMgr.Current.ScreenSharingServices;
+		}
+
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace BrideNor.Droid.Services
+{
+	public class ServiceStoppedEventArgs: EventArgs
+	{
+		public ServiceStoppedEventArgs()
+		{
+		}
+
+	}
+}
