@@ -139,7 +139,7 @@ namespace Proxy.Mono.Utility.PrxConfig
 
             if (DiagMask == null)
             {
-                LogManager.LogLevel = LogLevel.WARN;
+                LogManager.LogLevel = LogLevel.Warning;
             }
             else
             {
@@ -202,7 +202,7 @@ namespace Proxy.Mono.Utility.PrxConfig
                 return (LogLevel)ParsedLevel;
             }
 
-            return LogLevel.NO_LOGGING;
+            return LogLevel.None;
         }
 
         /// <summary>

@@ -10,6 +10,8 @@ namespace Proxy.Mono.Utility.PrxLog
 			try
 			{
 				DateTime now = DateTime.Now;
+				string message = (arguments == null || arguments.Length == 0) ? format : string.Format(format, arguments);
+				Trace.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}: {3}", now, threadId, module, message));
 			}
 			catch (FormatException)
 			{
