@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
@@ -8,6 +9,11 @@ namespace Mono.Security.Cryptography
 	/// </summary>
 	public sealed partial class ARC4Managed : RC4, ICryptoTransform
 	{
+		private byte[] key;
+		private byte[] state = new byte[256];
+		private byte x;
+		private byte y;
+
 		/// <summary>
 		/// Constructs a new ARC4Managed object
 		/// </summary>
@@ -24,6 +30,10 @@ namespace Mono.Security.Cryptography
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override sealed void Dispose (bool g)
 		{
+			if (key != null) Array.Clear(key, 0, key.Length);
+			Array.Clear(state, 0, state.Length);
+			x = y = 0;
+			base.Dispose(g);
 		}
 
 		/// <summary>
@@ -35,6 +45,9 @@ namespace Mono.Security.Cryptography
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			set 
 			{
+				if (value == null) throw new ArgumentNullException(nameof(Key));
+				KeyValue = key = (byte[])value.Clone();
+				KeySetup(key);
 			}
 		}
 
@@ -43,6 +56,8 @@ namespace Mono.Security.Cryptography
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override sealed void GenerateIV () 
 		{
+			// not used in a stream cipher
+			IVValue = Array.Empty<byte>();
 		}
 
 		// we need to override because we can't rely on the base class to call our
@@ -50,6 +65,54 @@ namespace Mono.Security.Cryptography
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override sealed void GenerateKey () 
 		{
+			Key = RandomNumberGenerator.GetBytes(KeySizeValue >> 3);
+		}
+
+		public override ICryptoTransform CreateEncryptor (byte[] rgbKey, byte[] rgvIV)
+		{
+			Key = rgbKey;
+			return this;
+		}
+
+		public override ICryptoTransform CreateDecryptor (byte[] rgbKey, byte[] rgvIV)
+		{
+			return CreateEncryptor(rgbKey, rgvIV);
+		}
+
+		public bool CanReuseTransform { get { return false; } }
+
+		public bool CanTransformMultipleBlocks { get { return true; } }
+
+		public int InputBlockSize { get { return 1; } }
+
+		public int OutputBlockSize { get { return 1; } }
+
+		public int TransformBlock (byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
+		{
+			CheckInput(inputBuffer, inputOffset, inputCount);
+			if (outputBuffer == null) throw new ArgumentNullException(nameof(outputBuffer));
+			if (outputOffset < 0 || outputOffset > outputBuffer.Length - inputCount) throw new ArgumentOutOfRangeException(nameof(outputOffset));
+			return InternalTransformBlock(inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset);
+		}
+
+		public byte[] TransformFinalBlock (byte[] inputBuffer, int inputOffset, int inputCount)
+		{
+			CheckInput(inputBuffer, inputOffset, inputCount);
+			byte[] output = new byte[inputCount];
+			InternalTransformBlock(inputBuffer, inputOffset, inputCount, output, 0);
+			return output;
+		}
+
+		// RC4 keystream generation (PRGA), XORed over the input.
+		private int InternalTransformBlock (byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
+		{
+			for (int i = 0; i < inputCount; i++) {
+				x = (byte)(x + 1);
+				y = (byte)(y + state[x]);
+				byte t = state[x]; state[x] = state[y]; state[y] = t;
+				outputBuffer[outputOffset + i] = (byte)(inputBuffer[inputOffset + i] ^ state[(byte)(state[x] + state[y])]);
+			}
+			return inputCount;
 		}
 		
 		/// <summary>
@@ -59,11 +122,23 @@ namespace Mono.Security.Cryptography
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void KeySetup(byte[] g)
 		{
+			// RC4 key scheduling (KSA)
+			for (int i = 0; i < 256; i++) state[i] = (byte)i;
+			x = y = 0;
+			byte j = 0;
+			for (int i = 0; i < 256; i++) {
+				j = (byte)(j + state[i] + g[i % g.Length]);
+				byte t = state[i]; state[i] = state[j]; state[j] = t;
+			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void CheckInput (byte[] g, int p, int z) 
 		{
+			if (g == null) throw new ArgumentNullException("inputBuffer");
+			if (p < 0) throw new ArgumentOutOfRangeException("inputOffset");
+			if (z < 0) throw new ArgumentOutOfRangeException("inputCount");
+			if (p > g.Length - z) throw new ArgumentException("Overflow", "inputBuffer");
 		}
 	}
 }

@@ -201,7 +201,7 @@ namespace Proxy.Mono.Transport.Security {
             }
         }
 
-        public void NTLMv2Initialize(string Domain, string Username, string Password) {
+        public void NTLMv2Initialize(string Username, string Domain, string Password) {
 
             AuthDomain = Domain;
             AuthUsername = Username;
