@@ -1,4 +1,3 @@
-using static Proxy.Mono.Utility.PrxLog.LoggerBase;
 using static Proxy.Mono.Utility.PrxLog.Logger;
 using static Proxy.Mono.Utility.PrxLog.InstanceLogger;
 using Proxy.Mono.Utility.PrxLog;

@@ -1,9 +1,9 @@
 using System;
-using EvvorioLib=Proxy.Mono.Utility.EvvorioCom;
-using AsfLib=Proxy.Mono.Transport.EvvorioNetClient.Asf;
+using PrxLib=Proxy.Mono.Utility.PrxCom;
+using AsfLib=Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.Security;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     public delegate void MediumHandlerIncomingEventHandler(IAsfMediumHandlerIncoming sender);
     public delegate void MediumHandlerOutgoingEventHandler(IAsfMediumHandlerOutgoing sender);
@@ -15,7 +15,10 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         WSS         = 2,
         TCP         = 3,
         SSL         = 4,
-        DISK_READER = 5
+        DISK_READER = 5,
+        UDP         = 6,
+        TCP_LISTENER = 7,
+        UDP_LISTENER = 8
     }
 
     public interface IWireProtocol
@@ -58,7 +61,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         // Connect methods
         void Connect(ITransport iTransport, TransportProtocols transportProtocol, string hostname, int port,
-            EvvorioLib.ProxyCertError pCertError = null);
+            PrxLib.ProxyCertError pCertError = null);
         void Accept(ITransport iTransport);
 
         void SendRevConnectId(string revConnectId);
@@ -97,7 +100,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 		Gateway = 1
 	}
 
-    public class EvvorioNetClientExceptionHRESULT : EvvorioNetClientException
+    public class PrxNetClientExceptionHRESULT : PrxNetClientException
 	{
 		public uint ErrorCode; // HRESULT
 	}
@@ -281,7 +284,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 		public struct ASF_FYI_CONNECTPROGRESS
 		{
 			public ASF_SYSTEM_CONTROL sysctl;
-			public Proxy.Mono.Transport.EvvorioNetClient.NetSessionMgrDef.ProgressState progress;
+			public Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef.ProgressState progress;
 		}
 		[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
 		public struct ASF_FYI_NONFATALERROR

@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
-using Proxy.Mono.Transport.EvvorioNetClient.Asf;
-using Proxy.Mono.Utility.EvvorioCom;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
+using Proxy.Mono.Utility.PrxCom;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient
+namespace Proxy.Mono.Transport.PrxNetClient
 {
     #region Helper classes & enums
 
@@ -35,83 +35,84 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// <summary>
         /// overrides current Protocol Value
         /// </summary>
-        public string Protocol { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Protocol { get { return m_protocol; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_protocol = value; } }
 
         /// <summary>
         /// overrides current Port Value
         /// </summary>
-        public int Port { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public int Port { get { return m_port; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_port = value; } }
 
         /// <summary>
         /// overrides current station
         /// </summary>
-        public string Station { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Station { get { return m_station; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_station = value; } }
 
         /// <summary>
         /// overrides current application
         /// </summary>
-        public string Application { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Application { get { return m_application; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_application = value; } }
 
         /// <summary>
         /// overrides peer application
         /// </summary>
-        public string PeerApplication { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string PeerApplication { get { return m_peerApplication; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_peerApplication = value; } }
 
         /// <summary>
         /// overrides reference
         /// </summary>
-        public string Reference { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Reference { get { return m_reference; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_reference = value; } }
 
         /// <summary>
         /// overrides target item name
         /// </summary>
-        public string TargetItem { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string TargetItem { get { return m_targetItem; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_targetItem = value; } }
 
         /// <summary>
         /// overrides target item name-type
         /// </summary>
-        public Asf.ItemNameType TargetItemType { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public Asf.ItemNameType TargetItemType { get { return m_targetItemType; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_targetItemType = value; } }
 
         /// <summary>
         /// overrides the readable stream medium types
         /// </summary>
-        public Asf.MediumType ReadableStream { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public Asf.MediumType ReadableStream { get { return m_readableStream; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_readableStream = value; } }
 
         /// <summary>
         /// overrides the writable stream medium types
         /// </summary>
-        public Asf.MediumType WritableStream { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public Asf.MediumType WritableStream { get { return m_writableStream; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_writableStream = value; } }
 
         /// <summary>
         /// overrides the outgoing medium requested version
         /// </summary>
         public int OutgoingMediumRequestedVersion
         {
+            get { return m_outgoingMediumRequestedVersion; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
-            { }
+            { m_outgoingMediumRequestedVersion = value; }
         }
 
 
         /// <summary>
         /// overrides the wire protocol version
         /// </summary>
-        public int ProtocolVersion { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public int ProtocolVersion { get { return m_protocolVersion; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_protocolVersion = value; } }
 
         /// <summary>
         /// overrides the actual protocol version
         /// </summary>
-        public int ActualProtocolVersion { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public int ActualProtocolVersion { get { return m_actualProtocolVersion; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_actualProtocolVersion = value; } }
 
         /// <summary>
         /// overrides the peer certificate error
         /// </summary>
-        public ProxyCertError CertErrorWithAction { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public ProxyCertError CertErrorWithAction { get { return m_certErrorWithAction; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_certErrorWithAction = value; } }
 
         /// <summary>
         /// overrides the peer connection information
         /// </summary>
-        public PeerConnectionInfo Peer { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public PeerConnectionInfo Peer { get { return m_peer; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_peer = value; } }
     }
 
 
@@ -129,7 +130,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TLSUpgradeParams(string host)
-        {}
+        { TargetHost = host; }
 
         /// <summary>
         /// Gets the target host, private set
@@ -139,7 +140,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_targetHost; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_targetHost = value; }
         }
     }
 
@@ -156,7 +157,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TransportConnectionAttributes(PeerConnection conn, ProxyCertError error)
-        { }
+        { Connection = conn; CertError = error; }
 
         /// <summary>
         /// Gets the connection, private set
@@ -167,7 +168,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_connection; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_connection = value; }
         }
 
         /// <summary>
@@ -179,7 +180,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_certError; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_certError = value; }
         }
     }
 
@@ -196,7 +197,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ListenerInstance(TransportProtocols protocol, ITransportListener listener)
-        { }
+        { Protocol = protocol; Listener = listener; }
         
         /// <summary>
         /// Gets the transport protocols value, private set
@@ -207,7 +208,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_protocol; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_protocol = value; }
         }
 
         /// <summary>
@@ -219,7 +220,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_listener; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_listener = value; }
         }
     }
 
@@ -230,6 +231,12 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
      {
         private ITransport m_transport;
         private PeerConnection m_peer;
+
+        public NewTransportConnection(ITransport transport, PeerConnection peer)
+        {
+            Transport = transport;
+            Peer = peer;
+        }
 
         /// <summary>
         /// Gets the transport type
@@ -257,7 +264,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolConnectProgressEventArgs(NetSessionMgrDef.ProgressState progress)
-        { }
+        { Progress = progress; }
 
         /// <summary>
         /// Gets the progress state of the connection, protected set
@@ -268,7 +275,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_progress; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_progress = value; }
         }
     }
     
@@ -281,7 +288,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolErrorEventArgs(Exception e)
-        { }
+        { Exception = e; }
 
         /// <summary>
         /// Gets the exception state for the current wire protocol, protected set
@@ -292,7 +299,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_exception; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_exception = value; }
         }
     }
 
@@ -305,7 +312,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolDisconnectedEventArgs(int reason)
-        {}
+        { HResult = reason; }
 
         /// <summary>
         /// Gets the disconnection from the current wire protocol, private set
@@ -316,7 +323,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_hResult; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_hResult = value; }
         }
     }
 
@@ -329,7 +336,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolReqApplicationEventArgs(string app)
-        {}
+        { Application = app; }
 
         /// <summary>
         /// Get the application required by a peer via ASF App Names negotiation process, protected set
@@ -340,7 +347,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_application; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_application = value; }
         }
     }
 
@@ -353,7 +360,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolPeerAppSinkAttachedEventArgs(string app)
-        {}
+        { PeerApplication = app; }
 
         /// <summary>
         /// Gets the peer's sink application name, protected set
@@ -364,7 +371,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_peerApplication; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_peerApplication = value; }
         }
     }
 
@@ -377,7 +384,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolTimeEventArgs(uint ms)
-        {}
+        { Milliseconds = ms; }
 
         /// <summary>
         /// Gets the milliseconds time for the current wire protocol, protected set
@@ -388,7 +395,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_milliseconds; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_milliseconds = value; }
         }
     }
 
@@ -401,7 +408,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolTickEventArgs(uint dt)
-        {}
+        { DeltaHundreths = dt; }
 
         /// <summary>
         ///  Gets delta hundreds of seconds time from a tick event, protected set
@@ -412,7 +419,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_deltaHundreths; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_deltaHundreths = value; }
         }
     }
  
@@ -425,7 +432,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiSessionLengthEventArgs(uint len)
-        {}
+        { SessionLength = len; }
 
         /// <summary>
         /// Gets the length of session from an FYI, protected set
@@ -436,7 +443,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_sessionLength; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_sessionLength = value; }
         }
     }
 
@@ -451,7 +458,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolysFyiVersionDetailEventArgs(ushort platformId, ushort productId, ushort[] swVersion)
-        {}
+        { PlatformId = platformId; ProductId = productId; SoftwareVersion = swVersion; }
 
         /// <summary>
         /// Gets the platform id, protected set
@@ -462,7 +469,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_platformId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_platformId = value; }
         }
 
         /// <summary>
@@ -474,7 +481,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_productId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_productId = value; }
         }
 
         /// <summary>
@@ -486,7 +493,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_softwareVersion; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_softwareVersion = value; }
         }
     }
 
@@ -501,14 +508,14 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiControlIdEventArgs(long id)
-        {}
+        { ControlId = id; }
 
         /// <summary>
         ///  Sets the control ID
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiControlIdEventArgs(Guid id)
-        {}
+        { ControlIdGuid = id; IsGuid = true; }
 
         /// <summary>
         /// Gets the control id in 64bits, protected set
@@ -519,7 +526,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_controlId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_controlId = value; }
         }
 
         /// <summary>
@@ -531,7 +538,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_controlIdGuid; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_controlIdGuid = value; }
         }
 
         /// <summary>
@@ -543,7 +550,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_isGuid; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_isGuid = value; }
         }
     }
 
@@ -558,7 +565,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiShowMessageEventArgs(uint info, ushort count, string message)
-        {}
+        { Info = info; Count = count; Message = message; }
 
         /// <summary>
         /// Gets the info value of a ShowMessage FYI, protected set
@@ -569,7 +576,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_info; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_info = value; }
         }
 
         /// <summary>
@@ -581,7 +588,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_count; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_count = value; }
         }
 
         /// <summary>
@@ -593,7 +600,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_message; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_message = value; }
         }
     }
 
@@ -607,7 +614,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiErrorCodeEventArgs(int errorCode)
         {
-
+            ErrorCode = errorCode;
         }
 
         /// <summary>
@@ -619,7 +626,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_errorCode; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_errorCode = value; }
         }
     }
 
@@ -633,7 +640,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiNonFatalErrorEventArgs(uint requestType, uint errorCode)
-        {}
+        { RequestType = requestType; ErrorCode = errorCode; }
 
         /// <summary>
         /// Gets the request type of the FYI, protected set
@@ -644,7 +651,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_requestType; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_requestType = value; }
         }
 
         /// <summary>
@@ -656,7 +663,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_errorCode; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_errorCode = value; }
         }
     }
 
@@ -670,7 +677,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolFyiTrialInformationEventArgs(DateTime trialExpDate, int product_type)
-        {}
+        { TrialExpirationDate = trialExpDate; ProductType = product_type; }
 
         /// <summary>
         /// Gets the trial expiration date from the FYI message, protected set
@@ -681,7 +688,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_trialExpirationDate; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_trialExpirationDate = value; }
         }
         
         /// <summary>
@@ -693,7 +700,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_productType; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_productType = value; }
         }
     }
 
@@ -706,7 +713,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolEncryptionEventArgs(ushort flags)
-        {}
+        { Flags = flags; }
 
         /// <summary>
         /// Sets the encryption flags
@@ -716,7 +723,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
-            {  }
+            { m_flags = value; }
         }
     }
 
@@ -738,7 +745,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         public WireProtocolPeerInfoEventArgs(Guid wksId, Guid pid,
             string displayName, string progName, ushort asfProtVersion,
             PeerConnection connInfo, ProxyCertError acceptedCertError, string securityLevelStr)
-        { }
+        { WorkstationId = wksId; ProcessId = pid; DisplayName = displayName; ProgramName = progName; AsfProtocolVersion = asfProtVersion; ConnectionInfo = connInfo; AcceptedCertError = acceptedCertError; SecurityLevelString = securityLevelStr; }
 
         /// <summary>
         /// Gets the workstation id, protected set
@@ -749,7 +756,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_workstationId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_workstationId = value; }
         }
 
         /// <summary>
@@ -761,7 +768,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_processId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_processId = value; }
         }
 
         /// <summary>
@@ -773,7 +780,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_displayName; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_displayName = value; }
         }
 
         /// <summary>
@@ -785,7 +792,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_programName; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_programName = value; }
         }
 
         /// <summary>
@@ -797,7 +804,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_asfProtocolVersion; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_asfProtocolVersion = value; }
         }
 
         /// <summary>
@@ -809,7 +816,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_connectionInfo; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_connectionInfo = value; }
         }
 
         /// <summary>
@@ -821,7 +828,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_acceptedCertError; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set 
-            { }
+            { m_acceptedCertError = value; }
         }
 
         /// <summary>
@@ -833,7 +840,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_securityLevelString; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_securityLevelString = value; }
         }
     }
 
@@ -857,7 +864,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         public WireProtocolViewerEnteredJointArgs(long appId, int typeFlags,
             Guid wksId, Guid processId, string dispName, string authName,
             string protocol, string address)
-        {}
+        { AppId_I64 = appId; TypeFlags = typeFlags; WksId = wksId; ProcessId = processId; DisplayName = dispName; AuthenticatedName = authName; Protocol = protocol; Address = address; }
 
         /// <summary>
         /// Sets the GUID AppId
@@ -865,7 +872,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolViewerEnteredJointArgs(Guid appId, Guid wksId, Guid processId, int typeFlags,
             string dispName, string authName, string protocol, string address)
-        { }
+        { AppIdIsGuid = true; AppId_Guid = appId; WksId = wksId; ProcessId = processId; TypeFlags = typeFlags; DisplayName = dispName; AuthenticatedName = authName; Protocol = protocol; Address = address; }
 
         /// <summary>
         /// Gets a value indiating if the app id is in GUID format, private set
@@ -875,7 +882,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_appIdIsGuid; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_appIdIsGuid = value; }
         }
 
         /// <summary>
@@ -887,7 +894,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_appIdI64; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_appIdI64 = value; }
         }
 
         /// <summary>
@@ -898,7 +905,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_appIdGuid; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_appIdGuid = value; }
         }
 
         /// <summary>
@@ -910,7 +917,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_typeFlags; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_typeFlags = value; }
         }
 
         /// <summary>
@@ -922,7 +929,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_wksId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_wksId = value; }
         }
 
         /// <summary>
@@ -934,7 +941,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_processId; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_processId = value; }
         }
 
         /// <summary>
@@ -946,7 +953,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_displayName; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_displayName = value; }
         }
 
         /// <summary>
@@ -958,7 +965,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_authenticatedName; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            { }
+            { m_authenticatedName = value; }
         }
 
         /// <summary>
@@ -969,7 +976,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_protocol; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_protocol = value; }
         }
 
         /// <summary>
@@ -980,10 +987,24 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_address; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_address = value; }
         }
     }
 
+
+    public sealed class WireProtocolViewerLeftJointArgs : WireProtocolViewerEnteredJointArgs
+    {
+        public WireProtocolViewerLeftJointArgs(long appId, int typeFlags,
+            Guid wksId, Guid processId, string dispName, string authName,
+            string protocol, string address)
+            : base(appId, typeFlags, wksId, processId, dispName, authName, protocol, address)
+        { }
+
+        public WireProtocolViewerLeftJointArgs(Guid appId, Guid wksId, Guid processId, int typeFlags,
+            string dispName, string authName, string protocol, string address)
+            : base(appId, wksId, processId, typeFlags, dispName, authName, protocol, address)
+        { }
+    }
 
     public sealed class WireProtocolRequestAutocheckpoint : EventArgs
     {
@@ -998,6 +1019,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolRequestAutocheckpoint(ushort algo, uint minChkptBytes, uint maxChkptBytes, uint chkptSeconds)
         {
+            IdAlgorithm = algo; MinCheckpointBytes = minChkptBytes; MaxCheckpointBytes = maxChkptBytes; CheckpointSeconds = chkptSeconds;
         }
 
         /// <summary>
@@ -1008,7 +1030,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
-            { }
+            { m_idAlgorithm = value; }
         }
 
         /// <summary>
@@ -1018,7 +1040,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private uint MinCheckpointBytes
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_minCheckpointBytes = value; }
         }
 
         /// <summary>
@@ -1028,7 +1050,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private uint MaxCheckpointBytes
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_maxCheckpointBytes = value; }
         }
 
         /// <summary>
@@ -1038,7 +1060,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private uint CheckpointSeconds
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_checkpointSeconds = value; }
         }
     }
 
@@ -1056,6 +1078,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolPauseTime(int flags, byte textAttrs, byte wsAttrs, long pauseID, string msg)
         {
+            Flags = flags; TextAttributes = textAttrs; WhitespaceAttributes = wsAttrs; PauseID = pauseID; Message = msg;
         }
 
         /// <summary>
@@ -1065,7 +1088,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int Flags
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_flags = value; }
         }
 
         /// <summary>
@@ -1075,7 +1098,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private byte TextAttributes
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_textAttributes = value; }
         }
 
         /// <summary>
@@ -1085,7 +1108,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private byte WhitespaceAttributes
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_whitespaceAttributes = value; }
         }
 
         /// <summary>
@@ -1095,7 +1118,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private long PauseID
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_pauseID = value; }
         }
 
         /// <summary>
@@ -1105,7 +1128,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private string Message
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_message = value; }
         }
     }
 
@@ -1119,6 +1142,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolResumeTime(long pauseID)
         {
+            PauseID = pauseID;
         }
 
         /// <summary>
@@ -1128,7 +1152,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private long PauseID
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_pauseID = value; }
         }
     }
 
@@ -1148,14 +1172,14 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolScreenParameters(bool overrideHostSettings)
-        {}
+        { OverrideHostSettings = overrideHostSettings; }
 
         /// <summary>
         /// sets values
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolScreenParameters(bool overrideHostSettings, bool preferUserMode, int imageType, int imageQuality, int captureFreq, int fgFreq, int bgFreq, int bandwidthLimit)
-        { }
+        { OverrideHostSettings = overrideHostSettings; PreferUserMode = preferUserMode; ImageType = imageType; ImageQuality = imageQuality; CaptureFreq = captureFreq; FgFreq = fgFreq; BgFreq = bgFreq; BandwidthLimit = bandwidthLimit; }
 
         /// <summary>
         /// Sets override host setting, private set
@@ -1164,7 +1188,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private bool OverrideHostSettings
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_overrideHostSettings = value; }
         }
 
         /// <summary>
@@ -1174,7 +1198,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private bool PreferUserMode
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_preferUserMode = value; }
         }
 
         /// <summary>
@@ -1184,7 +1208,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int ImageType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_imageType = value; }
         }
 
         /// <summary>
@@ -1194,7 +1218,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int ImageQuality
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_imageQuality = value; }
         }
 
         /// <summary>
@@ -1204,7 +1228,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int CaptureFreq
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_captureFreq = value; }
         }
 
         /// <summary>
@@ -1214,7 +1238,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int FgFreq
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_fgFreq = value; }
         }
 
         /// <summary>
@@ -1224,7 +1248,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int BgFreq
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_bgFreq = value; }
         }
 
         /// <summary>
@@ -1234,7 +1258,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private int BandwidthLimit
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_bandwidthLimit = value; }
         }
     }
 
@@ -1247,7 +1271,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolRestrictRights(uint rightsMask)
-        {}
+        { RightsMask = rightsMask; }
 
         /// <summary>
         /// Gets the rights mask, protected set
@@ -1258,7 +1282,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_rightsMask; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             protected set
-            { }
+            { m_rightsMask = value; }
         }
     }
 
@@ -1271,6 +1295,13 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public WireProtocolRequestCommand(Asf.ASF_MED_REQ_COMMAND request)
         {
+            // data: the request command byte, then its arguments
+            Medium = request.medctl.medium;
+            if (request.data != null && request.data.Length > 0)
+            {
+                Request = (NetSessionMgrDef.MediumRequestCommand)request.data[0];
+                Data = request.data[1..];
+            }
         }
 
         /// <summary>
@@ -1280,7 +1311,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         private MediumType Medium
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { }
+            set { m_medium = value; }
         }
 
         /// <summary>
@@ -1291,7 +1322,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             get { return m_request; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            private set { }
+            private set { m_request = value; }
         }
 
         /// <summary>
@@ -1303,7 +1334,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
             get { return m_data; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
-            {}
+            { m_data = value; }
         }
     }
 
@@ -1312,7 +1343,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Reset(this Nito.AsyncEx.AsyncAutoResetEvent This)
-        {}
+        { This.WaitAsync(new System.Threading.CancellationToken(true)); }
     }
 
     /// <summary>
@@ -1328,24 +1359,33 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ProtocolAndPort(string protocol, int port)
-        {}
+        { Protocol = protocol; Port = port; }
 
         /// <summary>
         /// sets protocol
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ProtocolAndPort(string protocol)
-        {}
+        {
+            // "PROTOCOL:port" as ToString writes it, or the protocol alone
+            int sep = protocol.LastIndexOf(':');
+            Protocol = (sep >= 0 && int.TryParse(protocol.Substring(sep + 1), out m_port)) ? protocol.Substring(0, sep) : protocol;
+        }
 
         /// <summary>
         /// overrides protocol
         /// </summary>
-        public string Protocol { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Protocol { get { return m_protocol; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_protocol = value; } }
 
         /// <summary>
         /// overrides port
         /// </summary>
-        public int Port { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public int Port { get { return m_port; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_port = value; } }
+
+        public override string ToString()
+        {
+            return m_port != 0 ? m_protocol + ":" + m_port : m_protocol;
+        }
     }
 
     /// <summary>
@@ -1359,16 +1399,21 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// <summary>
         /// overrides name
         /// </summary>
-        public string Name { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public string Name { get { return m_name; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_name = value; } }
 
         /// <summary>
         /// overrides port
         /// </summary>
-        public int Port { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public int Port { get { return m_port; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_port = value; } }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PeerAddress()
         { }
+
+        public override string ToString()
+        {
+            return m_name + ":" + m_port;
+        }
     }
 
     /// <summary>
@@ -1382,12 +1427,12 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         /// <summary>
         /// overrides address
         /// </summary>
-        public PeerAddress Address { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public PeerAddress Address { get { return m_address; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_address = value; } }
 
         /// <summary>
         /// overrides transport protocol
         /// </summary>
-        public TransportProtocols Protocol { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+        public TransportProtocols Protocol { get { return m_protocol; } [MethodImpl(MethodImplOptions.NoInlining)] set { m_protocol = value; } }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PeerConnection()

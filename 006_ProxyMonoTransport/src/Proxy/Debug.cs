@@ -10,6 +10,6 @@ namespace Proxy {
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Debug () { }
 
-        internal static PrxLog.Logger Log;
+        internal static Mono.Utility.PrxLog.Logger Log = new Mono.Utility.PrxLog.Logger("PrxNetClient");
     }
 }

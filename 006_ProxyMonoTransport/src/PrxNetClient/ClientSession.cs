@@ -19,21 +19,6 @@ using System.Runtime.CompilerServices;
 
 namespace Proxy.Mono.Transport.PrxNetClient
 {
-    public sealed class DisconnectedEventArgs : EventArgs
-    {
-        int _hr;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public DisconnectedEventArgs(int hr)
-        {
-            this._hr = hr;
-        }
-        public int HResult
-        {
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            set { this._hr = value; }
-        }
-    }
-
     public sealed class PeerInfoEventArgs : EventArgs
     {
         Guid _wsID_;
@@ -106,11 +91,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
             [MethodImpl(MethodImplOptions.NoInlining)]
             set { this._securityLevelString_ = value; }
         }
-    }
-
-    public sealed class ProtocolUtilities
-    {
-        private static string[] ProtocolNames_ = new string[] { "?", "HTTPS", "HTTP", "SSL", "UDP", };
     }
 
     public sealed partial class ClientSession

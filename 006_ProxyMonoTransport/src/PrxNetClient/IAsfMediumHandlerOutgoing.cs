@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
 
 namespace Proxy.Mono.Transport.PrxNetClient
 {

@@ -30,37 +30,49 @@ namespace Proxy.Mono.Transport.PrxNetClient
             this._isEncrypted_ = false;
             this._userName_ = null;
             this._authPackageName_ = null;
-            this.acceptedCertError_ = ProxyCertError.Unavailable;
+            this.acceptedCertError_ = null;
             this.securityLevelString_ = null;
         }
 
         public String Address
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.addr_; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.addr_ = value; }
         }
         public int ProtocolVersion
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.protocolVersion_; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.protocolVersion_ = value; }
         }
         public string WorkstationID
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.wsID_; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.wsID_ = value; }
         }
         public string ProcessID
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.procID_; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.procID_ = value; }
         }
         public string DisplayName
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.displayName_; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.displayName_ = value; }
         }
         public string ProgramName
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.pgmName_; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.pgmName_ = value; }
         }
@@ -82,10 +94,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public ProxyCertError AcceptedCertError
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.acceptedCertError_; }
+            [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.acceptedCertError_ = value; }
         }
         public String SecurityLevelString
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return this.securityLevelString_; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set { this.securityLevelString_ = value; }
         }

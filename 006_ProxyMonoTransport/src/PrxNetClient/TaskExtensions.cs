@@ -5,6 +5,20 @@ namespace Proxy.Mono.Transport.PrxNetClient
 {
     public static class TaskExtensions
     {
+        /// <summary>
+        /// Completes as the task does, or throws TimeoutException when the task is not done within the timeout.
+        /// </summary>
+        public static async Task TimeoutAfter(this Task task, TimeSpan timeout)
+        {
+            using (var cts = new System.Threading.CancellationTokenSource())
+            {
+                if (await Task.WhenAny(task, Task.Delay(timeout, cts.Token)) != task)
+                    throw new TimeoutException();
+                cts.Cancel();
+            }
+            await task;
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void MarshalTaskResults<TResult>(Task source, TaskCompletionSource<TResult> proxy)
         {

@@ -38,6 +38,32 @@ namespace Proxy.Mono.Transport.PrxNetClient
             TlsUpgradeProviderFactory = tlsUpgradeProviderFactory;
         }
 
+        public void RegisterTransportListenerFactory(TransportProtocols protocol, ITransportListenerFactory factory)
+        {
+            registeredTransportListeners[protocol] = factory;
+        }
+
+        public ITransport CreateTransport(TransportProtocols protocol)
+        {
+            ITransportFactory factory;
+            if (!registeredTransports.TryGetValue(protocol, out factory))
+                throw new BadProtocolTargetException();
+            return factory.Create(protocol);
+        }
+
+        public ITransportListener CreateTransportListener(TransportProtocols protocol)
+        {
+            ITransportListenerFactory factory;
+            if (!registeredTransportListeners.TryGetValue(protocol, out factory))
+                throw new BadProtocolTargetException();
+            return factory.Create(protocol);
+        }
+
+        public ITlsUpgradeProvider CreateTlsUpgradeProvider()
+        {
+            return TlsUpgradeProviderFactory?.Create();
+        }
+
 
 
     } //TransportManager

@@ -1,7 +1,6 @@
 using System.Net.Security;
 using System.Runtime.CompilerServices;
 using Proxy.Mono.Utility.PrxCom;
-using Proxy.NetDotNet.Utility.PrxException;
 
 namespace Proxy.Mono.Transport.PrxNetClient
 {
@@ -13,6 +12,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
 	{
 		private ProxyCertError certError;
 
-		public ProxyCertError CertError { [MethodImpl(MethodImplOptions.NoInlining)] private set { } }
+		public UntrustedCertificateException(ProxyCertError certError)
+		{
+			CertError = certError;
+		}
+
+		public ProxyCertError CertError { get { return certError; } [MethodImpl(MethodImplOptions.NoInlining)] private set { certError = value; } }
 	}
 }

@@ -126,7 +126,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             this.transportPort = 0;
             this.ProtocolStateValidASF = false;
             this.workstationId = Guid.Empty;
-            this.transportProtocol = TransportProtocols.Unknown;
+            this.transportProtocol = TransportProtocols.NONE;
             this.peerRequestsEncryption = false;
             this.gotSysFyiAcp = false;
             this.gotSysFyiVersion = false;
@@ -143,7 +143,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             this.handshakeCompleteEventFired = false;
             this.acceptedCertError = null;
             this.gotMediumControlReqStart = false;
-            this.mediumForControlReqStart = MediumType.Unknown;
+            this.mediumForControlReqStart = MediumType.MEDIUM_NONE;
             this.protocolVersionForControlReqStart = 0;
             this.sslStream = null;
             this.exchangeOrginalTransportStreamForSslStream = false;
@@ -238,7 +238,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private void PrepareForNewConnection()
         {
             this.transport = null;
-            this.transportProtocol = TransportProtocols.Unknown;
+            this.transportProtocol = TransportProtocols.NONE;
             this.transportDestination = null;
             this.transportPort = 0;
             this.transportCertError = null;
@@ -675,7 +675,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                         this.StartOutgoingStream(this.mediumForControlReqStart, this.protocolVersionForControlReqStart);
 
                         this.gotMediumControlReqStart = false;
-                        this.mediumForControlReqStart = MediumType.Unknown;
+                        this.mediumForControlReqStart = MediumType.MEDIUM_NONE;
                         this.protocolVersionForControlReqStart = 0;
                     }
 

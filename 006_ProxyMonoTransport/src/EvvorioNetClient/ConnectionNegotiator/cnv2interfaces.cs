@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient.ConnectionNegotiator
+namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
 {
 	public interface CNSerializable
 	{

@@ -1,11 +1,13 @@
 using System;
-using PMLog = Proxy.Mono.Utility.EvvorioLog.EvvorioLogger;
-using PMLogLevel = Proxy.Mono.Utility.EvvorioLog.EvvorioLogger.LogLevel;
+using PMLog = Proxy.Mono.Utility.PrxLog.Logger;
+using PMLogLevel = Proxy.Mono.Utility.PrxLog.LogLevel;
 
-namespace Proxy.Mono.Transport.EvvorioNetClient.NetSessionMgrDef
+namespace Proxy.Mono.Transport.PrxNetClient
 {
+    public static class NetSessionMgrDef
+    {
     /// <summary>An exception type that clients can catch to form an if-then-else control structure.</summary>
-    public sealed  class NetSessionMgrException : EvvorioNetClientException
+    public sealed  class NetSessionMgrException : PrxNetClientException
     {
         public Int32 ErrorCode;
 
@@ -55,5 +57,6 @@ namespace Proxy.Mono.Transport.EvvorioNetClient.NetSessionMgrDef
         REQ_EXEC_EXTRAINFO = 0x08,
         REQ_WIN_KEYBD_EVENT = 0x11,
         REQ_WIN_MOUSE_EVENT = 0x12,
+    }
     }
 }

@@ -11,7 +11,7 @@ using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility.PrxLog;
 using Proxy.Mono.Utility.PrxSecSSL;
 using Proxy.Mono.Transport.PrxNetClient;
-using static Proxy.Mono.Utility.PrxLog.LoggerBase;
+using static Proxy.Mono.Utility.PrxLog.Logger;
 using static Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 using Logger = Proxy.Mono.Utility.PrxLog.Logger;
 
@@ -149,7 +149,7 @@ namespace Proxy.Mono.Transport.TransportSSL
 
         LastCertError = new ProxyCertError();
         LastCertError.Cert = proxyCert;
-        LastCertError.Action = CertErrorAction.SLCERT_FAIL;
+        LastCertError.Action = CertErrorAction.certReject;
         LastCertError.Error = SslException.SslPolicyErrorsToHRESULT(sslEx.PolicyError);
 
         TrustedSSLCertificate = certOK && sslEx.PolicyError == SslPolicyErrors.None;

@@ -16,7 +16,7 @@ using Proxy.Mono.Utility.PrxSecSSL;
 
 using Proxy.Mono.Transport.PrxNetClient;
 
-using static Proxy.Mono.Utility.PrxLog.LoggerBase;
+using static Proxy.Mono.Utility.PrxLog.Logger;
 using static Proxy.Mono.Transport.PrxNetClient.NetSessionMgrDef;
 using System.Diagnostics;
 
@@ -287,7 +287,7 @@ namespace Proxy.Mono.Transport.TransportSSL
 
         LastCertError = new ProxyCertError();
         LastCertError.Cert = proxyCert;
-        LastCertError.Action = CertErrorAction.SLCERT_FAIL;
+        LastCertError.Action = CertErrorAction.certReject;
         LastCertError.Error = SslException.SslPolicyErrorsToHRESULT(sslEx.PolicyError);
 
         TrustedSSLCertificate = certOK && sslEx.PolicyError == SslPolicyErrors.None;
