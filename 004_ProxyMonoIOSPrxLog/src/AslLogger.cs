@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using CoreFoundation;
 
 namespace Proxy.Mono.IOS.PrxLog
 {
@@ -131,7 +132,7 @@ namespace Proxy.Mono.IOS.PrxLog
         /// <param name="format">記録する書式を指定</param>
         /// <param name="arguments">記録するデータ</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteError(string module, int threadId, string format, params object[] arguments) { }
+		public void WriteError(string module, int threadId, string format, params object[] arguments) { WriteLog(ASL_LEVEL.ASL_LEVEL_ERR, module, threadId, format, arguments); }
         /// <summary>
         /// デバッグレベルのログ出力
         /// </summary>
@@ -140,7 +141,7 @@ namespace Proxy.Mono.IOS.PrxLog
         /// <param name="format">記録する書式を指定</param>
         /// <param name="arguments">記録するデータ</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteDebug(string module, int threadId, string format, params object[] arguments) { }
+		public void WriteDebug(string module, int threadId, string format, params object[] arguments) { WriteLog(ASL_LEVEL.ASL_LEVEL_DEBUG, module, threadId, format, arguments); }
         /// <summary>
         /// 情報レベルのログ出力
         /// </summary>
@@ -149,7 +150,7 @@ namespace Proxy.Mono.IOS.PrxLog
         /// <param name="format">記録する書式を指定</param>
         /// <param name="arguments">記録するデータ</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteInfo(string module, int threadId, string format, params object[] arguments) { }
+		public void WriteInfo(string module, int threadId, string format, params object[] arguments) { WriteLog(ASL_LEVEL.ASL_LEVEL_INFO, module, threadId, format, arguments); }
         /// <summary>
         /// 警告レベルのログ出力
         /// </summary>
@@ -158,7 +159,7 @@ namespace Proxy.Mono.IOS.PrxLog
         /// <param name="format">記録する書式を指定</param>
         /// <param name="arguments">記録するデータ</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteWarning(string module, int threadId, string format, params object[] arguments) { }
+		public void WriteWarning(string module, int threadId, string format, params object[] arguments) { WriteLog(ASL_LEVEL.ASL_LEVEL_WARNING, module, threadId, format, arguments); }
         /// <summary>
         /// 例外のログ出力
         /// </summary>
@@ -166,16 +167,16 @@ namespace Proxy.Mono.IOS.PrxLog
         /// <param name="threadId">スレッドID</param>
         /// <param name="ex">記録する例外</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteException(string module, int threadId, Exception ex) { }
+		public void WriteException(string module, int threadId, Exception ex) { WriteLog(ASL_LEVEL.ASL_LEVEL_ERR, module, threadId, "Exception: {0}\n\n{1}", ex.Message, ex.StackTrace); }
 
 		/// <summary>
 		/// 未使用
 		/// </summary>
 		public IntPtr LoggerContext
 		{
+			get;
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			set
-			{ }
+			set;
 		}
 
 		/// <summary>
@@ -189,6 +190,15 @@ namespace Proxy.Mono.IOS.PrxLog
 		/// <param name="arguments">記録するデータ</param>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void WriteLog(ASL_LEVEL level, string module, int threadId, string format, params object[] arguments)
-		{ }
+		{
+			// iOS 10 replaced ASL with the unified system log (os_log): the message goes there with its ASL level's name.
+			string message;
+			try { message = (arguments == null || arguments.Length == 0) ? format : string.Format(format, arguments); }
+			catch (FormatException) { message = format; }
+			string[] names = { ASL_STRING_EMERG, ASL_STRING_ALERT, ASL_STRING_CRIT, ASL_STRING_ERR, ASL_STRING_WARNING, ASL_STRING_NOTICE, ASL_STRING_INFO, ASL_STRING_DEBUG };
+			OSLogLevel osLevel = level <= ASL_LEVEL.ASL_LEVEL_CRIT ? OSLogLevel.Fault : level == ASL_LEVEL.ASL_LEVEL_ERR ? OSLogLevel.Error
+				: level == ASL_LEVEL.ASL_LEVEL_INFO ? OSLogLevel.Info : level == ASL_LEVEL.ASL_LEVEL_DEBUG ? OSLogLevel.Debug : OSLogLevel.Default;
+			OSLog.Default.Log(osLevel, $"{names[(int)level]} {module}[{threadId}]: {message}");
+		}
 	}
 }

@@ -10,8 +10,7 @@ namespace Proxy
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		static Debug()
 		{
-			Mono.Utility.PrxLog.PrxLog.Header = "Calvivo.PrxMinimalTester.IOS";
-			Log = Mono.Utility.PrxLog.PrxLog.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType.Name);
+			Log = new Mono.Utility.PrxLog.Logger(MethodInfo.GetCurrentMethod().DeclaringType.Name);
 		}
 	}
 }

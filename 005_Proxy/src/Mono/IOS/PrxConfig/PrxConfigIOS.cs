@@ -60,13 +60,13 @@ namespace Proxy.Mono.IOS.PrxConfig
         public void GetUserPreferenceValue(string Name, out string Value)
         {
             Value = null;
-            Logger.LogStatic(LogLevelDef.emergency, $"Config.GetUserPreferenceValue({Name}): Not supported. Returning null.");
+            Debug.Log.WriteError($"Config.GetUserPreferenceValue({Name}): Not supported. Returning null.");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetUserPreferenceValue(string Name, string Value)
         {
-            Logger.LogStatic(LogLevelDef.emergency, $"Config.SetUserPreferenceValue({Name}, {Value}): Not supported. Request ignored.");
+            Debug.Log.WriteError($"Config.SetUserPreferenceValue({Name}, {Value}): Not supported. Request ignored.");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,0 +1,108 @@
+// Stand-in for MAUI's iOS application delegate (Microsoft.Maui.MauiUIApplicationDelegate) and its
+// dispatcher over the main queue, which the Microsoft.Maui.Controls package has only in its
+// net10.0-ios build. The delegate builds the MauiApp and its IApplication when launching, creates
+// the app's Window and forwards the iOS lifecycle to it as MAUI does (OnActivated Activated,
+// OnResignActivation Deactivated, DidEnterBackground Stopped, WillTerminate Destroying). No
+// platform view is made: there is no screen.
+using System;
+using CoreFoundation;
+using Foundation;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Hosting;
+using UIKit;
+
+namespace Microsoft.Maui
+{
+    public abstract class MauiUIApplicationDelegate : UIApplicationDelegate, IPlatformApplication
+    {
+        IWindow window;
+
+        protected MauiUIApplicationDelegate() { Current = this; IPlatformApplication.Current = this; }
+
+        public static MauiUIApplicationDelegate Current { get; private set; }
+
+        public IServiceProvider Services { get; protected set; }
+
+        public IApplication Application { get; protected set; }
+
+        protected abstract MauiApp CreateMauiApp();
+
+        public override bool WillFinishLaunching(UIApplication application, NSDictionary launchOptions)
+        {
+            DispatcherProvider.SetCurrent(new MainQueueDispatcher());
+            Services = CreateMauiApp().Services;
+            Application = Services.GetRequiredService<IApplication>();
+            return true;
+        }
+
+        public override bool FinishedLaunching(UIApplication application, NSDictionary launchOptions)
+        {
+            window = Application.CreateWindow(new ActivationState(new MauiContext(Services)));
+            window.Created();
+            return true;
+        }
+
+        public override void OnActivated(UIApplication application) => window?.Activated();
+        public override void OnResignActivation(UIApplication application) => window?.Deactivated();
+        public override void DidEnterBackground(UIApplication application) => window?.Stopped();
+        public override void WillTerminate(UIApplication application) => window?.Destroying();
+    }
+
+    // The main thread's dispatcher: work goes to the main queue; other threads have none.
+    sealed class MainQueueDispatcher : IDispatcher, IDispatcherProvider
+    {
+        public bool IsDispatchRequired => !DispatchQueue.MainQueue.IsCurrent;
+
+        public IDispatcher GetForCurrentThread() => IsDispatchRequired ? null : this;
+
+        public bool Dispatch(Action action)
+        {
+            DispatchQueue.MainQueue.DispatchAsync(action);
+            return true;
+        }
+
+        public bool DispatchDelayed(TimeSpan delay, Action action)
+        {
+            System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => DispatchQueue.MainQueue.DispatchAsync(action));
+            return true;
+        }
+
+        public IDispatcherTimer CreateTimer() => new Timer(this);
+
+        sealed class Timer : IDispatcherTimer
+        {
+            readonly MainQueueDispatcher dispatcher;
+            int generation;
+
+            public Timer(MainQueueDispatcher dispatcher) { this.dispatcher = dispatcher; }
+
+            public TimeSpan Interval { get; set; }
+            public bool IsRepeating { get; set; } = true;
+            public bool IsRunning { get; private set; }
+            public event EventHandler Tick;
+
+            public void Start()
+            {
+                if (IsRunning) return;
+                IsRunning = true;
+                Schedule(++generation);
+            }
+
+            public void Stop()
+            {
+                IsRunning = false;
+                generation++;
+            }
+
+            void Schedule(int gen) => dispatcher.DispatchDelayed(Interval, () =>
+            {
+                if (gen != generation) return;
+                Tick?.Invoke(this, EventArgs.Empty);
+                if (gen != generation) return;
+                if (IsRepeating) Schedule(gen);
+                else IsRunning = false;
+            });
+        }
+    }
+}
