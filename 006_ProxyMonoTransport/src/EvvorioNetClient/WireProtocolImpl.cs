@@ -142,6 +142,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set { m_targetHost = value; }
         }
+
+        /// <summary>
+        /// The certificate error, with the action taken on it, that the connection carries
+        /// </summary>
+        public ProxyCertError CertErrorWithAction { get; set; }
     }
 
     /// <summary>

@@ -1,20 +1,31 @@
 using System;
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
 
-using Nito.AsyncEx;
-
+using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.Security;
-using Proxy.Mono.Utility;
-using PIBO = Proxy.Mt.Transport.IncomingByteOrder;
-using PAD = Proxy.Mt.Transport.AsfDecoder;
-using PFU = Proxy.Mt.Transport.FyiUtility;
-using KEA = Proxy.Mt.Transport.KnownAppType;
-using PCD = Proxy.Mt.Transport.SessionApi.CompressionDirective;
-using PPE = Proxy.Mt.Protocol.ErrorMessages.ErrorCategory;
-using PV3 = Proxy.Mt.Protocol.V7.Messages.AsfKeys.Internal;
+using PrxLog = Proxy.Mono.Utility.PrxLog;
 
 // ASF data reader.
 // Classifies incoming transport data into meaningful software events.
+//
+// ASF framing (chosen here; the same classes write it, see AsfDataWriter). The byte stream is a
+// sequence of messages, each starting with an opcode byte (IWireProtocol.v2.cs Opcode):
+//   1..240 (ASFMSG_DATA_MIN..MAX)  data: the opcode is the count of data bytes that follow; they
+//                                  belong to the medium the peer last started with MEDIUMSTART.
+//   ASFMSG_TIME                    4 bytes: milliseconds (ASF_TIME).
+//   ASFMSG_TICK                    1 byte: hundredths (ASF_TICK).
+//   any other opcode               a 16-bit size, then that many message bytes:
+//     ASFMSG_SYSTEM_CONTROL        subcode, then the fields of the message type,
+//     ASFMSG_MEDIUM_CONTROL        medium, subcode, then the fields,
+//     ASFMSG_MEDIUMSTART/CHANGE/STOP  medium, then the fields;
+//     INDEX, INTERNAL and RESERVED messages are skipped.
+// So a message is its packed layout (opcode, header, fields; AsfCodec) with the size put after the
+// opcode. All integers are big-endian. Once the connection negotiator has agreed on keys, every
+// byte after the sender's MEDIUMSTOP of MEDIUM_CONNECTION_NEGOTIATION is encrypted with ICryptoV6
+// (a stream cipher) in that direction, the size and opcode included.
 
 
 namespace Proxy.Mono.Transport.PrxNetClient
@@ -52,392 +63,477 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			this.Cryptography = g;
 		}
 
+		/// <summary>
+		/// Reads the stream (asked anew before each read, as TLS may replace it) until it ends,
+		/// decrypting from the point the cryptography is set, and hands each message on.
+		/// </summary>
+		public async Task ReadLoopAsync(Func<Stream> stream, CancellationToken token) {
+			byte[] buffer = new byte[16384];
+			int count;
+			while ((count = await stream().ReadAsync(buffer, 0, buffer.Length, token)) > 0) {
+				int plainEnd = 0;
+				for (int pos = 0; pos < count; ) {
+					if (this.decryptStream && plainEnd <= pos) {
+						this.Cryptography.Decrypt(buffer, pos, count - pos, buffer, pos);
+						plainEnd = count;
+					}
+					pos += await this.Parse(buffer, pos, count - pos);
+				}
+			}
+		}
+
+		// Consumes bytes of one message (at least one), and hands the message on when complete.
+		private async Task<int> Parse(byte[] buffer, int offset, int count) {
+			switch (this.parsingState) {
+				case AsfState.NeedAsfOpcode:
+					this.currentOpcode = buffer[offset];
+					if (this.currentOpcode >= (int)Opcode.ASFMSG_DATA_MIN && this.currentOpcode <= (int)Opcode.ASFMSG_DATA_MAX)
+						this.Begin(AsfState.NeedAsfDataBytes, this.currentOpcode, 0);
+					else if (this.currentOpcode == (int)Opcode.ASFMSG_TIME || this.currentOpcode == (int)Opcode.ASFMSG_TICK)
+						this.Begin(AsfState.NeedAsfMessageBytes, this.currentOpcode == (int)Opcode.ASFMSG_TIME ? 4 : 1, 1);
+					else {
+						this.parsingState = AsfState.NeedAsfSize;
+						this.messageSize = 0;
+						this.messageBytesLeft = 2;
+					}
+					return 1;
+				case AsfState.NeedAsfSize:
+					this.messageSize = (this.messageSize << 8) | buffer[offset];
+					if (--this.messageBytesLeft == 0) {
+						this.Begin(AsfState.NeedAsfMessageBytes, this.messageSize, 1);
+						if (this.messageSize == 0)
+							await this.Dispatch();
+					}
+					return 1;
+				default:
+					int n = Math.Min(count, this.messageBytesLeft);
+					Array.Copy(buffer, offset, this.currentMessage, this.currentMessage.Length - this.messageBytesLeft, n);
+					this.messageBytesLeft -= n;
+					if (this.messageBytesLeft == 0)
+						await this.Dispatch();
+					return n;
+			}
+		}
+
+		private void Begin(AsfState state, int size, int header) {
+			this.parsingState = state;
+			this.messageBytesLeft = size;
+			this.currentMessage = new byte[header + size];
+			if (header > 0)
+				this.currentMessage[0] = (byte)this.currentOpcode;
+		}
+
+		private async Task Dispatch() {
+			byte[] g = this.currentMessage;
+			this.parsingState = AsfState.NeedAsfOpcode;
+			if (this.currentOpcode >= (int)Opcode.ASFMSG_DATA_MIN && this.currentOpcode <= (int)Opcode.ASFMSG_DATA_MAX) {
+				await this.asfHandler.OnDataMessage(g);
+				return;
+			}
+			switch ((Opcode)this.currentOpcode) {
+				case Opcode.ASFMSG_TICK: this.OnAsfTick(g); break;
+				case Opcode.ASFMSG_TIME: this.OnAsfTime(g); break;
+				case Opcode.ASFMSG_MEDIUMSTART: this.OnMediumStart(g); break;
+				case Opcode.ASFMSG_MEDIUMCHANGE: this.OnMediumChange(g); break;
+				case Opcode.ASFMSG_MEDIUMSTOP: this.OnMediumStop(g); break;
+				case Opcode.ASFMSG_MEDIUM_CONTROL:
+					switch (g.Length > 2 ? (MEDIUM_CONTROL_SUBCODE)g[2] : 0) {
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_START: this.OnMediumReqStart(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_STOP: this.OnMediumReqStop(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_SET_COMPRESSION: this.OnMediumSetCompression(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL: this.OnMediumFyiActualProtocol(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SHOWMESSAGE: this.OnMediumFyiShowMessage(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_RESTRICT_RIGHTS: this.OnMediumRestrictRights(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_AUTOCHECKPOINT: this.OnMediumRequestAutocheckpoint(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_COMMAND: this.OnMediumRequestCommand(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENCOMPLETE: this.OnMediumFyiScreenComplete(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_SCREENPARAMETERS: this.OnMediumRequestScreenparameters(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUALSCREENPARAMETERS: this.OnMediumFyiActualScreenParameters(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_METADATA: this.OnMediumFyiMetadata(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENRESOLUTION: this.OnMediumFyiScreenResolution(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_I64: this.OnMediumFyiControlIdI64(g); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_GUID: this.OnMediumFyiControlIdGuid(g); break;
+					}
+					break;
+				case Opcode.ASFMSG_SYSTEM_CONTROL:
+					switch (g.Length > 1 ? (SYSTEM_CONTROL_SUBCODE)g[1] : 0) {
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_VERSIONCHECK: this.OnSysVersionCheck(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID: this.OnSysFyiUserId(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_ENCRYPTION: this.OnSysSetEncryption(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_ENCRYPTION: this.OnSysReqEncryption(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPSINKATTACHED: this.OnSysFyiAppSinkAttached(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPLICATION: this.OnSysReqApplication(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_KEEPALIVE: this.OnSysFyiKeepAlive(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_PAUSETIME: this.OnSysReqPauseTime(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_RESUMETIME: this.OnSysReqResumeTime(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID_EX: this.OnSysFyiUserIdEx(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_TLS: await this.asfHandler.OnSysReqTls(); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSION: this.OnSysFyiVersion(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_I64: this.OnSysFyiActiveIdI64(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_SESSIONLENGTH: this.OnSysFyiSessionLength(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ENDOFSESSION: this.OnSysFyiEndOfSession(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ERRORCODE: this.OnSysFyiErrorCode(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSIONDETAIL: this.OnSysFyiVersionDetail(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACP: this.OnSysFyiAcp(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPLICATIONS: this.OnSysFyiApplications(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TRIALINFORMATION: this.OnSysFyiTrialInformation(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_CONNECTPROGRESS: this.OnSysFyiConnectProgress(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_NONFATALERROR: this.OnSysFyiNonFatalError(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_GUID: this.OnSysFyiActiveIdGuid(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TLS: await this.asfHandler.OnSysFyiTls(); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPOPTIONS: this.OnSysReqAppOptions(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPOPTIONS: this.OnSysFyiAppOptions(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_I64: this.OnSysFyiViewerEnteredJointI64(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_I64: this.OnSysFyiViewerLeftJointI64(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_GUID: this.OnSysFyiViewerEnteredJointGuid(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_GUID: this.OnSysFyiViewerLeftJointGuid(g); break;
+					}
+					break;
+			}
+		}
+
 		// System:FYI:ACP
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiAcp(byte[] g) {
-			this.Log.ActionDebug(false, "Calling raise event.");
-			this.asfHandler.RaiseEvent(null);
+			this.Log.WriteDebug("Calling raise event.");
+			this.asfHandler.OnSysFyiAcp(AsfCodec.Decode<ASF_FYI_ACP>(g));
 		}
 
 		// System:FYI:ErrorCode
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiErrorCode(byte[] g) {
-			int n = (int)PAD.Numeric(g, 0, g.Length);
+			ASF_FYI_ERRORCODE n = AsfCodec.Decode<ASF_FYI_ERRORCODE>(g);
 
-			this.Log.ActionDebug(false, "Error code: " + n);
-			this.asfHandler.RaiseEvent(new PPE.ErrorDesc(n));
+			this.Log.WriteDebug("Error code: " + n.ErrorCode);
+			this.asfHandler.OnSysFyiErrorCode(n);
 		}
 
 		// System:FYI:UserId
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiUserId(byte[] g) {
-			int n = (int)PAD.Numeric(g, 0, g.Length);
+			ASF_FYI_USER_ID n = AsfCodec.Decode<ASF_FYI_USER_ID>(g);
 
-			this.Log.ActionDebug(false, "user ident: " + n);
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiUserId(n));
+			this.Log.WriteDebug("user ident: " + n.UserLogin);
+			this.asfHandler.OnSysFyiUserId(n);
 		}
 
 		// System:FYI:UserIdEx
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiUserIdEx(byte[] g) {
-			Guid guid = PAD.Guid(g, 0, g.Length);
-
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiUserIdGuid(guid));
+			this.asfHandler.OnSysFyiUserIdEx(AsfCodec.Decode<ASF_FYI_USER_ID_EX>(g));
 		}
 
 		// System:VersionCheck
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysVersionCheck(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysVersionCheck((Mt.Protocol.ProtoVersion)PAD.Numeric(g, 0, 4)));
+			this.asfHandler.OnSysReqVersionCheck(AsfCodec.Decode<ASF_REQ_VERSION_CHECK_WITH_STORAGE>(g));
 		}
 
 		// System:FYI:Version
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiVersion(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiVersion((Mt.Protocol.ProtoVersion)PAD.Numeric(g, 0, 4)));
+			this.asfHandler.OnSysFyiVersion(AsfCodec.Decode<ASF_FYI_VERSION>(g));
 		}
 
 		// System:FYI:Keepalive
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiKeepAlive(byte[] g) {
-			int n = (g.Length == 1) ? g[0] : 180;
-
-			this.Log.ActionDebug(false, $"Keep Alive: { n } seconds");
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiKeepAlive(n));
+			this.Log.WriteDebug("Keep Alive");
+			this.asfHandler.OnSysFyiKeepAlive();
 		}
 
 		// System:Req:Encryption
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysReqEncryption(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.SysReqEncryption(
-				new dhInitiate_V6 {
-					p = PAD.Buffer(g, 0, g.Length / 3),
-					g = PAD.Buffer(g, g.Length / 3, g.Length / 3),
-					public_key = PAD.Buffer(g, 2 * (g.Length / 3), g.Length / 3)
-				}));
+			this.asfHandler.OnSysReqEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(g));
 		}
 
 		// System:Setting:Encryption
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysSetEncryption(byte[] g) {
-			dhCredentials_V6 dhc = new dhCredentials_V6 {
-				random = PAD.Buffer(g, 0, g.Length / 2),
-				hmac = PAD.Buffer(g, g.Length / 2, g.Length / 2)
-			};
-			this.asfHandler.RaiseEvent(new ReqMessage.SysSetEncryption(dhc));
+			this.asfHandler.OnSysSetEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(g));
 		}
 
 		// System:Req:Application
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysReqApplication(byte[] g) {
-			KEA kea = (KEA)PAD.Numeric(g, 0, 2);
-
-			this.asfHandler.RaiseEvent(new ReqMessage.SysReqAppHost(
-				kea,
-				((kea == KEA.kV3270) && (g.Length > 2))
-					? PAD.String(g, 2, g.Length)
-					: null));
+			this.asfHandler.OnSysReqApplication(AsfCodec.Decode<ASF_REQ_APPLICATION>(g));
 		}
 
 		// System:FYI:Applications
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiApplications(byte[] g) {
-			KEA[] keaList = new KEA[g.Length / 2];
-
-			for (int index = 0; index <= keaList.GetUpperBound(0); index++)
-				keaList[index] = (KEA)PAD.Numeric(g, index * 2, 2);
-
-			this.asfHandler.RaiseEvent(new ReqMessage.SysFyiAppHosts(keaList));
+			this.asfHandler.OnSysFyiApplications(AsfCodec.Decode<ASF_FYI_APPLICATIONS>(g));
 		}
 
 		// System:FYI:ConnectProgress
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiConnectProgress(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiConnectProgress(PAD.String(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiConnectProgress(AsfCodec.Decode<ASF_FYI_CONNECTPROGRESS>(g));
 		}
 
 		// System:FYI:AppSinkAttached
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiAppSinkAttached(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiSinkAttached(g[0] != 0));
+			this.asfHandler.OnSysFyiAppSinkAttached(AsfCodec.Decode<ASF_FYI_APPSINKATTACHED>(g));
 		}
 
 		// System:FYI:ViewerEnteredJoint:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiViewerEnteredJointI64(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiViewerEnteredJoint((int)PAD.Numeric(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiViewerEnteredJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(g));
 		}
 
 		// System:FYI:ViewerLeftJoint:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiViewerLeftJointI64(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiViewerLeftJoint((int)PAD.Numeric(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiViewerLeftJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(g));
 		}
 
 		// System:FYI:ViewerEnteredJoint:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiViewerEnteredJointGuid(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiViewerEnteredJointGuid(PAD.Guid(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiViewerEnteredJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(g));
 		}
 
 		// System:FYI:ViewerLeftJoint:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiViewerLeftJointGuid(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiViewerLeftJointGuid(PAD.Guid(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiViewerLeftJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(g));
 		}
 
 		// System:FYI:ActiveID:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiActiveIdGuid(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiActiveIdGuid(PAD.Guid(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiActiveIdGuid(AsfCodec.Decode<ASF_FYI_ACTIVEID_GUID>(g));
 		}
 
 		// System:FYI:ActiveID:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiActiveIdI64(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiActiveIdI64(g.Length < 8 ? 0L : (long)PAD.Numeric(g, 0, 8)));
+			this.asfHandler.OnSysFyiActiveIdI64(AsfCodec.Decode<ASF_FYI_ACTIVEID_I64>(g));
 		}
 
 		// System:FYI:VersionDetail
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiVersionDetail(byte[] g) {
-			Mt.Protocol.ProtoVersion protoVersion = (Mt.Protocol.ProtoVersion)PAD.Numeric(g, 0, 4);
-			int major = (int)PAD.Numeric(g, 4, 4);           // version.major
-			int minor = (int)PAD.Numeric(g, 8, 4);           // version.minor
-			int build = (int)PAD.Numeric(g, 12, 4);          // version.build
-			int flags = (int)PAD.Numeric(g, 16, g.Length);   // version.flags
-
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiVersionDetail(protoVersion, major, minor, build, flags));
+			this.asfHandler.OnSysFyiVersionDetail(AsfCodec.Decode<ASF_FYI_VERSIONDETAIL>(g));
 		}
 
 		// System:FYI:AppOptions
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiAppOptions(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiAppOptions(
-				PFU.UnpackBinaryFlags(g[0]),
-				(uint)g[1]));
+			this.asfHandler.OnSysFyiAppOptions(AsfCodec.Decode<ASF_FYI_APPOPTIONS>(g));
 		}
 
 		// System:FYI:EndOfSession
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiEndOfSession(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiEndOfSession(PPE.ErrorDesc.Decode(PAD.Numeric(g, 0, g.Length))));
+			this.asfHandler.OnSysFyiEndOfSession();
 		}
 
 		// System:FYI:SessionLength
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiSessionLength(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiSessionLength(
-				((g.Length >= 4) ? ((long)PAD.Numeric(g, 0, 4)) : 0)));
+			this.asfHandler.OnSysFyiSessionLength(AsfCodec.Decode<ASF_FYI_SESSIONLENGTH>(g));
 		}
 
 		// System:FYI:TrialInformation
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiTrialInformation(byte[] g) {
-			int days = (int)PAD.Numeric(g, 0, 2);
-			string itmCode = PAD.String(g, 2, g.Length);
-
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiTrialInformation(days, itmCode));
+			this.asfHandler.OnSysFyiTrialInformation(AsfCodec.Decode<ASF_FYI_TRIALINFORMATION>(g));
 		}
 
 		// System:FYI:NonFatalError
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysFyiNonFatalError(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.SysFyiNonFatalError(PAD.String(g, 0, g.Length)));
+			this.asfHandler.OnSysFyiNonFatalError(AsfCodec.Decode<ASF_FYI_NONFATALERROR>(g));
 		}
 
 		// System:Req:PauseTime
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysReqPauseTime(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.SysReqPauseTime());
+			this.asfHandler.OnSysReqPauseTime(AsfCodec.Decode<ASF_REQ_PAUSETIME>(g));
 		}
 
 		// System:Req:ResumeTime
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysReqResumeTime(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.SysReqResumeTime());
+			this.asfHandler.OnSysReqResumeTime(AsfCodec.Decode<ASF_REQ_RESUMETIME>(g));
 		}
 
 		// System:Req:AppOptions
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnSysReqAppOptions(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.SysReqAppOptions(PFU.UnpackBinaryFlags(g[0])));
+			this.asfHandler.OnSysReqAppOptions(AsfCodec.Decode<ASF_SYS_REQ_APPOPTIONS>(g));
 		}
 
 		// int16:Stop
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumStop(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiStop());
+			this.asfHandler.OnMediumStop(AsfCodec.Decode<ASF_MEDIUM_STOP>(g));
 		}
 
 		// int16:Start
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumStart(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiStart());
+			this.asfHandler.OnMediumStart(AsfCodec.Decode<ASF_MEDIUM_START>(g));
 		}
 
 		// int16:Change
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumChange(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqChgRenderProtocol((PV3.ImageProtocol)g[0]));
-		}
-
-		// int16:Control
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumControl(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqChgControlMode((PV3.ControlMode)g[0]));
+			this.asfHandler.OnMediumChange(AsfCodec.Decode<ASF_MEDIUM_CHANGE>(g));
 		}
 
 		// int16:Req:Start
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumReqStart(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqStart((PV3.ImageProtocol)g[0]));
+			this.asfHandler.OnMediumControlReqStart(AsfCodec.Decode<ASF_MEDIUM_REQ_START>(g));
 		}
 
 		// int16:Req:Stop
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumReqStop(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqStop());
+			this.asfHandler.OnMediumControlReqStop(AsfCodec.Decode<ASF_MEDIUM_REQ_STOP>(g));
 		}
 
 		// int16:Set:Compression
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumSetCompression(byte[] g) {
-			//Desired state requested by the viewer
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqSetCompression((PCD)g[0]));  
+			this.asfHandler.OnMediumControlSetCompression(AsfCodec.Decode<ASF_PAYLOAD_SET_COMPRESSION>(g));
 		}
 
 		// int32:fyi:actualProtocol
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiActualProtocol(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiActualRenderer((PV3.ImageProtocol)((PAD.Numeric(g, 0, 4) >> 24) & 0xFF)));
+			this.asfHandler.OnMediumControlFyiActualProtocol(AsfCodec.Decode<ASF_MED_FYI_ACTUAL_PROTOCOL>(g));
 		}
 
 		// int64:Req:RestrictRights
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumRestrictRights(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqConfineRights((UInt64)PAD.Numeric(g, 0, 8)));
+			this.asfHandler.OnMediumControlRestrictRights(AsfCodec.Decode<ASF_MED_RESTRICT_RIGHTS>(g));
 		}
 
 		// metadata
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiMetadata(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiProtoMetadata(g));
+			this.asfHandler.OnMediumControlFyiMetadata(AsfCodec.Decode<ASF_MED_FYI_METADATA>(g));
 		}
 
 		// dimensions:fyi:actualScreenParameters
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiActualScreenParameters(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiActualRendererParameters((int)PAD.Numeric(g, 0, 2), (int)PAD.Numeric(g, 2, 2)));
+			this.asfHandler.OnMediumControlFyiActualScreenParameters(AsfCodec.Decode<ASF_MED_FYI_ACTUALSCREENPARAMETERS>(g));
 		}
 
 		// fyi:screenResolution
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiScreenResolution(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiScreenResolution((int)PAD.Numeric(g, 0, 2), (int)PAD.Numeric(g, 2, 2)));
+			this.asfHandler.OnMediumControlFyiScreenResolution(AsfCodec.Decode<ASF_MED_FYI_SCREENRESOLUTION>(g));
 		}
 
 		// fyi:screenComplete
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiScreenComplete(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiScreenComplete());
+			this.asfHandler.OnMediumControlFyiScreenComplete(AsfCodec.Decode<ASF_MED_FYI_SCREENCOMPLETE>(g));
 		}
 
 		// fyi:controlIdGuid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiControlIdGuid(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiControlIdGuid(PAD.Guid(g, 0, g.Length)));
+			this.asfHandler.OnMediumControlFyiControlIdGuid(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_GUID>(g));
 		}
 
 		// fyi:controlIdI64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiControlIdI64(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiControlIdI64(g.Length < 8 ? 0L : (long)PAD.Numeric(g, 0, 8)));
+			this.asfHandler.OnMediumControlFyiControlIdI64(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_I64>(g));
 		}
 
 		// fyi:ShowMessage
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumFyiShowMessage(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.MsgFyiShowMessage(PAD.String(g, 0, g.Length)));
+			this.asfHandler.OnMediumControlFyiShowMessage(AsfCodec.Decode<ASF_MED_FYI_SHOWMESSAGE>(g));
 		}
 
 		// download:Req:Autocheckpoint
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumRequestAutocheckpoint(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqAutoCheckpoint(PFU.UnpackBinaryFlags(g[0])));
+			this.asfHandler.OnMediumRequestAutocheckpoint(AsfCodec.Decode<ASF_MED_REQ_AUTOCHECKPOINT>(g));
 		}
 
 		// dimensions:Req:ScreenParameters
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumRequestScreenparameters(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqRendererResolution((int)PAD.Numeric(g, 0, 2), (int)PAD.Numeric(g, 2, 2)));
+			this.asfHandler.OnMediumRequestScreenparameters(AsfCodec.Decode<ASF_MED_REQ_SCREENPARAMETERS>(g));
 		}
 
 		// download:Req:Command
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnMediumRequestCommand(byte[] g) {
-			this.asfHandler.RaiseEvent(new ReqMessage.MsgReqCommand(PAD.String(g, 0, g.Length)));
+			this.asfHandler.OnMediumRequestCommand(AsfCodec.Decode<ASF_MED_REQ_COMMAND>(g));
 		}
 
 		// ASF timer pulse
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnAsfTick(byte[] g) {
-			this.asfHandler.RaiseEvent(new SpMessage.MsgDataTimerPulse());
+			this.asfHandler.OnAsfTick(AsfCodec.Decode<ASF_TICK>(g));
 		}
 
 		// System:FYI:Time
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnAsfTime(byte[] g) {
-			this.asfHandler.RaiseEvent(new FyiMessage.AsfFyiTime((int)PAD.Numeric(g, 0, 4)));
+			this.asfHandler.OnAsfTime(AsfCodec.Decode<ASF_TIME>(g));
 		}
 
 		private PrxLog.InstanceLogger Log {
@@ -446,7 +542,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 				if (this.instanceLogger != null)
 					return this.instanceLogger;
 
-				return this.instanceLogger = PrxLog.Instance.GetLogger(LogScope.AsfDataReader);
+				return this.instanceLogger = new PrxLog.InstanceLogger(Proxy.Debug.Log, this);
 			}
 		}
 

@@ -5,11 +5,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Proxy.Mono.Setting;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using Proxy.Mono.Result;
+using System.Threading.Tasks;
 using Proxy.Mono.Utility.PrxLog;
 using Proxy.Mono.Transport;
 using Proxy.Mono.Transport.Security;
@@ -18,6 +17,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
 {
     internal sealed class AsfDataWriter : IAsfDataWriter
     {
+        /// <summary>
+        /// A writer that has no stream yet (UpgradeStream gives it one) and sends nothing while
+        /// the connection is closing.
+        /// </summary>
+        public AsfDataWriter(Func<bool> isClosing) : this(null, false, false)
+        {
+            this.isClosing = isClosing;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public AsfDataWriter(Stream s, bool isSsl, bool needReceiveUpgradeStream)
         {
@@ -53,13 +61,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
+                (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
                 (byte) mediumType,
-                (byte) Category.Medium,
-                (byte) MediumIndex.Control,
-                (byte) ControlItem.Req,
-                (byte) MediumControlReqIndex.MediumStart,
-                (byte) (port/0xFF),
-                (byte) (port%0xFF)
+                (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_START,
+                (byte) (port >> 8),
+                (byte) (port & 0xFF)
             };
             Send(buffer);
         }
@@ -73,11 +79,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
+                (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
                 (byte) mediumType,
-                (byte) Category.Medium,
-                (byte) MediumIndex.Control,
-                (byte) ControlItem.Req,
-                (byte) MediumControlReqIndex.MediumStop
+                (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_STOP
             };
             Send(buffer);
         }
@@ -93,12 +97,14 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
+                (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
                 (byte) mediumType,
-                (byte) Category.Medium,
-                (byte) MediumIndex.Control,
-                (byte) ControlItem.Set,
-                (byte) MediumControlSetIndex.CompressionType,
+                (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_SET_COMPRESSION,
+                (byte) ((ushort) compType >> 8),
                 (byte) compType,
+                (byte) (level >> 24),
+                (byte) (level >> 16),
+                (byte) (level >> 8),
                 (byte) level
             };
             Send(buffer);
@@ -114,14 +120,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var guidBytes = exeGuid.ToByteArray();
 
-            var buffer = new byte[5 + guidBytes.Length];
+            var buffer = new byte[3 + guidBytes.Length];
 
-            buffer[0] = (byte) mediumType;
-            buffer[1] = (byte) Category.Medium;
-            buffer[2] = (byte) MediumIndex.Control;
-            buffer[3] = (byte) ControlItem.Fyi;
-            buffer[4] = (byte) MediumControlFyiIndex.ControlIdGUID;
-            Array.Copy(guidBytes, 0, buffer, 5, guidBytes.Length);
+            buffer[0] = (byte) Opcode.ASFMSG_MEDIUM_CONTROL;
+            buffer[1] = (byte) mediumType;
+            buffer[2] = (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_GUID;
+            Array.Copy(guidBytes, 0, buffer, 3, guidBytes.Length);
 
             Send(buffer);
         }
@@ -134,12 +138,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Medium,
-                (byte) MediumIndex.Control,
-                (byte) ControlItem.Fyi,
-                (byte) MediumControlFyiIndex.ActualProtocol,
-                (byte) (port/0xFF),
-                (byte) (port%0xFF)
+                (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
+                (byte) MediumType.MEDIUM_NONE,
+                (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL,
+                (byte) (port >> 8),
+                (byte) (port & 0xFF)
             };
             Send(buffer);
         }
@@ -153,9 +156,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) mediumType,
-                (byte) Category.Medium,
-                (byte) MediumIndex.Start
+                (byte) Opcode.ASFMSG_MEDIUMSTART,
+                (byte) mediumType
             };
             Send(buffer);
         }
@@ -169,11 +171,19 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) mediumType,
-                (byte) Category.Medium,
-                (byte) MediumIndex.Stop
+                (byte) Opcode.ASFMSG_MEDIUMSTOP,
+                (byte) mediumType
             };
             Send(buffer);
+        }
+
+        /// <summary>
+        /// Stops the medium, and encrypts every byte sent after it (the switch point the peer's
+        /// reader decrypts from).
+        /// </summary>
+        internal void SendMediumStopThenEncrypt(MediumType mediumType)
+        {
+            Send(new byte[] { (byte) Opcode.ASFMSG_MEDIUMSTOP, (byte) mediumType }, true);
         }
 
 
@@ -189,13 +199,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Req,
-                (byte) SysReqIndex.VersionCheck,
-                (byte) (versionList[0]/0xFF),
-                (byte) (versionList[0]%0xFF),
-                (byte) (versionList[1]/0xFF),
-                (byte) (versionList[1]%0xFF)
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_VERSIONCHECK,
+                (byte) (versionList[0] >> 8),
+                (byte) (versionList[0] & 0xFF),
+                (byte) (versionList[1] >> 8),
+                (byte) (versionList[1] & 0xFF)
             };
             Send(buffer);
         }
@@ -209,11 +218,10 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Fyi,
-                (byte) SysFyiIndex.Version,
-                (byte) (version/0xFF),
-                (byte) (version%0xFF)
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSION,
+                (byte) (version >> 8),
+                (byte) (version & 0xFF)
             };
             Send(buffer);
         }
@@ -227,9 +235,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Fyi,
-                (byte) SysFyiIndex.ACP,
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACP,
                 (byte) (acp >> 24 & 0xFF),
                 (byte) (acp >> 16 & 0xFF),
                 (byte) (acp >> 8 & 0xFF),
@@ -247,12 +254,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var appBytes = Endian.StringToBytesWithLength(application);
 
-            var buffer = new byte[3 + appBytes.Length];
+            var buffer = new byte[2 + appBytes.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Req;
-            buffer[2] = (byte) SysReqIndex.Application;
-            Array.Copy(appBytes, 0, buffer, 3, appBytes.Length);
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPLICATION;
+            Array.Copy(appBytes, 0, buffer, 2, appBytes.Length);
 
             Send(buffer);
         }
@@ -268,12 +274,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
             byte[] guidBytes = exeGuid.ToByteArray();
             byte[] userIDBytes = Endian.StringToBytesWithLength(userId);
 
-            byte[] buffer = new byte[3 + guidBytes.Length + userIDBytes.Length];
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Fyi;
-            buffer[2] = (byte) SysFyiIndex.UserClientId;
-            Array.Copy(guidBytes, 0, buffer, 3, guidBytes.Length);
-            Array.Copy(userIDBytes, 0, buffer, 3 + guidBytes.Length, userIDBytes.Length);
+            byte[] buffer = new byte[2 + guidBytes.Length + userIDBytes.Length];
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID;
+            Array.Copy(guidBytes, 0, buffer, 2, guidBytes.Length);
+            Array.Copy(userIDBytes, 0, buffer, 2 + guidBytes.Length, userIDBytes.Length);
 
             Send(buffer);
         }
@@ -293,14 +298,13 @@ namespace Proxy.Mono.Transport.PrxNetClient
             byte[] userIDBytes = Endian.StringToBytesWithLength(userId);
             byte[] udidBytes = Endian.StringToBytesWithLength(udid);
 
-            byte[] buffer = new byte[4 + guidBytes.Length + userIDBytes.Length + registGuidBytes.Length + udidBytes.Length];
-            buffer[0] = (byte)Category.Sys;
-            buffer[1] = (byte)SysIndex.Fyi;
-            buffer[2] = (byte)SysFyiIndex.UserClientIdEx;
-            Array.Copy(guidBytes, 0, buffer, 4, guidBytes.Length);
-            Array.Copy(registGuidBytes, 0, buffer, 4 + guidBytes.Length, registGuidBytes.Length);
-            Array.Copy(userIDBytes, 0, buffer, 4 + guidBytes.Length + registGuidBytes.Length, userIDBytes.Length);
-            Array.Copy(udidBytes, 0, buffer, 4 + guidBytes.Length + registGuidBytes.Length + userIDBytes.Length, udidBytes.Length);
+            byte[] buffer = new byte[2 + guidBytes.Length + userIDBytes.Length + registGuidBytes.Length + udidBytes.Length];
+            buffer[0] = (byte)Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte)SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID_EX;
+            Array.Copy(guidBytes, 0, buffer, 2, guidBytes.Length);
+            Array.Copy(registGuidBytes, 0, buffer, 2 + guidBytes.Length, registGuidBytes.Length);
+            Array.Copy(userIDBytes, 0, buffer, 2 + guidBytes.Length + registGuidBytes.Length, userIDBytes.Length);
+            Array.Copy(udidBytes, 0, buffer, 2 + guidBytes.Length + registGuidBytes.Length + userIDBytes.Length, udidBytes.Length);
 
 
             Send(buffer);
@@ -316,16 +320,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var envBytes = Endian.StringToBytesEndianWithLength(env);
 
-            var buffer = new byte[3 + envBytes.Length];
+            var buffer = new byte[4 + envBytes.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Req;
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_CONNECT;
 
-            buffer[2] = (byte) (itemName == ItemNameType.AppSinkName
-                ? SysReqIndex.ConnectAppSinkName
-                : SysReqIndex.ConnectExeName);
+            buffer[2] = (byte) ((ushort) itemName >> 8);
+            buffer[3] = (byte) itemName;
 
-            Array.Copy(envBytes, 0, buffer, 3, envBytes.Length);
+            Array.Copy(envBytes, 0, buffer, 4, envBytes.Length);
 
             Send(buffer);
         }
@@ -339,13 +342,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var app = Endian.StringToBytesEndianWithLength(appSinkName);
 
-            var buffer = new byte[3 + app.Length];
+            var buffer = new byte[2 + app.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Req;
-            buffer[2] = (byte) SysReqIndex.RevConnectId;
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_REVCONNID;
 
-            Array.Copy(app, 0, buffer, 3, app.Length);
+            Array.Copy(app, 0, buffer, 2, app.Length);
 
             Send(buffer);
         }
@@ -359,13 +361,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var app = Endian.StringToBytesEndianWithLength(appSinkName);
 
-            var buffer = new byte[3 + app.Length];
+            var buffer = new byte[2 + app.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Fyi;
-            buffer[2] = (byte) SysFyiIndex.AppSinkAttached;
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPSINKATTACHED;
 
-            Array.Copy(app, 0, buffer, 3, app.Length);
+            Array.Copy(app, 0, buffer, 2, app.Length);
 
             Send(buffer);
         }
@@ -379,9 +380,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Fyi,
-                (byte) SysFyiIndex.Error,
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ERRORCODE,
                 (byte) (errorCode >> 24 & 0xFF),
                 (byte) (errorCode >> 16 & 0xFF),
                 (byte) (errorCode >> 8 & 0xFF),
@@ -399,9 +399,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Req,
-                (byte) SysReqIndex.Encryption,
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_ENCRYPTION,
+                0, 0, 0,
                 (byte) (isFront ? 1 : 0)
             };
 
@@ -417,9 +417,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             byte[] buffer =
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Set,
-                (byte) SysSetIndex.Encryption,
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL,
+                (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_ENCRYPTION,
+                0, 0, 0,
                 (byte) (isFront ? 1 : 0)
             };
             Send(buffer);
@@ -434,13 +434,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var app = Endian.StringToBytesEndianWithLength(referenceValue);
 
-            var buffer = new byte[3 + app.Length];
+            var buffer = new byte[2 + app.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Fyi;
-            buffer[2] = (byte) SysFyiIndex.ReferenceValue;
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPREFERENCEVALUE;
 
-            Array.Copy(app, 0, buffer, 3, app.Length);
+            Array.Copy(app, 0, buffer, 2, app.Length);
 
             Send(buffer);
         }
@@ -452,7 +451,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendSysFyiAppOptions(APPOPTION[] appOption)
         {
-            var sb = new List<byte> {(byte) Category.Sys, (byte) SysIndex.Fyi, (byte) SysFyiIndex.AppOptions};
+            var sb = new List<byte> {(byte) Opcode.ASFMSG_SYSTEM_CONTROL, (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPOPTIONS};
 
             foreach (APPOPTION item in appOption)
             {
@@ -485,20 +484,19 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var sb = new List<byte>
             {
-                (byte) Category.Sys,
-                (byte) SysIndex.Fyi,
-                (byte) SysFyiIndex.ShowMessage,
-                (byte) mediumType
+                (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
+                (byte) mediumType,
+                (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SHOWMESSAGE
             };
 
             // Convert force value
+            sb.Add((byte) (forceValue >> 24 & 0xFF));
             sb.Add((byte) (forceValue >> 16 & 0xFF));
             sb.Add((byte) (forceValue >> 8 & 0xFF));
             sb.Add((byte) (forceValue & 0xFF));
-            sb.Add((byte) (oneMinutesForceValue/0xFF));
-            sb.Add((byte) (oneMinutesForceValue%0xFF));
-            sb.AddRange(message.ToAsciiByteArray());
-            sb.Add(0x00);
+            sb.Add((byte) (oneMinutesForceValue >> 8));
+            sb.Add((byte) (oneMinutesForceValue & 0xFF));
+            sb.AddRange(Endian.StringToBytesWithLength(message));
 
             Send(sb.ToArray());
         }
@@ -513,23 +511,22 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public void SendSysFyiVersionDetail(ushort version, ushort virtualProtcol, ushort[] plugin_version)
         {
             int length = plugin_version?.Length ?? 0;
-            int size = 7 + (length*2);
+            int size = 6 + (length*2);
             byte[] versionDetail = new byte[size];
 
-            versionDetail[0] = (byte) Category.Sys;
-            versionDetail[1] = (byte) SysIndex.Fyi;
-            versionDetail[2] = (byte) SysFyiIndex.VersionDetail;
-            versionDetail[3] = (byte) (version/0xFF);
-            versionDetail[4] = (byte) (version%0xFF);
-            versionDetail[5] = (byte) (virtualProtcol/0xFF);
-            versionDetail[6] = (byte) (virtualProtcol%0xFF);
+            versionDetail[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            versionDetail[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSIONDETAIL;
+            versionDetail[2] = (byte) (version >> 8);
+            versionDetail[3] = (byte) (version & 0xFF);
+            versionDetail[4] = (byte) (virtualProtcol >> 8);
+            versionDetail[5] = (byte) (virtualProtcol & 0xFF);
 
             if (length > 0)
             {
                 for (int i = 0; i < length; ++i)
                 {
-                    versionDetail[7 + (i*2)] = (byte) (plugin_version[i]/0xFF);
-                    versionDetail[8 + (i*2)] = (byte) (plugin_version[i]%0xFF);
+                    versionDetail[6 + (i*2)] = (byte) (plugin_version[i] >> 8);
+                    versionDetail[7 + (i*2)] = (byte) (plugin_version[i] & 0xFF);
                 }
             }
 
@@ -544,12 +541,44 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var buffer = new byte[]
             {
-                (byte) Category.Sys
-                , (byte) SysIndex.Req
-                , (byte) SysReqIndex.TLSrequest
+                (byte) Opcode.ASFMSG_SYSTEM_CONTROL
+                , (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_TLS
             };
 
             Send(buffer);
+        }
+
+        public Task SendSysFyiTLS()
+        {
+            Send(new byte[] { (byte) Opcode.ASFMSG_SYSTEM_CONTROL, (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TLS });
+            return Task.CompletedTask;
+        }
+
+        public Task SendKeepAliveAsync()
+        {
+            Send(new byte[] { (byte) Opcode.ASFMSG_SYSTEM_CONTROL, (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_KEEPALIVE });
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Data of the started medium, in data messages of at most ASFMSG_DATA_MAX bytes.
+        /// </summary>
+        public Task SendDataAsync(byte[] outBuf, int offset, int count)
+        {
+            for (int n; count > 0; offset += n, count -= n)
+            {
+                n = Math.Min(count, (int) Opcode.ASFMSG_DATA_MAX);
+                byte[] message = new byte[1 + n];
+                message[0] = (byte) n;
+                Array.Copy(outBuf, offset, message, 1, n);
+                Send(message);
+            }
+            return Task.CompletedTask;
+        }
+
+        public Task FlushAsync()
+        {
+            return transportStream?.FlushAsync() ?? Task.CompletedTask;
         }
 
         /// <summary>
@@ -561,13 +590,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var enduserIpBytes = Endian.StringToBytesWithLength(endUserIp);
 
-            var buffer = new byte[3 + enduserIpBytes.Length];
+            var buffer = new byte[2 + enduserIpBytes.Length];
 
-            buffer[0] = (byte) Category.Sys;
-            buffer[1] = (byte) SysIndex.Fyi;
-            buffer[2] = (byte) SysFyiIndex.EndUserIp;
+            buffer[0] = (byte) Opcode.ASFMSG_SYSTEM_CONTROL;
+            buffer[1] = (byte) SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ENDUSER_CLIENTADDR;
 
-            Array.Copy(enduserIpBytes, 0, buffer, 3, enduserIpBytes.Length);
+            Array.Copy(enduserIpBytes, 0, buffer, 2, enduserIpBytes.Length);
 
             Send(buffer);
         }
@@ -590,48 +618,60 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendWithoutLock(byte[] data, int offset, int count)
         {
-            this.Log.Trace("[Stream WRITE] ==> :" + data.Length );
+            this.Log.WriteDebug("[Stream WRITE] ==> :" + data.Length );
 
             transportStream.Write(data, offset, count);
             if (needFlush) transportStream.Flush();
         }
 
+        /// <summary>
+        /// Sends one message: its opcode and then, unless it is data, time or tick, the 16-bit
+        /// size of the rest (see the framing in AsfDataReader.cs).
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Send(byte[] data)
+        internal void Send(byte[] data, bool encryptAfter = false)
         {
-            int use_stream = 0;
+            if (isClosing != null && isClosing())
+                return;
+
+            byte op = data[0];
+            if (op != (byte) Opcode.ASFMSG_TIME && op != (byte) Opcode.ASFMSG_TICK && (op < (byte) Opcode.ASFMSG_DATA_MIN || op > (byte) Opcode.ASFMSG_DATA_MAX))
+            {
+                byte[] framed = new byte[data.Length + 2];
+                framed[0] = op;
+                framed[1] = (byte) ((data.Length - 1) >> 8);
+                framed[2] = (byte) ((data.Length - 1) & 0xFF);
+                Array.Copy(data, 1, framed, 3, data.Length - 1);
+                data = framed;
+            }
 
             try
             {
                 syncSend.Wait();
                 {
-                    if(transportStreamBeforeUpgrade != null)
+                    if(!needEncryption)
                     {
-                        transportStreamBeforeUpgrade.Write(data, 0, data.Length);
-                        transportStreamBeforeUpgrade.Flush();
-                        use_stream = 1;
+                        SendWithoutLock(data, 0, data.Length);
                     }
                     else
                     {                     
-                        var encryptionData = Cryptography.Encrypt(data);
+                        var encryptionData = new byte[data.Length];
+                        Cryptography.Encrypt(data, 0, data.Length, encryptionData, 0);
                         SendWithoutLock(encryptionData, 0, encryptionData.Length);
-                        if (this.needFlush)
-                            transportStream.Flush();
                     }
-
+                    needEncryption |= encryptAfter;
                 }
             }
             finally
             {         
-                if (use_stream == 0)   
-                    syncSend.Release();
+                syncSend.Release();
             }
         }
 
         private InstanceLogger Log
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return LoggerFactory.GetLogger(this.GetType().Assembly.GetName().Name); }
+            get { return instanceLogger ?? (instanceLogger = new InstanceLogger(Proxy.Debug.Log, this)); }
         }
 
         private ICryptoV6 co;
@@ -641,6 +681,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private bool needFlush;
         private bool encrypt;
         private SemaphoreSlim syncSend;
+        private Func<bool> isClosing;
         private InstanceLogger instanceLogger;
     }
 }

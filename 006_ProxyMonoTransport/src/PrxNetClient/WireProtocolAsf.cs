@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Contracts;
 using System.IO;
 using System.Linq;
 using System.Net.Security;
@@ -9,13 +10,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Transport.Security;
-using Proxy.Mono.Utility.PrxCom.CSharp.Extensions.System;
-using Proxy.Mono.Utility.PrxCom.CSharp.Extensions.System.String;
-using Proxy.Mono.Utility.PrxCom.CSharp.Extensions.System.Version;
 using Proxy.Mono.Utility.PrxCom;
-using Proxy.Mono.Utility.PrxCom.Synchronization.Extensions.System.Net;
 using Proxy.Mono.Utility.PrxLog;
-using Proxy.Mono.Utility.PrxPlat;
 
 namespace Proxy.Mono.Transport.PrxNetClient
 {
@@ -43,7 +39,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         private OutgoingMediumInfo outgoingMediumInfo;
         private Dictionary<MediumType, IAsfMediumHandlerIncoming> IncomingMediumHandlers;
         private Dictionary<MediumType, IAsfMediumHandlerOutgoing> OutgoingMediumHandlers;
-        private IAsfDataWriter asfDataWriter;
+        private AsfDataWriter asfDataWriter;
         private Guid processId;
         private Guid peerWorkstationId;
         private Guid peerProcessId;
@@ -154,7 +150,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             if (WireProtocolAsf.ProcessWideProcessId == default(Guid))
                 WireProtocolAsf.ProcessWideProcessId = Guid.NewGuid();
 
-            this.processId = WireProtocolAsf.ProcessWideProcessId;
+            this.processId = this.AppSpecificProcessId ?? WireProtocolAsf.ProcessWideProcessId;
 
             this.IncomingMediumHandlers = new Dictionary<MediumType, IAsfMediumHandlerIncoming>();
             this.OutgoingMediumHandlers = new Dictionary<MediumType, IAsfMediumHandlerOutgoing>();
@@ -296,6 +292,10 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 if (this.IsClosing)
                     return;
 
+                // An orderly close tells the peer the session ends; an abort just drops it.
+                if (this.transport != null && !processCloseOnDispose)
+                    try { this.SendAsf(new ASF_SYSTEM_CONTROL { subcode = SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ENDOFSESSION }); } catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is PrxNetClientException) { }
+
                 this.transportCancellationToken?.Cancel();
 
                 //
@@ -304,7 +304,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 //
                 if (this.transport != null)
                 {
-                    this.transport.Close();
+                    try { this.transport.Close(); } catch (PrxNetClientException) { }
                     this.transport = null;
                 }
 
@@ -315,10 +315,10 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
         public string ApplicationName { [MethodImpl(MethodImplOptions.NoInlining)] set => this.applicationName = value; }
         public string AppReference { [MethodImpl(MethodImplOptions.NoInlining)] set => this.appReference = value; }
-        public Guid WorkstationId { [MethodImpl(MethodImplOptions.NoInlining)] set => this.workstationId = value; }
-        public string Username { [MethodImpl(MethodImplOptions.NoInlining)] set => this.userName = value; }
-        public string ProgramName { [MethodImpl(MethodImplOptions.NoInlining)] set => this.programName = value; }
-        public Guid ProcessId { get; }
+        public Guid WorkstationId { get => this.workstationId; [MethodImpl(MethodImplOptions.NoInlining)] set => this.workstationId = value; }
+        public string Username { get => this.userName; [MethodImpl(MethodImplOptions.NoInlining)] set => this.userName = value; }
+        public string ProgramName { get => this.programName; [MethodImpl(MethodImplOptions.NoInlining)] set => this.programName = value; }
+        public Guid ProcessId => this.processId;
 
         /// <summary>
         /// External adjustment of protocol support
@@ -340,21 +340,20 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RegisterIncomingMediumHandler(IAsfMediumHandlerIncoming handler)
         {
-            this.IncomingMediumHandlers[handler.MediumType] = handler;
+            this.IncomingMediumHandlers[handler.IncomingMediumId] = handler;
+            handler.InitIncoming(this.asfDataWriter);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RegisterOutgoingMediumHandler(IAsfMediumHandlerOutgoing handler)
         {
-            this.OutgoingMediumHandlers[handler.MediumType] = handler;
+            this.OutgoingMediumHandlers[handler.OutgoingMediumId] = handler;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Init()
         {
-            this.asfDataWriter.Init(this.InternalSendDataPacket);
-            this.IncomingMediumHandlers.Clear();
-            this.OutgoingMediumHandlers.Clear();
+            this.asfDataWriter.UpgradeStream(this.transport.GetStream(), this.transportProtocol == TransportProtocols.SSL || this.transportProtocol == TransportProtocols.WSS, false);
             this.InitDataReader();
         }
 
@@ -378,6 +377,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysFyiAppOptions_Log(info))
             {
                 case Log.INF_OP:
+                    this.NotifySysFyiAppOptions(info);
                     break;
             }
         }
@@ -388,6 +388,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnMediumControlFyiActualProtocol_Log(info))
             {
                 case Log.INF_OP:
+                    this.pendingActualProtocol = info;
                     break;
 
                 case Log.ERR:
@@ -402,6 +403,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnMediumControlRestrictRights_Log(info))
             {
                 case Log.INF_OP:
+                    this.NotifyRestrictRights(info.rightsMask);
                     break;
             }
         }
@@ -422,7 +424,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnMediumControlReqStop_Log(info))
             {
                 case Log.INF_OP:
-                    this.EnsureIncomingMediumClosed(MediumType.Generic);
+                    this.outgoingMediumInfo.Handler?.OnRequestStopOutgoing();
                     break;
             }
         }
@@ -466,6 +468,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysFyiErrorCode_Log(info))
             {
                 case Log.INF_OP:
+                    this.NotifySysFyiErrorCode((int)info.ErrorCode);
                     break;
             }
         }
@@ -544,11 +547,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     this.peerUserDisplayName = info.UserName;
                     this.peerANSICodePage = info.ANSICodepage;
 
-                    this.peerConnectionInfo = new PeerConnection(info.PeerConnectionId, (TubeSafeConnectState)info.state, info.ZlibCompressionLevel, info.UseTubeSafe, info.TubeSafeMaxResends, info.TubeSafeMaxQueueSize, info.RemoteIpAddress);
+                    this.peerConnectionInfo = new PeerConnection { Protocol = this.transportProtocol, Address = new PeerAddress { Name = info.RemoteIpAddress } };
 
                     if(this.transport != null)
                         if (IsTCPProtocol(this.transportProtocol))
-                            this.peerConnectionInfo.ExternalIpAddress = this.transport.RemoteIpAddress.ToString();
+                            this.peerConnectionInfo.Address = this.transportConnection?.Address ?? this.peerConnectionInfo.Address;
 
                     this.NotifyPeerInfoAvailable(this.peerWorkstationId, this.peerProcessId, this.peerProgramName, this.peerUserDisplayName, (ushort)this.peerANSICodePage, this.peerConnectionInfo, this.transportCertError, info.ControlId);
                     //
@@ -574,10 +577,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                         {
                             this.EnableOutgoingEncryption();
                         }
-                        else
-                        {
-                            this.StartOutgoingStream(MediumType.Encrypt_AES256, 0x32);
-                        }
+                        this.StartOutgoingStream(MediumType.MEDIUM_CONNECTION_NEGOTIATION, 0x32);
                     }
                     this.CheckForHandshakeComplete();
                     break;
@@ -610,7 +610,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 case Log.INF_OP:
                     this.gotSysReqApplication = true;
-                    this.NotifyReqApplication();
+                    this.NotifyReqApplication(info.ApplicationName);
                     break;
             }
         }
@@ -670,7 +670,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 case Log.INF_OP:
                     this.BeginIncomingStream(info.MediumType, info.Type);
 
-                    if (info.MediumType == MediumType.Generic && this.gotMediumControlReqStart)
+                    if (this.gotMediumControlReqStart)
                     {
                         this.StartOutgoingStream(this.mediumForControlReqStart, this.protocolVersionForControlReqStart);
 
@@ -700,7 +700,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     this.mediumForControlReqStart = info.MediumType;
                     this.protocolVersionForControlReqStart = (int) (info.ProtocolVersion & 0xFF);
 
-                    if (this.IsMediumSupported(info.MediumType) == false)
+                    if (this.IsMediumSupported(info.MediumType) == false && !this.IsServer)
                         this.SendMediumControlReqStop();
 
                     break;
@@ -716,7 +716,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     if (this.IsServer)
                         this.SendControlIdGuid();
 
-                    this.NotifyFyiMedControlId(info.Id);
+                    this.NotifyFyiMedControlId(info.controlId);
                     break;
             }
         }
@@ -738,7 +738,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnAsfTick_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifyAsfTick(info.Tick);
+                    this.NotifyAsfTick(info.deltaHundreths);
                     break;
             }
         }
@@ -749,7 +749,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnAsfTime_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifyAsfTime(info.Time);
+                    this.NotifyAsfTime(info.dwMilliseconds);
                     break;
             }
         }
@@ -771,7 +771,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysFyiNonFatalError_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifySysFyiNonFatalError(info.ErrorCode, info.Details);
+                    this.NotifySysFyiNonFatalError(info.requestType, info.errorCode);
                     break;
             }
         }
@@ -782,7 +782,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysReqPauseTime_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifyRequestPauseTime(info.LastAccepted);
+                    this.NotifyRequestPauseTime(info);
                     break;
             }
         }
@@ -793,7 +793,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysReqResumeTime_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifyRequestResumeTime();
+                    this.NotifyRequestResumeTime(info.i64PauseID);
                     break;
             }
         }
@@ -804,7 +804,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysFyiSessionLength_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifySysFyiSessionLength(info.SessionLength);
+                    this.NotifySysFyiSessionLength(info.sessionLength);
                     break;
             }
         }
@@ -837,7 +837,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnMediumRequestAutocheckpoint_Log(info))
             {
                 case Log.INF_OP:
-                    this.NotifyRequestAutocheckpoint(info.AutocheckpointType, info.MinTime, info.ActiveIdLow, info.ActiveIdHigh);
+                    this.NotifyRequestAutocheckpoint(info.idAlgorithm, info.minCheckpointBytes, info.maxCheckpointBytes, info.checkpointSeconds);
                     break;
             }
         }
@@ -848,19 +848,16 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnMediumRequestScreenparameters_Log(info))
             {
                 case Log.INF_OP:
-                    if (SupportsFunctionality(Functionality.screenparameters))
-                        this.NotifyRequestScreenparameters(
-                            info.CaptureMouse,
-                            (info.ActionNeeded & ActionNeeded.ActionNeededStretching) != 0,
-                            info.Width,
-                            info.Height,
-                            info.OffsetTop,
-                            info.OffsetLeft,
-                            info.OffsetBottom,
-                            info.OffsetRight
-                        );
-                    else
-                        this.NotifyRequestScreenparameters(info.CaptureMouse);
+                    this.NotifyRequestScreenparameters(
+                        info.overrideHostSettings != 0,
+                        info.preferUserMode != 0,
+                        (int)info.imageType,
+                        (int)info.imageQuality,
+                        (int)info.captureFreq,
+                        (int)info.fgFreq,
+                        (int)info.bgFreq,
+                        (int)info.bandwidthLimit
+                    );
 
                     break;
             }
@@ -873,7 +870,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 case Log.INF_OP:
                     this.NotifyRequestCommand(info);
-                    this.asfDataWriter.SendDeferredData();
+                    this.asfDataWriter.FlushAsync();
                     break;
             }
         }
@@ -944,7 +941,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                         this.ProtocolStateValidASF
                         && this.gotSysFyiAcp
                         && this.gotSysFyiVersion
-                        && (this.peerRequestsEncryption == false || (this.incomingMediumInfo.Handler != null && this.outgoingMediumInfo.Handler != null))
+                        && (this.peerRequestsEncryption == false || (this.encryptedIncoming && this.encryptedOutgoing))
                         && this.needUpgradeToTLS == this.upgradeToTLSCompleted;
 
                     if (this.handshakeCompleted == true)
@@ -966,15 +963,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
             // First construct the data stream, and wire the handler to it
             this.outgoingMediumInfo.DataStream = new AsfDataStream(this.asfDataWriter, p_mediumType, p_protocolVerion);
 
-            // If the medium is being encrypted, wrap the stream in CryptoStream
-            if( this.peerRequestsEncryption )
-                this.outgoingMediumInfo.DataStream = this.Cryptography.CreateEncryptionStream( this.outgoingMediumInfo.DataStream, 20 );
-
-            // Give the medium handler the stream that it should send data into (the app layer writes here)
-            mediumHandler.SetDataStream(this.outgoingMediumInfo.DataStream);
-
-            if (mediumHandler.AutoStart == true)
-                mediumHandler.StartOutgoing();
+            // The handler starts the medium and sends its data through the writer (the app layer writes here)
+            mediumHandler.OnStartOutgoing(this.asfDataWriter, p_protocolVerion);
 
             this.CheckForHandshakeComplete();
         }
@@ -985,7 +975,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
             if (this.handshakeCompleteEventFired == false)
             {
                 this.handshakeCompleteEventFired = true;
-                this.HandshakeComplete?.Invoke(this, new WireProtocolHandshakeCompleteEventArgs(this.ProcessId));
+                this.HandshakeComplete?.Invoke(this, new WireProtocolHandshakeCompleteEventArgs());
             }
         }
 
@@ -1052,6 +1042,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void NotifyFyiEndOfSession()
         {
+            this.peerEndedSession = true;
             this.FyiEndOfSession?.Invoke(this, EventArgs.Empty);
         }
 
@@ -1108,7 +1099,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void NotifyPeerInfoAvailable(Guid p_workstationId, Guid p_processId, string p_programName, string p_userName, ushort p_ANSICodepage, PeerConnection p_peerConnectionInfo, ProxyCertError p_certError, string p_controlId)
         {
-            this.PeerInfoAvailable?.Invoke(this, new WireProtocolPeerInfoEventArgs(p_workstationId, p_processId, p_programName, p_userName, p_ANSICodepage, p_peerConnectionInfo, p_certError, p_controlId));
+            this.PeerInfoAvailable?.Invoke(this, new WireProtocolPeerInfoEventArgs(p_workstationId, p_processId, p_userName, p_programName, this.asfProtocolVersionInUse, p_peerConnectionInfo, p_certError, this.transport?.SecurityLevelString));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1126,13 +1117,13 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void NotifyViewerEnteredJointGuid(Guid id, Guid p_workstationId, Guid p_processId, int countForId, string p_programName, string p_userName, string remote_ext, string remote_loc)
         {
-            this.ViewerEnteredJoint?.Invoke(this, new WireProtocolViewerEnteredJointArgs(id, countForId, p_workstationId, p_processId, p_programName, p_userName, remote_ext, remote_loc));
+            this.ViewerEnteredJoint?.Invoke(this, new WireProtocolViewerEnteredJointArgs(id, p_workstationId, p_processId, countForId, p_programName, p_userName, remote_ext, remote_loc));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void NotifyViewerLeftJointGuid(Guid id, Guid p_workstationId, Guid p_processId, int countForId, string p_programName, string p_userName, string remote_ext, string remote_loc)
         {
-            this.ViewerLeftJoint?.Invoke(this, new WireProtocolViewerLeftJointArgs(id, countForId, p_workstationId, p_processId, p_programName, p_userName, remote_ext, remote_loc));
+            this.ViewerLeftJoint?.Invoke(this, new WireProtocolViewerLeftJointArgs(id, p_workstationId, p_processId, countForId, p_programName, p_userName, remote_ext, remote_loc));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1164,14 +1155,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             this.sentInitSequence = true;
 
-            this.SendAsf(
-                new ASF_FYI_CONFIGFLAGS
-                {
-                    Flags = (IsTCPProtocol(this.transportProtocol) ? ConfigFlags.ConfigFlagsUseTCP : ConfigFlags.ConfigFlagsUseUDP) | 
-                    (this.SupportsFunctionality(Functionality.configflag_zlib_on_scenecontrol_medium) ? ConfigFlags.ConfigFlagsActivateControlZlib : 0), 
-                    ConnectId = (this.IsServer ? 0 : this.transportPort)
-                });
-
             this.SendAsf(new ASF_FYI_USER_ID_EX
             {
                 WorkstationId = this.workstationId,
@@ -1183,7 +1166,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 RemoteAddr = this.enduserClientAddr
             });
 
-            this.SendAsf(new ASF_FYI_VERTERM
+            this.SendAsf(new ASF_FYI_VERSION
             {
                 AsfMajor = (ushort)(AsfFeatureLevel >> 8),
                 AsfMinor = (ushort)AsfFeatureLevel,
@@ -1212,16 +1195,16 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 this.SendAsf(new ASF_SET_OR_REQ_ENCRYPTION
                 {
                     EncryptionType = 0x20000 | 0x80 | 
-                    ( this.SupportsFunctionality( Functionality.encryption_tls_v1 ) ? 0x00 : 0x01 ), // Primary encryption type AES256
+                    0x01, // Primary encryption type AES256
                     VncAuthHash = this.IsServer ? 0 : 1
                 });
             } 
 
             this.SendAsf(new ASF_REQ_VERSION_CHECK_WITH_STORAGE { ApplicationName = this.applicationName, AppReference = this.appReference });
 
-            this.SendAsf(new ASF_FYI_ACTIVEID_I64 { id = this.activeId });
+            this.SendAsf(new ASF_FYI_ACTIVEID_I64 { controlId = this.activeId });
 
-            this.SendAsf(new ASF_FYI_ACTIVEID_GUID { id = this.activeIdGuid });
+            this.SendAsf(new ASF_FYI_ACTIVEID_GUID { controlId = this.activeIdGuid });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1240,7 +1223,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 ActiveNumberOfUsers = 1,
 
                 PeerConnectionId = "{917b2156-b3e3-4b6b-8c40-96a3197435d0}",
-                RemoteIpAddress = this.IsServer ? "" : ((ITransportTcp)this.transport).Socket.RemoteAddressIpV4(),
+                RemoteIpAddress = this.IsServer ? "" : this.transportDestination,
                 ZlibCompressionLevel = 0,
                 UseTubeSafe = 0,
                 TubeSafeMaxResends = 0,
@@ -1256,16 +1239,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 AsfMinor = (ushort)this.asfProtocolVersionInUse,
                 InteroperabilityIds = supportedIds.ToArray()
             });
-
-            if (this.peerRequestsEncryption == true)
-            {
-                this.SendAsf(new ASF_SET_OR_REQ_ENCRYPTION
-                {
-                    EncryptionType = 0x20000 | 0x80 | 
-                    ( this.SupportsFunctionality( Functionality.encryption_tls_v1 ) ? 0x00 : 0x01 ), // Primary encryption type AES256
-                    VncAuthHash = this.IsServer ? 0 : 1
-                });
-            }
 
             this.SendAsf(new ASF_FYI_ACP { AcceptResult = 3, PeerConnectionInfo = 0 });
 
@@ -1349,51 +1322,41 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [SuppressMessage("ReSharper", "FallThroughInSwitchStatement")]
         private async Task HandleDataStreamAsync(byte[] p_dataMessage)
         {
-            var len = p_dataMessage.Length;
+            IAsfMediumHandlerIncoming mediumHandler = this.incomingMediumInfo.Handler;
 
-            if (len < 16)
-                return;
-
-            var reader = new ByteReader(p_dataMessage);
-            MediumType mediumType = (MediumType)reader.ReadUInt16();
-            ushort verLev = reader.ReadUInt16();
-            uint tubeId = reader.ReadUInt32();
-            ushort messageType = reader.ReadUInt16();
-            ushort unknownWord = reader.ReadUInt16();
-            uint theRest = reader.ReadUInt32();
-            byte[] data = reader.ReadBytes(len - 16);
-
-            if (mediumType == MediumType.Encrypt_None)
+            if (mediumHandler != null)
             {
-                // Encryption negotiation is complete.  Are we supposed to upgrade to TLS?  If so, do that now
-                // The data stream moved us up a layer and then handed us this message.  To complete being TLS, we need
-                // to operate at the socket layer itself.  We need to upgrade the transport stream to TLS and tell the data
-                // stream to use the upgraded channel.
+                // A medium handler is started for the data. Send the data to the handler
+                var write = mediumHandler.ProcessData(p_dataMessage, 0, p_dataMessage.Length);
+                if (write != null)
+                    await write;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private async Task UpgradeToTlsAsync()
+        {
+            {
+                // The peer asked for TLS (SET_ENCRYPTION) and is ready (FYI_TLS): upgrade now.
+                // To complete being TLS, we need to operate at the socket layer itself.  We need to upgrade the
+                // transport stream to TLS and tell the data stream to use the upgraded channel.
                 if (this.needUpgradeToTLS == true && this.transport != null)
                 {
                     this.needUpgradeToTLS = false;
                     if (this.tlsUpgradeProvider != null)
                     {
-                        this.sslStream = await this.tlsUpgradeProvider.UpgradeTransport(this.transport.Stream, this.transport.RemoteIpAddress.ToString(), this.transportCancellationToken.Token);
+                        this.sslStream = await this.tlsUpgradeProvider.TlsUpgradeAsClient(this.transport.GetStream(), new TLSUpgradeParams(this.transportDestination) { CertErrorWithAction = this.transportCertError });
 
                         this.exchangeOrginalTransportStreamForSslStream = true;
+                        this.asfDataWriter.UpgradeStream(this.sslStream, true, false);
                     }
                     this.upgradeToTLSCompleted = true;
                     this.CheckForHandshakeComplete();
                 }
             }
-            else if (this.IncomingMediumHandlers.TryGetValue(mediumType, out IAsfMediumHandlerIncoming mediumHandler))
-            {
-                // A medium handler is registered for the message. Send the message to the handler
-                var write = mediumHandler.Incoming?.Write(new ByteReader(p_dataMessage));
-                if (write != null)
-                    await write;
-            }
         }
         
-        private bool ProtocolStateValidASF { [MethodImpl(MethodImplOptions.NoInlining)] get; }
-
-        private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+        private bool ProtocolStateValidASF { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
 
         #region Extracted connecting and accpting
 
@@ -1402,60 +1365,48 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
             var mIsTcp = IsTCPProtocol(this.transportProtocol);
 
-            // Create the transport
-            if (mIsTcp)
+            // Open the transport
+            try
             {
-                mIsTcp.Assert();
+                NotifyConnectProgress( NetSessionMgrDef.ProgressState.NSMPROGRESSSTATE_SEARCHING );
 
-                ReportConnectProgress( NetSessionMgrDef.ProgressState.GETTING_HOST_BY_NAME );
+                NotifyConnectProgress( NetSessionMgrDef.ProgressState.NSMPROGRESSSTATE_CONNECTING );
 
-                var socket = new SocketPrx();
+                TransportConnectionAttributes attributes = await transport.OpenAsync( this.transportProtocol, this.transportDestination, this.transportPort, this.transportCertError, null, this.transportCancellationToken?.Token ?? throw new InvalidOperationException("Transport Cancellation Token Source cannot be null as this is the client function"));
+                this.transportConnection = attributes.Connection;
+                this.acceptedCertError = attributes.CertError;
 
-                ReportConnectProgress( NetSessionMgrDef.ProgressState.CREATING_SOCKET );
+                NotifyConnectProgress( NetSessionMgrDef.ProgressState.NSMPROGRESSSTATE_AUTHENTICATING );
 
-                {
-                    bool result = await socket.InitClientSocket(
-                        this.transportDestination,
-                        this.transportPort,
-                        this.IsServer == false,
-                        this.ShutdownMediums,
-                        this.transportCancellationToken?.Token ?? throw new InvalidOperationException("Transport Cancellation Token Source cannot be null as this is the client function")
-                    );
+                if (mIsTcp)
+                    this.tlsUpgradeProvider = TransportManager.Instance.CreateTlsUpgradeProvider();
 
-                    if(result == false)
-                    {
-                        throw new HostUnreachableException($"Could not connect to {this.transportDestination}:{this.transportPort}");
-                    }
-                }
-
-                ReportConnectProgress( NetSessionMgrDef.ProgressState.CONNECTED );
-
-                await transport.OpenAsync( TransportProtocols.TCP, this.transportDestination, this.transportPort, this.OnTransportDisconnected, this.transportCancellationToken?.Token ?? throw new InvalidOperationException("Transport Cancellation Token Source cannot be null as this is the client function"));
+                this.StartAsfSession();
+            }
+            catch (Exception e)
+            {
+                this.NotifyError(e);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task RunAcceptAsync(ITransport transport)
         {
-            this.ReportConnectProgress( NetSessionMgrDef.ProgressState.CREATING_CONFIG );
-            this.ReportConnectProgress( NetSessionMgrDef.ProgressState.INITIALIZING );
-            this.ReportConnectProgress( NetSessionMgrDef.ProgressState.ATTEMPT_REV );
-            this.ReportConnectProgress( NetSessionMgrDef.ProgressState.WAITING_CONNECT );
+            this.NotifyConnectProgress( NetSessionMgrDef.ProgressState.NSMPROGRESSSTATE_CONNECTING );
 
             {
-                transport.timeoutMs( NetSessionMgrDef.TIMEOUT_MS_RECV );
+                this.transportProtocol = transport.TransportProtocol;
 
-                this.transportProtocol = transport.Protocol;
-
-                this.ReportConnectProgress( NetSessionMgrDef.ProgressState.DONE );
+                this.NotifyConnectProgress( NetSessionMgrDef.ProgressState.NSMPROGRESSSTATE_AUTHENTICATING );
 
                 {
                     try
                     {
-                        await this.transport.OpenAsync(this.transportCancellationToken?.Token ?? throw new InvalidOperationException("Transport Cancellation Token Source cannot be null as this is the client function"));
+                        this.StartAsfSession();
                     }
                     catch (Exception e)
                     {
+                        this.NotifyError(e);
                         this.ShutdownMediums();
                         return;
                     }
@@ -1470,17 +1421,17 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
             if ( this.outgoingMediumInfo.Handler != null )
             {
-                if (this.outgoingMediumInfo.Handler != null && this.outgoingMediumInfo.Handler.IsRunning == true)
                 {
                     // Peace out, medium handler
-                    stopOutgoingMedium = this.outgoingMediumInfo.Handler.StopOutgoing();
+                    this.outgoingMediumInfo.Handler.OnRequestStopOutgoing();
 
                     // Ask the peer to please be quiet also
                     //
                     // NOTE: if the app layer hasn't yet opened the outgoin stream from the handler, this USUALLY won't happen
                     // as the handler isn't coming around through the running state.  However, it makes sense to be paranoid
                     // here to see if additional errors fall out of allowing this to proceed.
-                    this.SendMediumControlReqStop();
+                    if (!this.IsServer)
+                        this.SendMediumControlReqStop();
                 }
 
                 this.outgoingMediumInfo.Handler = null;
@@ -1492,8 +1443,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
             // undegrade from TLS, if necesary
             if (this.sslStream != null && this.transport != null && this.exchangeOrginalTransportStreamForSslStream == true)
             {
-                // Restore the original network channel
-                this.transport.Stream = this.sslStream;
+                // Close the TLS layer over the network channel
+                this.tlsUpgradeProvider?.Close();
                 this.exchangeOrginalTransportStreamForSslStream = false;
 
                 // Since the ssl failed, or is unregistered in abnormal case when we have not completed TLS negotiation, we go 
@@ -1508,18 +1459,10 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 mediumHandler = this.incomingMediumInfo.Handler;
 
-                // Peace out, medium handler
-                stopIncomingMedium = mediumHandler.StopIncoming();
-
                 this.incomingMediumInfo.Handler = null;
-            }
-            else if (this.IncomingMediumHandlers.TryGetValue(MediumType.NPP, out mediumHandler))
-            {
-                stopIncomingMedium = mediumHandler.StopIncoming();
-            }
-            else if (this.IncomingMediumHandlers.TryGetValue(MediumType.Generic, out mediumHandler))
-            {
-                stopIncomingMedium = mediumHandler.StopIncoming();
+
+                // Peace out, medium handler
+                mediumHandler.OnStopIncoming();
             }
 
             if (stopOutgoingMedium != null)
@@ -1533,7 +1476,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                 if(cleanupEncryption)
                 {
-                    this.Cryptography.Cleanup();
                     this.Cryptography = null;
                 }
             }

@@ -14,6 +14,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public NetSessionMgrException()
         {
         }
+
+        public NetSessionMgrException(Int32 errorCode)
+        {
+            ErrorCode = errorCode;
+            HResult = errorCode;
+        }
     }
 
 

@@ -131,17 +131,17 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             try {
                 bool isLoop = true;
                 while (isLoop) {
-                    byte[] inMsgType = await Reader(5);
-                    if (inMsgType.Length < 5) return false;
+                    byte[] inMsgType = await Reader(4);
+                    if (inMsgType.Length < 4) return false;
 
-                    AUTHMESSAGETYPE authMessageType;
-                    if (!Enum.TryParse(System.Text.Encoding.UTF8.GetString(inMsgType), out authMessageType)) {
-                        Log.PrintErrorFormat("DataProcessing() - Not recognized authentication message prefix, inMsgType='{0}'", System.Text.Encoding.UTF8.GetString(inMsgType));
+                    AUTHMESSAGETYPE authMessageType = (AUTHMESSAGETYPE)MsgUtilities.NetToHost(BitConverter.ToUInt32(inMsgType, 0));
+                    if (!Enum.IsDefined(authMessageType)) {
+                        Log.PrintErrorFormat("DataProcessing() - Not recognized authentication message prefix, inMsgType='{0}'", authMessageType);
                         continue;
                     }
 
                     switch (authMessageType) {
-                        case AUTHMESSAGETYPE.PGAS: {
+                        case AUTHMESSAGETYPE.eRESPONSE_INITIAL_MESSAGE: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -157,7 +157,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                             Log.PrintMessage("DataProcessing() - ResponseInitialMessage() invoking");
                             OnResponseInitialMessage(message);
                         } break;
-                        case AUTHMESSAGETYPE.PGA1: {
+                        case AUTHMESSAGETYPE.eRESPONSE_INITIAL_MESSAGE_V9: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -173,7 +173,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                             Log.PrintMessage("DataProcessing() - ResponseInitialMessage_v9() invoking");
                             OnResponseInitialMessage_v9(message);
                         } break;
-                        case AUTHMESSAGETYPE.PGA2: {
+                        case AUTHMESSAGETYPE.eRESPONSE_INITIAL_MESSAGE_V10: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) {
                                 Log.PrintError("DataProcessing() - Reading of inV5MsgSize is failed");
@@ -192,7 +192,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                             Log.PrintMessage("DataProcessing() - ResponseInitialMessage_v10() invoking");
                             OnResponseInitialMessage_v10(message);
                         } break;
-                        case AUTHMESSAGETYPE.PGKG: {
+                        case AUTHMESSAGETYPE.eRESPONSE_JOIN_SESSION_ACCEPTED_V6: case AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_CHALLENGE: case AUTHMESSAGETYPE.eRESPONSE_KEYS_ACCEPTED_V6: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) {
                                 Log.PrintError("DataProcessing() - Reading of inV5MsgSize is failed");
@@ -208,21 +208,21 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 4) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_JOIN_SESSION_ACCEPTED_V6) {
                                 Log.PrintMessage("DataProcessing() - ResponseCredentialAccepted_v9() invoking");
                                 OnResponseCredentialAccepted_v9(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_CHALLENGE) {
                                 Log.PrintMessageFormat("DataProcessing() - OnResponseSSPICredentialChallenge() invoking: message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseSSPICredentialChallenge(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 12) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_KEYS_ACCEPTED_V6) {
                                 uint sessionId = (BitConverter.ToUInt32(blMsg, 0));
                                 Log.PrintMessageFormat("DataProcessing() - ResponseKeysAccepted_V6() invoking: SessionId={0:X4}", sessionId);
                                 OnResponseKeysAccepted_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGA8: {
+                        case AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_DENIED: case AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_ACCEPTED_V6: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -235,16 +235,16 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 4) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_DENIED) {
                                 Log.PrintMessage("DataProcessing() - OnResponseSSPICredentialsDenied() invoking");
                                 OnResponseSSPICredentialsDenied(new CNMessage(size - 4, authMessageType, blMsg, null ));
                             } else 
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_ACCEPTED_V6) {
                                 Log.PrintMessageFormat("DataProcessing() - OnResponseSSPICredentialAccepted_V6() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseSSPICredentialAccepted_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGP1: {
+                        case AUTHMESSAGETYPE.eRESPONSE_INITIATE_SIMPLE_PASSWORD_V6: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -257,12 +257,12 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_INITIATE_SIMPLE_PASSWORD_V6) {
                                 Log.PrintMessageFormat("DataProcessing() - OnInitiateSimplePasswordNegotiation_V6() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnInitiateSimplePasswordNegotiation_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGP2: {
+                        case AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_ACCEPTED: case AUTHMESSAGETYPE.eREQUEST_SIMPLE_PASSWORD_NEGOTIATION_V6: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -274,16 +274,16 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                             if (blMsg.Length < size - 4)
                                 return false;
 
-                            if (size - 4 == 12) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_SSPI_CREDENTIAL_ACCEPTED) {
                                 Log.PrintMessageFormat("DataProcessing() - ResponseSSPICredentialAccepted_V6() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseSSPICredentialAccepted_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 20) {
+                            if (authMessageType == AUTHMESSAGETYPE.eREQUEST_SIMPLE_PASSWORD_NEGOTIATION_V6) {
                                 Log.PrintMessage("DataProcessing() - ResponseCredentialAccepted_v9() invoking");
                                 OnSimplePasswordNegotiation_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGPS: {
+                        case AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_ACCEPTED_V6: case AUTHMESSAGETYPE.eRESPONSE_KEYS_ACCEPTED: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -296,17 +296,17 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_ACCEPTED_V6) {
                                 Log.PrintMessageFormat("DataProcessing() - OnSimplePasswordAccepted_V6() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnSimplePasswordAccepted_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 12) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_KEYS_ACCEPTED) {
                                 uint sessionId = (BitConverter.ToUInt32(blMsg, 0));
                                 Log.PrintMessageFormat("DataProcessing() - ResponseKeysAccepted_V6() invoking: SessionId={0:X4}", sessionId);
                                 OnResponseKeysAccepted_V6(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGT1: {
+                        case AUTHMESSAGETYPE.eRESPONSE_TOKEN_ACCEPTED: case AUTHMESSAGETYPE.eRESPONSE_TLS_CERTIFICATE_ACCEPTED: case AUTHMESSAGETYPE.eRESPONSE_TOKEN_DENIED: case AUTHMESSAGETYPE.eRESPONSE_TLS_CERTIFICATE_DENIED: case AUTHMESSAGETYPE.eREQUEST_TLS_CERTIFICATE_COMPLETION: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -319,20 +319,20 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 4) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_TOKEN_ACCEPTED || authMessageType == AUTHMESSAGETYPE.eRESPONSE_TLS_CERTIFICATE_ACCEPTED) {
                                 Log.PrintMessageFormat("DataProcessing() - ResponseTokenAccepted() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseTokenAccepted(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_TOKEN_DENIED || authMessageType == AUTHMESSAGETYPE.eRESPONSE_TLS_CERTIFICATE_DENIED) {
                                 Log.PrintMessageFormat("DataProcessing() - OnResponseTokenDenied() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseTokenDenied(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else 
-                            if (size - 4 == 20) {
+                            if (authMessageType == AUTHMESSAGETYPE.eREQUEST_TLS_CERTIFICATE_COMPLETION) {
                                 Log.PrintMessage("DataProcessing() - OnRequestTlsCertificateCompletion() invoking");
                                 OnRequestTlsCertificateCompletion(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGT9: {
+                        case AUTHMESSAGETYPE.eRESPONSE_CREDENTIAL_ACCEPTED_V9: case AUTHMESSAGETYPE.eRESPONSE_CREDENTIAL_DENIED_V9: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -345,18 +345,18 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                                 return false;
                             Log.PrintMessageFormat("DataProcessing() - datagram: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
 
-                            if (size - 4 == 4) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_CREDENTIAL_ACCEPTED_V9) {
                                 Log.PrintMessage("DataProcessing() - ResponseCredentialAccepted_v9() invoking");
                                 OnResponseCredentialAccepted_v9(new CNMessage(size - 4, authMessageType, blMsg, null));
                             } 
                             else
-                            if (size - 4 == 8) {
+                            if (authMessageType == AUTHMESSAGETYPE.eRESPONSE_CREDENTIAL_DENIED_V9) {
                                 Log.PrintMessageFormat("DataProcessing() - ResponseCredentialDenied_v9() invoking. Message is: {0}", System.Text.Encoding.UTF8.GetString(blMsg));
                                 OnResponseCredentialDenied_v9(new CNMessage(size - 4, authMessageType, blMsg, null));
                             }
                             else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGTD: {
+                        case AUTHMESSAGETYPE.eRESPONSE_SERVER_FAILURE: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -375,7 +375,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
                             }
                             else { continue; }
                         } break;
-                        case AUTHMESSAGETYPE.PGRS: {
+                        case AUTHMESSAGETYPE.eRESPONSE_SIMPLE_PASSWORD_REJECTED: {
                             byte[] inV5MsgSize = await Reader(4);
                             if (inV5MsgSize.Length < 4) return false;
 
@@ -477,7 +477,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             requestTlsCertificateCompletion?                     .Invoke(this, new AuthMsgCertificateCompletion            (msg));
         }
 
-        private InstanceLogger Log                                       { [MethodImpl(MethodImplOptions.NoInlining)]    get; }
+        private InstanceLogger Log                                       { [MethodImpl(MethodImplOptions.NoInlining)]    get => instanceLogger ??= new InstanceLogger(Proxy.Debug.Log, this); }
         private InstanceLogger   instanceLogger;
         private Stream           stream;
     } // public sealed class ConnectionNegotiatorDataParser

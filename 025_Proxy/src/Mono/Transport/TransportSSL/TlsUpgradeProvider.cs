@@ -131,7 +131,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       Log.WriteInfo(0x1100UL, "ValidateRemoteCertificate Got called with Error: {0}, Certificate Subject: {1}", sslPolicyErrors, certificate.Subject);
 
       LastCertError = null;
-      SSLCertificateValidation certVal = new SSLCertificateValidation(false, null, CurrentUpgradeParams.TargetHost);
+      SSLCertificateValidation certVal = new SSLCertificateValidation(false, CurrentUpgradeParams.CertErrorWithAction, CurrentUpgradeParams.TargetHost);
       SslException sslEx;
 
       bool certOK = certVal.ValidateRemoteCertificate(certificate, chain, sslPolicyErrors, out sslEx);
