@@ -41,7 +41,12 @@ namespace Proxy.Mono.Transport.Websockets
         {
             while (WebSocket.State == WebSocketState.Open || WebSocket.State == WebSocketState.CloseSent)
             {
-                WebSocketReceiveResult result = await WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), cancellationToken);
+                WebSocketReceiveResult result;
+                try {
+                    result = await WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), cancellationToken);
+                } catch (WebSocketException e) when (e.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely) {
+                    return 0;   // the peer's connection ended without a close message
+                }
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     if (WebSocket.State == WebSocketState.CloseReceived)
@@ -59,9 +64,13 @@ namespace Proxy.Mono.Transport.Websockets
             WriteAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
         }
 
-        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
-            return WebSocket.SendAsync(new ArraySegment<byte>(buffer, offset, count), WebSocketMessageType.Binary, true, cancellationToken);
+            try {
+                await WebSocket.SendAsync(new ArraySegment<byte>(buffer, offset, count), WebSocketMessageType.Binary, true, cancellationToken);
+            } catch (WebSocketException e) {
+                throw new IOException(e.Message, e);    // as a network stream does once the connection ended
+            }
         }
 
         public override void Flush()
