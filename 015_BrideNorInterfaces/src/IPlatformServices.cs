@@ -37,5 +37,8 @@ namespace BrideNor.Interfaces
         string PrepareLogFilesForSharingAsArchive();
         void DeleteLogFiles();
         long CalculateLogFilesSize();
+        void Pause();
+        void Resume();
+        void Stop();
     }
 }

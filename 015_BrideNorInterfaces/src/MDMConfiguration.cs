@@ -4,6 +4,12 @@ namespace BrideNor.Interfaces
 {
     public class MDMConfiguration
     {
+        // Keys of the MDM (managed configuration) settings, as 011's MobileConstants names them.
+        public const string EXTERNAL_SETTINGS_URL = "external_settings_url";
+        public const string INTERNAL_SETTINGS_URL = "internal_settings_url";
+        public const string RESET_SETTINGS = "reset_settings";
+        public const string RESET_GATEWAYS = "reset_gateways";
+
         public string ExternalSettingsUrl { get; set; }
         public string InternalSettingsUrl { get; set; }
         public bool ResetSettings { get; set; }
