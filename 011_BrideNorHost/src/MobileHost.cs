@@ -137,7 +137,7 @@ namespace BrideNor.Host
             // The platform and mode are set before the server and its applications are registered
             // and started, so those parts see mobile-host mode.
             HostModuleState.Instance.ServerPlatform = Platform;
-            HostModuleState.Instance.ServerMode = HostServerMode.MobileHostMode;
+            HostModuleState.Instance.ServerMode = HostServerMode.MobileHost;
 
             // Setup ClientApplication registry to start a ClientApp on every client connection
             ServerMgr.Instance.SetCryptographyV6(PlatformServices.CreateCryptoV6Factory());
@@ -272,7 +272,7 @@ namespace BrideNor.Host
             if (ReinitializeHostAfterStop)
             {
                 HostModuleState.Instance.ServerPlatform = Platform;
-                HostModuleState.Instance.ServerMode = HostServerMode.MobileHostMode;
+                HostModuleState.Instance.ServerMode = HostServerMode.MobileHost;
                 Server.Instance.InitSettingsForMobileHost();
                 LoadSettings();
             }

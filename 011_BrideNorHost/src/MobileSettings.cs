@@ -68,7 +68,7 @@ namespace BrideNor.Host
 
             // Only MacMonoMobile takes the timestamp lock and merges with settings saved by
             // another instance.
-            if (HostModuleState.Instance.ServerPlatform == HostServerPlatform.MacMonoMobile)
+            if (HostModuleState.Instance.ServerPlatform == HostServerPlatform.IOS)
             {
                 try
                 {

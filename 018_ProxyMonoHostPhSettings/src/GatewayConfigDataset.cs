@@ -125,7 +125,7 @@ namespace Proxy.Mono.Host.PhSettings
             if( keyToUpdate != null )
             {
                 if( ( nFlags & 2u ) == 0 )
-                    return HRESULT.E_INVALIDARG;
+                    return HRESULT.E_INVALID_ARG;
 
                 gateway = Settings.Instance.GatewayConfigs.ByKey(keyToUpdate);
                 if( gateway == null )
@@ -134,7 +134,7 @@ namespace Proxy.Mono.Host.PhSettings
             else
             {
                 if( ( nFlags & 1u ) == 0 )
-                    return HRESULT.E_INVALIDARG;
+                    return HRESULT.E_INVALID_ARG;
 
                 gateway = new GatewayConfig();
                 gateway.SettingsContext = context;
@@ -149,7 +149,7 @@ namespace Proxy.Mono.Host.PhSettings
                 if( ( gateway.Protocol == null || gateway.Protocol.Length == 0 ) ||
                     ( gateway.StationSpecifier == null || gateway.StationSpecifier.Length == 0 ) )
                 {
-                    return HRESULT.E_INVALIDARG;
+                    return HRESULT.E_INVALID_ARG;
                 }
 
                 // check for existing identical gateway config. if we match one, we'll treat this as a
@@ -249,7 +249,7 @@ namespace Proxy.Mono.Host.PhSettings
         }
         public int EnableNotification(uint nFlags, uint nBitFlags, Record record)
         {
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
 
         private int GetGatewayConfigInfo(GatewayConfig gateway, out Record record)

@@ -6,7 +6,6 @@ using System.Json;
 namespace Proxy.Mono.Host.PhSettings
  {
 	using Proxy.Mono.Utility.PrxCom;
-	using Proxy.Mono.Utility.PrxNet;
 	using Proxy.Mono.Utility;
 
 	public class GatewayConfigList : List<GatewayConfig>
@@ -181,7 +180,7 @@ namespace Proxy.Mono.Host.PhSettings
 				}
 
 			Reorder();
-			NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+			NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 		}
 
 		// Save ===========================================================
@@ -235,7 +234,7 @@ namespace Proxy.Mono.Host.PhSettings
 					this.RemoveAt(i);
 				}
 			}
-			NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+			NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 		}
 
 		public GatewayConfig ByKey(string key)
@@ -267,7 +266,7 @@ namespace Proxy.Mono.Host.PhSettings
 
 			// reset event handler
 			gateway.SettingsChanged += new GatewayConfig.OnChanged(gateway_SettingsChanged);
-			NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+			NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 		}
 		
 		// returns A_INVALID_ARG (-1978728190) in the case that 
@@ -311,7 +310,7 @@ namespace Proxy.Mono.Host.PhSettings
 			}
 
 			if (changed)
-				NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+				NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 
 			return ret;
 		}
@@ -337,7 +336,7 @@ namespace Proxy.Mono.Host.PhSettings
 				}
 			}
 			if (changed)
-				NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+				NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 
 			return ret;
 		}
@@ -363,7 +362,7 @@ namespace Proxy.Mono.Host.PhSettings
 				}
 			}
 			if (changed)
-				NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+				NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 
 			return ret;
 		}
@@ -384,7 +383,7 @@ namespace Proxy.Mono.Host.PhSettings
 				notify = Count > 1;
 			}
 			if (notify)
-				NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+				NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 			return ret;
 		}
 
@@ -402,7 +401,7 @@ namespace Proxy.Mono.Host.PhSettings
 				}
 			}
 			if (ret)
-				NotifySettingsChanged(Common.Host.SettingsID.GatewaysSettingsChanged);
+				NotifySettingsChanged(Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS);
 			return ret;
 		}
 		void gateway_SettingsChanged(int ID)
@@ -412,22 +411,22 @@ namespace Proxy.Mono.Host.PhSettings
 			Common.Host.SettingsID nid;
 			switch (sid)
 			{
-				case Common.Host.GatewayConfigSettingsID.StationAccessControlChanged:
-				case Common.Host.GatewayConfigSettingsID.AuthenticationInfo:
-					nid = Common.Host.SettingsID.ServerGatewaySettingsChanged;
+				case Common.Host.GatewayConfigSettingsID.DID_CMN_IGC_GATEWAYCONTROLMODE:
+				case Common.Host.GatewayConfigSettingsID.DID_CMN_IGC_GATEWAYAUTHENTICATEDIDENTITY:
+					nid = Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGSEX;
 					break;
-				case Common.Host.GatewayConfigSettingsID.ConnectionState:
-					nid = Common.Host.SettingsID.GatewaysSettingsChanged;
+				case Common.Host.GatewayConfigSettingsID.DID_CMN_IGC_GATEWAYISCONNECTIONACTIVE:
+					nid = Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS;
 					break;
-				case Common.Host.GatewayConfigSettingsID.OrdinalChanged:
+				case Common.Host.GatewayConfigSettingsID.DID_CMN_IGC_GATEWAYORDINAL:
 					Reorder();
-					nid = Common.Host.SettingsID.GatewaysSettingsChanged;
+					nid = Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS;
 					break;
 				default:
-					if (sid >= Common.Host.GatewayConfigSettingsID.StationServerSettingsChanged_Start)
-						nid = Common.Host.SettingsID.ServerGatewaySettingsChanged;
+					if (sid >= Common.Host.GatewayConfigSettingsID.DID_CMN_IGC_BEGIN_NON_USER_EDITABLE_PROPERTIES)
+						nid = Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGSEX;
 					else
-						nid = Common.Host.SettingsID.GatewaysSettingsChanged;
+						nid = Common.Host.SettingsID.DID_CMN_IHS_GATEWAYCONFIGS;
 					break;
 			}
 			NotifySettingsChanged(nid);

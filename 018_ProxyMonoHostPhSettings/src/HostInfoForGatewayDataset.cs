@@ -3,7 +3,6 @@ using System;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Utility;
 using Proxy.Mono.Utility.PrxPlatformInfo;
-using Proxy.Mono.Utility.PrxTypes;
 using Config = Proxy.Mono.Utility.PrxConfig;
 
 using Proxy.Mono.Transport.MsgServer;
@@ -94,7 +93,7 @@ namespace Proxy.Mono.Host.PhSettings
         }
         public int SetRecord(uint nFlags, Record record)
         {
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
         public int GetRecord(Record record, out Record recordGet)
         {
@@ -102,16 +101,16 @@ namespace Proxy.Mono.Host.PhSettings
         }
         public int EnableNotification(uint nFlags, uint nBitFlags, Record record)
         {
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
         public int DeleteRecord(uint nFlags, Record record)
         {
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
         public int SetGetRecord(uint nFlags, Record record, out Record recordGet)
         {
             recordGet = null;
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
 
         private int GetHostInfoForGateway(out Record record)

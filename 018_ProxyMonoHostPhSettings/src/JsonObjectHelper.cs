@@ -5,9 +5,9 @@ using Proxy.Mono.Transport.PrxNetClient;
 
 namespace Proxy.Mono.Host.PhSettings
 {
-    public class JsonObjectHelper
+    public static class JsonObjectHelper
     {
-        public static string GetJsonString(JsonObject obj, string key, string defaultVal)
+        public static string GetJsonString(this JsonObject obj, string key, string defaultVal)
         {
             if( !obj.ContainsKey( key ) )
                 return defaultVal;
@@ -21,13 +21,13 @@ namespace Proxy.Mono.Host.PhSettings
 
             return (string)jval;
         }
-        public static void SetJsonString(JsonObject obj, string key, string val)
+        public static void SetJsonString(this JsonObject obj, string key, string val)
         {
             if (!string.IsNullOrEmpty(val))
                 obj.Add(key, val);
         }
 
-        public static int GetJsonInt(JsonObject obj, string key, int defaultVal)
+        public static int GetJsonInt(this JsonObject obj, string key, int defaultVal)
         {
             if ( !obj.ContainsKey( key ) )
                 return defaultVal;
@@ -41,12 +41,12 @@ namespace Proxy.Mono.Host.PhSettings
 
             return (int)jval;
         }
-        public static void SetJsonInt(JsonObject obj, string key, int val)
+        public static void SetJsonInt(this JsonObject obj, string key, int val)
         {
             obj.Add(key, val);
         }
 
-        public static uint GetJsonUInt(JsonObject obj, string key, uint defaultVal)
+        public static uint GetJsonUInt(this JsonObject obj, string key, uint defaultVal)
         {
             if (!obj.ContainsKey(key))
                 return defaultVal;
@@ -60,12 +60,12 @@ namespace Proxy.Mono.Host.PhSettings
 
             return (uint)jval;
         }
-        public static void SetJsonUInt(JsonObject obj, string key, uint val)
+        public static void SetJsonUInt(this JsonObject obj, string key, uint val)
         {
             obj.Add(key, val);
         }
 
-        public static bool GetJsonBool(JsonObject obj, string key, bool defaultVal)
+        public static bool GetJsonBool(this JsonObject obj, string key, bool defaultVal)
         {
             if (!obj.ContainsKey(key))
                 return defaultVal;
@@ -79,12 +79,12 @@ namespace Proxy.Mono.Host.PhSettings
 
             return (((int)jval) != 0);
         }
-        public static void SetJsonBool(JsonObject obj, string key, bool val)
+        public static void SetJsonBool(this JsonObject obj, string key, bool val)
         {
             obj.Add(key, val ? 1 : 0);
         }
 
-        public static DateTime GetJsonDateTime(JsonObject obj, string key, DateTime defaultVal)
+        public static DateTime GetJsonDateTime(this JsonObject obj, string key, DateTime defaultVal)
         {
             if (!obj.ContainsKey(key))
                 return defaultVal;
@@ -98,12 +98,12 @@ namespace Proxy.Mono.Host.PhSettings
 
             return JsonValuesHelper.StringToDateTime((string)jval);
         }
-        public static void SetJsonDateTime(JsonObject obj, string key, DateTime val)
+        public static void SetJsonDateTime(this JsonObject obj, string key, DateTime val)
         {
             obj.Add(key, JsonValuesHelper.DateTimeToString(val));
         }
 
-        public static byte[] GetJsonByteArray(JsonObject obj, string key, byte[] defaultVal)
+        public static byte[] GetJsonByteArray(this JsonObject obj, string key, byte[] defaultVal)
         {
             if (!obj.ContainsKey(key))
                 return defaultVal;
@@ -117,7 +117,7 @@ namespace Proxy.Mono.Host.PhSettings
 
             return JsonValuesHelper.StringToByteArray((string)jval);
         }
-        public static void SetJsonByteArray(JsonObject obj, string key, byte[] val)
+        public static void SetJsonByteArray(this JsonObject obj, string key, byte[] val)
         {
             if (val != null && val.Length > 0)
                 obj.Add(key, JsonValuesHelper.ByteArrayToString(val));

@@ -16,7 +16,7 @@ namespace Proxy.Mono.Host.PhSettings
         }
         public static DateTime StringToDateTime(string str)
         {
-            return DateTime.ParseExact(str, DateTimeFormatString, CultureInfo.InvariantCulture);
+            return DateTime.ParseExact(str, DateTimeFormatString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         }
 
         public static string ByteArrayToString(byte[] data)

@@ -122,7 +122,7 @@ namespace Proxy.Mono.Host.PhSettings
                         // Releases the lock before notifying, so handlers run outside the critical
                         // section and can read or set other settings of this descriptor.
                         l.Unlock();
-                        NotifySettingsChanged(ProtocolDescriptorSettingsID.PDES_BIND_ADDRESS);
+                        NotifySettingsChanged(ProtocolDescriptorSettingsID.DID_CMN_IRD4_LISTENERADDRESSBINDINGS);
                     }
                 }
             }
@@ -143,7 +143,7 @@ namespace Proxy.Mono.Host.PhSettings
                     {
                         m_IsEnabled = value;
                         l.Unlock();
-                        NotifySettingsChanged(ProtocolDescriptorSettingsID.PDES_ENABLED);
+                        NotifySettingsChanged(ProtocolDescriptorSettingsID.DID_CMN_IRD_ISENABLED);
                     }
                 }
             }
@@ -173,7 +173,7 @@ namespace Proxy.Mono.Host.PhSettings
                     {
                         m_Port = value;
                         l.Unlock();
-                        NotifySettingsChanged(ProtocolDescriptorSettingsID.PDES_PORT);
+                        NotifySettingsChanged(ProtocolDescriptorSettingsID.DID_CMN_IRD2_PORT);
                     }
                 }
             }
@@ -296,14 +296,14 @@ namespace Proxy.Mono.Host.PhSettings
             // the inserted descriptor is forwarded to this list's listeners.
             protocol.SettingsChanged += new ProtocolDescriptor.OnChanged(protocol_SettingsChanged);
 
-            NotifySettingsChanged(SettingsID.SID_SETTINGS_CHANGED);
+            NotifySettingsChanged(SettingsID.DID_CMN_IHS_PROTOCOLS);
         }
 
         private void protocol_SettingsChanged(int ID)
         {
             // The descriptor's specific setting ID is dropped here; list listeners only learn that
             // something changed.
-            NotifySettingsChanged(SettingsID.SID_SETTINGS_CHANGED);
+            NotifySettingsChanged(SettingsID.DID_CMN_IHS_PROTOCOLS);
         }
 
         /// <summary>
@@ -356,4 +356,18 @@ namespace Proxy.Mono.Host.PhSettings
             }
         }        
     };
+
+    internal static class PrxCriticalSectionExtensions
+    {
+        /// <summary>
+        /// Runs the action while holding the critical section.
+        /// </summary>
+        public static void Lock(this PrxCriticalSection crit, Action action)
+        {
+            using (new SimpleLock(ref crit, true))
+            {
+                action();
+            }
+        }
+    }
 }

@@ -151,7 +151,7 @@ namespace Proxy.Mono.Host.PhSettings
             {
                 for(int i = 0; i < Count; i++)
                 {
-                    lsettingsctx.Add(this[i].Serialize());
+                    lsettingsctx.Add(JsonValue.Parse(this[i].Serialize()));
                 }
             }
 
@@ -225,7 +225,7 @@ namespace Proxy.Mono.Host.PhSettings
                         int hostnotifications = settings.HostNotifications;
                         settings.LoadSettings(defaultsettings);
                         settings.HostNotifications = hostnotifications;
-                        settings.InitializeMode(HostServerMode.Load);
+                        settings.InitializeMode(HostServerMode.LoadTestSimulation);
                         settings.LoadSettingsInternal(Context, Json, false);
                         settings.InitWorkstationID(workstationid);
                         settings.InitHostPIN(hostpin);

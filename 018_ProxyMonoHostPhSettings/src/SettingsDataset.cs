@@ -104,7 +104,7 @@ namespace Proxy.Mono.Host.PhSettings
 
         public int EnableNotification(uint nFlags, uint nBitFlags, Record record)
         {
-            return HRESULT.E_NOTIMPL;
+            return HRESULT.E_NOT_IMPLEMENTED;
         }
 
         #endregion

@@ -66,11 +66,11 @@ namespace Proxy.Mono.Host.PhSettings
         private Status ()
         {
             CritSec_ = new PrxCriticalSection();
-            m_State = HostState.Loaded;
-            m_StatusReportingState = StatusReportingModuleState.Disconnected;
-            m_IconState = IconState.InitialState;
+            m_State = HostState.stateNotRunning;
+            m_StatusReportingState = StatusReportingModuleState.initializing;
+            m_IconState = IconState.iconNone;
             m_SessionID = 0;
-            m_Transience = HostTransience.Permanent;
+            m_Transience = HostTransience.hostNormal;
             m_TransientRecordingID = System.Guid.Empty;
             m_ConnectedContext = "";
         }
@@ -479,7 +479,7 @@ namespace Proxy.Mono.Host.PhSettings
         {
             switch (m_Transience)
             {
-                case HostTransience.Permanent:
+                case HostTransience.hostNormal:
                     m_TransientRecordingID = Guid.Empty;
                     break;
 

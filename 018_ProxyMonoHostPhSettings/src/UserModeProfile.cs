@@ -126,7 +126,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && ((value != m_ImageType))) {
 						m_ImageType = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.ImageType);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_IMAGETYPE);				
 					}			
 				}
 
@@ -142,7 +142,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && (value != m_ImageQuality)) {
 						m_ImageQuality = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.ImageQuality);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_IMAGEQUALITY);				
 					}			
 				}
 
@@ -158,7 +158,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && (value != m_ForegroundPollingFrequency)) {
 						m_ForegroundPollingFrequency = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.ForegroundPollingFrequency);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_FGPOLLINGFREQUENCY);				
 					}			
 				}
 
@@ -174,7 +174,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && (value != m_BackgroundPollingFrequency)) {
 						m_BackgroundPollingFrequency = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.BackgroundPollingFrequency);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_BGPOLLINGFREQUENCY);				
 					}			
 				}
 
@@ -190,7 +190,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && (value != m_CaptureFrequency)) {
 						m_CaptureFrequency = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.CaptureFrequency);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_CAPTUREFREQUENCY);				
 					}			
 				}
 
@@ -206,7 +206,7 @@ namespace Proxy.Mono.Host.PhSettings {
 					if ((m_Key == "0") && (value != m_BandwidthLimit)) {
 						m_BandwidthLimit = value;
 						lk.Unlock();
-						NotifySettingsChanged(UserModeProfileSettingsID.BandwidthLimit);				
+						NotifySettingsChanged(UserModeProfileSettingsID.DID_CMN_IUP_BANDWIDTHLIMIT);				
 					}			
 				}
 
@@ -314,7 +314,7 @@ namespace Proxy.Mono.Host.PhSettings {
 
 				base.Insert(index, profile);
 				profile.SettingsChanged += new UserModeProfile.OnChanged(profile_SettingsChanged);
-				NotifySettingsChanged(SettingsID.UserModeProfiles);
+				NotifySettingsChanged(SettingsID.DID_CMN_IHS4_USERMODEPROFILES);
 			}
 		}
 
@@ -334,7 +334,7 @@ namespace Proxy.Mono.Host.PhSettings {
 		}
 
 		void profile_SettingsChanged(int ID) {
-			NotifySettingsChanged(SettingsID.UserModeProfiles);
+			NotifySettingsChanged(SettingsID.DID_CMN_IHS4_USERMODEPROFILES);
 		}
 
 		public void NotifySettingsChanged(SettingsID ID) {

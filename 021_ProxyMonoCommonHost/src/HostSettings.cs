@@ -116,7 +116,10 @@ namespace Proxy.Mono.Common.Host
 		LoadTestSimulation = 4, 					// like TS host but doesn't change WorkstationID or personalness
 		LoadTestSimulationNonTransient = 5,	// like TS host but doesn't change personalness and WorkstationID is fixed
 		TransientVDI = 6,
-		MobileHost = 7										// host on mobile device
+		MobileHost = 7,										// host on mobile device
+		ModularAlone = 8,
+		Service = 9,
+		ServiceAlone = 10
 	}
 	
 	public enum HostServerPlatform 
@@ -189,6 +192,12 @@ namespace Proxy.Mono.Common.Host
 		hostHostOnDemandPinned = 5,
 		hostMobileHost = 6,			// so not confused with running this as a working server, mobile hosts are really normal hosts
 		
-		hostTransienceLast = hostMobileHost
+		hostTransienceLast = hostMobileHost,
+
+		// kinds of transient host, each with its own recording id (PhSettings Status)
+		Background = 7,
+		WebDeepLink = 8,
+		UI = 9,
+		MetadataOnly = 10
 	}
 }

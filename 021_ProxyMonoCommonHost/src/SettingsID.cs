@@ -5,6 +5,7 @@ namespace Proxy.Mono.Common.Host
 	public enum SettingsID
 	{
 		DID_CMN_IHS_NONE = -9999,												// for internal use
+		newFile = 0,		// the settings as a whole (loaded anew)
 
 		DID_CMN_IHS_FIRST	 = 1,
 	
@@ -115,6 +116,8 @@ namespace Proxy.Mono.Common.Host
 		DID_CMN_IHS_HOSTONDEMANDPIN = 304,
 		DID_CMN_IHS_SHOWHOSTPINPANEL = 305,
 		
-		DID_CMN_IHS_STATIONNAMEEVALUATED = 306
+		DID_CMN_IHS_STATIONNAMEEVALUATED = 306,
+
+		Status = 307		// gateway status kept in the settings changed (status reporting)
 	}
 }

@@ -21,6 +21,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		private readonly ConcurrentDictionary<uint, TaskCompletionSource<Message>> pending = new ConcurrentDictionary<uint, TaskCompletionSource<Message>>();
 		private Stream incoming;
 		private Stream outgoing;
+		private ClientApplication application;
 		private int lastMessageID;
 		private volatile bool closed;
 
@@ -82,6 +83,22 @@ namespace Proxy.Mono.Transport.MsgServer
 			reader.IsBackground = true;
 			reader.Name = "MessageServer " + ID;
 			reader.Start();
+		}
+
+		/// <summary>
+		/// Runs this server over a connection's application: the local sink attaches (its mediums
+		/// start), a request to start the writable medium reaches OnRequestStart, a stop of the
+		/// readable one OnRequestStop, and the connection's end closes this server; closing this
+		/// server closes the connection.
+		/// </summary>
+		public void Start(ClientApplication app)
+		{
+			application = app;
+			app.Disconnected += (s, e) => Disconnect(e.HResult == 0 ? 0 : (int)ReturnValue.ConnectionClosed);
+			app.RequestStart += (s, e) => OnRequestStart();
+			app.MediumHandlerIncomingStopped += handler => OnRequestStop();
+			app.LocalSinkAttached();
+			Start(app.CurrentConnection, app.Wire, app.IncomingStream, app.OutgoingStream);
 		}
 
 		public void Close()
@@ -176,6 +193,7 @@ namespace Proxy.Mono.Transport.MsgServer
 					return;
 				closed = true;
 			}
+			application?.Close();
 			foreach (Stream s in new[] { incoming, outgoing }) {
 				try { s?.Dispose(); } catch (IOException) { }
 			}

@@ -15,6 +15,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public ProcessConnectionBase(Guid id, ICryptoV6 crypto, String networkName)
 		{
+			Id = id;
+			Cryptography = crypto;
+			NetworkName = networkName;
 		}
 
 		public event NewApplicationHandler NewApplication
@@ -62,36 +65,67 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void SubscribeForAppEvents()
 		{
+			application.GeneralFailureError += application_GeneralFailureError;
+			application.Disconnected += application_Disconnected;
+			application.ConnectionProgress += application_ConnectionProgress;
+			application.AcceptApplication += application_AcceptApplication;
+			application.ConnectFailed += application_ConnectFailed;
 		}
 
+		/// <summary>
+		/// Hands the application on (to its registered application, or to the error); false when
+		/// that was done already.
+		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void UnsubscribeFromAppEvents()
+		private bool UnsubscribeFromAppEvents()
 		{
+			lock (application) {
+				if (finished)
+					return false;
+				finished = true;
+			}
+			application.GeneralFailureError -= application_GeneralFailureError;
+			application.Disconnected -= application_Disconnected;
+			application.ConnectionProgress -= application_ConnectionProgress;
+			application.AcceptApplication -= application_AcceptApplication;
+			application.ConnectFailed -= application_ConnectFailed;
+			return true;
 		}
+
+		private bool finished;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void application_GeneralFailureError(Object s, ErrorEventArgs e)
 		{
+			application_ConnectFailed(s, e);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void application_Disconnected(Object s, DisconnectedEventArgs e)
 		{
+			application_ConnectFailed(s, new ErrorEventArgs(new PrxNetClientException("Disconnected before the application was accepted", e.HResult, true)));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void application_ConnectionProgress(Object s, ConnectionProgressEventArgs e)
 		{
+			Log.WriteDebug("connection {0}: {1}", Id, e.State);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void application_AcceptApplication(Object s, EventArgs e)
 		{
+			if (UnsubscribeFromAppEvents())
+				newApplication?.Invoke(Id, application);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void application_ConnectFailed(Object s, ErrorEventArgs e)
 		{
+			if (!UnsubscribeFromAppEvents())
+				return;
+			application.Close(true);
+			error?.Invoke(Id, e.Exception);
 		}
 
 		public Guid Id { [MethodImpl(MethodImplOptions.NoInlining)] private set; [MethodImpl(MethodImplOptions.NoInlining)] get; }
@@ -103,16 +137,23 @@ namespace Proxy.Mono.Transport.PrxNetClient
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			set
 			{
+				networkName = value;
 			}
 		}
 
-		protected ClientApplication ClientApp { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+		protected ClientApplication ClientApp { [MethodImpl(MethodImplOptions.NoInlining)] get => application; }
 
+		/// <summary>
+		/// Makes the connection's application (with the cryptography when it encrypts) and follows
+		/// it until it is accepted or fails. The ASF framing has no compression and no server list.
+		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected void CreateApplication(bool useEncryption, bool useCompression, bool sendLstServerSupported)
 		{
+			application = new ClientApplication(useEncryption ? Cryptography : null, networkName);
+			SubscribeForAppEvents();
 		}
 
-		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get => instanceLogger ?? (instanceLogger = new InstanceLogger(Proxy.Debug.Log, this)); }
 	}
 }

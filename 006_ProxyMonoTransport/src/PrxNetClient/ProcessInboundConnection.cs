@@ -25,10 +25,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Accept()
+		public void Accept(ITransportListener listener, ITransport transport, PeerConnection peer)
 		{
+			this.listener = listener;
+			this.transport = transport;
+			this.peer = peer;
+			CreateApplication(false, false, false);
+			ClientApp.Accept(transport, listener.Port, peer);
 		}
 
-		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get => instanceLogger ?? (instanceLogger = new InstanceLogger(Proxy.Debug.Log, this)); }
 	}
 }

@@ -28,12 +28,18 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void StartReverseConnection(string host, int port, string protocolHost, string protocolPort,
-			string standbyProtocolPort, string workstationId, MediumType readableStream, MediumType writableStream, int readableStreamProtocolVersion,
+		public void StartReverseConnection(string station, int port, string protocol, string application,
+			string reference, string item, MediumType readableStream, MediumType writableStream, int readableStreamProtocolVersion,
 			IAuthenticationProxy authProxy, ProxyCertError certError, bool autoStart, bool autoStop, Guid? WorkstationHostID = null)
 		{
+			CreateApplication(authProxy != null, false, false);
+			ClientApp.Connect(new ConnectionInfo {
+				Protocol = protocol, Port = port, Station = station, Application = application, Reference = reference, TargetItem = item,
+				ReadableStream = readableStream, WritableStream = writableStream,
+				ProtocolVersion = readableStreamProtocolVersion, ActualProtocolVersion = readableStreamProtocolVersion, CertErrorWithAction = certError
+			}, authProxy, autoStart, autoStop, WorkstationHostID);
 		}
 
-		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get; }
+		private InstanceLogger Log { [MethodImpl(MethodImplOptions.NoInlining)] get => instanceLogger ?? (instanceLogger = new InstanceLogger(Proxy.Debug.Log, this)); }
 	}
 }

@@ -35,6 +35,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public ServerApplication(String application)
 		{
+			Application = application;
 		}
 
 		/// <summary>
@@ -45,8 +46,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void NotifyNewApplication(String station, ClientApplication app)
 		{
+			newApplication?.Invoke(station, app);
 		}
 
-		private String Application { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+		private String Application { [MethodImpl(MethodImplOptions.NoInlining)] set { application = value; } }
 	}
 }

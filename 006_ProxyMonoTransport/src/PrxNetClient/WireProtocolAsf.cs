@@ -238,7 +238,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
             this.transportDestination = null;
             this.transportPort = 0;
             this.transportCertError = null;
-            this.applicationName = null;
             this.IsClosing = false;
             this.peerWorkstationId = Guid.Empty;
             this.peerProcessId = Guid.Empty;
@@ -447,6 +446,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
             {
                 case Log.INF_OP:
                     this.gotSysFyiUserIdEx = true;
+                    // The peer's identity (an accepting end sends no APPSINKATTACHED).
+                    this.NotifyPeerInfoAvailable(info.WorkstationId, info.ProcessId, info.ProgramName, info.UserName, (ushort)info.ANSICodePage, this.transportConnection ?? this.peerConnectionInfo, this.acceptedCertError ?? this.transportCertError, null);
                     break;
             }
         }
@@ -481,6 +482,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 case Log.INF_OP:
                     this.gotSysReqVersionCheck = true;
                     this.SendAsf(new ASF_FYI_ACP { AcceptResult = 0, PeerConnectionInfo = 65536 });
+                    // The application the peer asks this end for.
+                    this.NotifyReqApplication(info.ApplicationName);
                     break;
             }
         }
@@ -541,10 +544,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysFyiAppSinkAttached_Log(info))
             {
                 case Log.INF_OP:
-                    this.peerWorkstationId = info.WorkstationId;
-                    this.peerProcessId = info.ProcessId;
-                    this.peerProgramName = info.ProgramName;
-                    this.peerUserDisplayName = info.UserName;
                     this.peerANSICodePage = info.ANSICodepage;
 
                     this.peerConnectionInfo = new PeerConnection { Protocol = this.transportProtocol, Address = new PeerAddress { Name = info.RemoteIpAddress } };
