@@ -1,86 +1,66 @@
-using Com.ElreBex.Client;
-using Com.ElreBex.Config;
-using Com.ElreBex.ConnectMgr;
-using Com.ElreBex.Host;
-using Com.ElreBex.Log;
-using Com.ElreBex.NetClient;
-using Com.ElreBex.NetSessionMgr;
-using Com.ElreBex.PlatformInfo;
-using Com.ElreBex.ProcessMgr;
-using Com.ElreBex.Settings;
-using Com.ElreBex.Utility;
 using Proxy.Mono.Transport.MsgServer;
 using System;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using Com.ElreBex.Com;
 namespace Proxy.Mono.Host.PhServer
 {
+    /// <summary>
+    /// The host's message server on a gateway connection ("rev-cHD"): it serves the gateway's
+    /// calls (HostRpcServer, the settings datasets) and tells status reporting (StatRpt) how the
+    /// connection stands.
+    /// </summary>
     public sealed class HostMessageServer : MessageServer
     {
         public Guid ID {
+            get { return base.ID; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set {
-                _nsm.AppHostID = value;
+                base.ID = value;
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PopulateMembersFromNetSessionMgr()
+        /// <summary>
+        /// Runs before any request is read: status reporting learns of the connection first.
+        /// </summary>
+        protected override void OnConnect()
         {
-            if (_nsm == null)
-            {
-                _nsm = NetSessionMgr.AppInstance;
-            }
-            (_nsm as NetSessionMgr).AppName = _nsm.AppName;
+            HostMessageServerManager.Instance.Add(this);
+            Server.StatusReport.StatusReportProcessOpenAdminConnection(this, IsGatewayControlConnection, 0, true, STATRPT_CTX.STATRPT_CTX_INIT);
+            Server.StatusReport.ProcessNewMessageServerConnection(this);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         sealed protected override void CloseData(int closeReason)
         {
-            var nsm = _nsm as NetSessionMgr;
-            if (nsm != null)
+            HostMessageServerManager.Instance.Remove(this);
+            if (closeReason != 0)
             {
-                nsm.HostSvrConnStatus = false;
+                Server.StatusReport.StatusReportProcessOpenAdminConnection(this, IsGatewayControlConnection, closeReason, false, STATRPT_CTX.STATRPT_CTX_CLOSEDATA);
             }
-            if (!nsm.ShutdownComplete)
-            {
-                SignalHostProcessManager(HostProcessMgr.HostProcessState.RdpError, closeReason);
-            }
-            nsm.ShutdownComplete = true;
+            Server.StatusReport.StatusReportProcessClosedAdminConnection(this, true, 0);
         }
 
         #region ------------------------public APIs---------------------------
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetAppName(string appName)
         {
-            PopulateMembersFromNetSessionMgr();
-            var nsm = _nsm as NetSessionMgr;
-            nsm.SetAppName(appName);
+            ApplicationParameters["appname"] = appName;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void MarkAsGWSControlConnection()
         {
-            var nsm = _nsm as NetSessionMgr;
-            nsm.MarkAsGWSControlConnection();
+            IsGatewayControlConnection = true;
+            Server.StatusReport.StatusReportProcessOpenAdminConnection(this, true, 0, false, STATRPT_CTX.STATRPT_CTX_RPCCALL);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void MarkHostStatusProcessComplete(bool status, int spid, int CID)
         {
-            var nsm = _nsm as NetSessionMgr;
-            if (nsm != null)
-            {
-                nsm.HostSvrConnStatus = status;
-            }
-            SignalHostProcessManager(HostProcessMgr.HostProcessState.Ended, status ? 1 : (int)EventLogType.RdpEndedError, spid, CID);
+            Server.StatusReport.StatusReportProcessOpenAdminConnection(this, IsGatewayControlConnection, status ? 0 : unchecked((int)0x80004005), false, STATRPT_CTX.STATRPT_CTX_MARKCOMPLETE);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReEvaluateSecurityModel()
         {
-            var nsm = _nsm as NetSessionMgr;
-            nsm.ReEvaluateSecurityModel();
+            Server.StatusReport.StatusReportReEvaluateSecurityModel(this);
         }
         #endregion
     }

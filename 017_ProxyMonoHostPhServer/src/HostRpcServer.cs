@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.PrxNetClient;
+using Asf = Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Utility.PrxLog;
 
@@ -26,15 +27,15 @@ namespace Proxy.Mono.Host.PhServer
 		}
 
 		private	static	Dictionary<string, BagOfParams> mappingTable = new Dictionary<string, BagOfParams> {
-			{ "cRC2", new BagOfParams("rev-cRC2", Asf.MediumType.Node, Asf.MediumType.Navigator, 2, false, false)},
-			{ "cRC*", new BagOfParams("rev-cRC2", Asf.MediumType.Node, Asf.MediumType.Navigator, 2, false, false)},
-			{ "cFT", new BagOfParams("rev-cFT", Asf.MediumType.FTNode, Asf.MediumType.FTNavigator) },
-			{ "cRP", new BagOfParams("rev-cRP", Asf.MediumType.RebootNode, Asf.MediumType.RebootNavigator) },
-			{"cCL",	new BagOfParams("rev-cCL", Asf.MediumType.ClipboardSend, Asf.MediumType.ClipboardRecv, 4, true, false) },
-			{"cHD", new BagOfParams("rev-cHA", Asf.MediumType.HService, Asf.MediumType.HClient, 7) },
-			{"cCH",	new BagOfParams("rev-cCH", Asf.MediumType.ConsoleShadowSend, Asf.MediumType.ConsoleShadowReceive) },
-			{"cMP4", new BagOfParams("rev-cMP4", Asf.MediumType.DesktopNode, Asf.MediumType.DesktopNavigator, 3, true, false) },
-			{"cTM", new BagOfParams("rev-cTM", Asf.MediumType.TransferModelDll, Asf.MediumType.AdminTransferModelDll, 1, false, false) }
+			{ "cRC2", new BagOfParams("rev-cRC2", Asf.MediumType.MEDIUM_INPUTCONTROL, Asf.MediumType.MEDIUM_SCREENDISPLAY, 2, false, false)},
+			{ "cRC*", new BagOfParams("rev-cRC2", Asf.MediumType.MEDIUM_INPUTCONTROL, Asf.MediumType.MEDIUM_SCREENDISPLAY, 2, false, false)},
+			{ "cFT", new BagOfParams("rev-cFT", Asf.MediumType.MEDIUM_FILETRANSFER_CLIENT, Asf.MediumType.MEDIUM_FILETRANSFER_SERVER) },
+			{ "cRP", new BagOfParams("rev-cRP", Asf.MediumType.MEDIUM_OTHERDATA_ONE_DATA, Asf.MediumType.MEDIUM_OTHERDATA_TWO_DATA) },
+			{"cCL",	new BagOfParams("rev-cCL", Asf.MediumType.MEDIUM_CLIPBOARDTRANSFER_CLIENT, Asf.MediumType.MEDIUM_CLIPBOARDTRANSFER_SERVER, 4, true, false) },
+			{"cHD", new BagOfParams("rev-cHA", Asf.MediumType.MEDIUM_HOSTDATA_CLIENT, Asf.MediumType.MEDIUM_HOSTDATA_SERVER, 7) },
+			{"cCH",	new BagOfParams("rev-cCH", Asf.MediumType.MEDIUM_TERMINAL_CLIENT, Asf.MediumType.MEDIUM_TERMINAL_SERVER) },
+			{"cMP4", new BagOfParams("rev-cMP4", Asf.MediumType.MEDIUM_MOBILEHOSTMEDIA_CLIENT, Asf.MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER, 3, true, false) },
+			{"cTM", new BagOfParams("rev-cTM", Asf.MediumType.MEDIUM_OTHERDATA_ONE_DATA, Asf.MediumType.MEDIUM_OTHERDATA_TWO_DATA, 1, false, false) }
 		};
 
 		public static void Init(RpcDirectory directory)
@@ -169,7 +170,7 @@ namespace Proxy.Mono.Host.PhServer
 			{
 				Log.WriteInfo(LogMask, "Request got hostFnResendHostStatusToGateways");
 				Server.StatusReport.UpdateStatusReportAtInterrupt(
-						(uint)MessageServerNotifications.HostStatusResendRequest);
+						(uint)StatusReportEventFlags.resend);
 				RpcServer.Reply((int)ReturnValue.Success, request.ID, replyTarget);
 				break;
 			}

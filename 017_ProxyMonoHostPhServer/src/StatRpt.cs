@@ -228,6 +228,11 @@ namespace Proxy.Mono.Host.PhServer
             }
         }
 
+        /// <summary>The next read of Instance builds a new StatRpt (Server.ResetInstance).</summary>
+        public static void ResetInstance() {
+            instance = null;
+        }
+
 
         /// <summary>Prefixes a workstation ID with "w=" (and braces) if it doesn't have it yet.</summary>
         public static string EnsureWorkstationIDPrefix( string wksID ) {
@@ -286,7 +291,7 @@ namespace Proxy.Mono.Host.PhServer
             Log.WriteInfo( 262144ul, "StatusReporting: StatusReportShutdown entered" );
 
             // Update the HostState to Offline
-            status.State = HostState.Offline;
+            status.State = HostState.stateNotRunning;
 
             // force shutdown
             UpdateStatusReportInternal( 16 );     // shutdown
@@ -700,19 +705,19 @@ namespace Proxy.Mono.Host.PhServer
 
                     Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState found zero gateways" );
 
-                    if ( ( Server.Instance.ServerMode == HostServerMode.Modular      ) ||
+                    if ( ( Server.Instance.ServerMode == HostServerMode.TerminalServicesSession ) ||
                           ( Server.Instance.ServerMode == HostServerMode.ModularAlone ) ||
                             ( Server.Instance.ServerMode == HostServerMode.Service      ) ||
                               ( Server.Instance.ServerMode == HostServerMode.ServiceAlone ) )
                         
-                        statusReportingModuleState_ = StatusReportingModuleState.Failure;
+                        statusReportingModuleState_ = StatusReportingModuleState.error;
 
                     else
                     {
                         if ( settings.ConnectByGateway )                                     // NOSONAR
-                            statusReportingModuleState_ = StatusReportingModuleState.Failure;
+                            statusReportingModuleState_ = StatusReportingModuleState.error;
                         else
-                            statusReportingModuleState_ = StatusReportingModuleState.Success;
+                            statusReportingModuleState_ = StatusReportingModuleState.ok;
                     }
                 }
                 else
@@ -805,15 +810,15 @@ namespace Proxy.Mono.Host.PhServer
                     // Example: one initializing record and two errors give Initializing; no
                     // initializing records and one error give Failure.
                     if ( nCountInitializing > 0 ) {
-                        statusReportingModuleState_ = StatusReportingModuleState.Initializing;
+                        statusReportingModuleState_ = StatusReportingModuleState.initializing;
                     }
                     else
                     {
                         if ( nCountErrors > 0 ) {
-                            statusReportingModuleState_ = StatusReportingModuleState.Failure;
+                            statusReportingModuleState_ = StatusReportingModuleState.error;
                         }
                         else {
-                            statusReportingModuleState_ = StatusReportingModuleState.Success;
+                            statusReportingModuleState_ = StatusReportingModuleState.ok;
                         }
                     }
                 }
@@ -842,7 +847,7 @@ namespace Proxy.Mono.Host.PhServer
 
                 // Standard server mode publishes through one setter and every other mode through
                 // the session setter, with the same three values.
-                if (Proxy.Mono.Common.Host.HostModuleState.Instance.ServerMode == HostServerMode.Standard) {
+                if (Proxy.Mono.Common.Host.HostModuleState.Instance.ServerMode == HostServerMode.Normal) {
                     WorkstationConfig.Instance.SetProxyBestConnectParameters(strProtocol, strStation, strGateway);
                 } else  {
                     WorkstationConfig.Instance.SetProxyBestConnectToSessionParameters(strProtocol, strStation, strGateway);
@@ -1090,7 +1095,7 @@ namespace Proxy.Mono.Host.PhServer
             // Bit 16 is shutdown. In Modular server mode the method returns here, so neither the
             // shutdown nor the interrupt bits just taken are flagged.
             if ( ( dwEvent & 16 ) != 0 ) {       // shutdown
-                if ( Server.Instance.ServerMode == HostServerMode.Modular ) {
+                if ( Server.Instance.ServerMode == HostServerMode.TerminalServicesSession ) {
                     Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport(STATUSREPORT_SHUTDOWN) short-circuited because we're a TS instance" );
                     return;
                 }
@@ -2066,7 +2071,7 @@ namespace Proxy.Mono.Host.PhServer
                         server.ApplicationParameters["context"] = item.settingsContext;
                         server.ApplicationParameters["workstationid"] = item.workstationID.ToString();
                         server.ApplicationParameters["hostpin"] = item.hostPIN;
-                        server.ApplicationParameters["transience"] = ((uint)TransienceLevel.StealthControlMobileRPC).ToString();
+                        server.ApplicationParameters["transience"] = ((uint)HostTransience.Background).ToString();
                     }
 
                     // Unlocked before the counter and signals, so a woken shutdown waiter can take
@@ -2113,7 +2118,7 @@ namespace Proxy.Mono.Host.PhServer
             // In the two modular modes and in service mode, records not yet in control mode 1 are
             // forced to 1 in both the config and the record.
             if ( pItem.controlMode != 1 ) {
-                if ( ( Server.Instance.ServerMode == HostServerMode.Modular      ) ||
+                if ( ( Server.Instance.ServerMode == HostServerMode.TerminalServicesSession ) ||
                       ( Server.Instance.ServerMode == HostServerMode.ModularAlone ) ||
                         ( Server.Instance.ServerMode == HostServerMode.Service      ) ) {
 
@@ -2125,7 +2130,7 @@ namespace Proxy.Mono.Host.PhServer
 
             // Non-root contexts always use the stealth level; the root context uses the host's
             // current transience.
-            int transience = ( pItem.settingsContext != "" && pItem.settingsContext != "Root" ) ? (int)TransienceLevel.StealthControlMobileRPC : (int)status.Transience;
+            int transience = ( pItem.settingsContext != "" && pItem.settingsContext != "Root" ) ? (int)HostTransience.Background : (int)status.Transience;
 
             // Any non-zero transience forces security model 0 unless the record uses model 3.
             if ( transience != 0 ) {
@@ -2149,7 +2154,7 @@ namespace Proxy.Mono.Host.PhServer
                 ServerMgr.Instance.SetNetworkNameTemplate( ctxSettings.StationName );
 
                 ServerMgr.Instance.StartReverseConnection( pItem.config.Protocol, pItem.config.Port, strApplication, pItem.config.StationSpecifier, pItem.config.Key, "",
-                                                           MediumType.HostControl, MediumType.GatewayControl, 7, authProxy, certError, true, true,
+                                                           MediumType.MEDIUM_HOSTDATA_CLIENT, MediumType.MEDIUM_GWDATA_SERVER, 7, authProxy, certError, true, true,
                                                            pItem.workstationID, pItem.hostPIN );
 
                 // Counted only after the connection was issued without an exception; shutdown
@@ -2369,13 +2374,13 @@ namespace Proxy.Mono.Host.PhServer
             // For a different certificate the new error inherits Proceed only if the current
             // action is Proceed, otherwise it is set to IssueError; the caller's error object is
             // changed and stored.
-            if (certErrorAction_CurrentCertError == CertErrorAction.Proceed) {
-                pICertError.Action = CertErrorAction.Proceed;
+            if (certErrorAction_CurrentCertError == CertErrorAction.certAcceptCertWithError) {
+                pICertError.Action = CertErrorAction.certAcceptCertWithError;
                 config.CertErrorInternal = pICertError;   // Apply Action::Proceed to CertError 
             }
             else
             {
-                pICertError.Action = CertErrorAction.IssueError;
+                pICertError.Action = CertErrorAction.certReject;
                 config.CertErrorInternal = pICertError;   // Apply Action::Issue to CertError
             }
         }

@@ -15,16 +15,16 @@ namespace Proxy.Mono.Utility.PrxCom
         private PrxCriticalSection criticalSection;
 
         /// <summary>
-        /// With bLock true, the monitor is already held when the constructor returns.
+        /// With Lock true, the monitor is already held when the constructor returns.
         /// </summary>
-        public SimpleLock(ref PrxCriticalSection critsec, bool bLock = false)
+        public SimpleLock(ref PrxCriticalSection critsec, bool Lock = false)
         {
             criticalSection = critsec;
             acquiredLock = false;
 
-            if (bLock)
+            if (Lock)
             {
-                Lock();
+                this.Lock();
             }
         }
 
