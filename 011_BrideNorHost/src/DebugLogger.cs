@@ -11,4 +11,20 @@ namespace BrideNor.Host
     {
         public static Logger Log = new Logger("MobileHost");
     }
+
+    /// <summary>
+    /// The log flag MobileHost writes under: the host server's.
+    /// </summary>
+    internal enum DebugConstants : ulong
+    {
+        DetailedFunctionTrace = DBG.HOSTSERVER
+    }
+
+    /// <summary>
+    /// The log flag RCApplication writes under: the remote control application's.
+    /// </summary>
+    internal static class Module
+    {
+        public const ulong RcHostApp = DBG.REMOTECONTROLAPP;
+    }
 }

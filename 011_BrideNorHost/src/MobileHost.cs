@@ -11,7 +11,7 @@ using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxConfig;
 using Proxy.Mono.Utility.PrxLog;
-using Proxy.Mono.Utility.PrxPlatformInfo;
+using PrxPlatformInfo = Proxy.Mono.Utility.PrxPlatformInfo;
 
 namespace BrideNor.Host
 {
@@ -100,6 +100,11 @@ namespace BrideNor.Host
         public event EventHandler<EventArgs> HostStopped;
 
         /// <summary>
+        /// Event called when a gateway asks this host to stop (its StopHostInstance call).
+        /// </summary>
+        public event EventHandler<EventArgs> StopHostInstance;
+
+        /// <summary>
         /// Public constructor for the Mobile Host.
         /// </summary>
         /// <param name="hostSite">Host site interface related to each platform</param>
@@ -161,6 +166,7 @@ namespace BrideNor.Host
             // event twice.
             PhServerInstance.Init(PlatformServices.CreateClipboardServices(), true);
             PhServerInstance.ExitInstance += OnPhServerExitInstance;
+            PhServerInstance.StopHostInstance += OnPhServerStopHostInstance;
 
             // Setup report manager
             StatRptMobile.Instance.ReportStateChanged += OnReportStateChanged;
@@ -238,6 +244,15 @@ namespace BrideNor.Host
         }
 
         /// <summary>
+        /// A gateway asked PhServer to stop this host; the platform decides how to stop.
+        /// </summary>
+        private void OnPhServerStopHostInstance(object sender, EventArgs e)
+        {
+            Log.WriteInfo((UInt64)DebugConstants.DetailedFunctionTrace, "OnPhServerStopHostInstance Called");
+            StopHostInstance?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
         /// This code runs once PhServer is stopped. This code needs to run to
         /// finish the Deinitialize method's work here since it has printed its
         /// logs in the Deinitialize method which are redundant.
@@ -248,6 +263,7 @@ namespace BrideNor.Host
 
             // Remove PhServer events
             PhServerInstance.ExitInstance -= OnPhServerExitInstance;
+            PhServerInstance.StopHostInstance -= OnPhServerStopHostInstance;
 
             // Remove all handlers
             StatRptMobile.Instance.ReportStateChanged -= OnReportStateChanged;
@@ -294,13 +310,13 @@ namespace BrideNor.Host
             // place of a state.
             switch (e.State) {
                 case StatRptMobile.State.Unknown:
-                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Unknown));
+                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Disconnected));
                     break;
                 case StatRptMobile.State.Listen:
-                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Listening));
+                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Connecting));
                     break;
                 case StatRptMobile.State.Wait:
-                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Waiting));
+                    ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Connecting));
                     break;
                 case StatRptMobile.State.Connect:
                     ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Connected));

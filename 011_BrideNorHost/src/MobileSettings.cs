@@ -250,9 +250,9 @@ namespace BrideNor.Host
         {
             Log.WriteInfo(DBG.BRIDENOR, "LoadLoggingSettings Called");
 
-            // Defaults used when the keys are missing or empty: Production level and no debug
+            // Defaults used when the keys are missing or empty: Info level and no debug
             // flags.
-            LogLevel logLevel = LogLevel.Production;
+            LogLevel logLevel = LogLevel.Info;
             ulong logFlags = 0;
             try
             {
@@ -639,9 +639,9 @@ namespace BrideNor.Host
         {
             public SavedSharingStateSummary()
             {
-                LastState = SharingState.Off;
+                LastState = SharingState.None;
                 LastError = null;
-                SharingType = SharingType.NotSharing;
+                SharingType = SharingType.None;
                 GatewayStationSpecifier = null;
                 GatewayProtocol = null;
                 GatewayPort = 0;
@@ -693,7 +693,7 @@ namespace BrideNor.Host
                 var summary = new SavedSharingStateSummary();
 
                 // Every field that is missing from the JSON keeps the value from the default
-                // constructor: Off, NotSharing, no gateway, port 0, DateTime.MinValue.
+                // constructor: None, None, no gateway, port 0, DateTime.MinValue.
                 summary.LastState = (SharingState)JsonObjectHelper.GetJsonInt(jo, "LastState", (int)summary.LastState);
                 if (jo.ContainsKey("LastError"))
                     summary.LastError = SharingExceptionRep.Deserialize((JsonObject)jo["LastError"]);

@@ -4,8 +4,7 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Transport.PrxNetClient;
-using Proxy.Mono.CommLib.Protocol;
-using Proxy.Mono.CommLib.Core;
+using Proxy.Mono.Common.Host;
 using Proxy.Mono.Utility.PrxLog;
 using Proxy.Mono.Common.MediaDataStream;
 using Nito.AsyncEx;
@@ -15,7 +14,7 @@ namespace BrideNor.Host
     public class RCApplication : IHostApplication
     {
         /// <summary>
-        /// Input must hold at least one whole packet; one larger than this can never be completed.
+        /// Initial input size; the input grows for a larger packet.
         /// </summary>
         private const int INPUT_BUFFER_SIZE = 4096;
         private const int OUTPUT_BUFFER_SIZE = 65536;
@@ -87,6 +86,7 @@ namespace BrideNor.Host
         public event EventHandler<RCAppErrorEventArgs> OnApplicationError;
         public event EventHandler<EventArgs> OnStartOutgoing;
         public event EventHandler<EventArgs> OnRestartOutgoing;
+        public event EventHandler<EventArgs> OnInternalRestartOutgoing;
 
         private object ThisLock = new object();
         private OutgoingDataState CurrentOutgoingDataState;
@@ -173,6 +173,23 @@ namespace BrideNor.Host
 
             ClientApp.Close(false);
             return true;
+        }
+
+        /// <summary>
+        /// Tells the peer an error code on the connection, as a refused version request does.
+        /// </summary>
+        public void SendError(int error)
+        {
+            ClientApp.SendError(error);
+        }
+
+        /// <summary>
+        /// Restarts the outgoing stream from this end (new screen parameters): the outgoing task
+        /// restarts it and raises OnInternalRestartOutgoing.
+        /// </summary>
+        public void RestartOutgoingStream()
+        {
+            QueueToOutgoingDataTask.Enqueue(new InternalMessage(InternalMessage.InternalMessageType.Restart, true));
         }
 
         public string PeerDisplayName { get { return ClientApp?.CurrentConnection?.Peer?.DisplayName; } }
@@ -350,6 +367,8 @@ namespace BrideNor.Host
             ClientApp.RequestStart -= OnAppRequestStart;
             ClientApp.BeginReading -= OnAppBeginReading;
             ClientApp.MediumHandlerIncomingStopped -= OnMediumHandlerIncomingStopped;
+            // Ends the outgoing task once it has sent what is queued; a later send throws.
+            QueueToOutgoingDataTask.CompleteAdding();
 
             if (ApplicationDisconnected != null)
                 ApplicationDisconnected(this, new AppIdEventArgs(Id));
@@ -430,9 +449,13 @@ namespace BrideNor.Host
 
                 while (true)
                 {
+                    // The buffer grows to hold the whole packet whose header starts it.
+                    int needed = MediaPacket.HeaderSize + MediaPacket.GetPacketSizeFromHeader(input_buffer, 0, currentDataSize);
+                    if (needed > input_buffer.Length)
+                        Array.Resize(ref input_buffer, needed);
+
                     // Appends after any bytes kept from the previous pass, so a packet split
-                    // across reads is rebuilt; once currentDataSize reaches the buffer length the
-                    // count asked for is zero.
+                    // across reads is rebuilt.
                     int lastReadSize = await ClientApp.IncomingStream.ReadAsync(input_buffer, currentDataSize, input_buffer.Length - currentDataSize);
                     if (lastReadSize == 0)
                     {
@@ -446,9 +469,9 @@ namespace BrideNor.Host
                     currentDataSize += lastReadSize;
 
                     int pktSize = MediaPacket.GetPacketSizeFromHeader(input_buffer, 0, currentDataSize);
-                    // Nothing is parsed until a whole packet (header plus body) is buffered; a
-                    // zero size means the header is not yet complete.
-                    if (pktSize == 0 || currentDataSize - MediaPacket.HeaderSize < pktSize)
+                    // Nothing is parsed until a whole packet (header plus body) is buffered; while
+                    // the header is incomplete the size is 0 and the count left is negative.
+                    if (currentDataSize - MediaPacket.HeaderSize < pktSize)
                     {
                         // Continue reading next chunk of data.
                     }
@@ -483,7 +506,7 @@ namespace BrideNor.Host
                             // Checks the next packet from pos; a partial one ends the inner loop
                             // and waits for more input.
                             pktSize = MediaPacket.GetPacketSizeFromHeader(input_buffer, pos, currentDataSize);
-                            if (pktSize == 0 || currentDataSize - MediaPacket.HeaderSize < pktSize)
+                            if (currentDataSize - MediaPacket.HeaderSize < pktSize)
                             {
                                 break;
                             }
@@ -562,6 +585,11 @@ namespace BrideNor.Host
                         {
                             if (OnStartOutgoing != null)
                                 OnStartOutgoing(this, EventArgs.Empty);
+                        }
+                        else if (imsg.Flag)
+                        {
+                            if (OnInternalRestartOutgoing != null)
+                                OnInternalRestartOutgoing(this, EventArgs.Empty);
                         }
                         else if (imsg.MessageType == InternalMessage.InternalMessageType.Restart)
                         {

@@ -59,6 +59,8 @@ namespace Proxy.Mono.Utility.PrxLog
 		public const ulong REMOTECONTROLAPPTK = 0x0000000040000000;
 		public const ulong CLIPBOARD = 0x0000000080000000;
 		public const ulong TERMINAL = 0x0000000100000000;
+		/// <summary>The mobile app's own settings code (011 MobileSettings) logs under the top-level app flag.</summary>
+		public const ulong BRIDENOR = TOPLEVELAPP;
 
 		public static string LogLevelToString(LogLevel level)
 		{

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using BrideNor.Host;
+using BrideNor.Interfaces;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Common.MediaDataStream;
+using Proxy.Mono.Common.PrxClipboard;
+using Proxy.Mono.Host.PhServer;
+using Proxy.Mono.Transport.MsgServer;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.Asf;
+using Proxy.Mono.Transport.Security;
+using Proxy.Mono.Transport.TransportTCP;
+using Proxy.Mono.Utility.PrxConfig;
+using Proxy.Mono.Utility.PrxLog;
+using Proxy.Mono.Utility.PrxPlatformInfo;
+using Xunit;
+
+namespace Tests
+{
+// MobileHost (011) against the stand-in gateway on loopback. The settings singleton is set up once
+// with this class's config, so each test puts its settings there and has them loaded again.
+public class MobileHostTests
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+
+    private sealed class MemoryConfig : EmptyConfigHandler, IPrxConfigHandler
+    {
+        public Dictionary<string, string> Values = new Dictionary<string, string>();
+        void IPrxConfigHandler.GetValue(string name, out string value) => Values.TryGetValue(name, out value);
+        void IPrxConfigHandler.SetValue(string name, string value) => Values[name] = value;
+        void IPrxConfigHandler.RemoveValue(string name) => Values.Remove(name);
+    }
+
+    private sealed class Info : IPrxPlatformInfoHandler
+    {
+        public string CurrentUsername => "user";
+        public string MachineName => "phone";
+        public string PlatformName => "Android";
+        public Version PlatformVersion => new Version(14, 0);
+        public string PlatformVersionAsString { get; set; } = "14.0";
+        public ushort PlatformID => 3;
+        public string PlatformVersionName => "Android 14";
+        public string FullyQualifiedDomainName => "phone";
+        public string MACAddresses => "";
+        public int SessionId => 0;
+        public bool IsDCReachable => false;
+        public IWebProxyConfiguration WebProxyConfiguration => null;
+        public string IPv4Address => "127.0.0.1";
+        public void GetConnectionNegotiatorEncryptionKeyLengths(out uint min, out uint max, out uint desired) => (min, max, desired) = (128, 256, 256);
+        public string ClientUniqueCode => "test";
+        public string SystemUserName => "user";
+    }
+
+    private sealed class Platform : IPlatformServices
+    {
+        public Platform()
+        {
+            TransportTCP.Initialize();
+            Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler = PlatformInfo;
+        }
+        public IPrxLog Logger { get; } = new SystemDiagnosticsLogger();
+        public IPrxConfigHandler Config => Settings;
+        public IPrxPlatformInfoHandler PlatformInfo { get; } = new Info();
+        public ICryptoV6Factory CreateCryptoV6Factory() => new CryptoV6Factory(null, null);
+        public ClipboardServices CreateClipboardServices() => new ClipboardServices();
+        public string GetUrlInvocationString(bool resetUrl) => null;
+        public event EventHandler<EventArgs> UrlInvocationStringReady;
+        public MDMConfiguration GetMDMConfiguarion() => null;
+        public event EventHandler<EventArgs> MDMConfigurationChanged;
+        public void SubscribeForMDMConfigurationChange() { }
+        public void UnsubscribeFromMDMConfigurationChange() { }
+        public string PrepareLogFilesForSharingAsArchive() => null;
+        public void DeleteLogFiles() { }
+        public long CalculateLogFilesSize() => 0;
+        public void Pause() { }
+        public void Resume() { }
+        public void Stop() { }
+    }
+
+    private static readonly MemoryConfig Settings = new MemoryConfig();
+
+    // A host set up with the given settings JSON (null: none saved).
+    private static MobileHost NewHost(string settingsJson)
+    {
+        var platform = new Platform();
+        MobileHost.SetupSettings(Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
+        Settings.Values.Clear();
+        if (settingsJson != null)
+            Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
+        MobileHost.MobileSettingsInstance.Reset();
+        return new MobileHost(platform);
+    }
+
+    [Fact]
+    public void Initialize_WithoutGateway_ThrowsMissingGatewayConfiguration()
+    {
+        MobileHost host = NewHost(null);
+        Assert.Throws<MissingGatewayConfiguration>(() => host.Initialize(HostServerPlatform.Android, false));
+        // The server was set up before the check: the next host gets new ones.
+        Server.ResetInstance();
+        StatRptMobile.ResetInstance();
+    }
+
+    [Fact]
+    public async Task Host_ConnectsToGateway_RefusesUnlicensedSession_StopsOnGatewaysRequest()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "mobilehost-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        const string Gateways = @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":{0},""sharedsecret"":""s3cret""}]}";
+        File.WriteAllText(file, Gateways.Replace("{0}", "0"));
+        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        try
+        {
+            var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var reported = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var stopAsked = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var stopped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            gateway.ControlConnected += c => connected.TrySetResult(c);
+
+            MobileHost host = NewHost(Gateways.Replace("{0}", gateway.PortOf(TransportProtocols.TCP).ToString()));
+            host.ConnectionStateChanged += (s, e) => { if (e.State == ConnectionState.Connected) reported.TrySetResult(true); };
+            host.StopHostInstance += (s, e) => stopAsked.TrySetResult(true);
+            host.HostStopped += (s, e) => stopped.TrySetResult(true);
+            host.Initialize(HostServerPlatform.Android, false);
+
+            Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
+            await reported.Task.WaitAsync(Limit);
+            Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
+
+            Assert.Equal((int)ReturnValue.Success, (await Task.Run(() => connection.Call("StopHostInstance")).WaitAsync(Limit)).Result);
+            await stopAsked.Task.WaitAsync(Limit);
+
+            // The host's stop reports the shutdown to the gateway and waits (up to 30 s) for the
+            // control connection to end: the gateway ends it.
+            Assert.True(host.Deinitialize());
+            gateway.Stop();
+            await stopped.Task.WaitAsync(Limit);
+        }
+        finally
+        {
+            gateway.Stop();
+            File.Delete(file);
+        }
+    }
+
+    // RCApplication on a loopback session: the viewer's request starts the outgoing stream, video
+    // goes out as media packets, a restart from this end is told apart, and the session's end ends
+    // the sending.
+    [Fact]
+    public async Task RCApplication_SendsVideo_RestartsItsStream_AndStopsWithTheSession()
+    {
+        var (hostEnd, viewer) = await ServerMgrTests.Connect("rev-cMP4", "rc", MediumType.MEDIUM_MOBILEHOSTMEDIA_CLIENT, MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER, 3);
+        var rc = new RCApplication(hostEnd, new MobileHost(new Platform()));
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var restarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        rc.OnStartOutgoing += (s, e) => started.TrySetResult();
+        rc.OnRestartOutgoing += (s, e) => restarted.TrySetException(new Exception("not the viewer's restart"));
+        rc.OnInternalRestartOutgoing += (s, e) => restarted.TrySetResult();
+        rc.ApplicationDisconnected += (s, e) => ended.TrySetResult();
+        var reading = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        viewer.BeginReading += (s, e) => reading.TrySetResult();
+        rc.Start();
+        viewer.LocalSinkAttached();
+        await reading.Task.WaitAsync(Limit);
+        viewer.CurrentConnection.ProtocolVersion = 3;
+        viewer.RequestStartIncoming();
+        viewer.SendMediumStartSequence();
+        await started.Task.WaitAsync(Limit);
+
+        var frame = new PacketVideoData(0, PacketVideoData.MediaFlags.KeyFrame, 33, 0, new byte[5000]);
+        rc.SendVideoData(frame);
+        byte[] bytes = new byte[frame.Size];
+        for (int done = 0, n; done < bytes.Length; done += n)
+            Assert.NotEqual(0, n = await viewer.IncomingStream.ReadAsync(bytes, done, bytes.Length - done).WaitAsync(Limit));
+        Assert.Equal(5000, ((PacketVideoData)MediaPacket.Parse(new MemoryStream(bytes), 3)).Data.Count);
+
+        rc.RestartOutgoingStream();
+        await restarted.Task.WaitAsync(Limit);
+
+        viewer.Close();
+        await ended.Task.WaitAsync(Limit);
+        Assert.Throws<InvalidOperationException>(() => rc.SendVideoData(frame));
+    }
+}
+}
