@@ -89,9 +89,9 @@ namespace BrideNor
             CryptoV6Factory = dependencyService.GetPlatformServices().CreateCryptoV6Factory();
 
             MobileHost.SetupSettings(Config,
-                DeviceInfo.Platform == DevicePlatform.iOS ? HostServerPlatform.ios : HostServerPlatform.android,
-                HostServerMode.normal,
-                DeviceInfo.Idiom == DeviceIdiom.Phone ? HostDeviceFormFactor.handset : HostDeviceFormFactor.tablet,
+                DeviceInfo.Platform == DevicePlatform.iOS ? HostServerPlatform.IOS : HostServerPlatform.Android,
+                HostServerMode.Normal,
+                DeviceInfo.Idiom == DeviceIdiom.Phone ? HostDeviceFormFactor.Phone : HostDeviceFormFactor.Tablet,
                 false);
 
             HostSettings = MobileHost.MobileSettingsInstance;

@@ -6,15 +6,6 @@ using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Handlers;
 
-#if OS_ANDROID
-using HostC = Proxy.Mono.Host.AndroidClient;
-#elif OS_IOS
-using HostC = Proxy.Mono.Host.iOSClient;
-#else
-using HostC = Proxy.Mono.Host.DummyClient;
-#endif
-
-using Proxy.Mono.Log;
 using Microsoft.Maui.Storage;
 using Proxy.Mono.Host.PhSettings;
 

@@ -77,6 +77,11 @@ namespace BrideNor
                customHttpHandler = new HttpClientHandler();
                customHttpHandler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
             }
+            else
+            {
+               customHttpHandler = new HttpClientHandler();
+               customHttpHandler.ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => RemoteCertificateValidationCallback(request.RequestUri.Host, certificate, chain, errors);
+            }
 
             LastCertificateValidationInfo = null;
 

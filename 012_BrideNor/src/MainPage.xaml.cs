@@ -350,7 +350,7 @@ namespace BrideNor
 				BeforeSharingStarted();
 				await Task.Run(() => {
 					// Start countdown on native platform (see iOS)
-					ScreenSharingServices.StartSharing(SharingType.Standard);
+					ScreenSharingServices.StartSharing(SharingType.ScreenSharing);
 				});
 			} else {
 				Log.WriteInfo(LogFlagSettingsUI, "StartSharing Stopping Sharing");
@@ -377,43 +377,37 @@ namespace BrideNor
 			}	
 
 			switch (e.Summary.LastState) {
-				case SharingState.Initializing:
+				case SharingState.ServiceStarting:
 					SetStatusText("CONNECTING", StatusTextPurpose.Info);
 					break;
-				case SharingState.Authenticating:
+				case SharingState.ServiceStarted:
 					SetStatusText("CONNECTING", StatusTextPurpose.Info);
 					AfterSharingStarted();//IOS fix
 					OngoingScreenSharing = false;
 					break;
-				case SharingState.LoggingOff:
+				case SharingState.ReverseConnectionClosing:
 					SetStatusText("DISCONNECTED", StatusTextPurpose.Info);
 					break;
-				case SharingState.Stopping:
+				case SharingState.ServiceStopping:
 					SetStatusText("DISCONNECTED", StatusTextPurpose.Info);
 					AfterSharingStopped();//IOS fix
 					OngoingScreenSharing = false;
 					break;
-				case SharingState.StartingCompression:
+				case SharingState.ReverseConnectionConnectingToGateway:
 					SetStatusText(OngoingScreenSharing ? "SHARING" : "CONNECTING", StatusTextPurpose.Info);
 					break;
-				case SharingState.StartedCompression:
-					SetStatusText(OngoingScreenSharing ? "SHARING" : "CONNECTED", StatusTextPurpose.Info);
-					break;
-				case SharingState.StoppingCompression:
-					SetStatusText(OngoingScreenSharing ? "SHARING" : "DISCONNECTING", StatusTextPurpose.Info);
-					break;
-					case SharingState.StoppedCompression:
-					SetStatusText(OngoingScreenSharing ? "SHARING" : "DISCONNECTED", StatusTextPurpose.Info);
-					break;
-				case SharingState.Streaming:
+				case SharingState.SharingStarted:
 					SetStatusText("SHARING", StatusTextPurpose.Info);
 					OngoingScreenSharing = true;
 					break;
-				case SharingState.Listening:
+				case SharingState.ReverseConnectionEstablished:
+				case SharingState.SharingStopped:
+				case SharingState.ReverseConnectionClosed:
 					SetStatusText(e.Summary.ReverseConnectionEstablished ? "CONNECTED" : "DISCONNECTED", StatusTextPurpose.Info);
 					OngoingScreenSharing = false;
 					break;
-				case SharingState.Stopped:
+				case SharingState.ServiceStopped:
+				case SharingState.UserDidntAllowScreenSharing:
 					SetStatusText("DISCONNECTED", StatusTextPurpose.Info);
 					AfterSharingStopped();
 					break;
@@ -422,7 +416,7 @@ namespace BrideNor
 					if (DeviceInfo.Platform != DevicePlatform.iOS) //waiting for iOS tile events disconnected msg
 						DontUpdateStatusText = true;
 					break;
-				case SharingState.Undefined:
+				case SharingState.None:
 					SetStatusText("DISCONNECTED", StatusTextPurpose.Info);
 					break;
 				default:
@@ -533,7 +527,7 @@ namespace BrideNor
 			if (null == ActiveGatewayCfg)
 				start_sharing.IsEnabled = false;
 			else 
-				start_sharing.IsEnabled = null == summary || summary.LastState < SharingState.Initializing || (summary.LastState >= SharingState.Authenticating && summary.LastState < SharingState.LoggingOff);
+				start_sharing.IsEnabled = null == summary || summary.LastState < SharingState.ServiceStarting || (summary.LastState >= SharingState.ServiceStarted && summary.LastState < SharingState.ServiceStopping);
 		}
 
 		async void Settings_Clicked(object sender, EventArgs args) {

@@ -4,10 +4,8 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using System.Collections.Generic;
 using System.Threading;
-using ProxyPortCommon;
 using Microsoft.Maui.ApplicationModel;
 using System.Linq;
-using ProxyPortPlatformInfo;
 using BrideNor.Host;
 
 namespace BrideNor
