@@ -23,11 +23,12 @@ namespace Tests
 {
 // MobileHost (011) against the stand-in gateway on loopback. The settings singleton is set up once
 // with this class's config, so each test puts its settings there and has them loaded again.
+[Collection("MobileSettings")]
 public class MobileHostTests
 {
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
 
-    private sealed class MemoryConfig : EmptyConfigHandler, IPrxConfigHandler
+    internal sealed class MemoryConfig : EmptyConfigHandler, IPrxConfigHandler
     {
         public Dictionary<string, string> Values = new Dictionary<string, string>();
         void IPrxConfigHandler.GetValue(string name, out string value) => Values.TryGetValue(name, out value);
@@ -35,7 +36,7 @@ public class MobileHostTests
         void IPrxConfigHandler.RemoveValue(string name) => Values.Remove(name);
     }
 
-    private sealed class Info : IPrxPlatformInfoHandler
+    internal sealed class Info : IPrxPlatformInfoHandler
     {
         public string CurrentUsername => "user";
         public string MachineName => "phone";
@@ -55,7 +56,8 @@ public class MobileHostTests
         public string SystemUserName => "user";
     }
 
-    private sealed class Platform : IPlatformServices
+    // Also the front end's platform (FrontEndTests): it sets the invocation URL, MDM configuration and log archive.
+    internal sealed class Platform : IPlatformServices
     {
         public Platform()
         {
@@ -67,21 +69,24 @@ public class MobileHostTests
         public IPrxPlatformInfoHandler PlatformInfo { get; } = new Info();
         public ICryptoV6Factory CreateCryptoV6Factory() => new CryptoV6Factory(null, null);
         public ClipboardServices CreateClipboardServices() => new ClipboardServices();
-        public string GetUrlInvocationString(bool resetUrl) => null;
+        public string InvocationUrl, LogArchive;
+        public MDMConfiguration Mdm;
+        public int LogsDeleted;
+        public string GetUrlInvocationString(bool resetUrl) { string url = InvocationUrl; if (resetUrl) InvocationUrl = null; return url; }
         public event EventHandler<EventArgs> UrlInvocationStringReady;
-        public MDMConfiguration GetMDMConfiguarion() => null;
+        public MDMConfiguration GetMDMConfiguarion() => Mdm;
         public event EventHandler<EventArgs> MDMConfigurationChanged;
         public void SubscribeForMDMConfigurationChange() { }
         public void UnsubscribeFromMDMConfigurationChange() { }
-        public string PrepareLogFilesForSharingAsArchive() => null;
-        public void DeleteLogFiles() { }
+        public string PrepareLogFilesForSharingAsArchive() => LogArchive;
+        public void DeleteLogFiles() => LogsDeleted++;
         public long CalculateLogFilesSize() => 0;
         public void Pause() { }
         public void Resume() { }
         public void Stop() { }
     }
 
-    private static readonly MemoryConfig Settings = new MemoryConfig();
+    internal static readonly MemoryConfig Settings = new MemoryConfig();
 
     // A host set up with the given settings JSON (null: none saved).
     private static MobileHost NewHost(string settingsJson)
@@ -89,6 +94,7 @@ public class MobileHostTests
         var platform = new Platform();
         MobileHost.SetupSettings(Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
         Settings.Values.Clear();
+        Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear(); // PhServerTests leaves its gateways
         if (settingsJson != null)
             Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
         MobileHost.MobileSettingsInstance.Reset();

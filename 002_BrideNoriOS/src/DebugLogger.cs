@@ -5,6 +5,6 @@ namespace BrideNor.iOS
     internal static class DebugLogger
     {
         // ReSharper disable once InconsistentNaming
-        public static Logger Log = Logger.Instance;
+        public static Logger Log = new Logger("BrideNor.iOS");
     }
 }

@@ -28,7 +28,7 @@ namespace BrideNor.iOS
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"Failed: {ex.Message}");
+                    Log.WriteError($"Failed: {ex.Message}");
                 }
                 _stateRefreshTimer = value ?? throw new ArgumentException("Unable to remove state checking time because it was null");
             }
@@ -60,7 +60,7 @@ namespace BrideNor.iOS
             }
             catch (Exception ex)
             {
-                Log.Error($"Failed: {ex.Message}");
+                Log.WriteError($"Failed: {ex.Message}");
             }
             _stateRefreshTimer = null;
         }
@@ -81,9 +81,11 @@ namespace BrideNor.iOS
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             var summary = new SharingStateSummary();
-            var isSharing = ServicesInstanceManager.Instance.PlatformServices.SharingState;
-            summary.SetState(SharingState.FromBoolean(isSharing));
-            summary.SetType((!isSharing) ? SharingType.ScreenPlus3G : SharingType.ScreenPlusWifi);
+            var platformServices = ServicesInstanceManager.Instance.PlatformServices;
+            if (platformServices.SharingState == SharingState.Error)
+                summary.SetError(new SharingException(platformServices.SharingError ?? nameof(SharingState.Error)));
+            else
+                summary.SetState(platformServices.SharingState, platformServices.SharingType);
 
             ReportSummary(summary);
         }
@@ -92,11 +94,11 @@ namespace BrideNor.iOS
         {
             if ((_currentSharingStateSummary != null) && ((_lastReportedSummary == null) || (!summary.Equals(_lastReportedSummary))))
             {
-                this.Log.Debug("Reporting summary: {Summary}, LastReportedSummary: {LastReportedSummary}", summary.ToString("G"), _lastReportedSummary?.ToString("G") ?? "(null)");
+                this.Log.WriteDebug("Reporting summary: {0}, LastReportedSummary: {1}", summary.LastState.ToString("G"), _lastReportedSummary?.LastState.ToString("G") ?? "(null)");
                 LastReportedSummary = summary;
                 _currentSharingStateSummary(this, new SharingStateSummaryEventArgs(summary));
             }
         }
-        private InstanceLogger Log { get; } = new InstanceLogger();
+        private InstanceLogger Log { get; } = new InstanceLogger(DebugLogger.Log, nameof(ScreenSharingServices_iOS));
     }
 }

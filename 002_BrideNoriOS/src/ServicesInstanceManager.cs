@@ -12,14 +12,13 @@ namespace BrideNor.iOS
         private PlatformServices_iOS _platformServices;
         private ScreenSharingServices_iOS _screenSharingServices;
         private readonly InstanceLogger instanceLogger;
-        private InstanceLogger Log { get; } = new InstanceLogger();
+        private InstanceLogger Log { get; } = new InstanceLogger(DebugLogger.Log, nameof(ServicesInstanceManager));
 
         public static ServicesInstanceManager Instance => _instance;
 
         static ServicesInstanceManager() { }
         protected ServicesInstanceManager()
         {
-            using (var x = new InstanceLogger())
             {
                 // Left in this messy condition for possible future harderning
                 var pservices = PlatformServices;
@@ -31,12 +30,12 @@ namespace BrideNor.iOS
                     }
                     catch (Exception ex)
                     {
-                        this.Log.Information("Initialization Failed: {Message}", ex.Message);
+                        this.Log.WriteInfo("Initialization Failed: {0}", ex.Message);
                         throw;
                     }
-                    this.Log.Information("Initializing PlatformServices_iOS");
+                    this.Log.WriteInfo("Initializing PlatformServices_iOS");
                 }
-                this.Log.Information("Successfully initialized PlatformServices_iOS");
+                this.Log.WriteInfo("Successfully initialized PlatformServices_iOS");
                 pservices = PlatformServices;
 
                 try
@@ -45,10 +44,10 @@ namespace BrideNor.iOS
                 }
                 catch (Exception ex)
                 {
-                    this.Log.Information("ScreenSharingServices: {Exception} {Message}", ex, ex.Message);
+                    this.Log.WriteInfo("ScreenSharingServices: {0} {1}", ex, ex.Message);
                     throw;
                 }
-                this.Log.Information($"Successfully initialized ScreenSharingServices_iOS");
+                this.Log.WriteInfo($"Successfully initialized ScreenSharingServices_iOS");
             }
         }
 

@@ -1,11 +1,17 @@
 using Foundation;
 using System;
+using System.IO;
 using System.Runtime.CompilerServices;
 using BrideNor.Host;
-using BrideNor.Host.EventLogging;
 using BrideNor.Interfaces;
-using ProxyPortLog;
+using Proxy.Mono.Common.PrxClipboard;
+using Proxy.Mono.IOS.PrxConfig;
+using Proxy.Mono.IOS.PrxLog;
+using Proxy.Mono.IOS.PrxPlatformInfo;
+using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Utility.PrxLog;
+using ReplayKit;
+using UIKit;
 
 namespace BrideNor.iOS.Common;
 
@@ -55,17 +61,55 @@ public sealed class PlatformServices_iOS : IPlatformServices
     private NSObject? _defaultsChangedObserver;
 
     /// <summary>
+    /// The app group's suite, shared with the broadcast extension, and the keys under which the
+    /// extension saves its sharing state (a SharingState name), type (a SharingType name) and error.
+    /// </summary>
+    public const string SharedSuiteName = "group.BrideNor.iOS";
+    public const string SharingStateKey = "SharingState";
+    public const string SharingTypeKey = "SharingType";
+    public const string SharingErrorKey = "SharingError";
+
+    /// <summary>
+    /// The key of the managed configuration an MDM server pushes into the standard defaults.
+    /// </summary>
+    private const string ManagedConfigurationKey = "com.apple.configuration.managed";
+
+    public PlatformServices_iOS()
+    {
+        Config = new PrxConfigIOS();
+        PlatformInfo = new PrxPlatformInfoIOS(Config);
+    }
+
+    /// <summary>
+    /// The system broadcast picker; the start button's handler places it over the button.
+    /// </summary>
+    public static RPSystemBroadcastPickerView? BroadcastPickerView { get; set; }
+
+    /// <summary>
     /// Make Platform Generic.
     /// </summary>
     /// <param name="startLogLevel">log level </param>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize(bool startLogLevel)
     {
-        CommonUtilities.LaunchTunnelFrameworkEvents += _fileLogging!.OnLaunchTunnelFrameworkEvents;
-        CommonUtilities.LaunchTunnelCoreEvents += _fileLogging!.OnLaunchTunnelCoreEvents;
-        CommonUtilities.LaunchTunnelCoreEvents?.Invoke(this, EventArgs.Empty);
-
-        CommonUtilities.Initialize(startLogLevel, PlatformUtilitiesImpl.Instance);
+        Proxy.Mono.Utility.PrxConfig.Global.Handler = Config;
+        Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler = PlatformInfo;
+        NativeLogger = new AslLogger();
+        string logPath = Path.Combine(NSSearchPath.GetDirectories(NSSearchPathDirectory.DocumentDirectory, NSSearchPathDomain.User)[0], "ProxyDiagnosticLogs");
+        try
+        {
+            Directory.CreateDirectory(logPath);
+            FileLogging = new MobileLog();
+            LogManager.PrxLog = _fileLogging!.Init(MobileConstants.PRIMARY_LOG_PATTERN, null, logPath, 16384, 1048576, 41943040, _nativeLogger);
+            _fileLogging.OnLaunchTunnelFrameworkEvents(this, EventArgs.Empty);
+        }
+        catch (Exception ex)
+        {
+            _nativeLogger!.WriteException(nameof(PlatformServices_iOS) + "::" + nameof(Initialize), 0, ex);
+            LogManager.PrxLog = _nativeLogger;
+        }
+        LogManager.LogLevel = startLogLevel ? LogLevel.Info : LogLevel.None;
+        Proxy.Mono.Utility.PrxConfig.Global.Version = AppVersion;
     }
 
     /// <summary>
@@ -74,7 +118,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FlushLogs()
     {
-        CommonUtilities.FlushLogs();
+        _fileLogging?.Flush();
     }
 
     /// <summary>
@@ -164,8 +208,6 @@ public sealed class PlatformServices_iOS : IPlatformServices
     {
         if (_subscribedForMDMConfigurationChange) return;
 
-        _proxyPortDefaultsObserver = NSNotificationCenter.DefaultCenter.AddObserver(
-            NSUserDefaults.DidChangeNotification, CommonUtilities.ProxyPortDefaultsChanged);
         _defaultsChangedObserver = NSNotificationCenter.DefaultCenter.AddObserver(
             NSUserDefaults.DidChangeNotification, DefaultsChangedAction);
         SubscribedForMDMConfigurationChange = true;
@@ -203,7 +245,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Pause() {
-        CommonUtilities.Pause();
+        _fileLogging?.Pause();
     }
 
     /// <summary>
@@ -212,7 +254,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Resume()
     {
-        CommonUtilities.Resume();
+        _fileLogging?.Resume();
     }
 
     /// <summary>
@@ -221,7 +263,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stop()
     {
-        CommonUtilities.Stop();
+        _fileLogging?.Stop();
     }
 
     /// <summary>
@@ -254,4 +296,121 @@ public sealed class PlatformServices_iOS : IPlatformServices
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => _fileLogging = value;
     }
+    public ICryptoV6Factory CreateCryptoV6Factory()
+    {
+        // No platform DH or SSPI factory: CryptoV6 uses its managed Diffie-Hellman.
+        return new CryptoV6Factory(null, null);
+    }
+
+    public ClipboardServices CreateClipboardServices()
+    {
+        return new ClipboardServices();
+    }
+
+    /// <summary>
+    /// Sets the URL the app was opened with (AppDelegate.OpenUrl).
+    /// </summary>
+    public void SetUrlInvocationString(string value)
+    {
+        UrlInvocationString = value;
+    }
+
+    public string GetUrlInvocationString(bool resetUrl)
+    {
+        string retVal = _urlInvocationString;
+        if (resetUrl)
+            _urlInvocationString = string.Empty;
+        return retVal;
+    }
+
+    /// <summary>
+    /// The managed configuration an MDM server pushed, or null when it holds none of the settings.
+    /// </summary>
+    public MDMConfiguration? GetMDMConfiguarion()
+    {
+        NSDictionary? managedConfig = NSUserDefaults.StandardUserDefaults.DictionaryForKey(ManagedConfigurationKey);
+        if (managedConfig == null)
+            return null;
+        bool foundDesiredSetting = false;
+        var retVal = new MDMConfiguration();
+        string? val = managedConfig[MDMConfiguration.EXTERNAL_SETTINGS_URL]?.ToString();
+        if (!string.IsNullOrEmpty(val))
+        {
+            retVal.ExternalSettingsUrl = val;
+            foundDesiredSetting = true;
+        }
+        val = managedConfig[MDMConfiguration.INTERNAL_SETTINGS_URL]?.ToString();
+        if (!string.IsNullOrEmpty(val))
+        {
+            retVal.InternalSettingsUrl = val;
+            foundDesiredSetting = true;
+        }
+        if (managedConfig[MDMConfiguration.RESET_SETTINGS] is NSNumber resetSettings)
+        {
+            retVal.ResetSettings = resetSettings.BoolValue;
+            foundDesiredSetting = true;
+        }
+        if (managedConfig[MDMConfiguration.RESET_GATEWAYS] is NSNumber resetGateways)
+        {
+            retVal.ResetGateways = resetGateways.BoolValue;
+            foundDesiredSetting = true;
+        }
+        return foundDesiredSetting ? retVal : null;
+    }
+
+    public string? PrepareLogFilesForSharingAsArchive()
+    {
+        return _fileLogging?.CreateArchiveOfLogFilesForSharing();
+    }
+
+    public long CalculateLogFilesSize()
+    {
+        return _fileLogging?.CalculateLogFilesSize() ?? 0;
+    }
+
+    /// <summary>
+    /// Presents the system broadcast picker; the user's choice there starts the broadcast extension.
+    /// </summary>
+    public void StartSharing(SharingType sharingType)
+    {
+        InvokeBroadcastPicker();
+    }
+
+    /// <summary>
+    /// An app can't end a broadcast itself: the picker is presented again for the user to stop it.
+    /// </summary>
+    public void StopSharing()
+    {
+        InvokeBroadcastPicker();
+    }
+
+    private static void InvokeBroadcastPicker()
+    {
+        var picker = BroadcastPickerView ??= new RPSystemBroadcastPickerView { ShowsMicrophoneButton = false };
+        picker.BeginInvokeOnMainThread(() =>
+        {
+            // The picker view is the button that is tapped, and the system picker appears over it.
+            foreach (UIView view in picker.Subviews)
+            {
+                if (view is UIButton button)
+                {
+                    button.SendActionForControlEvents(UIControlEvent.TouchUpInside);
+                    break;
+                }
+            }
+        });
+    }
+
+    private static NSUserDefaults SharedDefaults => new NSUserDefaults(SharedSuiteName, NSUserDefaultsType.SuiteName);
+
+    /// <summary>
+    /// The sharing state the broadcast extension last saved in the shared suite.
+    /// </summary>
+    public SharingState SharingState =>
+        Enum.TryParse(SharedDefaults.StringForKey(SharingStateKey), out SharingState state) ? state : SharingState.ServiceStopped;
+
+    public SharingType SharingType =>
+        Enum.TryParse(SharedDefaults.StringForKey(SharingTypeKey), out SharingType type) ? type : SharingType.None;
+
+    public string? SharingError => SharedDefaults.StringForKey(SharingErrorKey);
 }

@@ -52,6 +52,12 @@ namespace BrideNor.Droid
 			PlatformServices.SetMainActivity(Activity);
 		}
 
+		public void SetUrlInvocationString(string urlInvocationString)
+		{
+			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "SetUrlInvocationString Called with {0}", urlInvocationString);
+			PlatformServices.SetUrlInvocationString(urlInvocationString);
+		}
+
 		public void FlushLogs()
 		{
 			PlatformServices.FlushLogs();
@@ -74,7 +80,7 @@ namespace BrideNor.Droid
 				return;
 			}
 
-			SetCurrentState(SharingState.StartedProcessing);
+			SetCurrentState(SharingState.ServiceStarting);
 			WaitUntilServiceCanBeStopped = false;
 			Activity.RequestScreenSharingIntentAndStartService();
 		}
@@ -109,7 +115,7 @@ namespace BrideNor.Droid
 		public void OnUserDidntAllowScreenSharing()
 		{
 			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnUserDidntAllowScreenSharing Called");
-			SetCurrentState(SharingState.IneligibleToCast);
+			SetCurrentState(SharingState.UserDidntAllowScreenSharing);
 		}
 
 		public void StopScreenSharingService()
@@ -122,7 +128,7 @@ namespace BrideNor.Droid
 					return;
 				}
 			}
-			SetCurrentState(SharingState.StoppingService);
+			SetCurrentState(SharingState.ServiceStopping);
 			ServiceStartWasRequested = false;
 			ServiceStopWasRequested = true;
 
@@ -191,7 +197,7 @@ namespace BrideNor.Droid
 			}
 		}
 
-		void SetCurrentState(SharingState state, SharingType sharingType = SharingType.AutoDetect)
+		void SetCurrentState(SharingState state, SharingType sharingType = SharingType.None)
 		{
 			SharingStateSummary summaryCopy = null;
 			lock (SharingStateSummaryLock)
@@ -248,7 +254,7 @@ namespace BrideNor.Droid
 				ScreenSharingService.ServiceCanBeClosed += OnServiceCanBeClosed;
 				ScreenSharingService.ServiceStopped += OnServiceStopped;
 
-				SetCurrentState(SharingState.StartedService);
+				SetCurrentState(SharingState.ServiceStarted);
 				ScreenSharingService.StartScreenSharing();
 			}
 			else
@@ -284,13 +290,13 @@ namespace BrideNor.Droid
 		void OnSharingStarted(object sender, SharingStartedEventArgs e)
 		{
 			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnSharingStarted Called");
-			SetCurrentState(SharingState.CastingStarted, e.SharingType);
+			SetCurrentState(SharingState.SharingStarted, e.SharingType);
 		}
 
 		void OnSharingStopped(object sender, SharingStoppedEventArgs e)
 		{
 			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnSharingStopped Called");
-			SetCurrentState(SharingState.CastingStopped);
+			SetCurrentState(SharingState.SharingStopped);
 		}
 
 		void OnUserRequestedStop(object sender, EventArgs e)
@@ -320,19 +326,19 @@ namespace BrideNor.Droid
 			switch (e.State)
 			{
 				case ConnectionState.Connecting:
-					SetCurrentState(SharingState.Connecting);
+					SetCurrentState(SharingState.ReverseConnectionConnectingToGateway);
 					break;
 
 				case ConnectionState.Connected:
-					SetCurrentState(SharingState.Connected);
+					SetCurrentState(SharingState.ReverseConnectionEstablished);
 					break;
 
 				case ConnectionState.Disconnected:
-					SetCurrentState(SharingState.IdleWithConnection);
+					SetCurrentState(SharingState.ReverseConnectionClosed);
 					break;
 
-				case ConnectionState.NotConnected:
-					SetCurrentState(SharingState.IdleWithoutConnection);
+				case ConnectionState.Disconnecting:
+					SetCurrentState(SharingState.ReverseConnectionClosing);
 					break;
 
 				case ConnectionState.Error:

@@ -25,7 +25,7 @@ namespace BrideNor.Droid
 				throw new ArgumentException("ScreenSharingServices_Android requires ScreenSharingMgr instance.");
 			}
 			Mgr = mgr;
-			RequestedSharingType = SharingType.AutoDetect;
+			RequestedSharingType = SharingType.None;
 
 			Mgr.CurrentSharingStateSummary += OnCurrentSharingStateSummary;
 		}

@@ -244,6 +244,7 @@ namespace BrideNor.Droid
 			}
 			ApplicationRestrictionsChangedReceiverInstance = new ApplicationRestrictionsChangedReceiver();
 			ApplicationRestrictionsChangedReceiverInstance.AppRestrictionChanged += ApplicationRestrictionsChangedReceiverInstance_AppRestrictionChanged;
+			global::Android.App.Application.Context.RegisterReceiver(ApplicationRestrictionsChangedReceiverInstance, new IntentFilter(Intent.ActionApplicationRestrictionsChanged));
 		}
 
 		public void UnsubscribeFromMDMConfigurationChange()
@@ -252,6 +253,7 @@ namespace BrideNor.Droid
 			{
 				return;
 			}
+			global::Android.App.Application.Context.UnregisterReceiver(ApplicationRestrictionsChangedReceiverInstance);
 			ApplicationRestrictionsChangedReceiverInstance.AppRestrictionChanged -= ApplicationRestrictionsChangedReceiverInstance_AppRestrictionChanged;
 			ApplicationRestrictionsChangedReceiverInstance.Dispose();
 			ApplicationRestrictionsChangedReceiverInstance = null;

@@ -86,10 +86,13 @@ namespace Android.OS
 
     public static class Build
     {
+        public static string Model => "Android stand-in";
+
         public static class VERSION
         {
             // The stand-in device runs Android 14.
             public static BuildVersionCodes SdkInt => BuildVersionCodes.UpsideDownCake;
+            public static string Release => "14";
         }
     }
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.MsgServer;
@@ -182,7 +183,26 @@ namespace Gateway
             gateway.Print("status report from \"{0}\"", Host);
             RpcServer.Reply((int)ReturnValue.Success, request.ID, replyTarget);
             gateway.OnStatusReported(this);
+            // The gateway reads the host's status after its status call; a host that reports it no
+            // longer runs (it is shutting down) has its control connection ended.
+            Task.Run(() => {
+                if (HostState() == 0) {
+                    gateway.Print("host \"{0}\" stopped: closing its control connection", Host);
+                    Close();
+                }
+            });
             return 0;
+        }
+
+        // The host's "hoststate" (its status dataset, 018 StatusDataset; 0: not running), -1 if unread.
+        private int HostState()
+        {
+            var data = new MemoryStream();
+            var w = new BinaryWriter(data);
+            w.Write((byte)DbOperation.Get); w.Write(0u); w.Write(0u); w.Write((ushort)10); w.Write(Encoding.UTF8.GetBytes("hoststatus"));
+            if (Invoke((uint)MsgFlags.Dataset, data.ToArray(), out Message reply) != (int)ReturnValue.Success || reply.Data.Length < 8 || BitConverter.ToInt32(reply.Data, 0) < 0)
+                return -1;
+            return new Proxy.Mono.Utility.PrxCom.Record(reply.Data[8..]).GetField(0, out int state) ? state : -1;
         }
 
         #region The control mediums

@@ -2,10 +2,11 @@
 // here. A plain console program on 127.0.0.1 only: it serves a settings JSON file over HTTP (what
 // the invocation URL's hod parameter points at), accepts the host's control connection ("rev-cHD")
 // over TCP, SSL or WebSocket (WS, WSS; SSL and WSS with a self-signed certificate it creates),
-// negotiates with the shared secret of that settings file, answers the host's status calls and
-// calls the host's RPCs (HostRpcServer); when asked, it requests a session and prints the host's
-// answer. Its end of the connection is the project's own: WireProtocolAsf.Accept,
-// ConnectionNegotiatorMediumHandler as the negotiation server and a MsgServer.MessageServer.
+// negotiates with the shared secret of that settings file, answers the host's status calls (and
+// ends the control connection of a host whose status then reads not running) and calls the host's
+// RPCs (HostRpcServer); when asked, it requests a session and prints the host's answer. Its end
+// of the connection is the project's own: WireProtocolAsf.Accept, ConnectionNegotiatorMediumHandler
+// as the negotiation server and a MsgServer.MessageServer.
 //
 //   dotnet run --project stubs/Gateway -- --settings FILE [--http PORT] [--listen PROTOCOL:PORT]...
 //       [--call FUNCTION[:ARG,...]]... [--session APP] [--time SECONDS]

@@ -236,3 +236,17 @@ namespace Foundation
         internal void Answer(NSError error, NSObject result) => Answered?.Invoke(error, result);
     }
 }
+
+namespace Foundation
+{
+    public enum NSSearchPathDirectory : ulong { DocumentDirectory = 9 }
+
+    public enum NSSearchPathDomain : ulong { User = 1 }
+
+    // The app's standard directories, under the device's directory (IOSStandIn.IOSSystem.Home).
+    public static class NSSearchPath
+    {
+        public static string[] GetDirectories(NSSearchPathDirectory directory, NSSearchPathDomain domainMask) =>
+            new[] { System.IO.Path.Combine(IOSStandIn.IOSSystem.Home, "Documents") };
+    }
+}

@@ -1,7 +1,7 @@
 // Stand-in for UIKit (the application, its delegate and lifecycle, views, buttons, the device) and
 // the CoreGraphics/CoreAnimation values views carry. There is no screen: views keep their frame,
 // layer and subviews, and a button's actions run when it is sent its control events.
-// UIApplication.Main runs the app's delegate on the main queue in iOS's order: will/did finish
+// UIApplication.Main reads the launch arguments (Launcher.cs), then runs the app's delegate on the main queue in iOS's order: will/did finish
 // launching, open the launch URL (IOSStandIn.IOSSystem.LaunchUrl), become active; and when the user
 // closes the app (IOSStandIn.IOSSystem.CloseApp): resign active, enter background, terminate.
 using System;
@@ -132,6 +132,7 @@ namespace UIKit
         public static void Main(string[] args, Type principalClass, Type delegateClass)
         {
             IOSSystem.Closed.Reset();
+            Launcher.Apply(args);
             var app = SharedApplication = new UIApplication();
             DispatchQueue.MainQueue.DispatchSync(() =>
             {

@@ -101,15 +101,13 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 this.asfDataWriter.SetCryptography(this.Cryptography);
                 this.asfDataWriter.SendMediumStopThenEncrypt(MediumType.MEDIUM_CONNECTION_NEGOTIATION);
                 this.encryptedOutgoing = true;
-            }
-            this.negotiated.TrySetResult(failure == null);
-
-            if (failure == null)
-            {
+                this.negotiated.TrySetResult(true);
                 this.CheckForHandshakeComplete();
                 return;
             }
+            // The failure is reported before the disconnect that waits for the outcome (OnTransportDisconnected).
             this.NotifyError(failure);
+            this.negotiated.TrySetResult(false);
             this.Close();
         }
 

@@ -926,6 +926,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
             this.ShutdownMediums();
 
+            // A negotiation under way first reads what the peer sent before the end (its refusal)
+            // and reports its outcome; the disconnect follows.
+            if (this.IncomingMediumHandlers.TryGetValue(MediumType.MEDIUM_CONNECTION_NEGOTIATION, out IAsfMediumHandlerIncoming negotiator) && !this.negotiated.Task.IsCompleted)
+            {
+                negotiator.OnStopIncoming();
+                this.negotiated.Task.ContinueWith(t => this.NotifyDisconnected(errorCode));
+                return;
+            }
+
             this.NotifyDisconnected(errorCode);
         }
 

@@ -104,13 +104,13 @@ namespace BrideNor.Droid.Services
 
         public ScreenSharingService()
         {
-            this.CurrentSharingState = SharingState.NONE;
-            this.CurrentSharingType = SharingType.NONE;
+            this.CurrentSharingState = SharingState.None;
+            this.CurrentSharingType = SharingType.None;
         }
 
         public override void OnCreate()
         {
-            this.CurrentSharingState = SharingState.SERVICE_STARTING;
+            this.CurrentSharingState = SharingState.ServiceStarting;
 
             base.OnCreate();
             this.Log.WriteInfo(LOG_MASK, "OnCreate called in the Location Service");
@@ -163,7 +163,7 @@ namespace BrideNor.Droid.Services
                         }
 
                         this.ServiceStarted = true;
-                        this.CurrentSharingState = SharingState.SERVICE_STARTED;
+                        this.CurrentSharingState = SharingState.ServiceStarted;
 
                         break;
 
@@ -232,7 +232,7 @@ namespace BrideNor.Droid.Services
             NotificationManager manager = (NotificationManager)this.GetSystemService(NotificationService);
             manager.Cancel(ScreenSharingService.SERVICE_RUNNING_NOTIFICATION_ID);
 
-            this.CurrentSharingState = SharingState.SERVICE_STOPPED;
+            this.CurrentSharingState = SharingState.ServiceStopped;
 
             this.ServiceStopped?.Invoke(this, new ServiceStoppedEventArgs());
         }
@@ -309,7 +309,7 @@ namespace BrideNor.Droid.Services
             this.Host.StopHostInstance += this.Host_StopHostInstance;
             this.Host.HostStopped += this.Host_HostStopped;
 
-            this.Host.Initialize(Proxy.Mono.Common.Host.HostServerPlatform.AndroidMono, true);
+            this.Host.Initialize(Proxy.Mono.Common.Host.HostServerPlatform.Android, true);
             this.WaitForHostToStop = true;
         }
 
@@ -392,7 +392,7 @@ namespace BrideNor.Droid.Services
                     }
                 }
             }
-            this.CurrentSharingState = SharingState.SHARING_STOPPED;
+            this.CurrentSharingState = SharingState.SharingStopped;
             this.SharingStopped?.Invoke(this, new SharingStoppedEventArgs());
 
             this.CheckAndFireServiceCanBeClosed();
@@ -455,8 +455,8 @@ namespace BrideNor.Droid.Services
 
                 if (firstTime)
                 {
-                    this.CurrentSharingState = SharingState.SHARING_STARTED;
-                    this.SharingStarted?.Invoke(this, new SharingStartedEventArgs(SharingType.SCREEN_SHARING));
+                    this.CurrentSharingState = SharingState.SharingStarted;
+                    this.SharingStarted?.Invoke(this, new SharingStartedEventArgs(SharingType.ScreenSharing));
                 }
 
                 if (!this.SkipDrainEncoder)
@@ -501,7 +501,7 @@ namespace BrideNor.Droid.Services
             this.Host.HostStopped -= this.Host_HostStopped;
             this.Host = null;
 
-            this.ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.NONE));
+            this.ConnectionStateChanged?.Invoke(this, new ConnectionStateEventArgs(ConnectionState.Disconnected));
 
             this.CheckAndFireServiceCanBeClosed();
         }
@@ -1002,7 +1002,7 @@ namespace BrideNor.Droid.Services
 
         public System.ValueTuple<SharingState, SharingType> GetCurrentStateAndSharingType()
         {
-            return new ValueTuple<SharingState, SharingType>(this.CurrentSharingState, SharingType.SCREEN_SHARING);
+            return new ValueTuple<SharingState, SharingType>(this.CurrentSharingState, SharingType.ScreenSharing);
         }
     }
 }

@@ -120,11 +120,14 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
         public ConnectionNegotiatorDataParser(Stream stream) {
             this.stream = stream;
 
-            Task.Run(async () => {
+            Processing = Task.Run(async () => {
                 await DataProcessing();
                 return 0;
             });
         }
+
+        /// <summary>Ends once the stream ended and what came before its end was read.</summary>
+        public Task Processing { get; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task<bool> DataProcessing() {

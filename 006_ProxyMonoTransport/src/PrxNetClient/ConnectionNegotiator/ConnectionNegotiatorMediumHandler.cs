@@ -49,6 +49,8 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             parser.ResponseSSPICredentialsDenied += s => Denied(E_ACCESSDENIED);
             parser.ResponseTokenDenied += s => Denied(E_ACCESSDENIED);
             parser.ResponseServerFailure += (s, e) => Denied(e.ErrorCode);
+            // Input that ended without an outcome fails the negotiation.
+            parser.Processing.ContinueWith(t => Denied(WireProtocolAsf.E_CONNECTION_DROPPED));
 
             wireProtocol.RegisterIncomingMediumHandler(this);
             wireProtocol.RegisterOutgoingMediumHandler(this);

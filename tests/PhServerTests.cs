@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Common.PrxClipboard;
+using Proxy.Mono.Host.PhServer;
+using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Transport.MsgServer;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator;
+using Proxy.Mono.Transport.Security;
+using Proxy.Mono.Transport.TransportTCP;
+using Proxy.Mono.Utility.PrxPlatformInfo;
+using Xunit;
+
+namespace Tests
+{
+// PhServer (017) against the stand-in gateway on loopback: the host is set up as 011's
+// MobileHost.Initialize does it, with one gateway config pointing at the gateway. Each test resets
+// the singletons and stops the host.
+public class PhServerTests : IDisposable
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(15);
+    private const string Secret = "s3cret";
+
+    private sealed class Info : IPrxPlatformInfoHandler
+    {
+        public string CurrentUsername => "user";
+        public string MachineName => "phone";
+        public string PlatformName => "Android";
+        public Version PlatformVersion => new Version(14, 0);
+        public string PlatformVersionAsString { get; set; } = "14.0";
+        public ushort PlatformID => 3;
+        public string PlatformVersionName => "Android 14";
+        public string FullyQualifiedDomainName => "phone";
+        public string MACAddresses => "";
+        public int SessionId => 0;
+        public bool IsDCReachable => false;
+        public IWebProxyConfiguration WebProxyConfiguration => null;
+        public string IPv4Address => "127.0.0.1";
+        public void GetConnectionNegotiatorEncryptionKeyLengths(out uint min, out uint max, out uint desired) => (min, max, desired) = (128, 256, 256);
+        public string ClientUniqueCode => "test";
+        public string SystemUserName => "user";
+    }
+
+    private readonly string file = Path.Combine(Path.GetTempPath(), "phserver-gw-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly Gateway.RunningGateway gateway;
+    private readonly BlockingCollection<StatRptMobile.StateEventArgs> states = new BlockingCollection<StatRptMobile.StateEventArgs>();
+    private readonly TaskCompletionSource<Gateway.GatewayConnection> connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+    private bool stopped;
+
+    public PhServerTests()
+    {
+        File.WriteAllText(file, Gateways(0, Secret));
+        gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        gateway.ControlConnected += c => connected.TrySetResult(c);
+    }
+
+    private static string Gateways(int port, string secret) =>
+        @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""" + secret + @"""}]}";
+
+    // Sets the host up and starts it (MobileHost.Initialize's calls) with this shared secret.
+    private void StartHost(string secret)
+    {
+        Server.ResetInstance();
+        StatRptMobile.ResetInstance();
+        Settings.ResetInstance();
+        Status.ResetInstance();
+        ServerMgr.ResetInstance();
+        HostModuleState.ResetInstance();
+        TransportTCP.Initialize();
+        Global.Handler = new Info();
+        HostModuleState.Instance.ServerPlatform = HostServerPlatform.Android;
+        HostModuleState.Instance.ServerMode = HostServerMode.MobileHost;
+        ServerMgr.Instance.SetCryptographyV6(new CryptoV6Factory(null, null));
+        ClientApplication.CryptoV6Factory = new CryptoV6Factory(null, null);
+        ClientApplication.InteroperabilityIds = new ushort[] { 2 };
+        Server.RegisterCryptoProvider(new CryptoV6Factory(null, null));
+        Server.Instance.Init(new ClipboardServices(), true);
+        StatRptMobile.Instance.ReportStateChanged += (s, e) => states.Add(e);
+        Settings.Instance.LoadSettings(Gateways(gateway.PortOf(TransportProtocols.TCP), secret));
+        ServerMgr.Instance.SetNetworkNameTemplate(Settings.Instance.StationName);
+        Server.Instance.Start();
+    }
+
+    // The StatRptMobile states up to and with the first of that state.
+    private List<StatRptMobile.StateEventArgs> StatesUntil(StatRptMobile.State last)
+    {
+        var seen = new List<StatRptMobile.StateEventArgs>();
+        while (seen.Count == 0 || seen[^1].State != last)
+            seen.Add(states.TryTake(out var e, Limit) ? e : throw new TimeoutException("no StatRptMobile " + last));
+        return seen;
+    }
+
+    private async Task<Gateway.GatewayConnection> Connected()
+    {
+        StartHost(Secret);
+        return await connected.Task.WaitAsync(Limit);
+    }
+
+    private static async Task<(int Result, object[] Reply)> Call(Gateway.GatewayConnection c, string function, params string[] args) =>
+        await Task.Run(() => c.Call(function, args)).WaitAsync(Limit);
+
+    public void Dispose()
+    {
+        if (!stopped)
+            Server.Instance.Stop();
+        gateway.Stop();
+        File.Delete(file);
+    }
+
+    [Fact]
+    public async Task ControlConnection_ComesUp_AndStatRptMobileReachesConnect()
+    {
+        await Connected();
+        Assert.Equal(new[] { StatRptMobile.State.Listen, StatRptMobile.State.Wait, StatRptMobile.State.Connect },
+            StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
+    }
+
+    [Fact]
+    public async Task HostRpcs_AreAnswered()
+    {
+        Gateway.GatewayConnection c = await Connected();
+        var stopAsked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var reported = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Server.Instance.StopHostInstance += (s, e) => stopAsked.TrySetResult();
+        gateway.StatusReported += g => reported.TrySetResult();
+
+        var (rc, reply) = await Call(c, "GetWorkstationID");
+        Assert.Equal((int)ReturnValue.Success, rc);
+        Guid.ParseExact((string)reply[0], "B");
+        foreach (string[] call in new[] {
+            new[] { "SetAppName", "viewer" }, new[] { "ReEvaluateSecurityModel" }, new[] { "MarkHostStatusProcessComplete", "1", "0", "0" },
+            new[] { "MarkAsGWSControlConnection" }, new[] { "EnableNotifications", "1", "1" }, new[] { "EnableChangeNotifications", "1", "1", "gw", "0" },
+            new[] { "TerminateConnection" }, new[] { "PauseScreenCapture", "1", "agent", "0", "5" }, new[] { "ResumeScreenCapture" },
+            new[] { "TestGatewayConnection", "TCP:" + gateway.PortOf(TransportProtocols.TCP), "gw" },
+            new[] { "ResendHostStatusToGateways" }, new[] { "StopHostInstance" } })
+            Assert.True((int)ReturnValue.Success == (await Call(c, call[0], call[1..])).Result, call[0]);
+        await reported.Task.WaitAsync(Limit);
+        await stopAsked.Task.WaitAsync(Limit);
+    }
+
+    [Fact]
+    public async Task SessionRequest_cMP4_AnswersNotLicensed()
+    {
+        Gateway.GatewayConnection c = await Connected();
+        Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => c.RequestSession("cMP4")).WaitAsync(Limit));
+        var (rc, reply) = await Call(c, "RequestReverseConnectEx", "2", "cMP4");
+        Assert.Equal(((int)ReturnValue.CAP_E_USE_NOT_LICENSED, (int)ReturnValue.CAP_E_USE_NOT_LICENSED), (rc, (int)reply[0]));
+    }
+
+    [Fact]
+    public async Task WrongSharedSecret_FailsAndIsReported()
+    {
+        var failed = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ConnectionFailed += (c, hr) => failed.TrySetResult(hr);
+        StartHost("wrong");
+        Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, await failed.Task.WaitAsync(Limit));
+        Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, StatesUntil(StatRptMobile.State.Die)[^1].Error.HResult);
+        Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, Settings.Instance.GatewayConfigs[0].LastStatus);
+        Assert.Equal(StatusReportingModuleState.error, Status.Instance.StatusReportingState);
+        Assert.False(connected.Task.IsCompleted);
+    }
+
+    [Fact]
+    public async Task Stop_EndsTheControlConnection_AndRaisesExitInstance()
+    {
+        Gateway.GatewayConnection c = await Connected();
+        var ended = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var exited = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.Disconnected += (g, hr) => { if (g == c) ended.TrySetResult(hr); };
+        Server.Instance.ExitInstance += (s, e) => exited.TrySetResult();
+        stopped = true;
+        // Well within the 30 s the shutdown report waits for the gateways at most.
+        await Task.Run(Server.Instance.Stop).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(exited.Task.IsCompleted);
+        Assert.Equal(0, await ended.Task.WaitAsync(Limit));
+        Assert.Equal(StatRptMobile.State.Unknown, StatesUntil(StatRptMobile.State.Unknown)[^1].State);
+    }
+}
+}
