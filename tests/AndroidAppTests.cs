@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using AndroidStandIn;
+using BrideNor;
+using BrideNor.Droid;
+using BrideNor.Interfaces;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Utility.PrxLog;
+using Xunit;
+using PhSettings = Proxy.Mono.Host.PhSettings.Settings;
+
+namespace Tests;
+
+// The Android head (014) on the Android stand-in, started as its launcher does: MainApplication,
+// then MainActivity with the proxyremotehost:// link. Process-wide state the app sets is put back.
+[Collection("MobileSettings")]
+public class AndroidAppTests
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+    private static string Gateways(int port) => @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
+
+    [Fact]
+    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops()
+    {
+        _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
+        var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
+        // As the front-end harness does, so that the settings stay the tests' whichever runs first.
+        BrideNor.Host.MobileHost.SetupSettings(MobileHostTests.Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
+        MobileHostTests.Settings.Values.Clear();
+        PhSettings.Instance.GatewayConfigs.Clear();
+        BrideNor.Host.MobileHost.MobileSettingsInstance.Reset();
+        App.MDMConfigurationWasLoadedOnThisLaunch = false;
+        string file = Path.Combine(Path.GetTempPath(), "android-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(file, Gateways(0));
+        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ControlConnected += c => connected.TrySetResult(c);
+        try
+        {
+            int port = gateway.PortOf(TransportProtocols.TCP);
+            File.WriteAllText(file, Gateways(port)); // served as it is when the app asks
+            AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
+            AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl))));
+            string Text(string name) => AndroidSystem.Run(() => Front.Find<Label>(Main(), name).Text);
+            Front.Until(() => Main() != null && Text("active_gateway_protocol_port") == "TCP " + port);
+            Assert.Equal("127.0.0.1", Text("active_gateway"));
+
+            var states = new BlockingCollection<SharingState>();
+            Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDependencyService>(Microsoft.Maui.MauiApplication.Current.Services).GetScreenSharingServices().CurrentSharingStateSummary += (s, e) => states.Add(e.Summary.LastState);
+            bool Saw(SharingState state) { for (SharingState s; states.TryTake(out s, Limit);) if (s == state) return true; return false; }
+
+            // A refused consent: not shared, no service.
+            AndroidSystem.CaptureConsent = Result.Canceled;
+            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Assert.True(Saw(SharingState.UserDidntAllowScreenSharing));
+            Front.Until(() => Text("status") == "DISCONNECTED");
+            Assert.Empty(AndroidSystem.Notifications);
+
+            // Consent: the foreground service with its notification, the control connection, cMP4 refused unlicensed.
+            AndroidSystem.CaptureConsent = Result.Ok;
+            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").IsEnabled));
+            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Front.Until(() => AndroidSystem.Notifications.Count == 1);
+            Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
+            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
+            Front.Until(() => Text("status") == "CONNECTED");
+            Assert.Equal((int)Proxy.Mono.Transport.MsgServer.ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
+
+            // The notification's stop action stops the service.
+            Notification shown = AndroidSystem.Notifications.Values.Single();
+            shown.Actions.Single().ActionIntent.Send();
+            Assert.True(Saw(SharingState.ServiceStopped));
+            Front.Until(() => AndroidSystem.Notifications.Count == 0);
+        }
+        finally
+        {
+            gateway.Stop();
+            File.Delete(file);
+            DispatcherProvider.SetCurrent(dispatcher);
+            (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel) = (config, info, log, level);
+            PhSettings.Instance.GatewayConfigs.Clear();
+            MobileHostTests.Settings.Values.Clear();
+        }
+    }
+
+    private static MainPage Main() => (Microsoft.Maui.MauiApplication.Current?.Application as Microsoft.Maui.Controls.Application)?.Windows.FirstOrDefault()?.Page is NavigationPage { CurrentPage: MainPage page } ? page : null;
+}
