@@ -29,7 +29,7 @@ public class AndroidAppTests
     private static string Gateways(int port) => @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
 
     [Fact]
-    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops()
+    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops()
     {
         _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
         var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
@@ -40,6 +40,8 @@ public class AndroidAppTests
         BrideNor.Host.MobileHost.MobileSettingsInstance.Reset();
         App.MDMConfigurationWasLoadedOnThisLaunch = false;
         string file = Path.Combine(Path.GetTempPath(), "android-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        string file2 = file + ".2.json";
+        Gateway.RunningGateway gateway2 = null;
         File.WriteAllText(file, Gateways(0));
         Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
         var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -80,9 +82,26 @@ public class AndroidAppTests
             shown.Actions.Single().ActionIntent.Send();
             Assert.True(Saw(SharingState.ServiceStopped));
             Front.Until(() => AndroidSystem.Notifications.Count == 0);
+
+            // A link arriving while the app runs (OnNewIntent) loads a second gateway's settings.
+            File.WriteAllText(file2, Gateways(0));
+            gateway2 = Gateway.Program.Start(new[] { "--settings", file2, "--listen", "TCP:0" }, TextWriter.Null);
+            int port2 = gateway2.PortOf(TransportProtocols.TCP);
+            File.WriteAllText(file2, Gateways(port2));
+            AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway2.SettingsUrl))));
+            Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + port2);
+
+            // The link starts sharing with it (consent given); the start button, now Stop sharing, stops the service.
+            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
+            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").Text) == "Stop sharing");
+            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Assert.True(Saw(SharingState.ServiceStopped));
+            Front.Until(() => AndroidSystem.Notifications.Count == 0);
         }
         finally
         {
+            gateway2?.Stop();
+            File.Delete(file2);
             gateway.Stop();
             File.Delete(file);
             DispatcherProvider.SetCurrent(dispatcher);
