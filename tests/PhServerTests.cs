@@ -25,26 +25,6 @@ public class PhServerTests : IDisposable
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(15);
     private const string Secret = "s3cret";
 
-    private sealed class Info : IPrxPlatformInfoHandler
-    {
-        public string CurrentUsername => "user";
-        public string MachineName => "phone";
-        public string PlatformName => "Android";
-        public Version PlatformVersion => new Version(14, 0);
-        public string PlatformVersionAsString { get; set; } = "14.0";
-        public ushort PlatformID => 3;
-        public string PlatformVersionName => "Android 14";
-        public string FullyQualifiedDomainName => "phone";
-        public string MACAddresses => "";
-        public int SessionId => 0;
-        public bool IsDCReachable => false;
-        public IWebProxyConfiguration WebProxyConfiguration => null;
-        public string IPv4Address => "127.0.0.1";
-        public void GetConnectionNegotiatorEncryptionKeyLengths(out uint min, out uint max, out uint desired) => (min, max, desired) = (128, 256, 256);
-        public string ClientUniqueCode => "test";
-        public string SystemUserName => "user";
-    }
-
     private readonly string file = Path.Combine(Path.GetTempPath(), "phserver-gw-" + Guid.NewGuid().ToString("N") + ".json");
     private readonly Gateway.RunningGateway gateway;
     private readonly BlockingCollection<StatRptMobile.StateEventArgs> states = new BlockingCollection<StatRptMobile.StateEventArgs>();
@@ -71,7 +51,7 @@ public class PhServerTests : IDisposable
         ServerMgr.ResetInstance();
         HostModuleState.ResetInstance();
         TransportTCP.Initialize();
-        Global.Handler = new Info();
+        Global.Handler = new MobileHostTests.Info();
         HostModuleState.Instance.ServerPlatform = HostServerPlatform.Android;
         HostModuleState.Instance.ServerMode = HostServerMode.MobileHost;
         ServerMgr.Instance.SetCryptographyV6(new CryptoV6Factory(null, null));
