@@ -29,7 +29,7 @@ public class AndroidAppTests
     private static string Gateways(int port) => @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
 
     [Fact]
-    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops()
+    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops_MdmLoadsGateway_AutoStopStops()
     {
         _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
         var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
@@ -58,7 +58,7 @@ public class AndroidAppTests
 
             var states = new BlockingCollection<SharingState>();
             Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDependencyService>(Microsoft.Maui.MauiApplication.Current.Services).GetScreenSharingServices().CurrentSharingStateSummary += (s, e) => states.Add(e.Summary.LastState);
-            bool Saw(SharingState state) { for (SharingState s; states.TryTake(out s, Limit);) if (s == state) return true; return false; }
+            bool Saw(SharingState state, int seconds = 20) { for (SharingState s; states.TryTake(out s, TimeSpan.FromSeconds(seconds));) if (s == state) return true; return false; }
 
             // A refused consent: not shared, no service.
             AndroidSystem.CaptureConsent = Result.Canceled;
@@ -97,6 +97,21 @@ public class AndroidAppTests
             AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
             Assert.True(Saw(SharingState.ServiceStopped));
             Front.Until(() => AndroidSystem.Notifications.Count == 0);
+
+            // MDM restrictions pushed while the app runs load the first gateway's settings.
+            var mdm = new Android.OS.Bundle();
+            mdm.PutString(MDMConfiguration.EXTERNAL_SETTINGS_URL, "proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl));
+            AndroidSystem.Restrictions = mdm;
+            Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + port);
+
+            // With nobody connecting, the auto-stop timer (in minutes) stops the service.
+            BrideNor.Host.MobileHost.MobileSettingsInstance.DisconnectIfNobodyConnectsAfter = 1;
+            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").IsEnabled));
+            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
+            var started = System.Diagnostics.Stopwatch.StartNew();
+            Assert.True(Saw(SharingState.ServiceStopped, 90));
+            Assert.InRange(started.Elapsed.TotalSeconds, 50, 90);
         }
         finally
         {
