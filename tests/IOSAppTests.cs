@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BrideNor;
 using BrideNor.Interfaces;
+using CoreFoundation;
 using Foundation;
 using IOSStandIn;
 using Microsoft.Maui;
@@ -15,48 +18,80 @@ namespace Tests;
 
 // The iOS head as its launcher starts it: Program's RootStartUp.Run -> UIApplication.Main -> AppDelegate.
 // Process-wide state the app sets (dispatcher, config and log handlers) is put back afterwards.
-[Collection("FrontEnd")]
+[Collection("MobileSettings")]
 public class IOSAppTests
 {
     [Fact]
-    public void LaunchShowsMainPageReadsMdmAndPickerStartsExtensionWhoseStateIsReported()
+    public void MdmLoadsGatewayAndIsListed_LoggingPageClearsLogs_UrlLoadsGatewayAndPickerStartsExtension_StatusFollowsItsState()
     {
         _ = new MobileHostTests.Platform(); // sets the platform info the settings read, as the harness does
         var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
         IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-" + Guid.NewGuid().ToString("N"));
-        string mdm = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "mdm.json");
-        File.WriteAllText(mdm, "{\"internal_settings_url\":\"http://127.0.0.1:9/s.json\",\"reset_gateways\":true}");
+        string file = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json"), mdm = file + ".mdm";
+        string oldLog = Path.Combine(Directory.CreateDirectory(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs")).FullName, "mhodlog-05.activity-0000.log");
+        File.WriteAllText(oldLog, new string('x', 5000));
+        File.WriteAllText(file, "{}");
+        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        int port = gateway.PortOf(Proxy.Mono.Transport.PrxNetClient.TransportProtocols.TCP);
+        void Serve(int p) => File.WriteAllText(file, @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + p + @",""sharedsecret"":""s3cret""}]}");
+        Serve(port);
+        string share = "proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl);
+        File.WriteAllText(mdm, "{\"external_settings_url\":\"" + share + "\",\"reset_gateways\":true}");
         var extension = new ManualResetEventSlim();
         IOSSystem.BroadcastExtensionLauncher = _ => extension.Set();
         // As the front-end harness does, so that the settings stay the tests' whichever runs first.
         BrideNor.Host.MobileHost.SetupSettings(MobileHostTests.Settings, Proxy.Mono.Common.Host.HostServerPlatform.Android, Proxy.Mono.Common.Host.HostServerMode.MobileHost, Proxy.Mono.Common.Host.HostDeviceFormFactor.Phone, false);
+        Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
+        App.MDMConfigurationWasLoadedOnThisLaunch = false;
         var app = new Thread(() => BrideNor.Host.RootStartUp.Run(new[] { "--mdm", mdm })) { IsBackground = true };
         app.Start();
         try
         {
-            Assert.True(SpinWait.SpinUntil(() => MauiUIApplicationDelegate.Current?.Application is Application a && a.Windows.Count == 1
-                && a.Windows[0].Page is NavigationPage { CurrentPage: MainPage }, 10000));
-            var services = new BrideNor.iOS.DependencyService_iOS();
-            MDMConfiguration read = services.GetPlatformServices().GetMDMConfiguarion();
-            Assert.Equal(("http://127.0.0.1:9/s.json", true, false), (read.InternalSettingsUrl, read.ResetGateways, read.ResetSettings));
+            T OnMain<T>(Func<T> f) { T r = default; DispatchQueue.MainQueue.DispatchSync(() => r = f()); return r; }
+            NavigationPage Nav() => MauiUIApplicationDelegate.Current?.Application is Application a && a.Windows.Count == 1 ? a.Windows[0].Page as NavigationPage : null;
+            string Text(string name) => OnMain(() => Front.Find<Label>(Nav().RootPage, name).Text);
+            T Open<T>(Page page, string handler) where T : Page
+            {
+                OnMain(() => page.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty }));
+                Front.Until(() => OnMain(() => Nav().CurrentPage is T));
+                return OnMain(() => (T)Nav().CurrentPage);
+            }
 
-            var reported = new System.Collections.Concurrent.BlockingCollection<SharingState>();
-            IScreenSharingServices sharing = services.GetScreenSharingServices();
-            sharing.CurrentSharingStateSummary += (s, e) => reported.Add(e.Summary.LastState);
-            sharing.StartStateRefresh();
-            sharing.StartSharing(SharingType.ScreenSharing);
-            Assert.True(extension.Wait(5000));
-            // What the extension saves in the app group's suite is what the app reports.
+            // The managed configuration loads the gateway at launch, and ViewMDMConfig lists it.
+            Front.Until(() => Nav()?.RootPage is MainPage && Text("active_gateway_protocol_port") == "TCP " + port);
+            var settings = Open<BrideNor.Settings>(Nav().RootPage, "Settings_Clicked");
+            var listed = Open<ViewMDMConfig>(settings, "MDMConfig_Clicked").Items;
+            Assert.Contains(listed, i => i.Name == "Configuration URL (external network)" && i.Value == share);
+            Assert.Contains(listed, i => i.Name == "Delete Gateway Configurations" && i.Value == "true");
+
+            // The logging page shows the logs' size and, when the user says Yes, deletes the earlier logs.
+            OnMain(() => Nav().PopAsync());
+            var logging = Open<Settings_Logging>(settings, "Logging_Clicked");
+            Assert.Matches(@"^Current Logs size: [4-9] KB$", OnMain(() => Front.Find<Label>(logging, "logs_size").Text));
+            IOSSystem.AcceptAlerts = true;
+            OnMain(() => typeof(Settings_Logging).GetMethod("ClearLogs_Clicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logging, new object[] { null, EventArgs.Empty }));
+            Front.Until(() => !File.Exists(oldLog));
+            OnMain(() => Nav().PopToRootAsync());
+
+            // A proxyremotehost:// URL loads the gateway it names and starts sharing: the broadcast picker starts the extension.
+            Serve(port + 1);
+            UIKit.UIApplication ui = UIKit.UIApplication.SharedApplication;
+            OnMain(() => ui.Delegate.OpenUrl(ui, new NSUrl(share), new NSDictionary()));
+            Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + (port + 1));
+            Assert.True(extension.Wait(10000));
+
+            // The status follows what the extension saves in the app group's suite.
             new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName)
                 .SetString(nameof(SharingState.SharingStarted), BrideNor.iOS.Common.PlatformServices_iOS.SharingStateKey);
-            SharingState last = SharingState.None;
-            Assert.True(SpinWait.SpinUntil(() => reported.TryTake(out last, 500) && last == SharingState.SharingStarted, 10000), last.ToString());
-            sharing.StopStateRefresh();
+            Front.Until(() => Text("status") == "SHARING");
         }
         finally
         {
             IOSSystem.CloseApp();
             app.Join(5000);
+            gateway.Stop();
+            IOSSystem.AcceptAlerts = false;
+            Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
             DispatcherProvider.SetCurrent(dispatcher);
             (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel) = (config, info, log, level);
         }

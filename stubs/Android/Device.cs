@@ -1,8 +1,9 @@
 // Not an Android API: the system's side of the Android stand-in (what system_server, the launcher
 // app, the consent dialog and the device's MDM do). It starts the app, resolves intents, runs
 // Activity and Service lifecycles on the main Looper in Android's order, answers the
-// screen-capture consent dialog and permission requests, holds the MDM restrictions Bundle and the
-// posted notifications. A launcher or test drives it; the app only reaches it through Android APIs.
+// screen-capture consent dialog, the app's alerts and permission requests, holds the MDM
+// restrictions Bundle and the posted notifications. A launcher or test drives it; the app only
+// reaches it through Android APIs.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -43,6 +44,9 @@ namespace AndroidStandIn
         internal static Assembly AppAssembly { get; private set; }
         internal static string PackageName => AppAssembly?.GetName().Name;
         internal static ConcurrentDictionary<string, NotificationChannel> Channels { get; } = new ConcurrentDictionary<string, NotificationChannel>();
+
+        // The user's answer to the app's alerts: true taps the accept button, false the cancel one.
+        public static bool AcceptAlerts { get; set; }
 
         // The user's answer in the screen-capture consent dialog.
         public static Result CaptureConsent { get; set; } = Result.Canceled;

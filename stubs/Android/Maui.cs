@@ -42,7 +42,7 @@ namespace Microsoft.Maui
         {
             base.OnCreate(savedInstanceState);
             IPlatformApplication app = IPlatformApplication.Current;
-            window = app.Application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
+            window = SystemWindow.Create(app.Application, app.Services, () => AndroidStandIn.AndroidSystem.AcceptAlerts);
             window.Created();
         }
 
@@ -72,59 +72,10 @@ namespace Microsoft.Maui
     }
 
     // The main thread's dispatcher: work goes to the main Looper; other threads have none.
-    sealed class LooperDispatcher : IDispatcher, IDispatcherProvider
+    sealed class LooperDispatcher : MainLoopDispatcher
     {
-        public bool IsDispatchRequired => !Looper.MainLooper.IsCurrentThread;
+        protected override bool IsMainThread => Looper.MainLooper.IsCurrentThread;
 
-        public IDispatcher GetForCurrentThread() => IsDispatchRequired ? null : this;
-
-        public bool Dispatch(Action action)
-        {
-            Looper.MainLooper.Post(action, 0);
-            return true;
-        }
-
-        public bool DispatchDelayed(TimeSpan delay, Action action)
-        {
-            Looper.MainLooper.Post(action, (long)delay.TotalMilliseconds);
-            return true;
-        }
-
-        public IDispatcherTimer CreateTimer() => new Timer();
-
-        sealed class Timer : IDispatcherTimer
-        {
-            int generation;
-
-            public TimeSpan Interval { get; set; }
-            public bool IsRepeating { get; set; } = true;
-            public bool IsRunning { get; private set; }
-            public event EventHandler Tick;
-
-            public void Start()
-            {
-                if (IsRunning) return;
-                IsRunning = true;
-                Schedule(++generation);
-            }
-
-            public void Stop()
-            {
-                IsRunning = false;
-                generation++;
-            }
-
-            void Schedule(int gen)
-            {
-                Looper.MainLooper.Post(() =>
-                {
-                    if (gen != generation) return;
-                    Tick?.Invoke(this, EventArgs.Empty);
-                    if (gen != generation) return;
-                    if (IsRepeating) Schedule(gen);
-                    else IsRunning = false;
-                }, (long)Interval.TotalMilliseconds);
-            }
-        }
+        protected override void Post(Action action, TimeSpan delay) => Looper.MainLooper.Post(action, (long)delay.TotalMilliseconds);
     }
 }

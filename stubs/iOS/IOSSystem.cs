@@ -1,6 +1,7 @@
 // The system's side of the iOS stand-in, which the launchers drive: where the device keeps the
 // apps' files, the managed configuration an MDM server pushes, the URL the app is opened with, the
-// broadcast extension that the broadcast picker starts, and the user closing the app.
+// broadcast extension that the broadcast picker starts, the user's answer to alerts, and the user
+// closing the app.
 using System;
 using System.IO;
 using System.Text.Json.Nodes;
@@ -26,7 +27,10 @@ namespace IOSStandIn
         public static string LaunchUrl { get; set; }
 
         // Starts the broadcast extension named by the picker (its preferred extension, or null).
-        public static Action<string> BroadcastExtensionLauncher { get; set; }
+        public static Action<string> BroadcastExtensionLauncher { get; set; } = BroadcastExtension.StartProcess;
+
+        // The user's answer to the app's alerts: true taps the accept button, false the cancel one.
+        public static bool AcceptAlerts { get; set; }
 
         // The user closes the app: UIApplication.Main ends its lifecycle and returns.
         public static void CloseApp() => Closed.Set();

@@ -38,7 +38,7 @@ namespace Microsoft.Maui
 
         public override bool FinishedLaunching(UIApplication application, NSDictionary launchOptions)
         {
-            window = Application.CreateWindow(new ActivationState(new MauiContext(Services)));
+            window = SystemWindow.Create(Application, Services, () => IOSStandIn.IOSSystem.AcceptAlerts);
             window.Created();
             return true;
         }
@@ -50,59 +50,14 @@ namespace Microsoft.Maui
     }
 
     // The main thread's dispatcher: work goes to the main queue; other threads have none.
-    sealed class MainQueueDispatcher : IDispatcher, IDispatcherProvider
+    sealed class MainQueueDispatcher : MainLoopDispatcher
     {
-        public bool IsDispatchRequired => !DispatchQueue.MainQueue.IsCurrent;
+        protected override bool IsMainThread => DispatchQueue.MainQueue.IsCurrent;
 
-        public IDispatcher GetForCurrentThread() => IsDispatchRequired ? null : this;
-
-        public bool Dispatch(Action action)
+        protected override void Post(Action action, TimeSpan delay)
         {
-            DispatchQueue.MainQueue.DispatchAsync(action);
-            return true;
-        }
-
-        public bool DispatchDelayed(TimeSpan delay, Action action)
-        {
-            System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => DispatchQueue.MainQueue.DispatchAsync(action));
-            return true;
-        }
-
-        public IDispatcherTimer CreateTimer() => new Timer(this);
-
-        sealed class Timer : IDispatcherTimer
-        {
-            readonly MainQueueDispatcher dispatcher;
-            int generation;
-
-            public Timer(MainQueueDispatcher dispatcher) { this.dispatcher = dispatcher; }
-
-            public TimeSpan Interval { get; set; }
-            public bool IsRepeating { get; set; } = true;
-            public bool IsRunning { get; private set; }
-            public event EventHandler Tick;
-
-            public void Start()
-            {
-                if (IsRunning) return;
-                IsRunning = true;
-                Schedule(++generation);
-            }
-
-            public void Stop()
-            {
-                IsRunning = false;
-                generation++;
-            }
-
-            void Schedule(int gen) => dispatcher.DispatchDelayed(Interval, () =>
-            {
-                if (gen != generation) return;
-                Tick?.Invoke(this, EventArgs.Empty);
-                if (gen != generation) return;
-                if (IsRepeating) Schedule(gen);
-                else IsRunning = false;
-            });
+            if (delay <= TimeSpan.Zero) DispatchQueue.MainQueue.DispatchAsync(action);
+            else System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => DispatchQueue.MainQueue.DispatchAsync(action));
         }
     }
 }

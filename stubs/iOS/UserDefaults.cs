@@ -2,7 +2,8 @@
 // Library/Preferences (IOSStandIn.IOSSystem.Home), so the app and its broadcast extension, in one
 // process or two, share the app group's suite. StandardUserDefaults is the app's own suite; it
 // holds the managed configuration (MDM) under "com.apple.configuration.managed". A change made
-// through an instance posts NSUserDefaults.DidChangeNotification, as iOS does.
+// through an instance posts NSUserDefaults.DidChangeNotification, as iOS does; setting a value
+// a key already holds changes nothing and posts nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,6 +62,8 @@ namespace Foundation
             lock (this)
             {
                 Load();
+                if ((values.TryGetValue(new NSString(key), out NSObject was) ? ToJson(was).ToJsonString() : null) == (value == null ? null : ToJson(value).ToJsonString()))
+                    return; // unchanged: nothing written, nothing posted
                 if (value == null) values.Remove(new NSString(key));
                 else values[new NSString(key)] = value;
                 var root = new NSDictionary();
