@@ -26,7 +26,6 @@ namespace Tests;
 public class AndroidAppTests
 {
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
-    private static string Gateways(int port) => @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
 
     [Fact]
     public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops_MdmLoadsGateway_AutoStopStops()
@@ -42,14 +41,12 @@ public class AndroidAppTests
         string file = Path.Combine(Path.GetTempPath(), "android-gw-" + Guid.NewGuid().ToString("N") + ".json");
         string file2 = file + ".2.json";
         Gateway.RunningGateway gateway2 = null;
-        File.WriteAllText(file, Gateways(0));
-        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
         var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
         gateway.ControlConnected += c => connected.TrySetResult(c);
         try
         {
             int port = gateway.PortOf(TransportProtocols.TCP);
-            File.WriteAllText(file, Gateways(port)); // served as it is when the app asks
             AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
             AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl))));
             string Text(string name) => AndroidSystem.Run(() => Front.Find<Label>(Main(), name).Text);
@@ -84,10 +81,8 @@ public class AndroidAppTests
             Front.Until(() => AndroidSystem.Notifications.Count == 0);
 
             // A link arriving while the app runs (OnNewIntent) loads a second gateway's settings.
-            File.WriteAllText(file2, Gateways(0));
-            gateway2 = Gateway.Program.Start(new[] { "--settings", file2, "--listen", "TCP:0" }, TextWriter.Null);
+            gateway2 = MobileHostTests.StartGateway(file2);
             int port2 = gateway2.PortOf(TransportProtocols.TCP);
-            File.WriteAllText(file2, Gateways(port2));
             AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway2.SettingsUrl))));
             Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + port2);
 

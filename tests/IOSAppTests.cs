@@ -30,11 +30,8 @@ public class IOSAppTests
         string file = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json"), mdm = file + ".mdm";
         string oldLog = Path.Combine(Directory.CreateDirectory(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs")).FullName, "mhodlog-05.activity-0000.log");
         File.WriteAllText(oldLog, new string('x', 5000));
-        File.WriteAllText(file, "{}");
-        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
         int port = gateway.PortOf(Proxy.Mono.Transport.PrxNetClient.TransportProtocols.TCP);
-        void Serve(int p) => File.WriteAllText(file, @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + p + @",""sharedsecret"":""s3cret""}]}");
-        Serve(port);
         string share = "proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl);
         File.WriteAllText(mdm, "{\"external_settings_url\":\"" + share + "\",\"reset_gateways\":true}");
         var extension = new ManualResetEventSlim();
@@ -72,11 +69,13 @@ public class IOSAppTests
             OnMain(() => typeof(Settings_Logging).GetMethod("ClearLogs_Clicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logging, new object[] { null, EventArgs.Empty }));
             Front.Until(() => !File.Exists(oldLog));
             OnMain(() => Nav().PopToRootAsync());
+            // Appearing again, MainPage reloads the managed configuration; a link opened before that ends is dropped.
+            Front.Until(() => !Text("active_gateway").StartsWith("Loading"));
 
-            // A proxyremotehost:// URL loads the gateway it names and starts sharing: the broadcast picker starts the extension.
-            Serve(port + 1);
+            // A proxyremotehost:// URL loads the gateway it carries and starts sharing: the broadcast picker starts the extension.
             UIKit.UIApplication ui = UIKit.UIApplication.SharedApplication;
-            OnMain(() => ui.Delegate.OpenUrl(ui, new NSUrl(share), new NSDictionary()));
+            string blob = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(MobileHostTests.Gateways(port + 1)));
+            OnMain(() => ui.Delegate.OpenUrl(ui, new NSUrl("proxyremotehost://share?hodsettings=" + Uri.EscapeDataString(blob)), new NSDictionary()));
             Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + (port + 1));
             Assert.True(extension.Wait(10000));
 

@@ -50,7 +50,6 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
     }
     static Front()
     {
-        DispatcherProvider.SetCurrent(new Dispatcher());
         DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
     }
 #pragma warning restore CS0612
@@ -67,6 +66,7 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
     // Starts App on the saved settings JSON (null: none) and shows MainPage; prepare sets the platform's answers first.
     public static Front Start(string savedSettings, Action<MobileHostTests.Platform> prepare = null)
     {
+        DispatcherProvider.SetCurrent(new Dispatcher()); // the app tests put back whatever they found
         var front = new Front();
         prepare?.Invoke(front.Platform);
         MobileHostTests.Settings.Values.Clear();

@@ -88,6 +88,19 @@ public class MobileHostTests
 
     internal static readonly MemoryConfig Settings = new MemoryConfig();
 
+    // Settings JSON with one TCP gateway on 127.0.0.1 at port.
+    internal static string Gateways(int port) =>
+        @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
+
+    // Starts the stand-in gateway on a free loopback TCP port; the settings file it serves then names that port.
+    internal static Gateway.RunningGateway StartGateway(string file)
+    {
+        File.WriteAllText(file, Gateways(0));
+        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        File.WriteAllText(file, Gateways(gateway.PortOf(TransportProtocols.TCP)));
+        return gateway;
+    }
+
     // A host set up with the given settings JSON (null: none saved).
     private static MobileHost NewHost(string settingsJson)
     {
@@ -115,9 +128,7 @@ public class MobileHostTests
     public async Task Host_ConnectsToGateway_RefusesUnlicensedSession_StopsOnGatewaysRequest()
     {
         string file = Path.Combine(Path.GetTempPath(), "mobilehost-gw-" + Guid.NewGuid().ToString("N") + ".json");
-        const string Gateways = @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":{0},""sharedsecret"":""s3cret""}]}";
-        File.WriteAllText(file, Gateways.Replace("{0}", "0"));
-        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        Gateway.RunningGateway gateway = StartGateway(file);
         try
         {
             var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -126,7 +137,7 @@ public class MobileHostTests
             var stopped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             gateway.ControlConnected += c => connected.TrySetResult(c);
 
-            MobileHost host = NewHost(Gateways.Replace("{0}", gateway.PortOf(TransportProtocols.TCP).ToString()));
+            MobileHost host = NewHost(Gateways(gateway.PortOf(TransportProtocols.TCP)));
             host.ConnectionStateChanged += (s, e) => { if (e.State == ConnectionState.Connected) reported.TrySetResult(true); };
             host.StopHostInstance += (s, e) => stopAsked.TrySetResult(true);
             host.HostStopped += (s, e) => stopped.TrySetResult(true);

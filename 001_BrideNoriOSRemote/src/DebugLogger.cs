@@ -20,6 +20,7 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     static DebugLogger()
     {
+      Log = new Logger("BrideNor.iOS.Remote");
     }
   }
 }

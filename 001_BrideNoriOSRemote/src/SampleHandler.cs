@@ -4,7 +4,9 @@ namespace BrideNor.iOS.Remote
   using Foundation;
   using BrideNor.Host;
   using BrideNor.Interfaces;
+  using Proxy.Mono.Common.Host;
   using Proxy.Mono.Common.MediaDataStream;
+  using Proxy.Mono.Utility.PrxLog;
   using ReplayKit;
   using System;
   using System.Runtime.CompilerServices;
@@ -23,6 +25,13 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public sealed override void BroadcastStarted(NSDictionary<NSString, NSObject> setupInfo)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "BroadcastStarted");
+      PlatformServices = new Common.PlatformServices_iOS();
+      PlatformServices.Initialize(false);
+      CurrentState = new SharingStateSummary();
+      SaveState(SharingState.ServiceStarting);
+      SetTimer();
+      StartHost();
     }
 
     /// <summary>
@@ -31,6 +40,9 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public sealed override void BroadcastPaused()
     {
+      // Samples stop until the broadcast resumes; the host stays connected.
+      PlatformServices?.Pause();
+      RefreshSavedState();
     }
 
     /// <summary>
@@ -39,6 +51,8 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public sealed override void BroadcastResumed()
     {
+      PlatformServices?.Resume();
+      RefreshSavedState();
     }
 
     /// <summary>
@@ -47,6 +61,17 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public sealed override void BroadcastFinished()
     {
+      // The system has ended the broadcast: the host stops, and finishing needs no request.
+      Log.WriteInfo(DBG.BRIDENOR, "BroadcastFinished");
+      lock (this)
+      {
+        BroadcastFinishedWasCalled = true;
+      }
+
+      StopHostAndFinishBroadcast(null);
+
+      // The extension ends when this returns: the host's stop is awaited for a while.
+      System.Threading.SpinWait.SpinUntil(() => Host == null, 10000);
     }
 
     /// <summary>
@@ -57,6 +82,19 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public sealed override void ProcessSampleBuffer(CMSampleBuffer sampleBuffer, RPSampleBufferType sampleBufferType)
     {
+      // Only the screen's video is shared, and only while a viewer's stream is running.
+      if (sampleBufferType != RPSampleBufferType.Video || !AppConnected)
+      {
+        return;
+      }
+
+      lock (this)
+      {
+        LastSampleBuffer = sampleBuffer;
+        LastVideoSampleBufferProcessingRequested = true;
+      }
+
+      ProcessLastVideoSampleBuffer();
     }
 
     /// <summary>
@@ -65,6 +103,46 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ProcessLastVideoSampleBuffer()
     {
+      // One frame is encoded at a time; frames arriving meanwhile leave only the newest to encode.
+      while (true)
+      {
+        CMSampleBuffer sampleBuffer;
+        VideoCompressionSession compression;
+        lock (this)
+        {
+          if (LastVideoSampleBufferInProcessing || !LastVideoSampleBufferProcessingRequested || VideoCompression == null || LastSampleBuffer == null)
+          {
+            return;
+          }
+
+          LastVideoSampleBufferProcessingRequested = false;
+          LastVideoSampleBufferInProcessing = true;
+          sampleBuffer = LastSampleBuffer;
+          compression = VideoCompression;
+        }
+
+        try
+        {
+          if (FirstTimeSampleWasProcessed == DateTime.MinValue)
+          {
+            FirstTimeSampleWasProcessed = DateTime.Now;
+          }
+
+          LastTimeSampleWasProcessed = DateTime.Now;
+          compression.ProcessVideoBuffer(sampleBuffer, VideoOrientation.Landscape, sampleBuffer.PresentationTimeStamp);
+        }
+        catch (Exception ex)
+        {
+          Log.WriteError(DBG.BRIDENOR, "ProcessLastVideoSampleBuffer Error: {0}", ex.Message);
+        }
+        finally
+        {
+          lock (this)
+          {
+            LastVideoSampleBufferInProcessing = false;
+          }
+        }
+      }
     }
 
     /// <summary>
@@ -74,6 +152,39 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void StopHostAndFinishBroadcast(Exception error)
     {
+      // Runs once: the host stops (a running session first), then the broadcast is finished.
+      lock (this)
+      {
+        if (StopHostRequested)
+        {
+          return;
+        }
+
+        StopHostRequested = true;
+        ErrorToReport = error;
+      }
+
+      Log.WriteInfo(DBG.BRIDENOR, "StopHostAndFinishBroadcast Error: {0}", error?.Message);
+      ResetStopSharingAfterTimer();
+      if (error != null)
+      {
+        SaveErrorState(error);
+      }
+      else
+      {
+        SaveState(SharingState.ServiceStopping);
+      }
+
+      if (Host == null)
+      {
+        ResetTimer();
+        CallFinishBroadcast(error);
+      }
+      else
+      {
+        // false: the session stops first, and Host_RCApplicationStopped asks again.
+        Host.Deinitialize();
+      }
     }
 
     /// <summary>
@@ -83,6 +194,13 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DefferedFinishBroadcast(Exception error)
     {
+      // Called from the host's and the timers' threads: the stop runs on the main thread.
+      lock (this)
+      {
+        DefferedErrorToReport = error;
+      }
+
+      BeginInvokeOnMainThread(() => StopHostAndFinishBroadcast(DefferedErrorToReport));
     }
 
     /// <summary>
@@ -92,6 +210,19 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CallFinishBroadcast(Exception error)
     {
+      lock (this)
+      {
+        if (BroadcastFinishedWasCalled)
+        {
+          return;
+        }
+
+        BroadcastFinishedWasCalled = true;
+      }
+
+      Log.WriteInfo(DBG.BRIDENOR, "CallFinishBroadcast Error: {0}", error?.Message);
+      FinishBroadcastWithError(new NSError(new NSString("SampleHandler"), error?.HResult ?? 0,
+        NSDictionary.FromObjectAndKey(new NSString(error?.Message ?? ""), NSError.LocalizedDescriptionKey)));
     }
 
     /// <summary>
@@ -100,6 +231,40 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void StartHost()
     {
+      // The settings live in the app group's suite, which the app also writes.
+      MobileHost.SetupSettings(PlatformServices.Config, HostServerPlatform.IOS, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
+      Host = new MobileHost(PlatformServices);
+      Host.ConnectionStateChanged += Host_ConnectionStateChanged;
+      Host.RCApplicationStarted += Host_RCApplicationStarted;
+      Host.RCApplicationStopped += Host_RCApplicationStopped;
+      Host.StopHostInstance += Host_StopHostInstance;
+      Host.HostStopped += Host_HostStopped;
+      try
+      {
+        Host.Initialize(HostServerPlatform.IOS, false);
+        SaveState(SharingState.ServiceStarted);
+        SetStopSharingAfterTimer();
+      }
+      catch (Exception ex)
+      {
+        // No gateway (MissingGatewayConfiguration) or a host that can't start: nothing runs to stop.
+        Log.WriteError(DBG.BRIDENOR, "StartHost Error: {0}", ex.Message);
+        ReleaseHost(Host);
+        StopHostAndFinishBroadcast(ex);
+      }
+    }
+
+    /// <summary>
+    /// Detaches from a host that has stopped or never started.
+    /// </summary>
+    private void ReleaseHost(MobileHost host)
+    {
+      host.ConnectionStateChanged -= Host_ConnectionStateChanged;
+      host.RCApplicationStarted -= Host_RCApplicationStarted;
+      host.RCApplicationStopped -= Host_RCApplicationStopped;
+      host.StopHostInstance -= Host_StopHostInstance;
+      host.HostStopped -= Host_HostStopped;
+      Host = null;
     }
 
     /// <summary>
@@ -110,6 +275,32 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Host_ConnectionStateChanged(object sender, ConnectionStateEventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "Host_ConnectionStateChanged State: {0}, Error: {1}", e.State, e.Error?.Message);
+      switch (e.State)
+      {
+        case ConnectionState.Connecting:
+          SaveState(SharingState.ReverseConnectionConnectingToGateway);
+          break;
+        case ConnectionState.Connected:
+          var gateway = (sender as MobileHost)?.ActiveGatewayCfg;
+          if (gateway != null)
+          {
+            SaveStateGateway(gateway.StationSpecifier, gateway.Protocol, gateway.Port);
+          }
+
+          SaveState(SharingState.ReverseConnectionEstablished);
+          break;
+        case ConnectionState.Disconnecting:
+          SaveState(SharingState.ReverseConnectionClosing);
+          break;
+        case ConnectionState.Disconnected:
+          SaveState(SharingState.ReverseConnectionClosed);
+          break;
+        case ConnectionState.Error:
+          SaveErrorState(e.Error);
+          DefferedFinishBroadcast(e.Error);
+          break;
+      }
     }
 
     /// <summary>
@@ -120,6 +311,15 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Host_RCApplicationStarted(object sender, RCApplicationStartedEventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "Host_RCApplicationStarted Peer: {0}", e.RCApp.PeerDisplayName);
+      ResetStopSharingAfterTimer();
+      ViewerDidConnect = true;
+      RCApp = e.RCApp;
+      RCApp.OnIncompatibleVersion += RCApp_OnIncompatibleVersion;
+      RCApp.OnApplicationError += RCApp_OnApplicationError;
+      RCApp.OnStartOutgoing += RCApp_OnStartOutgoing;
+      RCApp.OnRestartOutgoing += RCApp_OnRestartOutgoing;
+      RCApp.OnInternalRestartOutgoing += RCApp_OnInternalRestartOutgoing;
     }
 
     /// <summary>
@@ -130,6 +330,39 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Host_RCApplicationStopped(object sender, RCApplicationStoppedEventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "Host_RCApplicationStopped");
+      RCApplication app = RCApp;
+      if (app != null)
+      {
+        app.OnIncompatibleVersion -= RCApp_OnIncompatibleVersion;
+        app.OnApplicationError -= RCApp_OnApplicationError;
+        app.OnStartOutgoing -= RCApp_OnStartOutgoing;
+        app.OnRestartOutgoing -= RCApp_OnRestartOutgoing;
+        app.OnInternalRestartOutgoing -= RCApp_OnInternalRestartOutgoing;
+      }
+
+      lock (this)
+      {
+        AppConnected = false;
+        RCApp = null;
+        if (VideoCompression != null)
+        {
+          VideoCompression.GotVideoDescriptor -= OnGotVideoDescriptor;
+          VideoCompression.GotVideoData -= OnGotVideoData;
+          VideoCompression.CompleteCurrentSession(true);
+          VideoCompression = null;
+        }
+      }
+
+      if (StopHostRequested)
+      {
+        Host?.Deinitialize();
+      }
+      else
+      {
+        SaveState(SharingState.SharingStopped);
+        SetStopSharingAfterTimer();
+      }
     }
 
     /// <summary>
@@ -140,6 +373,8 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Host_StopHostInstance(object sender, EventArgs e)
     {
+      // The gateway asks this host to stop.
+      DefferedFinishBroadcast(null);
     }
 
     /// <summary>
@@ -150,6 +385,20 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Host_HostStopped(object sender, EventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "Host_HostStopped");
+      ReleaseHost((MobileHost)sender);
+      if (ErrorToReport != null)
+      {
+        SaveErrorState(ErrorToReport);
+      }
+      else
+      {
+        SaveState(SharingState.ServiceStopped);
+      }
+
+      ResetStopSharingAfterTimer();
+      ResetTimer();
+      CallFinishBroadcast(ErrorToReport);
     }
 
     /// <summary>
@@ -160,6 +409,9 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RCApp_OnIncompatibleVersion(object sender, EventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "RCApp_OnIncompatibleVersion");
+      RCApplication app = (RCApplication)sender;
+      BeginInvokeOnMainThread(() => app.Stop());
     }
 
     /// <summary>
@@ -170,6 +422,9 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RCApp_OnApplicationError(object sender, RCAppErrorEventArgs e)
     {
+      Log.WriteError(DBG.BRIDENOR, "RCApp_OnApplicationError: {0}", e.Exception?.Message);
+      RCApplication app = (RCApplication)sender;
+      BeginInvokeOnMainThread(() => app.Stop());
     }
 
     /// <summary>
@@ -180,6 +435,24 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RCApp_OnStartOutgoing(object sender, EventArgs e)
     {
+      // The viewer's stream runs: frames are encoded from now on, starting with the last one.
+      Log.WriteInfo(DBG.BRIDENOR, "RCApp_OnStartOutgoing");
+      lock (this)
+      {
+        if (VideoCompression == null)
+        {
+          VideoCompression = new VideoCompressionSession(MobileHost.MobileSettingsInstance.VideoSettings);
+          VideoCompression.GotVideoDescriptor += OnGotVideoDescriptor;
+          VideoCompression.GotVideoData += OnGotVideoData;
+        }
+
+        AppConnected = true;
+        RestartStreamBeforeVideoDescriptor = false;
+        LastVideoSampleBufferProcessingRequested = LastSampleBuffer != null;
+      }
+
+      SaveState(SharingState.SharingStarted);
+      ProcessLastVideoSampleBuffer();
     }
 
     /// <summary>
@@ -190,6 +463,16 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RCApp_OnRestartOutgoing(object sender, EventArgs e)
     {
+      // A new stream: it starts with the descriptor and a key frame, made from the last frame.
+      Log.WriteInfo(DBG.BRIDENOR, "RCApp_OnRestartOutgoing");
+      lock (this)
+      {
+        RestartStreamBeforeVideoDescriptor = false;
+        VideoCompression?.Reset(true);
+        LastVideoSampleBufferProcessingRequested = LastSampleBuffer != null;
+      }
+
+      ProcessLastVideoSampleBuffer();
     }
 
     /// <summary>
@@ -200,6 +483,8 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RCApp_OnInternalRestartOutgoing(object sender, EventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "RCApp_OnInternalRestartOutgoing");
+      RCApp_OnRestartOutgoing(sender, e);
     }
 
     /// <summary>
@@ -210,6 +495,14 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnGotVideoData(object sender, VideoDataEventArgs e)
     {
+      try
+      {
+        RCApp?.SendVideoData(e.VideoData);
+      }
+      catch (Exception ex)
+      {
+        Log.WriteError(DBG.BRIDENOR, "OnGotVideoData Can't send the frame: {0}", ex.Message);
+      }
     }
 
     /// <summary>
@@ -220,6 +513,23 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnGotVideoDescriptor(object sender, VideoDescriptorEventArgs e)
     {
+      RCApplication app = RCApp;
+      if (app == null)
+      {
+        return;
+      }
+
+      // A later descriptor (a new screen size) needs a new stream: its restart resets the
+      // compression, which then sends the descriptor again.
+      if (RestartStreamBeforeVideoDescriptor)
+      {
+        RestartStreamBeforeVideoDescriptor = false;
+        app.RestartOutgoingStream();
+        return;
+      }
+
+      app.SendVideoParameters(e.VideoDescriptor);
+      RestartStreamBeforeVideoDescriptor = true;
     }
 
     /// <summary>
@@ -229,6 +539,12 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveState(SharingState state)
     {
+      lock (this)
+      {
+        CurrentState.SetState(state, SharingType.ScreenSharing);
+      }
+
+      RefreshSavedState();
     }
 
     /// <summary>
@@ -238,6 +554,12 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveErrorState(Exception error)
     {
+      lock (this)
+      {
+        CurrentState.SetError(error);
+      }
+
+      RefreshSavedState();
     }
 
     /// <summary>
@@ -249,6 +571,11 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveStateGateway(string state, string message, int code)
     {
+      // The gateway this host connects to: its station, protocol and port.
+      lock (this)
+      {
+        CurrentState.SetGateway(state, message, code);
+      }
     }
 
     /// <summary>
@@ -257,6 +584,20 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RefreshSavedState()
     {
+      // For the app: MobileSettings' last sharing-state summary and the state in the app group's suite.
+      try
+      {
+        lock (this)
+        {
+          MobileHost.MobileSettingsInstance.SaveLastSharingStateSummary(CurrentState);
+          PlatformServices.SaveSharingState(CurrentState);
+          LastTimeStateWasSaved = DateTime.Now;
+        }
+      }
+      catch (Exception ex)
+      {
+        Log.WriteError(DBG.BRIDENOR, "RefreshSavedState Error: {0}", ex.Message);
+      }
     }
 
     /// <summary>
@@ -265,6 +606,12 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetTimer()
     {
+      // Saves the state again every two seconds, so its time tells the app the extension runs.
+      ResetTimer();
+      StateRefreshTimer = new Timer(2000.0);
+      StateRefreshTimer.Elapsed += OnTimedEvent;
+      StateRefreshTimer.AutoReset = true;
+      StateRefreshTimer.Enabled = true;
     }
 
     /// <summary>
@@ -273,6 +620,8 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ResetTimer()
     {
+      StopTimer(StateRefreshTimer, OnTimedEvent);
+      StateRefreshTimer = null;
     }
 
     /// <summary>
@@ -283,6 +632,7 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTimedEvent(object sender, ElapsedEventArgs e)
     {
+      RefreshSavedState();
     }
 
     /// <summary>
@@ -291,6 +641,19 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetStopSharingAfterTimer()
     {
+      // Minutes, -1 meaning never: until a viewer comes, or after the last one left.
+      ResetStopSharingAfterTimer();
+      int timeout = ViewerDidConnect ? MobileHost.MobileSettingsInstance.DisconnectWhenAllViewersLeftAfter : MobileHost.MobileSettingsInstance.DisconnectIfNobodyConnectsAfter;
+      if (timeout == -1)
+      {
+        return;
+      }
+
+      Log.WriteInfo(DBG.BRIDENOR, "SetStopSharingAfterTimer {0} min", timeout);
+      StopSharingAfterTimer = new Timer(timeout * 60 * 1000);
+      StopSharingAfterTimer.Elapsed += OnStopSharingAfterTimer;
+      StopSharingAfterTimer.AutoReset = false;
+      StopSharingAfterTimer.Enabled = true;
     }
 
     /// <summary>
@@ -299,6 +662,21 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ResetStopSharingAfterTimer()
     {
+      StopTimer(StopSharingAfterTimer, OnStopSharingAfterTimer);
+      StopSharingAfterTimer = null;
+    }
+
+    /// <summary>
+    /// Stops a timer and releases it.
+    /// </summary>
+    private static void StopTimer(Timer timer, ElapsedEventHandler handler)
+    {
+      if (timer != null)
+      {
+        timer.Stop();
+        timer.Elapsed -= handler;
+        timer.Dispose();
+      }
     }
 
     /// <summary>
@@ -309,6 +687,8 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnStopSharingAfterTimer(object sender, ElapsedEventArgs e)
     {
+      Log.WriteInfo(DBG.BRIDENOR, "OnStopSharingAfterTimer");
+      DefferedFinishBroadcast(null);
     }
 
     /// <summary>
@@ -565,5 +945,16 @@ namespace BrideNor.iOS.Remote
       [MethodImpl(MethodImplOptions.NoInlining)]
       set;
     }
+
+    /// <summary>
+    /// Gets the log.
+    /// </summary>
+    /// <value>The log.</value>
+    private InstanceLogger Log => instanceLogger ??= new InstanceLogger(DebugLogger.Log, this);
+
+    /// <summary>
+    /// The instance logger.
+    /// </summary>
+    private InstanceLogger instanceLogger;
   }
 }

@@ -30,6 +30,7 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public VideoDescriptorEventArgs(PacketVideoDescriptor descriptor)
     {
+      VideoDescriptor = descriptor;
     }
 
     /// <summary>
@@ -38,6 +39,7 @@ namespace BrideNor.iOS.Remote
     /// <value>The video descriptor.</value>
     public PacketVideoDescriptor VideoDescriptor
     {
+      get => videoDescriptor;
       [MethodImpl(MethodImplOptions.NoInlining)]
       private set
       {
@@ -63,11 +65,10 @@ namespace BrideNor.iOS.Remote
     /// <value>The video data.</value>
     public PacketVideoData VideoData
     {
+      get => videoData;
       [MethodImpl(MethodImplOptions.NoInlining)]
       set
       {
-        // Write-only from outside: subscribers can receive the packet but this type exposes no
-        // getter for it.
         videoData = value;
       }
     }
@@ -300,6 +301,9 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public VideoCompressionSession(VideoSettings settings)
     {
+      NALHeader = new byte[] { 0, 0, 0, 1 };
+      VideoSettings = settings;
+      Reset(true);
     }
 
     /// <summary>
@@ -309,6 +313,15 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Reset(bool force)
     {
+      // The next frame is a key frame with the stream's descriptor; a forced reset also starts a
+      // new encoder session.
+      if (force)
+      {
+        CompleteCurrentSession(true);
+      }
+
+      WaitForKeyFrame = true;
+      SendVideoDescriptor = true;
     }
 
     /// <summary>
@@ -320,6 +333,43 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ProcessVideoBuffer(CMSampleBuffer sampleBuffer, VideoOrientation orientation, CMTime presentationTime)
     {
+      if (sampleBuffer?.GetImageBuffer() is not CVPixelBuffer pixels)
+      {
+        return;
+      }
+
+      // A new screen size needs a new session, whose descriptor is then sent.
+      if (currentVideoDescriptor != null && (currentVideoDescriptor.Width != (int)pixels.Width || currentVideoDescriptor.Height != (int)pixels.Height))
+      {
+        Reset(true);
+      }
+
+      if (videoSession == null)
+      {
+        VideoSession = VTCompressionSession.Create((int)pixels.Width, (int)pixels.Height, CMVideoCodecType.H264, VideoOutputCallback);
+        if (videoSession == null)
+        {
+          Log.WriteError(DBG.BRIDENOR, "ProcessVideoBuffer Can't create a compression session for {0}x{1}", pixels.Width, pixels.Height);
+          return;
+        }
+
+        videoSession.SetCompressionProperties(new VTCompressionProperties
+        {
+          AverageBitRate = VideoSettingsConversions.VideoBitrateToValue(videoSettings.Bitrate),
+          ExpectedFrameRate = videoSettings.FrameRate,
+          MaxKeyFrameInterval = videoSettings.FrameRate * 10,
+          RealTime = true,
+        });
+        videoSession.PrepareToEncodeFrames();
+      }
+
+      // The orientation travels with the frame to the output callback.
+      var options = new VTEncodeFrameOptions { ForceKeyFrame = waitForKeyFrame };
+      VTStatus status = videoSession.EncodeFrame(pixels, presentationTime, sampleBuffer.Duration, options.Dictionary, (nint)orientation, out VTEncodeInfoFlags flags);
+      if (status != VTStatus.Ok)
+      {
+        Log.WriteError(DBG.BRIDENOR, "ProcessVideoBuffer EncodeFrame failed: {0}", status);
+      }
     }
 
     /// <summary>
@@ -329,6 +379,19 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CompleteCurrentSession(bool invalidate)
     {
+      if (videoSession == null)
+      {
+        return;
+      }
+
+      videoSession.CompleteFrames(CMTime.Invalid);
+      if (invalidate)
+      {
+        videoSession.Invalidate();
+        videoSession.Dispose();
+        VideoSession = null;
+        CurrentVideoDescriptor = null;
+      }
     }
 
     /// <summary>
@@ -341,6 +404,39 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void VideoOutputCallback(nint sourceFrame, VTStatus status, VTEncodeInfoFlags flags, CMSampleBuffer buffer)
     {
+      if (status != VTStatus.Ok || buffer == null || (flags & VTEncodeInfoFlags.FrameDropped) != 0)
+      {
+        Log.WriteError(DBG.BRIDENOR, "VideoOutputCallback No frame: {0} {1}", status, flags);
+        return;
+      }
+
+      bool keyFrame = buffer.GetSampleAttachments(false)?[0]?.NotSync != true;
+      if (waitForKeyFrame && !keyFrame)
+      {
+        return;
+      }
+
+      if (keyFrame && (sendVideoDescriptor || currentVideoDescriptor == null))
+      {
+        // The parameter sets go out as the Android encoder gives them: with a start code.
+        CMVideoFormatDescription format = buffer.GetVideoFormatDescription();
+        byte[] sps = format.GetH264ParameterSet(0, out nuint count, out int headerLength, out CMFormatDescriptionError error);
+        byte[] pps = format.GetH264ParameterSet(1, out count, out headerLength, out error);
+        if (sps == null || pps == null)
+        {
+          Log.WriteError(DBG.BRIDENOR, "VideoOutputCallback No parameter sets: {0}", error);
+          return;
+        }
+
+        CurrentVideoDescriptor = new PacketVideoDescriptor(MediaType.Video, 0, CodecPixelFormat.YUV420p, 0, 0,
+          format.Dimensions.Width, format.Dimensions.Height, (VideoOrientation)sourceFrame, videoSettings.FrameRate, CodecID.H264,
+          [.. NALHeader, .. sps], [.. NALHeader, .. pps]);
+        SendVideoDescriptor = false;
+        gotVideoDescriptor?.Invoke(this, new VideoDescriptorEventArgs(currentVideoDescriptor));
+      }
+
+      WaitForKeyFrame = false;
+      ProcessFrame(buffer);
     }
 
     /// <summary>
@@ -350,6 +446,27 @@ namespace BrideNor.iOS.Remote
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ProcessFrame(CMSampleBuffer buffer)
     {
+      CMBlockBuffer block = buffer.GetDataBuffer();
+      frameData = new byte[(int)block.DataLength];
+      if (block.CopyDataBytes(0, block.DataLength, frameData) != CMBlockBufferError.None)
+      {
+        return;
+      }
+
+      // The encoder's NAL units carry 4-byte lengths; the stream carries start codes instead.
+      for (int offset = 0; offset + 4 <= frameData.Length;)
+      {
+        int length = (frameData[offset] << 24) | (frameData[offset + 1] << 16) | (frameData[offset + 2] << 8) | frameData[offset + 3];
+        NALHeader.CopyTo(frameData, offset);
+        offset += 4 + length;
+      }
+
+      bool keyFrame = buffer.GetSampleAttachments(false)?[0]?.NotSync != true;
+      CMTime time = buffer.PresentationTimeStamp;
+      long presentationTimeUs = time.IsInvalid ? 0 : time.Value * 1000000 / time.TimeScale;
+      CachedVideoDataEventArgs = cachedVideoDataEventArgs ?? new VideoDataEventArgs();
+      cachedVideoDataEventArgs.VideoData = new PacketVideoData(0, keyFrame ? PacketVideoData.MediaFlags.KeyFrame : 0, presentationTimeUs, 0, frameData);
+      gotVideoData?.Invoke(this, cachedVideoDataEventArgs);
     }
 
     /// <summary>
@@ -364,7 +481,7 @@ namespace BrideNor.iOS.Remote
         // The logger is built lazily on first use and then cached, so it captures whatever
         // DebugLogger.Log holds at that moment; a later change to DebugLogger.Log does not reach
         // an instance that has already logged.
-        return instanceLogger ?? (instanceLogger = new InstanceLogger(this, DebugLogger.Log));
+        return instanceLogger ?? (instanceLogger = new InstanceLogger(DebugLogger.Log, this));
       }
     }
   }

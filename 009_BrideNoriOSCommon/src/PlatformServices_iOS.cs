@@ -76,7 +76,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
 
     public PlatformServices_iOS()
     {
-        Config = new PrxConfigIOS();
+        Config = new PrxConfigIOS(SharedDefaults);
         PlatformInfo = new PrxPlatformInfoIOS(Config);
     }
 

@@ -1,13 +1,12 @@
 #nullable disable
 #pragma warning disable  // File contents are auto-generated
 
+using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 
 using Foundation;
-using AVFoundation;
-using Network;
 
 using ObjCRuntime;
 [assembly: Register ("BroadcastViewController", typeof (BrideNor.iOS.RemoteUI.BroadcastViewController), SkipRegistration = true)]

@@ -6,7 +6,7 @@ using CoreGraphics;
 namespace BrideNor.iOS.RemoteUI
 {
     [Register("BroadcastViewController")]
-    public class BroadcastViewController : UIViewController
+    public partial class BroadcastViewController : UIViewController
     {
         [Export("userDidFinishSetup")]
         public void UserDidFinishSetup()
@@ -26,10 +26,6 @@ namespace BrideNor.iOS.RemoteUI
             // we need to call the completionhandler with a NSError to signal the Broadcasting Extension to cancel
             NSError error = new NSError(new NSString("BroadcastSetupCancelDomain"), -1, null);
             ExtensionContext.CancelRequest(error);
-        }
-
-        void ReleaseDesignerOutlets()
-        {
         }
     }
 }

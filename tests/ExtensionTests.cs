@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using BrideNor.Host;
+using BrideNor.Interfaces;
+using BrideNor.iOS.Remote;
+using BrideNor.iOS.RemoteUI;
+using Foundation;
+using IOSStandIn;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Host.PhServer;
+using Proxy.Mono.Transport.MsgServer;
+using Proxy.Mono.Transport.PrxNetClient;
+using Proxy.Mono.Utility.PrxLog;
+using ReplayKit;
+using Xunit;
+using AppPlatform = BrideNor.iOS.Common.PlatformServices_iOS;
+
+namespace Tests;
+
+// The broadcast extension (001) as its launcher drives it (IOSStandIn.BroadcastExtension.Run), with
+// the stand-in gateway on loopback, and the app reading what it saves; the setup screen (010).
+// Process-wide state the extension sets (config, platform info and log handlers) is put back.
+[Collection("MobileSettings")]
+public class ExtensionTests
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+
+    private static readonly AppPlatform App = new AppPlatform();
+
+    // Keeps what the extension changes process-wide, on a device directory of its own; the action puts it back.
+    private static Action Keep()
+    {
+        var (config, info, log, level, home) = (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel, IOSSystem.Home);
+        IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-ext-" + Guid.NewGuid().ToString("N"));
+        return () => (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel, IOSSystem.Home) = (config, info, log, level, home);
+    }
+
+    // Runs a broadcast with the given gateway settings (null: none) until check returns, then stops
+    // it as the user does (userStops) or leaves it to finish itself; returns what it finished with.
+    private static async Task<(NSError Result, int Finishes)> Broadcast(string settingsJson, Func<SampleHandler, Task> check, bool userStops)
+    {
+        _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
+        MobileHost.SetupSettings(MobileHostTests.Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
+        MobileHostTests.Settings.Values.Clear();
+        Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
+        if (settingsJson != null)
+            MobileHostTests.Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
+        MobileHost.MobileSettingsInstance.Reset();
+        var handler = new SampleHandler();
+        int finishes = 0;
+        handler.FinishRequested += e => Interlocked.Increment(ref finishes);
+        using var stop = new ManualResetEvent(false);
+        try
+        {
+            Task<NSError> run = Task.Run(() => BroadcastExtension.Run(handler, stop));
+            await check(handler);
+            if (userStops)
+                stop.Set();
+            NSError result = await run.WaitAsync(Limit);
+            return (result, finishes);
+        }
+        finally
+        {
+            stop.Set();
+        }
+    }
+
+    private static void AppShows(SharingState state) =>
+        Assert.True(SpinWait.SpinUntil(() => App.SharingState == state, Limit), App.SharingState.ToString());
+
+    [Fact]
+    public async Task Broadcast_ConnectsAndAppShowsState_SessionUnlicensed_BroadcastFinishedAndStopAfterTimerStopHostAndFinishOnce()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "ext-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        string settings = MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP));
+        Action restore = Keep();
+        try
+        {
+            // The user stops it: BroadcastFinished stops the host; the system's end needs no finish request.
+            var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+            gateway.ControlConnected += c => connected.TrySetResult(c);
+            var (result, finishes) = await Broadcast(settings, async handler =>
+            {
+                Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
+                AppShows(SharingState.ReverseConnectionEstablished);
+                Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
+            }, userStops: true);
+            Assert.Equal((null, 0), (result, finishes));
+            AppShows(SharingState.ServiceStopped);
+
+            // Nobody connects: the stop-after timer stops the host and finishes the broadcast once.
+            (result, finishes) = await Broadcast(settings, handler =>
+            {
+                AppShows(SharingState.ReverseConnectionEstablished);
+                System.Timers.Timer timer = null;
+                Assert.True(SpinWait.SpinUntil(() => (timer = (System.Timers.Timer)typeof(SampleHandler).GetProperty("StopSharingAfterTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler)) != null, Limit));
+                timer.Interval = 50; // minutes in the settings: made short here
+                return Task.CompletedTask;
+            }, userStops: false);
+            Assert.Equal(("", 1), (result.LocalizedDescription, finishes));
+            AppShows(SharingState.ServiceStopped);
+        }
+        finally
+        {
+            restore();
+            gateway.Stop();
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task Broadcast_WithoutGateway_FinishesWithMissingGatewayError()
+    {
+        Action restore = Keep();
+        try
+        {
+            var (result, finishes) = await Broadcast(null, handler => Task.CompletedTask, userStops: false);
+            Assert.Equal((new MissingGatewayConfiguration().Message, 1), (result.LocalizedDescription, finishes));
+            AppShows(SharingState.Error);
+            Assert.Equal(new MissingGatewayConfiguration().Message, App.SharingError);
+        }
+        finally
+        {
+            restore();
+            // The host was set up before the check: the next host gets new ones.
+            Server.ResetInstance();
+            StatRptMobile.ResetInstance();
+        }
+    }
+
+    [Fact]
+    public void SetupScreen_FinishCompletesWithConfiguration_CancelCancelsWithError()
+    {
+        (NSError, NSObject) Answer(Action<BroadcastViewController> user)
+        {
+            var screen = new BroadcastViewController { ExtensionContext = new NSExtensionContext() };
+            (NSError, NSObject) answer = default;
+            screen.ExtensionContext.Answered += (e, r) => answer = (e, r);
+            user(screen);
+            return answer;
+        }
+        var (error, result) = Answer(s => s.UserDidFinishSetup());
+        Assert.Null(error);
+        Assert.IsType<RPBroadcastConfiguration>(result);
+        (error, result) = Answer(s => s.UserDidCancelSetup());
+        Assert.Equal(("BroadcastSetupCancelDomain", (nint)(-1), null), (error.Domain, error.Code, result));
+    }
+}
