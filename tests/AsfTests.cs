@@ -17,18 +17,6 @@ public class AsfTests
 {
     static readonly TimeSpan Limit = TimeSpan.FromSeconds(10);
 
-    sealed class Secret : IAuthenticationProxy
-    {
-        readonly string secret;
-        public Secret(string secret) { this.secret = secret; }
-        public bool IsFirstConnectionToKnownGateway() => false;
-        public bool IsTLSCertificateSecurityMode() => false;
-        public bool IsSimpleSecurityMode() => false;
-        public void SetTLSCertificateSecurityMode() { }
-        public string GetSimplePassword() => null;
-        public string GetSharedSecret() => secret;
-    }
-
     // Receives one medium and, when asked to start its outgoing one, starts it and sends Reply.
     sealed class Medium : IAsfMediumHandlerIncoming, IAsfMediumHandlerOutgoing
     {
@@ -65,7 +53,7 @@ public class AsfTests
             Wire.Error += (s, e) => Error.TrySetResult(e.Exception);
             if (secret != null) {
                 Wire.SetCryptography(new CryptoV6Factory(null, null).Create());
-                new ConnectionNegotiatorMediumHandler(Wire, new Secret(secret), !host);
+                new ConnectionNegotiatorMediumHandler(Wire, new Gateway.GatewayConnection.SharedSecret(secret), !host);
             }
         }
     }

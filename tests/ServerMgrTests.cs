@@ -75,16 +75,6 @@ public class ServerMgrTests
         host.Close();
     }
 
-    sealed class Secret : IAuthenticationProxy
-    {
-        public bool IsFirstConnectionToKnownGateway() => false;
-        public bool IsTLSCertificateSecurityMode() => false;
-        public bool IsSimpleSecurityMode() => false;
-        public void SetTLSCertificateSecurityMode() { }
-        public string GetSimplePassword() => null;
-        public string GetSharedSecret() => "s3cret";
-    }
-
     // The gateway's end here is the wire protocol with the negotiator that checks the secret.
     [Fact]
     public async Task ReverseConnectionWithAuthProxy_IsNegotiated_AndKnowsTheGatewaysWorkstation()
@@ -95,7 +85,7 @@ public class ServerMgrTests
         int port = listener.Start(0);
         var gateway = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid() };
         gateway.SetCryptography(new CryptoV6Factory(null, null).Create());
-        new ConnectionNegotiatorMediumHandler(gateway, new Secret(), true);
+        new ConnectionNegotiatorMediumHandler(gateway, new Gateway.GatewayConnection.SharedSecret("s3cret"), true);
         var encrypted = new TaskCompletionSource();
         gateway.HandshakeComplete += (s, e) => encrypted.TrySetResult();
         var arrived = new TaskCompletionSource<ClientApplication>();
@@ -107,7 +97,7 @@ public class ServerMgrTests
         try {
             Task<NewTransportConnection> accepting = listener.AcceptAsync();
             mgr.StartReverseConnection("TCP", port, "rev-cHD", "127.0.0.1", "gw", "", MediumType.MEDIUM_HOSTDATA_CLIENT, MediumType.MEDIUM_GWDATA_SERVER, 7,
-                new Secret(), null, true, true);
+                new Gateway.GatewayConnection.SharedSecret("s3cret"), null, true, true);
             gateway.Accept((await accepting.WaitAsync(Limit)).Transport);
             ClientApplication host = await arrived.Task.WaitAsync(Limit);
             await encrypted.Task.WaitAsync(Limit);

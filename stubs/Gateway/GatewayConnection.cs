@@ -240,7 +240,7 @@ namespace Gateway
         #endregion
 
         /// <summary>The shared secret of the gateway config the listener stands for.</summary>
-        private sealed class SharedSecret : IAuthenticationProxy
+        public sealed class SharedSecret : IAuthenticationProxy
         {
             private readonly string secret;
             public SharedSecret(string secret) { this.secret = secret; }
