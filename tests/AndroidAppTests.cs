@@ -11,10 +11,8 @@ using BrideNor;
 using BrideNor.Droid;
 using BrideNor.Interfaces;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Dispatching;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.PrxNetClient;
-using Proxy.Mono.Utility.PrxLog;
 using Xunit;
 using PhSettings = Proxy.Mono.Host.PhSettings.Settings;
 
@@ -30,13 +28,9 @@ public class AndroidAppTests
     [Fact]
     public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops_MdmLoadsGateway_AutoStopStops()
     {
-        _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
-        var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
+        Action restore = Front.KeepProcessState();
         // As the front-end harness does, so that the settings stay the tests' whichever runs first.
-        BrideNor.Host.MobileHost.SetupSettings(MobileHostTests.Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
-        MobileHostTests.Settings.Values.Clear();
-        PhSettings.Instance.GatewayConfigs.Clear();
-        BrideNor.Host.MobileHost.MobileSettingsInstance.Reset();
+        MobileHostTests.SetUpSettings(null);
         App.MDMConfigurationWasLoadedOnThisLaunch = false;
         string file = Path.Combine(Path.GetTempPath(), "android-gw-" + Guid.NewGuid().ToString("N") + ".json");
         string file2 = file + ".2.json";
@@ -114,8 +108,7 @@ public class AndroidAppTests
             File.Delete(file2);
             gateway.Stop();
             File.Delete(file);
-            DispatcherProvider.SetCurrent(dispatcher);
-            (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel) = (config, info, log, level);
+            restore();
             PhSettings.Instance.GatewayConfigs.Clear();
             MobileHostTests.Settings.Values.Clear();
         }

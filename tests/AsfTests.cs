@@ -62,10 +62,7 @@ public class AsfTests
     // returns the host's transport.
     static async Task<ITransport> Connect(End host, End gateway, MemoryStream record = null)
     {
-        TransportTCP.Initialize();
-        TransportListenerTCP.Initialize();
-        ITransportListener listener = TransportManager.Instance.CreateTransportListener(TransportProtocols.TCP);
-        int port = listener.Start(0);
+        ITransportListener listener = TransportTests.ListenTcp(out int port);
         try {
             Task<NewTransportConnection> accepting = listener.AcceptAsync();
             ITransport transport = TransportManager.Instance.CreateTransport(TransportProtocols.TCP);

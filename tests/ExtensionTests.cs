@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,7 +13,6 @@ using Proxy.Mono.Common.Host;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.PrxNetClient;
-using Proxy.Mono.Utility.PrxLog;
 using ReplayKit;
 using Xunit;
 using AppPlatform = BrideNor.iOS.Common.PlatformServices_iOS;
@@ -34,22 +32,16 @@ public class ExtensionTests
     // Keeps what the extension changes process-wide, on a device directory of its own; the action puts it back.
     private static Action Keep()
     {
-        var (config, info, log, level, home) = (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel, IOSSystem.Home);
+        Action restore = Front.KeepProcessState();
         IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-ext-" + Guid.NewGuid().ToString("N"));
-        return () => (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel, IOSSystem.Home) = (config, info, log, level, home);
+        return restore;
     }
 
     // Runs a broadcast with the given gateway settings (null: none) until check returns, then stops
     // it as the user does (userStops) or leaves it to finish itself; returns what it finished with.
     private static async Task<(NSError Result, int Finishes)> Broadcast(string settingsJson, Func<SampleHandler, Task> check, bool userStops)
     {
-        _ = new MobileHostTests.Platform(); // the platform info the settings read, as the harness sets it
-        MobileHost.SetupSettings(MobileHostTests.Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
-        MobileHostTests.Settings.Values.Clear();
-        Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
-        if (settingsJson != null)
-            MobileHostTests.Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
-        MobileHost.MobileSettingsInstance.Reset();
+        MobileHostTests.SetUpSettings(settingsJson);
         var handler = new SampleHandler();
         int finishes = 0;
         handler.FinishRequested += e => Interlocked.Increment(ref finishes);

@@ -10,8 +10,6 @@ using Foundation;
 using IOSStandIn;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Dispatching;
-using Proxy.Mono.Utility.PrxLog;
 using Xunit;
 
 namespace Tests;
@@ -24,8 +22,7 @@ public class IOSAppTests
     [Fact]
     public void MdmLoadsGatewayAndIsListed_LoggingPageClearsLogs_UrlLoadsGatewayAndPickerStartsExtension_StatusFollowsItsState()
     {
-        _ = new MobileHostTests.Platform(); // sets the platform info the settings read, as the harness does
-        var (dispatcher, config, info, log, level) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel);
+        Action restore = Front.KeepProcessState();
         IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-" + Guid.NewGuid().ToString("N"));
         string file = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json"), mdm = file + ".mdm";
         string oldLog = Path.Combine(Directory.CreateDirectory(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs")).FullName, "mhodlog-05.activity-0000.log");
@@ -37,8 +34,7 @@ public class IOSAppTests
         var extension = new ManualResetEventSlim();
         IOSSystem.BroadcastExtensionLauncher = _ => extension.Set();
         // As the front-end harness does, so that the settings stay the tests' whichever runs first.
-        BrideNor.Host.MobileHost.SetupSettings(MobileHostTests.Settings, Proxy.Mono.Common.Host.HostServerPlatform.Android, Proxy.Mono.Common.Host.HostServerMode.MobileHost, Proxy.Mono.Common.Host.HostDeviceFormFactor.Phone, false);
-        Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
+        MobileHostTests.SetUpSettings(null);
         App.MDMConfigurationWasLoadedOnThisLaunch = false;
         var app = new Thread(() => BrideNor.Host.RootStartUp.Run(new[] { "--mdm", mdm })) { IsBackground = true };
         app.Start();
@@ -91,8 +87,7 @@ public class IOSAppTests
             gateway.Stop();
             IOSSystem.AcceptAlerts = false;
             Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
-            DispatcherProvider.SetCurrent(dispatcher);
-            (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, LogManager.PrxLog, LogManager.LogLevel) = (config, info, log, level);
+            restore();
         }
     }
 }

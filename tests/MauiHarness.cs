@@ -63,6 +63,18 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
         protected override object CreatePlatformView() => new object();
     }
 
+    // Keeps what starting an app or the extension changes process-wide (the dispatcher, the config,
+    // platform-info and log handlers, the iOS device folder); the action puts it back.
+    public static Action KeepProcessState()
+    {
+        var (dispatcher, config, info, log, level, home) = (DispatcherProvider.Current, Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, Proxy.Mono.Utility.PrxLog.LogManager.PrxLog, Proxy.Mono.Utility.PrxLog.LogManager.LogLevel, IOSStandIn.IOSSystem.Home);
+        return () =>
+        {
+            DispatcherProvider.SetCurrent(dispatcher);
+            (Proxy.Mono.Utility.PrxConfig.Global.Handler, Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler, Proxy.Mono.Utility.PrxLog.LogManager.PrxLog, Proxy.Mono.Utility.PrxLog.LogManager.LogLevel, IOSStandIn.IOSSystem.Home) = (config, info, log, level, home);
+        };
+    }
+
     // Starts App on the saved settings JSON (null: none) and shows MainPage; prepare sets the platform's answers first.
     public static Front Start(string savedSettings, Action<MobileHostTests.Platform> prepare = null)
     {

@@ -101,8 +101,9 @@ public class MobileHostTests
         return gateway;
     }
 
-    // A host set up with the given settings JSON (null: none saved).
-    private static MobileHost NewHost(string settingsJson)
+    // Sets the host's settings up on the tests' store holding the given settings JSON (null: none
+    // saved); returns the platform whose info they read.
+    internal static Platform SetUpSettings(string settingsJson)
     {
         var platform = new Platform();
         MobileHost.SetupSettings(Settings, HostServerPlatform.Android, HostServerMode.MobileHost, HostDeviceFormFactor.Phone, false);
@@ -111,8 +112,11 @@ public class MobileHostTests
         if (settingsJson != null)
             Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
         MobileHost.MobileSettingsInstance.Reset();
-        return new MobileHost(platform);
+        return platform;
     }
+
+    // A host set up with the given settings JSON (null: none saved).
+    private static MobileHost NewHost(string settingsJson) => new MobileHost(SetUpSettings(settingsJson));
 
     [Fact]
     public void Initialize_WithoutGateway_ThrowsMissingGatewayConfiguration()

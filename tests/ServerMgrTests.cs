@@ -79,10 +79,7 @@ public class ServerMgrTests
     [Fact]
     public async Task ReverseConnectionWithAuthProxy_IsNegotiated_AndKnowsTheGatewaysWorkstation()
     {
-        TransportTCP.Initialize();
-        TransportListenerTCP.Initialize();
-        ITransportListener listener = TransportManager.Instance.CreateTransportListener(TransportProtocols.TCP);
-        int port = listener.Start(0);
+        ITransportListener listener = TransportTests.ListenTcp(out int port);
         var gateway = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid() };
         gateway.SetCryptography(new CryptoV6Factory(null, null).Create());
         new ConnectionNegotiatorMediumHandler(gateway, new Gateway.GatewayConnection.SharedSecret("s3cret"), true);

@@ -66,13 +66,20 @@ public class TransportTests
         return ((IPEndPoint)server.LocalEndpoint).Port;
     }
 
-    [Fact]
-    public async Task Tcp_ListenerAccepts_TransportOpensWritesReadsCloses()
+    // A TCP transport listener on a free loopback port.
+    internal static ITransportListener ListenTcp(out int port)
     {
         TransportTCP.Initialize();
         TransportListenerTCP.Initialize();
         ITransportListener listener = TransportManager.Instance.CreateTransportListener(TransportProtocols.TCP);
-        int port = listener.Start(0);
+        port = listener.Start(0);
+        return listener;
+    }
+
+    [Fact]
+    public async Task Tcp_ListenerAccepts_TransportOpensWritesReadsCloses()
+    {
+        ITransportListener listener = ListenTcp(out int port);
         try {
             Task<NewTransportConnection> accepting = listener.AcceptAsync();
             ITransport client = TransportManager.Instance.CreateTransport(TransportProtocols.TCP);
