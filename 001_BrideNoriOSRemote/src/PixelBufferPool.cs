@@ -69,46 +69,11 @@ namespace BrideNor.iOS.Remote
             return;
         }
 
-        // A copy of src in a buffer of the pool (one of its size and format, else a new one), which
-        // stays the caller's until it is given back with Return.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public CVPixelBuffer GetCopy(CVPixelBuffer src)
-        {
-            CVPixelBuffer dest;
-            lock (this.BufferPool)
-            {
-                dest = this.BufferPool.Find(b => b.Width == src.Width && b.Height == src.Height && b.PixelFormatType == src.PixelFormatType);
-                this.BufferPool.Remove(dest);
-            }
-
-            dest ??= new CVPixelBuffer(src.Width, src.Height, src.PixelFormatType);
-            this.Copy(src, dest);
-            return dest;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Return(CVPixelBuffer buffer)
-        {
-            lock (this.BufferPool)
-            {
-                this.BufferPool.Add(buffer);
-            }
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void Dispose(bool disposing)
         {
             if (!this.disposedValue)
             {
-                if (disposing)
-                {
-                    lock (this.BufferPool)
-                    {
-                        this.BufferPool.ForEach(b => b.Dispose());
-                        this.BufferPool.Clear();
-                    }
-                }
-
                 this.disposedValue = true;
             }
 

@@ -101,7 +101,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
             Directory.CreateDirectory(logPath);
             FileLogging = new MobileLog();
             LogManager.PrxLog = _fileLogging!.Init(MobileConstants.PRIMARY_LOG_PATTERN, null, logPath, 16384, 1048576, 41943040, _nativeLogger);
-            _fileLogging.OnLaunchTunnelFrameworkEvents(this, EventArgs.Empty);
+            _fileLogging.OnLaunchTunnelCoreEvents(this, EventArgs.Empty);
         }
         catch (Exception ex)
         {

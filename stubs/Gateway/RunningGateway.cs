@@ -117,9 +117,6 @@ namespace Gateway
         /// <summary>The port of the first listener of a protocol.</summary>
         public int PortOf(TransportProtocols protocol) => listeners.First(l => l.Protocol == protocol).Port;
 
-        /// <summary>The workstation id the first listener of a protocol tells the host.</summary>
-        public Guid WorkstationIdOf(TransportProtocols protocol) => listeners.First(l => l.Protocol == protocol).WorkstationId;
-
         public void Stop()
         {
             lock (listeners) {

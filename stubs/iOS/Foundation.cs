@@ -32,8 +32,6 @@ namespace Foundation
     {
         public void BeginInvokeOnMainThread(Action action) => DispatchQueue.MainQueue.DispatchAsync(action);
 
-        public void InvokeOnMainThread(Action action) => DispatchQueue.MainQueue.DispatchSync(action);
-
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
 
         protected virtual void Dispose(bool disposing) { }
