@@ -60,7 +60,6 @@ namespace Foundation
         public NSNumber(double value) { this.value = value; }
         public NSNumber(bool value) { this.value = value; }
 
-        public long Int64Value => Convert.ToInt64(value);
         public double DoubleValue => Convert.ToDouble(value);
         public bool BoolValue => Convert.ToBoolean(value);
         internal object Value => value;
