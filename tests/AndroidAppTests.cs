@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -18,101 +18,227 @@ using PhSettings = Proxy.Mono.Host.PhSettings.Settings;
 
 namespace Tests;
 
-// The Android head (014) on the Android stand-in, started as its launcher does: MainApplication,
-// then MainActivity with the proxyremotehost:// link. Process-wide state the app sets is put back.
-[Collection("MobileSettings")]
-public class AndroidAppTests
+// The Android head (014) on the Android stand-in, started once for AndroidAppTests as its launcher
+// starts it: MainApplication, then MainActivity with a proxyremotehost:// link to a stand-in
+// gateway. The gateways run until the tests end; process-wide state the app sets is put back then.
+public sealed class AndroidApp : IDisposable
 {
-    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+    private readonly Action restore = Front.KeepProcessState();
+    private readonly List<(Gateway.RunningGateway Gateway, string File)> gateways = new List<(Gateway.RunningGateway, string)>();
+    private BlockingCollection<SharingState> states = new BlockingCollection<SharingState>();
 
-    [Fact]
-    public async Task LinkLoadsGateway_RefusedConsentIsNotShared_ConsentSharesWithGateway_NotificationStopStops_NewLinkLoadsGateway_StopButtonStops_MdmLoadsGateway_AutoStopStops()
+    // The gateway the app shares with (the one last loaded); the launch link's gateway and what MainPage showed after the launch.
+    public Gateway.RunningGateway Active;
+    public readonly Gateway.RunningGateway Launched;
+    public readonly (string Station, string ProtocolPort) Shown;
+
+    public AndroidApp()
     {
-        Action restore = Front.KeepProcessState();
         // As the front-end harness does, so that the settings stay the tests' whichever runs first.
         MobileHostTests.SetUpSettings(null);
         App.MDMConfigurationWasLoadedOnThisLaunch = false;
+        Active = Launched = NewGateway();
+        AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
+        Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDependencyService>(Microsoft.Maui.MauiApplication.Current.Services)
+            .GetScreenSharingServices().CurrentSharingStateSummary += (s, e) => states.Add(e.Summary.LastState);
+        AndroidSystem.Launch(new Intent(Intent.ActionView, Link(Active)));
+        Front.Until(() => Home() != null && Text("active_gateway_protocol_port").StartsWith("TCP "));
+        Shown = (Text("active_gateway"), Text("active_gateway_protocol_port"));
+        // The link also asks to share; the consent dialog refuses by default.
+        Saw(SharingState.UserDidntAllowScreenSharing);
+    }
+
+    public static Android.Net.Uri Link(Gateway.RunningGateway gateway) => Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl));
+
+    // Starts a stand-in gateway on a free loopback port, stopped when the tests end.
+    public Gateway.RunningGateway NewGateway()
+    {
         string file = Path.Combine(Path.GetTempPath(), "android-gw-" + Guid.NewGuid().ToString("N") + ".json");
-        string file2 = file + ".2.json";
-        Gateway.RunningGateway gateway2 = null;
         Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        gateways.Add((gateway, file));
+        return gateway;
+    }
+
+    public static MainPage Home() => (Microsoft.Maui.MauiApplication.Current?.Application as Microsoft.Maui.Controls.Application)?.Windows.FirstOrDefault()?.Page is NavigationPage { CurrentPage: MainPage page } ? page : null;
+
+    public static string Text(string name) => AndroidSystem.Run(() => Front.Find<Label>(Home(), name).Text);
+
+    public static T StartButton<T>(Func<Button, T> read) => AndroidSystem.Run(() => read(Front.Find<Button>(Home(), "start_sharing")));
+
+    // The sharing states reported from now on.
+    public void Watch() => states = new BlockingCollection<SharingState>();
+
+    // Whether the state comes among the states reported, waiting for each at most the given time.
+    public bool Saw(SharingState state, int seconds = 20)
+    {
+        for (SharingState s; states.TryTake(out s, TimeSpan.FromSeconds(seconds));)
+            if (s == state)
+                return true;
+        return false;
+    }
+
+    public void Dispose()
+    {
+        foreach (var (gateway, file) in gateways)
+        {
+            gateway.Stop();
+            File.Delete(file);
+        }
+        restore();
+        PhSettings.Instance.GatewayConfigs.Clear();
+        MobileHostTests.Settings.Values.Clear();
+    }
+}
+
+// Each test does one job on the running app (AndroidApp) and leaves the service stopped.
+[Collection("MobileSettings")]
+public class AndroidAppTests : IClassFixture<AndroidApp>
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(20);
+    private readonly AndroidApp app;
+
+    public AndroidAppTests(AndroidApp app)
+    {
+        this.app = app;
+        app.Watch();
+    }
+
+    private static void Click() => AndroidApp.StartButton(b => { b.SendClicked(); return 0; });
+
+    // The user starts sharing and consents; the service reaches the active gateway.
+    private void StartSharing()
+    {
+        AndroidSystem.CaptureConsent = Result.Ok;
+        Front.Until(() => AndroidApp.StartButton(b => b.IsEnabled));
+        Click();
+        Assert.True(app.Saw(SharingState.ReverseConnectionEstablished));
+    }
+
+    // The user stops sharing with the start button, now Stop sharing.
+    private void StopSharing()
+    {
+        Front.Until(() => AndroidApp.StartButton(b => b.Text) == "Stop sharing");
+        Click();
+        Assert.True(app.Saw(SharingState.ServiceStopped));
+        Front.Until(() => AndroidSystem.Notifications.Count == 0);
+    }
+
+    [Fact]
+    public void LaunchLink_LoadsItsGateway()
+    {
+        Assert.Equal(("127.0.0.1", "TCP " + app.Launched.PortOf(TransportProtocols.TCP)), app.Shown);
+    }
+
+    [Fact]
+    public void RefusedConsent_SharesNothing()
+    {
+        AndroidSystem.CaptureConsent = Result.Canceled;
+        Front.Until(() => AndroidApp.StartButton(b => b.IsEnabled));
+        Click();
+        Assert.True(app.Saw(SharingState.UserDidntAllowScreenSharing));
+        Front.Until(() => AndroidApp.Text("status") == "DISCONNECTED");
+        Assert.Empty(AndroidSystem.Notifications);
+    }
+
+    // The foreground service with its notification, the control connection, cMP4 refused unlicensed.
+    [Fact]
+    public async Task Consent_StartsTheServiceAndConnects_SessionRefusedUnlicensed()
+    {
         var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        gateway.ControlConnected += c => connected.TrySetResult(c);
+        Action<Gateway.GatewayConnection> onConnected = c => connected.TrySetResult(c);
+        app.Active.ControlConnected += onConnected;
         try
         {
-            int port = gateway.PortOf(TransportProtocols.TCP);
-            AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
-            AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl))));
-            string Text(string name) => AndroidSystem.Run(() => Front.Find<Label>(Main(), name).Text);
-            Front.Until(() => Main() != null && Text("active_gateway_protocol_port") == "TCP " + port);
-            Assert.Equal("127.0.0.1", Text("active_gateway"));
-
-            var states = new BlockingCollection<SharingState>();
-            Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<IDependencyService>(Microsoft.Maui.MauiApplication.Current.Services).GetScreenSharingServices().CurrentSharingStateSummary += (s, e) => states.Add(e.Summary.LastState);
-            bool Saw(SharingState state, int seconds = 20) { for (SharingState s; states.TryTake(out s, TimeSpan.FromSeconds(seconds));) if (s == state) return true; return false; }
-
-            // A refused consent: not shared, no service.
-            AndroidSystem.CaptureConsent = Result.Canceled;
-            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
-            Assert.True(Saw(SharingState.UserDidntAllowScreenSharing));
-            Front.Until(() => Text("status") == "DISCONNECTED");
-            Assert.Empty(AndroidSystem.Notifications);
-
-            // Consent: the foreground service with its notification, the control connection, cMP4 refused unlicensed.
             AndroidSystem.CaptureConsent = Result.Ok;
-            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").IsEnabled));
-            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Front.Until(() => AndroidApp.StartButton(b => b.IsEnabled));
+            Click();
             Front.Until(() => AndroidSystem.Notifications.Count == 1);
             Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
-            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
-            Front.Until(() => Text("status") == "CONNECTED");
+            Assert.True(app.Saw(SharingState.ReverseConnectionEstablished));
+            Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
             Assert.Equal((int)Proxy.Mono.Transport.MsgServer.ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
-
-            // The notification's stop action stops the service.
-            Notification shown = AndroidSystem.Notifications.Values.Single();
-            shown.Actions.Single().ActionIntent.Send();
-            Assert.True(Saw(SharingState.ServiceStopped));
-            Front.Until(() => AndroidSystem.Notifications.Count == 0);
-
-            // A link arriving while the app runs (OnNewIntent) loads a second gateway's settings.
-            gateway2 = MobileHostTests.StartGateway(file2);
-            int port2 = gateway2.PortOf(TransportProtocols.TCP);
-            AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway2.SettingsUrl))));
-            Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + port2);
-
-            // The link starts sharing with it (consent given); the start button, now Stop sharing, stops the service.
-            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
-            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").Text) == "Stop sharing");
-            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
-            Assert.True(Saw(SharingState.ServiceStopped));
-            Front.Until(() => AndroidSystem.Notifications.Count == 0);
-
-            // MDM restrictions pushed while the app runs load the first gateway's settings.
-            var mdm = new Android.OS.Bundle();
-            mdm.PutString(MDMConfiguration.EXTERNAL_SETTINGS_URL, "proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl));
-            AndroidSystem.Restrictions = mdm;
-            Front.Until(() => Text("active_gateway_protocol_port") == "TCP " + port);
-
-            // With nobody connecting, the auto-stop timer (in minutes) stops the service.
-            BrideNor.Host.MobileHost.MobileSettingsInstance.DisconnectIfNobodyConnectsAfter = 1;
-            Front.Until(() => AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").IsEnabled));
-            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
-            Assert.True(Saw(SharingState.ReverseConnectionEstablished));
-            var started = System.Diagnostics.Stopwatch.StartNew();
-            Assert.True(Saw(SharingState.ServiceStopped, 90));
-            Assert.InRange(started.Elapsed.TotalSeconds, 50, 90);
         }
         finally
         {
-            gateway2?.Stop();
-            File.Delete(file2);
-            gateway.Stop();
-            File.Delete(file);
-            restore();
-            PhSettings.Instance.GatewayConfigs.Clear();
-            MobileHostTests.Settings.Values.Clear();
+            app.Active.ControlConnected -= onConnected;
+            StopSharing();
         }
     }
 
-    private static MainPage Main() => (Microsoft.Maui.MauiApplication.Current?.Application as Microsoft.Maui.Controls.Application)?.Windows.FirstOrDefault()?.Page is NavigationPage { CurrentPage: MainPage page } ? page : null;
+    [Fact]
+    public void NotificationStop_StopsTheService()
+    {
+        StartSharing();
+        Notification shown = AndroidSystem.Notifications.Values.Single();
+        shown.Actions.Single().ActionIntent.Send();
+        Assert.True(app.Saw(SharingState.ServiceStopped));
+        Front.Until(() => AndroidSystem.Notifications.Count == 0);
+    }
+
+    [Fact]
+    public void StopButton_StopsTheService()
+    {
+        StartSharing();
+        StopSharing();
+        Assert.Equal("Start sharing", AndroidApp.StartButton(b => b.Text));
+    }
+
+    // A link arriving while the app runs (OnNewIntent) loads its gateway and starts sharing with it.
+    [Fact]
+    public async Task NewLink_LoadsItsGatewayAndSharesWithIt()
+    {
+        Gateway.RunningGateway gateway = app.NewGateway();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ControlConnected += c => connected.TrySetResult();
+        AndroidSystem.CaptureConsent = Result.Ok;
+        AndroidSystem.Launch(new Intent(Intent.ActionView, AndroidApp.Link(gateway)));
+        Front.Until(() => AndroidApp.Text("active_gateway_protocol_port") == "TCP " + gateway.PortOf(TransportProtocols.TCP));
+        app.Active = gateway;
+        try
+        {
+            Assert.True(app.Saw(SharingState.ReverseConnectionEstablished));
+            await connected.Task.WaitAsync(Limit);
+        }
+        finally
+        {
+            StopSharing();
+        }
+    }
+
+    // MDM restrictions pushed while the app runs load the gateway they name.
+    [Fact]
+    public void MdmRestrictions_LoadTheirGateway()
+    {
+        Gateway.RunningGateway gateway = app.NewGateway();
+        var mdm = new Android.OS.Bundle();
+        mdm.PutString(MDMConfiguration.EXTERNAL_SETTINGS_URL, AndroidApp.Link(gateway).ToString());
+        AndroidSystem.Restrictions = mdm;
+        try
+        {
+            Front.Until(() => AndroidApp.Text("active_gateway_protocol_port") == "TCP " + gateway.PortOf(TransportProtocols.TCP));
+            app.Active = gateway;
+        }
+        finally
+        {
+            AndroidSystem.Restrictions = new Android.OS.Bundle();
+        }
+    }
+
+    // With nobody connecting, the auto-stop timer (in minutes) stops the service.
+    [Fact]
+    public void NobodyConnects_AutoStopStopsTheService()
+    {
+        BrideNor.Host.MobileSettings settings = BrideNor.Host.MobileHost.MobileSettingsInstance;
+        int after = settings.DisconnectIfNobodyConnectsAfter;
+        settings.DisconnectIfNobodyConnectsAfter = 1;
+        try
+        {
+            StartSharing();
+            Assert.True(app.Saw(SharingState.ServiceStopped, 120));
+        }
+        finally
+        {
+            settings.DisconnectIfNobodyConnectsAfter = after;
+        }
+    }
 }

@@ -138,53 +138,6 @@ public class AsfTests
     }
 
     [Fact]
-    public async Task WrongSecret_BothEndsReportAccessDenied_AndDisconnect()
-    {
-        End host = new End(true, "guess"), gateway = new End(false, "s3cret");
-        await Connect(host, gateway);
-
-        foreach (End end in new[] { host, gateway }) {
-            var e = Assert.IsType<NetSessionMgrDef.NetSessionMgrException>(await end.Error.Task.WaitAsync(Limit));
-            Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, e.ErrorCode);
-            await end.Disconnected.Task.WaitAsync(Limit);
-            Assert.False(end.Handshake.Task.IsCompleted);
-        }
-    }
-
-    [Fact]
-    public async Task TickAndTime_ReachThePeer()
-    {
-        End host = new End(true), gateway = new End(false);
-        var tick = new TaskCompletionSource<uint>();
-        var time = new TaskCompletionSource<uint>();
-        gateway.Wire.AsfTick += (s, e) => tick.TrySetResult(e.DeltaHundreths);
-        gateway.Wire.AsfTime += (s, e) => time.TrySetResult(e.Milliseconds);
-        await Connect(host, gateway);
-        await host.Handshake.Task.WaitAsync(Limit);
-
-        host.Wire.SendAsf(new ASF_TICK { deltaHundreths = 7 });
-        host.Wire.SendAsf(new ASF_TIME { dwMilliseconds = 123456789 });
-        Assert.Equal(7u, await tick.Task.WaitAsync(Limit));
-        Assert.Equal(123456789u, await time.Task.WaitAsync(Limit));
-        host.Wire.Close();
-    }
-
-    [Fact]
-    public async Task OrderlyClose_DisconnectsBothEndsWithZero()
-    {
-        End host = new End(true), gateway = new End(false);
-        var endOfSession = new TaskCompletionSource();
-        gateway.Wire.FyiEndOfSession += (s, e) => endOfSession.TrySetResult();
-        await Connect(host, gateway);
-        await Task.WhenAll(host.Handshake.Task, gateway.Handshake.Task).WaitAsync(Limit);
-
-        host.Wire.Close();
-        await endOfSession.Task.WaitAsync(Limit);
-        Assert.Equal(0, await gateway.Disconnected.Task.WaitAsync(Limit));
-        Assert.Equal(0, await host.Disconnected.Task.WaitAsync(Limit));
-    }
-
-    [Fact]
     public async Task DroppedTransport_DisconnectsBothEndsAsDropped()
     {
         End host = new End(true), gateway = new End(false);

@@ -28,7 +28,7 @@ public class FrontEndTests : IDisposable
     }
 
     private static string Gateways(int port) => @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s""}]}";
-    private static string Share(string url) => "bridenor://share?hod=" + Uri.EscapeDataString(url);
+    private static string Share(string url) => "proxyremotehost://share?hod=" + Uri.EscapeDataString(url);
     private static string Saved => WebUtility.UrlDecode(MobileHostTests.Settings.Values["settings"]);
     private static string Text(Page page, string name) => Front.Find<Label>(page, name).Text;
 
@@ -59,7 +59,7 @@ public class FrontEndTests : IDisposable
         Assert.Equal("Start ScreenSharing", front.SharingCalls.Take(new System.Threading.CancellationTokenSource(30000).Token));
 
         string blob = Convert.ToBase64String(Encoding.UTF8.GetBytes(Gateways(2305)));
-        front = Front.Start(Gateways(2303), p => p.InvocationUrl = "bridenor://share?hodsettings=" + Uri.EscapeDataString(blob));
+        front = Front.Start(Gateways(2303), p => p.InvocationUrl = "proxyremotehost://share?hodsettings=" + Uri.EscapeDataString(blob));
         Front.Until(() => Text(front.Main, "active_gateway_protocol_port") == "TCP 2305");
         Assert.Equal(2, PhSettings.Instance.GatewayConfigs.Count);
         Assert.Empty(front.Alerts);
@@ -91,6 +91,24 @@ public class FrontEndTests : IDisposable
             Assert.Equal("Failed to load settings from the Web Console", front.NextAlert());
         Assert.Equal(accept ? 1 : 0, server.Requests);
         Assert.Empty(front.Alerts);
+    }
+
+    // Settings -> Gateways lists the saved gateway and the link's, the active one marked; Settings ->
+    // Extension Tags lists the saved tags with the link's merged in.
+    [Fact]
+    public void GatewaysAndExtensionTagsPages_ListWhatTheSettingsHold()
+    {
+        string saved = Gateways(2303).Replace("}]}", @"}],""extensiontags"":[{""Key"":""dept"",""Value"":""sales""}]}");
+        string link = Gateways(2304).Replace("}]}", @"}],""extensiontags"":[{""Key"":""site"",""Value"":""north""}]}");
+        string blob = Convert.ToBase64String(Encoding.UTF8.GetBytes(link));
+        Front front = Front.Start(saved, p => p.InvocationUrl = "proxyremotehost://share?hodsettings=" + Uri.EscapeDataString(blob));
+        Front.Until(() => Text(front.Main, "active_gateway_protocol_port") == "TCP 2304");
+        var settings = (BrideNor.Settings)front.Click(front.Main, "Settings_Clicked");
+
+        var gateways = (ConfigureGateways)front.Click(settings, "ManageGateway_Clicked");
+        Assert.Equal(new[] { ("✔ 127.0.0.1", "TCP|2304, active gateway"), ("127.0.0.1", "TCP|2303") }, gateways.Items.Select(i => (i.Text, i.Detail)));
+        var tags = (ConfigureExtensionTags)front.Click(settings, "ExtensionTags_Clicked");
+        Assert.Equal(new[] { ("dept", "sales"), ("site", "north") }, tags.Items.Select(i => (i.Name, i.Value)).OrderBy(t => t.Name));
     }
 
     [Fact]

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -167,7 +166,7 @@ internal sealed class JsonServer : IDisposable
     {
         listener.Start();
         Url = (https ? "https" : "http") + "://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/settings.json";
-        X509Certificate2 cert = https ? SelfSigned() : null;
+        X509Certificate2 cert = https ? Gateway.RunningGateway.SelfSignedCertificate() : null;
         _ = Task.Run(async () =>
         {
             while (true)
@@ -193,17 +192,6 @@ internal sealed class JsonServer : IDisposable
                 catch (Exception) { }
             }
         });
-    }
-
-    private static X509Certificate2 SelfSigned()
-    {
-        using RSA rsa = RSA.Create(2048);
-        var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(IPAddress.Loopback);
-        request.CertificateExtensions.Add(san.Build());
-        using X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
     }
 
     public void Dispose() => listener.Stop();

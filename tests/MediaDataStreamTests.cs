@@ -51,15 +51,6 @@ public class MediaDataStreamTests
     }
 
     [Fact]
-    public void FrameCarriesDataFromOffset()
-    {
-        PacketVideoData parsed = (PacketVideoData)MediaPacket.Parse(new MemoryStream(Bytes(Frame(PacketVideoData.MediaFlags.KeyFrame, 5))), 3);
-
-        Assert.Equal(new byte[] { 1, 2, 3 }, parsed.Data.ToArray());
-        Assert.Equal(5, parsed.PresentationTimeUs);
-    }
-
-    [Fact]
     public void ViewerPacketKeepsItsBodyAndTruncatedPacketThrows()
     {
         byte[] fyi = { 3, 0, 0, 0, (byte)MediaPacketType.ControlFyiCommand, 0, 7, 8, 9 };

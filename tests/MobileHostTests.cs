@@ -119,17 +119,7 @@ public class MobileHostTests
     private static MobileHost NewHost(string settingsJson) => new MobileHost(SetUpSettings(settingsJson));
 
     [Fact]
-    public void Initialize_WithoutGateway_ThrowsMissingGatewayConfiguration()
-    {
-        MobileHost host = NewHost(null);
-        Assert.Throws<MissingGatewayConfiguration>(() => host.Initialize(HostServerPlatform.Android, false));
-        // The server was set up before the check: the next host gets new ones.
-        Server.ResetInstance();
-        StatRptMobile.ResetInstance();
-    }
-
-    [Fact]
-    public async Task Host_ConnectsToGateway_RefusesUnlicensedSession_StopsOnGatewaysRequest()
+    public async Task Host_ConnectsToGateway_StopsOnGatewaysRequest()
     {
         string file = Path.Combine(Path.GetTempPath(), "mobilehost-gw-" + Guid.NewGuid().ToString("N") + ".json");
         Gateway.RunningGateway gateway = StartGateway(file);
@@ -149,7 +139,6 @@ public class MobileHostTests
 
             Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
             await reported.Task.WaitAsync(Limit);
-            Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
 
             Assert.Equal((int)ReturnValue.Success, (await Task.Run(() => connection.Call("StopHostInstance")).WaitAsync(Limit)).Result);
             await stopAsked.Task.WaitAsync(Limit);

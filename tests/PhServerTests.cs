@@ -153,9 +153,9 @@ public class PhServerTests : IDisposable
         gateway.Disconnected += (g, hr) => { if (g == c) ended.TrySetResult(hr); };
         Server.Instance.ExitInstance += (s, e) => exited.TrySetResult();
         stopped = true;
-        // Well within the 30 s the shutdown report waits for the gateways at most.
-        await Task.Run(Server.Instance.Stop).WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.True(exited.Task.IsCompleted);
+        Task stopping = Task.Run(Server.Instance.Stop);
+        await exited.Task.WaitAsync(Limit);
+        await stopping;
         Assert.Equal(0, await ended.Task.WaitAsync(Limit));
         Assert.Equal(StatRptMobile.State.Unknown, StatesUntil(StatRptMobile.State.Unknown)[^1].State);
     }

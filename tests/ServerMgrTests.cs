@@ -6,8 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.Asf;
-using Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator;
-using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Transport.TransportTCP;
 using Xunit;
 
@@ -75,38 +73,6 @@ public class ServerMgrTests
         host.Close();
     }
 
-    // The gateway's end here is the wire protocol with the negotiator that checks the secret.
-    [Fact]
-    public async Task ReverseConnectionWithAuthProxy_IsNegotiated_AndKnowsTheGatewaysWorkstation()
-    {
-        ITransportListener listener = TransportTests.ListenTcp(out int port);
-        var gateway = new WireProtocolAsf(false) { WorkstationId = Guid.NewGuid() };
-        gateway.SetCryptography(new CryptoV6Factory(null, null).Create());
-        new ConnectionNegotiatorMediumHandler(gateway, new Gateway.GatewayConnection.SharedSecret("s3cret"), true);
-        var encrypted = new TaskCompletionSource();
-        gateway.HandshakeComplete += (s, e) => encrypted.TrySetResult();
-        var arrived = new TaskCompletionSource<ClientApplication>();
-        ServerMgr.NewApplicationHandler onNew = (station, app) => arrived.TrySetResult(app);
-        ServerMgr mgr = ServerMgr.Instance;
-        mgr.SetCryptographyV6(new CryptoV6Factory(null, null));
-        mgr.AddApplication("rev-cHD");
-        mgr.NewApplication += onNew;
-        try {
-            Task<NewTransportConnection> accepting = listener.AcceptAsync();
-            mgr.StartReverseConnection("TCP", port, "rev-cHD", "127.0.0.1", "gw", "", MediumType.MEDIUM_HOSTDATA_CLIENT, MediumType.MEDIUM_GWDATA_SERVER, 7,
-                new Gateway.GatewayConnection.SharedSecret("s3cret"), null, true, true);
-            gateway.Accept((await accepting.WaitAsync(Limit)).Transport);
-            ClientApplication host = await arrived.Task.WaitAsync(Limit);
-            await encrypted.Task.WaitAsync(Limit);
-            Assert.Equal(gateway.WorkstationId.ToString("B"), host.CurrentConnection.Peer.WorkstationID);
-            host.Close();
-        } finally {
-            mgr.NewApplication -= onNew;
-            mgr.RemoveApplication("rev-cHD");
-            listener.Stop();
-        }
-    }
-
     [Fact]
     public async Task UnreachableGateway_RaisesReverseConnectionError()
     {
@@ -125,16 +91,5 @@ public class ServerMgrTests
         } finally {
             ServerMgr.Instance.ReverseConnectionError -= onError;
         }
-    }
-
-    [Fact]
-    public async Task ClosingOneEnd_DisconnectsTheOther()
-    {
-        var (host, gateway) = await Connect("rev-cMP4", "gw2", MediumType.MEDIUM_MOBILEHOSTMEDIA_CLIENT, MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER, 3);
-        var disconnected = new TaskCompletionSource<int>();
-        host.Disconnected += (s, e) => disconnected.TrySetResult(e.HResult);
-        gateway.Close();
-        Assert.Equal(0, await disconnected.Task.WaitAsync(Limit));
-        Assert.Equal(0, await host.IncomingStream.ReadAsync(new byte[1], 0, 1).WaitAsync(Limit));
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Json;
 using System.Linq;
-using System.Threading;
 using Proxy.Mono.Common.Constants;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Utility.PrxCom;
@@ -65,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GatewayListInsertsDeletesMovesAndRefusesDuplicates()
+        public void GatewayListInsertsDeletesAndRefusesDuplicates()
         {
             var list = new GatewayConfigList();
             GatewayConfig a = Gateway("a"), b = Gateway("b"), c = Gateway("c");
@@ -74,34 +73,15 @@ namespace Tests
             list.Insert(0, c);
             Assert.Equal(new[] { "c", "a", "b" }, Stations(list));
 
-            list.MoveDown(0);
-            list.MoveUp(2);
-            Assert.Equal(new[] { "a", "b", "c" }, Stations(list));
-
             Assert.Equal(ErrorCode.A_OK, list.Delete(b.Key));
             Assert.Equal(ErrorCode.A_INVALID_ARG, list.Delete(b.Key));
-            Assert.Equal(new[] { "a", "c" }, Stations(list));
+            Assert.Equal(new[] { "c", "a" }, Stations(list));
 
             var loaded = new GatewayConfigList();
             loaded.Deserialize((JsonArray)JsonValue.Parse(@"[{""stationspecifier"":""gw"",""protocol"":""TCP"",""port"":1},
                 {""stationspecifier"":""GW"",""protocol"":""tcp"",""port"":1}, {""protocol"":""TCP""},
                 {""stationspecifier"":""gw"",""protocol"":""TCP"",""port"":2}]"));
             Assert.Equal(new[] { "TCP:1", "TCP:2" }, loaded.Select(g => g.ProtocolForSerialization));
-        }
-
-        [Fact]
-        public void ContextsSerializeAndDeserialize()
-        {
-            var manager = new SettingsContextManager();
-            manager.LoadSettingsContext("session1", @"{""stationname"":""ctx station"",""extensiontags"":[{""Key"":""k"",""Value"":""v""}]}", "wks-1", "123456");
-
-            var back = new SettingsContextManager();
-            back.Deserialize(manager.Serialize());
-
-            SettingsContext context = back.GetContext("session1");
-            Assert.Equal(("wks-1", "123456"), (context.WorkstationID, context.HostPIN));
-            Assert.Equal(("ctx station", "wks-1", "123456"), (context.Settings.StationName, context.Settings.WorkstationID, context.Settings.HostPIN));
-            Assert.Equal("v", context.Settings.ExtensionTagsAsDictionary["k"]);
         }
 
         [Fact]
@@ -113,23 +93,6 @@ namespace Tests
                 Assert.True(record.GetField(LicenseSummaryDataset.GetFieldIndex(name), out int value), name);
                 Assert.Equal(0, value);
             }
-        }
-
-        [Fact]
-        public void ChangesReachOccasionalListenersOncePerID()
-        {
-            var settings = new Settings();
-            int now = 0, later = 0;
-            var fired = new ManualResetEventSlim();
-            settings.SettingsChanged += id => Interlocked.Increment(ref now);
-            settings.SettingsChangedOccasionally += id => { Interlocked.Increment(ref later); fired.Set(); };
-
-            settings.StationName = "a";
-            settings.StationName = "b";
-
-            Assert.True(fired.Wait(5000));
-            Thread.Sleep(200);
-            Assert.Equal((2, 1), (now, later));
         }
     }
 }

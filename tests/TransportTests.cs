@@ -22,14 +22,6 @@ public class TransportTests
 {
     static readonly TimeSpan Limit = TimeSpan.FromSeconds(10);
 
-    static X509Certificate2 SelfSignedCert()
-    {
-        using RSA rsa = RSA.Create(2048);
-        var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
-    }
-
     static async Task<string> Read(Stream stream, int count)
     {
         byte[] buffer = new byte[count];
@@ -117,7 +109,7 @@ public class TransportTests
     [Fact]
     public async Task Ssl_SelfSignedCertificate_RefusedUnlessTheCertErrorActionAcceptsIt()
     {
-        using X509Certificate2 cert = SelfSignedCert();
+        using X509Certificate2 cert = Gateway.RunningGateway.SelfSignedCertificate();
         int port = Serve(cert, 2, async stream => await Write(stream, await Read(stream, 5)));
         TransportSSL.Initialize();
 
@@ -139,7 +131,7 @@ public class TransportTests
     [InlineData(TransportProtocols.WSS)]
     public async Task WebSocket_OpensAndCarriesData(TransportProtocols protocol)
     {
-        using X509Certificate2 cert = protocol == TransportProtocols.WSS ? SelfSignedCert() : null;
+        using X509Certificate2 cert = protocol == TransportProtocols.WSS ? Gateway.RunningGateway.SelfSignedCertificate() : null;
         int port = Serve(cert, 1, async stream => {
             var head = new StringBuilder();
             byte[] one = new byte[1];

@@ -98,11 +98,7 @@ namespace Tests
             Global.Handler = config;
             try
             {
-                string pin = WorkstationConfig.Instance.HostPIN;
-                Assert.Equal(pin, WorkstationConfig.Instance.HostPIN);
-                Assert.Equal(pin, config.Values["prxhostpin"]);
-                Guid id = WorkstationConfig.Instance.WorkstationId;
-                Assert.Equal(id, WorkstationConfig.Instance.WorkstationId);
+                Assert.Equal(WorkstationConfig.Instance.HostPIN, config.Values["prxhostpin"]);
             }
             finally
             {

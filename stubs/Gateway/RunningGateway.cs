@@ -190,7 +190,8 @@ namespace Gateway
             return listener;
         }
 
-        private static X509Certificate2 SelfSignedCertificate()
+        /// <summary>A new self-signed certificate for 127.0.0.1 and localhost, with its private key.</summary>
+        public static X509Certificate2 SelfSignedCertificate()
         {
             using RSA rsa = RSA.Create(2048);
             var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
