@@ -62,10 +62,22 @@ namespace Tests
             }
             Assert.Equal(Directory.GetFiles(dir).Sum(f => new FileInfo(f).Length), log.CalculateLogFilesSize());
 
+            // The current file stays open and in place; the extension's file and the archive go.
             log.DeleteLogFiles();
-            Assert.Equal(0, log.CalculateLogFilesSize());
             log.WriteInfo("Test", 1, "after delete");
-            Assert.True(log.CalculateLogFilesSize() > 0);
+            log.Flush();
+            Assert.Equal("mhodlog-00.activity-0000.log", Path.GetFileName(Assert.Single(Directory.GetFiles(dir))));
+            Assert.Equal(new FileInfo(LogFiles().Single()).Length, log.CalculateLogFilesSize());
+            Assert.Contains("shared entry", File.ReadAllText(LogFiles().Single()));
+        }
+
+        [Fact]
+        public void NothingLoggedGivesNoArchive()
+        {
+            MobileLog log = new MobileLog();
+            log.Init(MobileConstants.PRIMARY_LOG_PATTERN, MobileConstants.EXTENSION_LOG_PATTERN, dir, 16384, 1048576, 41943040, null);
+            Assert.Null(log.CreateArchiveOfLogFilesForSharing());
+            Assert.Empty(Directory.GetFiles(dir, MobileConstants.ZIP_LOG_PATTERN.GetSearchPattern()));
         }
 
         [Fact]

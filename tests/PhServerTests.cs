@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Common.PrxClipboard;
@@ -11,7 +13,9 @@ using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator;
 using Proxy.Mono.Transport.Security;
+using Proxy.Mono.Transport.TransportSSL;
 using Proxy.Mono.Transport.TransportTCP;
+using Proxy.Mono.Transport.TransportWebSockets;
 using Proxy.Mono.Utility.PrxPlatformInfo;
 using Xunit;
 
@@ -33,16 +37,19 @@ public class PhServerTests : IDisposable
 
     public PhServerTests()
     {
-        File.WriteAllText(file, Gateways(0, Secret));
-        gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        File.WriteAllText(file, Gateways(Config(0, Secret)));
+        gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0", "--listen", "SSL:0", "--listen", "WSS:0" }, TextWriter.Null);
         gateway.ControlConnected += c => connected.TrySetResult(c);
     }
 
-    private static string Gateways(int port, string secret) =>
-        @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""" + secret + @"""}]}";
+    private static string Gateways(params string[] configs) => @"{""gatewayconfigs"":[" + string.Join(",", configs) + "]}";
 
-    // Sets the host up and starts it (MobileHost.Initialize's calls) with this shared secret.
-    private void StartHost(string secret)
+    private static string Config(int port, string secret, string protocol = "TCP", string more = "") =>
+        @"{""stationspecifier"":""127.0.0.1"",""protocol"":""" + protocol + @""",""port"":" + port + @",""sharedsecret"":""" + secret + @"""" + more + "}";
+
+    // Sets the host up and starts it (MobileHost.Initialize's calls) with this shared secret, or
+    // with these settings.
+    private void StartHost(string secret, string settings = null)
     {
         Server.ResetInstance();
         StatRptMobile.ResetInstance();
@@ -51,6 +58,8 @@ public class PhServerTests : IDisposable
         ServerMgr.ResetInstance();
         HostModuleState.ResetInstance();
         TransportTCP.Initialize();
+        TransportSSL.Initialize();
+        TransportWebSockets.Initialize();
         Global.Handler = new MobileHostTests.Info();
         HostModuleState.Instance.ServerPlatform = HostServerPlatform.Android;
         HostModuleState.Instance.ServerMode = HostServerMode.MobileHost;
@@ -60,7 +69,7 @@ public class PhServerTests : IDisposable
         Server.RegisterCryptoProvider(new CryptoV6Factory(null, null));
         Server.Instance.Init(new ClipboardServices(), true);
         StatRptMobile.Instance.ReportStateChanged += (s, e) => states.Add(e);
-        Settings.Instance.LoadSettings(Gateways(gateway.PortOf(TransportProtocols.TCP), secret));
+        Settings.Instance.LoadSettings(settings ?? Gateways(Config(gateway.PortOf(TransportProtocols.TCP), secret)));
         ServerMgr.Instance.SetNetworkNameTemplate(Settings.Instance.StationName);
         Server.Instance.Start();
     }
@@ -138,10 +147,64 @@ public class PhServerTests : IDisposable
         gateway.ConnectionFailed += (c, hr) => failed.TrySetResult(hr);
         StartHost("wrong");
         Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, await failed.Task.WaitAsync(Limit));
-        Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, StatesUntil(StatRptMobile.State.Die)[^1].Error.HResult);
+        Exception error = StatesUntil(StatRptMobile.State.Die)[^1].Error;
+        Assert.Equal((ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, "Credentials denied"), (error.HResult, error.Message));
         Assert.Equal(ConnectionNegotiatorMediumHandler.E_ACCESSDENIED, Settings.Instance.GatewayConfigs[0].LastStatus);
         Assert.Equal(StatusReportingModuleState.error, Status.Instance.StatusReportingState);
         Assert.False(connected.Task.IsCompleted);
+    }
+
+    [Fact]
+    public async Task FirstGatewayDown_WaitsAndConnectsToTheNext()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        StartHost(null, Gateways(Config(closed, Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
+        await connected.Task.WaitAsync(Limit);
+        Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
+    }
+
+    [Fact]
+    public async Task GatewaySetsStationName_NextStatusReportCarriesIt()
+    {
+        var reported = new BlockingCollection<string>();
+        gateway.StatusReported += g => reported.Add(g.Host);
+        Gateway.GatewayConnection c = await Connected();
+        Assert.Equal("phone", c.Host);   // an unset station name is the device's own
+
+        var record = new Proxy.Mono.Utility.PrxCom.Record();
+        record.AddField(0, "Sales phone");   // hostsettings' field 0: stationname
+        Assert.Equal(0, await Task.Run(() => c.SetRecord("hostsettings", record)).WaitAsync(Limit));
+        Assert.Equal((int)ReturnValue.Success, (await Call(c, "ResendHostStatusToGateways")).Result);
+        string host = null;
+        while (host != "Sales phone")
+            Assert.True(reported.TryTake(out host, Limit), "no status report with the new name");
+    }
+
+    [Theory]
+    [InlineData(TransportProtocols.SSL)]
+    [InlineData(TransportProtocols.WSS)]
+    public void SelfSignedCertificate_RefusedByDefault_AcceptedWhileTheCertErrorActionAccepts(TransportProtocols protocol)
+    {
+        var controls = new BlockingCollection<Gateway.GatewayConnection>();
+        gateway.ControlConnected += controls.Add;
+        int port = gateway.PortOf(protocol);
+
+        StartHost(null, Gateways(Config(port, Secret, protocol.ToString())));
+        var refused = Assert.IsType<UntrustedCertificateException>(StatesUntil(StatRptMobile.State.Die)[^1].Error);
+        Assert.Equal(refused.CertError.Error, refused.HResult);
+        Assert.Equal(refused.HResult, Settings.Instance.GatewayConfigs[0].LastStatus);
+        Server.Instance.Stop();
+
+        StartHost(null, Gateways(Config(port, Secret, protocol.ToString(), @",""certerror"":{""action"":2}")));
+        Assert.True(controls.TryTake(out _, Limit));
+        Server.Instance.Stop();
+
+        // The next start, with the settings as they were saved, is still accepted.
+        StartHost(null, Settings.Instance.SaveSettings());
+        Assert.True(controls.TryTake(out _, Limit));
     }
 
     [Fact]

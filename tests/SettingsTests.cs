@@ -116,6 +116,15 @@ namespace Tests
         }
 
         [Fact]
+        public void LicenseGetAfterEnumeratingTheEmptyListFindsNothing()
+        {
+            var licenses = LicenseDataset.Factory("license", null);
+            Assert.Equal(0, licenses.EnumStart(new Record()));
+            Assert.Equal(1, licenses.EnumNext());
+            Assert.Equal((int)PrxErrorCode.E_NOT_FOUND, licenses.GetRecord(new Record(), out _));
+        }
+
+        [Fact]
         public void ChangesReachOccasionalListenersOncePerID()
         {
             var settings = new Settings();

@@ -2,7 +2,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 {
 	/// <summary>
 	/// The clipboard services a platform offers the host (IPlatformServices.CreateClipboardServices);
-	/// the platforms of this app offer none and return null.
+	/// Android returns null, and iOS (app and extension) an empty ClipboardServices.
 	/// </summary>
 	public class ClipboardServices
 	{

@@ -141,20 +141,15 @@ namespace BrideNor.Host
         }
 
         /// <summary>
-        /// Deletes every log file and archive; an open log starts again with a new empty file.
+        /// Deletes every log file and archive but the current file, which stays open and in place.
         /// </summary>
         public void DeleteLogFiles()
         {
             lock (ThisLock)
             {
-                bool wasOpen = Writer != null;
-                Close();
-                foreach (FileInfo file in LogFiles().Concat(Archives()))
+                string current = Path.GetFullPath(Pattern.GetFullName(Dir, Batch, Activity));
+                foreach (FileInfo file in LogFiles().Concat(Archives()).Where(f => f.FullName != current))
                     file.Delete();
-
-                Activity = 0;
-                if (wasOpen)
-                    Open(FileMode.Create);
             }
         }
 
@@ -172,13 +167,16 @@ namespace BrideNor.Host
 
         /// <summary>
         /// Replaces any earlier archive with a zip of all log files, named by
-        /// MobileConstants.ZIP_LOG_PATTERN in the log folder, and returns its path.
+        /// MobileConstants.ZIP_LOG_PATTERN in the log folder, and returns its path; null when no log
+        /// file has content.
         /// </summary>
         public string CreateArchiveOfLogFilesForSharing()
         {
             lock (ThisLock)
             {
                 Writer?.Flush();
+                if (!LogFiles().Any(f => f.Length > 0))
+                    return null;
                 foreach (FileInfo file in Archives())
                     file.Delete();
 

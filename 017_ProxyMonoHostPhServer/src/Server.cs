@@ -288,7 +288,7 @@ namespace Proxy.Mono.Host.PhServer
         private void OnReverseConnectionError(string host, Exception ex)
         {
             StatusReport.ProcessMessageServerConnectionError(host, ex);
-            StatRptMobile.Report(StatRptMobile.State.Die, ex);
+            StatRptMobile.Report(Status.Instance.StatusReportingState == StatusReportingModuleState.error ? StatRptMobile.State.Die : StatRptMobile.State.Wait, ex);
         }
 
         private void OnSettingsContextAdded(object sender, SettingsContextChangedEventArgs e)

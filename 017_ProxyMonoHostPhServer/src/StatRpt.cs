@@ -2371,17 +2371,17 @@ namespace Proxy.Mono.Host.PhServer
                 return;
             }
 
-            // For a different certificate the new error inherits Proceed only if the current
-            // action is Proceed, otherwise it is set to IssueError; the caller's error object is
+            // For a different certificate the new error inherits the current action only if that
+            // action accepts, otherwise it is set to certReject; the caller's error object is
             // changed and stored.
-            if (certErrorAction_CurrentCertError == CertErrorAction.certAcceptCertWithError) {
-                pICertError.Action = CertErrorAction.certAcceptCertWithError;
-                config.CertErrorInternal = pICertError;   // Apply Action::Proceed to CertError 
+            if (certErrorAction_CurrentCertError != CertErrorAction.certReject) {
+                pICertError.Action = certErrorAction_CurrentCertError;
+                config.CertErrorInternal = pICertError;   // Apply the accepting action to CertError
             }
             else
             {
                 pICertError.Action = CertErrorAction.certReject;
-                config.CertErrorInternal = pICertError;   // Apply Action::Issue to CertError
+                config.CertErrorInternal = pICertError;   // Apply certReject to CertError
             }
         }
 

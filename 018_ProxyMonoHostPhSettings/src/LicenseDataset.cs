@@ -105,8 +105,8 @@ namespace Proxy.Mono.Host.PhSettings
             record.GetField(GetFieldIndex("key"), out key);
 
             // The record comes from the enumeration cursor, not from the key read above; before
-            // any EnumNext the answer is E_NOT_FOUND.
-            if (m_current != -1)
+            // any EnumNext and after the last key the answer is E_NOT_FOUND.
+            if (m_current != -1 && m_current < m_licenses.Length)
             {
                 return GetLicense(out recordGet);
             }

@@ -179,7 +179,7 @@ namespace Proxy.Mono.Host.PhSettings
         private Timer occasionalTimer;
         private readonly List<SettingsID> occasionalIDs = new List<SettingsID>();
 
-        private string m_StationName = "";
+        private string m_StationName = "%COMPUTERNAME%";
         private string m_StationNameEvaluated;
         private string m_WorkstationID;
         private string m_HostPIN;

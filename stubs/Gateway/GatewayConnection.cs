@@ -115,6 +115,18 @@ namespace Gateway
             return rc;
         }
 
+        /// <summary>Sets a record of a host dataset (e.g. "hostsettings"); prints and returns the dataset's answer.</summary>
+        public int SetRecord(string dataset, Proxy.Mono.Utility.PrxCom.Record record)
+        {
+            var data = new MemoryStream();
+            var w = new BinaryWriter(data);
+            w.Write((byte)DbOperation.Set); w.Write(0u); w.Write(0u); w.Write((ushort)dataset.Length); w.Write(Encoding.UTF8.GetBytes(dataset)); w.Write(record.Data);
+            int rc = Invoke((uint)MsgFlags.Dataset, data.ToArray(), out Message reply);
+            rc = rc == (int)ReturnValue.Success ? BitConverter.ToInt32(reply.Data, 0) : rc;
+            gateway.Print("set {0}: {1}", dataset, Describe(rc));
+            return rc;
+        }
+
         internal static (HostFunctions, object[]) ParseCall(string call)
         {
             string[] parts = call.Split(':', 2);

@@ -13,6 +13,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		private ProxyCertError certError;
 
 		public UntrustedCertificateException(ProxyCertError certError)
+			: base(string.Format("The gateway's certificate {0} is not trusted (0x{1:X8})", certError.Cert?.Name, certError.Error), certError.Error, false)
 		{
 			CertError = certError;
 		}

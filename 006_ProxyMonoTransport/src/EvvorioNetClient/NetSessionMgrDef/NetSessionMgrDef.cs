@@ -15,7 +15,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         {
         }
 
-        public NetSessionMgrException(Int32 errorCode)
+        public NetSessionMgrException(Int32 errorCode, string message = null)
+            : base(message, errorCode, false)
         {
             ErrorCode = errorCode;
             HResult = errorCode;

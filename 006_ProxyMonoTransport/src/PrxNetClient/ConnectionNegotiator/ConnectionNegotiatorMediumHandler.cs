@@ -48,7 +48,7 @@ namespace Proxy.Mono.Transport.PrxNetClient.ConnectionNegotiator
             parser.ResponseCredentialDenied_v9 += s => Denied(E_ACCESSDENIED);
             parser.ResponseSSPICredentialsDenied += s => Denied(E_ACCESSDENIED);
             parser.ResponseTokenDenied += s => Denied(E_ACCESSDENIED);
-            parser.ResponseServerFailure += (s, e) => Denied(e.ErrorCode);
+            parser.ResponseServerFailure += (s, e) => Complete(new NetSessionMgrDef.NetSessionMgrException(e.ErrorCode, e.Message));
             // Input that ended without an outcome fails the negotiation.
             parser.Processing.ContinueWith(t => Denied(WireProtocolAsf.E_CONNECTION_DROPPED));
 
