@@ -27,6 +27,8 @@ public class IOSAppTests
         string file = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json"), mdm = file + ".mdm";
         string oldLog = Path.Combine(Directory.CreateDirectory(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs")).FullName, "mhodlog-05.activity-0000.log");
         File.WriteAllText(oldLog, new string('x', 5000));
+        string extensionLog = Path.Combine(Path.GetDirectoryName(oldLog), "mhodextension_log-00.activity-0000.log");
+        File.WriteAllText(extensionLog, "extension");
         Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
         int port = gateway.PortOf(Proxy.Mono.Transport.PrxNetClient.TransportProtocols.TCP);
         string share = "proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl);
@@ -63,7 +65,7 @@ public class IOSAppTests
             Assert.Matches(@"^Current Logs size: [4-9] KB$", OnMain(() => Front.Find<Label>(logging, "logs_size").Text));
             IOSSystem.AcceptAlerts = true;
             OnMain(() => typeof(Settings_Logging).GetMethod("ClearLogs_Clicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logging, new object[] { null, EventArgs.Empty }));
-            Front.Until(() => !File.Exists(oldLog));
+            Front.Until(() => !File.Exists(oldLog) && !File.Exists(extensionLog));
             OnMain(() => Nav().PopToRootAsync());
             // Appearing again, MainPage reloads the managed configuration; a link opened before that ends is dropped.
             Front.Until(() => !Text("active_gateway").StartsWith("Loading"));
@@ -79,6 +81,10 @@ public class IOSAppTests
             new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName)
                 .SetString(nameof(SharingState.SharingStarted), BrideNor.iOS.Common.PlatformServices_iOS.SharingStateKey);
             Front.Until(() => Text("status") == "SHARING");
+
+            // A logging level saved in the defaults reaches the running app.
+            new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName).SetString("Debug", "logLevel");
+            Assert.Equal(Proxy.Mono.Utility.PrxLog.LogLevel.Debug, Proxy.Mono.Utility.PrxLog.LogManager.LogLevel);
         }
         finally
         {

@@ -1,9 +1,10 @@
 using Foundation;
 using System;
-using System.IO;
 using System.Runtime.CompilerServices;
 using BrideNor.Host;
+using BrideNor.Host.EventLogging;
 using BrideNor.Interfaces;
+using ProxyPortLog;
 using Proxy.Mono.Common.PrxClipboard;
 using Proxy.Mono.IOS.PrxConfig;
 using Proxy.Mono.IOS.PrxLog;
@@ -78,6 +79,9 @@ public sealed class PlatformServices_iOS : IPlatformServices
     {
         Config = new PrxConfigIOS(SharedDefaults);
         PlatformInfo = new PrxPlatformInfoIOS(Config);
+        NativeLogger = new AslLogger();
+        FileLogging = new MobileLog();
+        PlatformUtilitiesImpl.Instance = new PlatformUtilitiesImpl { Config = Config, PlatformInfo = PlatformInfo, AppVersion = AppVersion, NativeLogger = _nativeLogger!, FileLogging = _fileLogging! };
     }
 
     /// <summary>
@@ -92,24 +96,11 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Initialize(bool startLogLevel)
     {
-        Proxy.Mono.Utility.PrxConfig.Global.Handler = Config;
-        Proxy.Mono.Utility.PrxPlatformInfo.Global.Handler = PlatformInfo;
-        NativeLogger = new AslLogger();
-        string logPath = Path.Combine(NSSearchPath.GetDirectories(NSSearchPathDirectory.DocumentDirectory, NSSearchPathDomain.User)[0], "ProxyDiagnosticLogs");
-        try
-        {
-            Directory.CreateDirectory(logPath);
-            FileLogging = new MobileLog();
-            LogManager.PrxLog = _fileLogging!.Init(MobileConstants.PRIMARY_LOG_PATTERN, null, logPath, 16384, 1048576, 41943040, _nativeLogger);
-            _fileLogging.OnLaunchTunnelCoreEvents(this, EventArgs.Empty);
-        }
-        catch (Exception ex)
-        {
-            _nativeLogger!.WriteException(nameof(PlatformServices_iOS) + "::" + nameof(Initialize), 0, ex);
-            LogManager.PrxLog = _nativeLogger;
-        }
-        LogManager.LogLevel = startLogLevel ? LogLevel.Info : LogLevel.None;
-        Proxy.Mono.Utility.PrxConfig.Global.Version = AppVersion;
+        CommonUtilities.LaunchTunnelFrameworkEvents += _fileLogging!.OnLaunchTunnelFrameworkEvents;
+        CommonUtilities.LaunchTunnelCoreEvents += _fileLogging!.OnLaunchTunnelCoreEvents;
+        CommonUtilities.LaunchTunnelCoreEvents?.Invoke(this, EventArgs.Empty);
+
+        CommonUtilities.Initialize(startLogLevel, PlatformUtilitiesImpl.Instance);
     }
 
     /// <summary>
@@ -118,7 +109,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FlushLogs()
     {
-        _fileLogging?.Flush();
+        CommonUtilities.FlushLogs();
     }
 
     /// <summary>
@@ -208,6 +199,8 @@ public sealed class PlatformServices_iOS : IPlatformServices
     {
         if (_subscribedForMDMConfigurationChange) return;
 
+        _proxyPortDefaultsObserver = NSNotificationCenter.DefaultCenter.AddObserver(
+            NSUserDefaults.DidChangeNotification, CommonUtilities.ProxyPortDefaultsChanged);
         _defaultsChangedObserver = NSNotificationCenter.DefaultCenter.AddObserver(
             NSUserDefaults.DidChangeNotification, DefaultsChangedAction);
         SubscribedForMDMConfigurationChange = true;
@@ -245,7 +238,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Pause() {
-        _fileLogging?.Pause();
+        CommonUtilities.Pause();
     }
 
     /// <summary>
@@ -254,7 +247,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Resume()
     {
-        _fileLogging?.Resume();
+        CommonUtilities.Resume();
     }
 
     /// <summary>
@@ -263,7 +256,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stop()
     {
-        _fileLogging?.Stop();
+        CommonUtilities.Stop();
     }
 
     /// <summary>

@@ -135,6 +135,11 @@ namespace BrideNor.Host
             Pause();
         }
 
+        public void OnLaunchTunnelFrameworkEvents(object sender, EventArgs e)
+        {
+            WriteInfo(MODULE, Environment.CurrentManagedThreadId, "Tunnel framework launched");
+        }
+
         public void OnLaunchTunnelCoreEvents(object sender, EventArgs e)
         {
             WriteInfo(MODULE, Environment.CurrentManagedThreadId, "Tunnel core launched");

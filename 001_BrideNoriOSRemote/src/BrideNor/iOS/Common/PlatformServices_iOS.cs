@@ -111,7 +111,7 @@ namespace BrideNor.iOS.Common
         string logPath = Path.Combine(NSSearchPath.GetDirectories(NSSearchPathDirectory.DocumentDirectory, NSSearchPathDomain.User)[0], "ProxyDiagnosticLogs");
         Directory.CreateDirectory(logPath);
         FileLogging = new MobileLog();
-        LogManager.PrxLog = fileLogging.Init(MobileConstants.PRIMARY_LOG_PATTERN, null, logPath, 16384, 1048576, 41943040, nativeLogger);
+        LogManager.PrxLog = fileLogging.Init(MobileConstants.EXTENSION_LOG_PATTERN, null, logPath, 16384, 1048576, 41943040, nativeLogger);
       }
       catch (Exception ex)
       {
