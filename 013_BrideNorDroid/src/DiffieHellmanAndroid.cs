@@ -102,7 +102,8 @@ namespace BrideNor.Droid
 				// lastPhase true completes a two-party agreement. If CreateKeyExchange never ran,
 				// keyAgree is null and the catch below returns null.
 				keyAgree.DoPhase(publicKey, true);
-                var b = keyAgree.GenerateSecret();
+                // Java pads the secret to the length of p: the peer takes minimal-length big-endian bytes.
+                var b = keyAgree.GenerateSecret().SkipWhile(x => x == 0).ToArray();
 				return b;
 			}
             catch (Exception e)

@@ -71,8 +71,7 @@ public partial class DiffieHellmanAndroid : IDiffieHellmanPrx, IDisposable
             IPublicKey publicKey = keyFactory.GeneratePublic(key);
 
             keyAgree.DoPhase(publicKey, true);
-            // Java pads the secret to the length of p: the peer takes minimal-length big-endian bytes.
-            return keyAgree.GenerateSecret().SkipWhile(b => b == 0).ToArray();
+            return keyAgree.GenerateSecret();
         }
         catch (Exception ex)
         {
