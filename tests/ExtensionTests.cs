@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -99,6 +101,37 @@ public class ExtensionTests
         }
         finally
         {
+            restore();
+            gateway.Stop();
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task Launcher_UserStops_ServiceStoppedSavedWhenProcessHasEnded()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "ext-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        Action restore = Keep();
+        Process extension = null;
+        try
+        {
+            var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            gateway.ControlConnected += c => connected.TrySetResult(true);
+            var suite = new NSUserDefaults(AppPlatform.SharedSuiteName, NSUserDefaultsType.SuiteName);
+            suite.SetString(WebUtility.UrlEncode(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP))), "settings");
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll") }, RedirectStandardInput = true };
+            start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
+            extension = Process.Start(start);
+            await connected.Task.WaitAsync(Limit);
+            extension.StandardInput.WriteLine("stop");
+            await extension.WaitForExitAsync().WaitAsync(Limit);
+            Assert.Equal(nameof(SharingState.ServiceStopped), suite.StringForKey(AppPlatform.SharingStateKey));
+        }
+        finally
+        {
+            if (extension is { HasExited: false })
+                extension.Kill();
             restore();
             gateway.Stop();
             File.Delete(file);

@@ -386,7 +386,6 @@ namespace BrideNor.iOS.Remote
     private void Host_HostStopped(object sender, EventArgs e)
     {
       Log.WriteInfo(DBG.BRIDENOR, "Host_HostStopped");
-      ReleaseHost((MobileHost)sender);
       if (ErrorToReport != null)
       {
         SaveErrorState(ErrorToReport);
@@ -396,6 +395,7 @@ namespace BrideNor.iOS.Remote
         SaveState(SharingState.ServiceStopped);
       }
 
+      ReleaseHost((MobileHost)sender);
       ResetStopSharingAfterTimer();
       ResetTimer();
       CallFinishBroadcast(ErrorToReport);
