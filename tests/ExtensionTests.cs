@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using BrideNor.Host;
 using BrideNor.Interfaces;
 using BrideNor.iOS.Remote;
-using BrideNor.iOS.RemoteUI;
 using Foundation;
 using IOSStandIn;
 using Proxy.Mono.Common.Host;
@@ -158,21 +157,25 @@ public class ExtensionTests
         }
     }
 
+    // The setup screen as ReplayKit shows it (its launcher, another process): finishing completes the
+    // request with a broadcast configuration and starts the broadcast (the extension, which finishes
+    // itself without a gateway); cancelling answers the cancel error.
     [Fact]
-    public void SetupScreen_FinishCompletesWithConfiguration_CancelCancelsWithError()
+    public async Task SetupLauncher_FinishCompletesAndStartsBroadcast_CancelAnswersCancelError()
     {
-        (NSError, NSObject) Answer(Action<BroadcastViewController> user)
+        async Task<string> Setup(string answer)
         {
-            var screen = new BroadcastViewController { ExtensionContext = new NSExtensionContext() };
-            (NSError, NSObject) answer = default;
-            screen.ExtensionContext.Answered += (e, r) => answer = (e, r);
-            user(screen);
-            return answer;
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.RemoteUI.dll") }, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.Environment["IOS_DEVICE_HOME"] = Path.Combine(Path.GetTempPath(), "ios-setup-" + Guid.NewGuid().ToString("N"));
+            start.Environment["IOS_BROADCAST_EXTENSION"] = Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll");
+            using Process setup = Process.Start(start);
+            setup.StandardInput.WriteLine(answer);
+            Task<string> errors = setup.StandardError.ReadToEndAsync(); // the broadcast writes to the same output
+            return await setup.StandardOutput.ReadToEndAsync().WaitAsync(Limit) + await errors.WaitAsync(Limit);
         }
-        var (error, result) = Answer(s => s.UserDidFinishSetup());
-        Assert.Null(error);
-        Assert.IsType<RPBroadcastConfiguration>(result);
-        (error, result) = Answer(s => s.UserDidCancelSetup());
-        Assert.Equal(("BroadcastSetupCancelDomain", (nint)(-1), null), (error.Domain, error.Code, result));
+        string finished = await Setup("finish");
+        Assert.Contains("Broadcast setup finished: RPBroadcastConfiguration, setup info: none", finished);
+        Assert.Contains("Broadcast finished: " + new MissingGatewayConfiguration().Message, finished);
+        Assert.Contains("Broadcast setup cancelled: BroadcastSetupCancelDomain -1", await Setup("cancel"));
     }
 }

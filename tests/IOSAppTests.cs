@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using BrideNor;
 using BrideNor.Interfaces;
 using CoreFoundation;
@@ -86,6 +88,60 @@ public class IOSAppTests
             app.Join(5000);
             gateway.Stop();
             IOSSystem.AcceptAlerts = false;
+            Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
+            restore();
+        }
+    }
+
+    // A broadcast started from the app's start button (the picker starts the extension, another
+    // process) goes on after the app's process has ended; a later run of the app shows it CONNECTED
+    // and its start button stops it.
+    [Fact]
+    public async Task BroadcastStartedFromApp_OutlivesAppsProcess_LaterRunShowsConnectedAndStopsIt()
+    {
+        Action restore = Front.KeepProcessState();
+        Action<string> picker = IOSSystem.BroadcastExtensionLauncher;
+        IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-" + Guid.NewGuid().ToString("N"));
+        string file = Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        string settings = MobileHostTests.Gateways(gateway.PortOf(Proxy.Mono.Transport.PrxNetClient.TransportProtocols.TCP));
+        var connected = new ManualResetEventSlim();
+        gateway.ControlConnected += c => connected.Set();
+        string share = "proxyremotehost://share?hodsettings=" + Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(settings)));
+        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.dll"), share } };
+        start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
+        start.Environment["IOS_BROADCAST_EXTENSION"] = Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll");
+        Process first = Process.Start(start), extension = null;
+        Thread later = null;
+        try
+        {
+            // The link starts sharing: the broadcast connects, then the app's process ends.
+            Assert.True(connected.Wait(TimeSpan.FromSeconds(30)));
+            first.Kill();
+            await first.WaitForExitAsync();
+            extension = Process.GetProcessById(int.Parse(File.ReadAllText(BroadcastExtension.Record)));
+
+            MobileHostTests.SetUpSettings(settings);
+            App.MDMConfigurationWasLoadedOnThisLaunch = false;
+            IOSSystem.BroadcastExtensionLauncher = BroadcastExtension.StartProcess;
+            later = new Thread(() => BrideNor.Host.RootStartUp.Run(Array.Empty<string>())) { IsBackground = true };
+            later.Start();
+            Page Main() { Page p = null; DispatchQueue.MainQueue.DispatchSync(() => p = ((MauiUIApplicationDelegate.Current?.Application as Application)?.Windows.FirstOrDefault()?.Page as NavigationPage)?.RootPage); return p; }
+            string Status() { string t = null; DispatchQueue.MainQueue.DispatchSync(() => t = Front.Find<Label>(Main(), "status").Text); return t; }
+            Front.Until(() => Main() is MainPage && Status() == "CONNECTED");
+            DispatchQueue.MainQueue.DispatchSync(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            await extension.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Front.Until(() => Status() == "DISCONNECTED");
+        }
+        finally
+        {
+            foreach (Process p in new[] { first, extension })
+                if (p is { HasExited: false })
+                    p.Kill();
+            IOSSystem.CloseApp();
+            later?.Join(5000);
+            gateway.Stop();
+            IOSSystem.BroadcastExtensionLauncher = picker;
             Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
             restore();
         }

@@ -4,10 +4,13 @@
 // (FinishBroadcastWithError) or the user stops it, then BroadcastFinished. The screen is a plain
 // 32BGRA image whose bytes change with each frame. StartProcess is the broadcast picker's default
 // (IOSSystem.BroadcastExtensionLauncher): it starts the extension program that IOS_BROADCAST_EXTENSION
-// names (a .dll is run with dotnet) as another process on the same device directory; tapped again
-// while that runs, the user stops the broadcast (the program reads "stop" on its input).
+// names (a .dll is run with dotnet, given --picker) as another process on the same device directory,
+// which outlives the app. The running extension keeps its process id in the device directory's
+// record (Record); a tap while that process runs, in this run of the app or a later one, deletes
+// the record, and so the user stops the broadcast.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using CoreMedia;
 using CoreVideo;
@@ -18,15 +21,15 @@ namespace IOSStandIn
 {
     public static class BroadcastExtension
     {
-        static Process running;
+        public static string Record => Path.Combine(IOSSystem.Home, "broadcast.pid");
 
         public static void StartProcess(string preferredExtension)
         {
             lock (typeof(BroadcastExtension))
             {
-                if (running is { HasExited: false })
+                if (File.Exists(Record) && Running(File.ReadAllText(Record)))
                 {
-                    running.StandardInput.WriteLine("stop");
+                    File.Delete(Record);
                     return;
                 }
                 string program = Environment.GetEnvironmentVariable("IOS_BROADCAST_EXTENSION");
@@ -36,11 +39,17 @@ namespace IOSStandIn
                     return;
                 }
                 var start = program.EndsWith(".dll") ? new ProcessStartInfo("dotnet") { ArgumentList = { program } } : new ProcessStartInfo(program);
+                start.ArgumentList.Add("--picker");
                 start.UseShellExecute = false;
-                start.RedirectStandardInput = true;
                 start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
-                running = Process.Start(start);
+                Process.Start(start).Dispose();
             }
+        }
+
+        static bool Running(string processId)
+        {
+            try { Process.GetProcessById(int.Parse(processId)).Dispose(); return true; }
+            catch (Exception e) when (e is ArgumentException or FormatException) { return false; }
         }
 
         // Returns the error the handler finished the broadcast with, or null when the user stopped it.

@@ -223,14 +223,14 @@ namespace Foundation
     }
 
     // The extension's request from its host. Answered is the host's side: it gets the error (null
-    // when the request completed) and, for a broadcast setup, the broadcast configuration.
+    // when the request completed) and, for a broadcast setup, the broadcast configuration and its setup info.
     public class NSExtensionContext : NSObject
     {
-        public event Action<NSError, NSObject> Answered;
+        public event Action<NSError, NSObject, NSDictionary> Answered;
 
-        public void CancelRequest(NSError error) => Answer(error, null);
+        public void CancelRequest(NSError error) => Answer(error, null, null);
 
-        internal void Answer(NSError error, NSObject result) => Answered?.Invoke(error, result);
+        internal void Answer(NSError error, NSObject result, NSDictionary setupInfo) => Answered?.Invoke(error, result, setupInfo);
     }
 }
 

@@ -21,7 +21,7 @@ namespace ReplayKit
     public static class NSExtensionContext_RPBroadcastExtension
     {
         public static void CompleteRequest(this NSExtensionContext This, NSUrl broadcastURL, RPBroadcastConfiguration broadcastConfiguration, NSDictionary setupInfo) =>
-            This.Answer(null, broadcastConfiguration);
+            This.Answer(null, broadcastConfiguration, setupInfo);
     }
 
     public class RPBroadcastSampleHandler : NSObject
