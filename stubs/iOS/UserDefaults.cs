@@ -19,7 +19,9 @@ namespace Foundation
     {
         public static readonly NSString DidChangeNotification = new NSString("NSUserDefaultsDidChangeNotification");
 
-        readonly string path;
+        readonly string name;
+        // The device's home is read at each use, as a suite's file always lies in the running device's home.
+        string path => Path.Combine(IOSStandIn.IOSSystem.Home, "Library", "Preferences", name + ".json");
         Dictionary<NSObject, NSObject> values = new Dictionary<NSObject, NSObject>();
         DateTime loadedWriteTime;
 
@@ -27,7 +29,7 @@ namespace Foundation
 
         public NSUserDefaults(string name, NSUserDefaultsType type)
         {
-            path = Path.Combine(IOSStandIn.IOSSystem.Home, "Library", "Preferences", name + ".json");
+            this.name = name;
         }
 
         public string StringForKey(string defaultName) => (Get(defaultName) is NSString or NSNumber) ? Get(defaultName).ToString() : null;
