@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -11,6 +12,7 @@ using BrideNor;
 using BrideNor.Droid;
 using BrideNor.Interfaces;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Devices;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.PrxNetClient;
 using Xunit;
@@ -112,6 +114,63 @@ public class AndroidAppTests
             PhSettings.Instance.GatewayConfigs.Clear();
             MobileHostTests.Settings.Values.Clear();
         }
+    }
+
+    [Fact]
+    public void SettingsAndLoggingOpenFromMainPage_ShareLogsSharesTheArchive()
+    {
+        Action restore = Front.KeepProcessState();
+        MobileHostTests.SetUpSettings(null);
+        App.MDMConfigurationWasLoadedOnThisLaunch = false;
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Activity activity = null;
+        try
+        {
+            activity = LaunchFromIcon();
+            Front.Until(() => AndroidSystem.Run(() => Main()?.ToolbarItems[0].IsEnabled == true));
+            Assert.Equal(DevicePlatform.Android, DeviceInfo.Platform);
+            Open<BrideNor.Settings>("Settings");
+            Open<Settings_Logging>("Logging");
+
+            // "Share logs": the share sheet shows the archive of the logs, and the request completes.
+            Console.SetOut(TextWriter.Synchronized(output));
+            AndroidSystem.Run(() => Front.Tap(Top(), "ShareLogs"));
+            string shared = Regex.Match(output.ToString(), @"\[share\] Sharing Log Files Archive: (.+\.zip)").Groups[1].Value;
+            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(shared))
+                Assert.NotEmpty(zip.Entries);
+            Assert.IsType<Settings_Logging>(AndroidSystem.Run(Top));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            activity?.Finish();
+            AndroidSystem.Run(() => { });
+            restore();
+            MobileHostTests.Settings.Values.Clear();
+        }
+    }
+
+    // The user taps the app's icon: the launcher starts the app and its main activity. An
+    // activity that an earlier test left on top is closed (the user backs out of it) first.
+    private static Activity LaunchFromIcon()
+    {
+        AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
+        Activity activity = AndroidSystem.Launch(new Intent(Intent.ActionMain));
+        if (AndroidSystem.Run(Main) != null)
+            return activity;
+        activity.Finish();
+        return AndroidSystem.Launch(new Intent(Intent.ActionMain));
+    }
+
+    private static Page Top() => ((NavigationPage)((Microsoft.Maui.Controls.Application)Microsoft.Maui.MauiApplication.Current.Application).Windows[0].Page).CurrentPage;
+
+    // Taps a toolbar item or table cell on the top page and returns the page it opened.
+    private static T Open<T>(string tap) where T : Page
+    {
+        AndroidSystem.Run(() => Front.Tap(Top(), tap));
+        Front.Until(() => AndroidSystem.Run(Top) is T);
+        return (T)AndroidSystem.Run(Top);
     }
 
     private static MainPage Main() => (Microsoft.Maui.MauiApplication.Current?.Application as Microsoft.Maui.Controls.Application)?.Windows.FirstOrDefault()?.Page is NavigationPage { CurrentPage: MainPage page } ? page : null;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BrideNor;
 using BrideNor.Interfaces;
@@ -10,6 +11,7 @@ using Foundation;
 using IOSStandIn;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Devices;
 using Xunit;
 
 namespace Tests;
@@ -89,5 +91,74 @@ public class IOSAppTests
             Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
             restore();
         }
+    }
+
+    [Fact]
+    public void SettingsAndLoggingOpenFromMainPage_ShareLogsSharesTheArchive() => WithIOSApp(() =>
+    {
+        OpenOnIOS<BrideNor.Settings>("Settings");
+        OpenOnIOS<Settings_Logging>("Logging");
+
+        // "Share logs": the share sheet shows the archive of the logs, and the request completes.
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(output));
+        try { OnMain(() => { Front.Tap(IOSTop(), "ShareLogs"); return 0; }); }
+        finally { Console.SetOut(console); }
+        string shared = Regex.Match(output.ToString(), @"\[share\] Sharing Log Files Archive: (.+\.zip)").Groups[1].Value;
+        Assert.StartsWith(IOSSystem.Home, shared);
+        using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(shared))
+            Assert.NotEmpty(zip.Entries);
+        Assert.IsType<Settings_Logging>(OnMain(IOSTop));
+    });
+
+    [Fact]
+    public void MainPageAndSettingsTakeTheirIOSPath() => WithIOSApp(() =>
+    {
+        Assert.Equal(DevicePlatform.iOS, DeviceInfo.Platform);
+        Assert.Equal(DeviceIdiom.Phone, DeviceInfo.Idiom);
+        // iOS 12.4.1 and later: one start/stop button, whose state the broadcast picker keeps.
+        Page main = OnMain(IOSTop);
+        Assert.Equal("Start/Stop sharing", OnMain(() => Front.Find<Button>(main, "start_sharing").Text));
+        Assert.False(OnMain(() => Front.Find<Label>(main, "sharing_label").IsVisible));
+        // iOS has no "prevent device sleep" setting.
+        var settings = OpenOnIOS<BrideNor.Settings>("Settings");
+        Assert.DoesNotContain(Front.Find<ViewCell>(settings, "preventSleepCell"), OnMain(() => Front.Find<TableSection>(settings, "connectionSection").ToList()));
+    });
+
+    // Starts the app as its launcher does (Program's RootStartUp.Run, on a device of its own),
+    // waits for MainPage, runs the test and closes the app.
+    private static void WithIOSApp(Action test)
+    {
+        Action restore = Front.KeepProcessState();
+        IOSSystem.Home = Path.Combine(Path.GetTempPath(), "ios-" + Guid.NewGuid().ToString("N"));
+        MobileHostTests.SetUpSettings(null);
+        App.MDMConfigurationWasLoadedOnThisLaunch = false;
+        var app = new Thread(() => BrideNor.Host.RootStartUp.Run(Array.Empty<string>())) { IsBackground = true };
+        app.Start();
+        try
+        {
+            Front.Until(() => OnMain(IOSTop) is MainPage);
+            test();
+        }
+        finally
+        {
+            IOSSystem.CloseApp();
+            app.Join(5000);
+            Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.Clear();
+            restore();
+        }
+    }
+
+    private static T OnMain<T>(Func<T> f) { T r = default; DispatchQueue.MainQueue.DispatchSync(() => r = f()); return r; }
+
+    private static Page IOSTop() => MauiUIApplicationDelegate.Current?.Application is Application a && a.Windows.Count == 1 && a.Windows[0].Page is NavigationPage nav ? nav.CurrentPage : null;
+
+    // Taps a toolbar item or table cell on the top page and returns the page it opened.
+    private static T OpenOnIOS<T>(string tap) where T : Page
+    {
+        OnMain(() => { Front.Tap(IOSTop(), tap); return 0; });
+        Front.Until(() => OnMain(IOSTop) is T);
+        return (T)OnMain(IOSTop);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -21,9 +22,9 @@ using Microsoft.Maui.Hosting;
 
 namespace Tests
 {
-// The front end (012) without a screen: App as a head starts it, with the tests' dispatcher
-// (runs at once), named font sizes, handlers that stand for the platform views, and alerts
-// answered by the test.
+// The front end (012) without a screen: App as an Android head starts it, with the tests' dispatcher
+// (runs at once), the Android stand-in's MAUI layer (device info, share sheet, named font sizes),
+// handlers that stand for the platform views, and alerts answered by the test.
 internal sealed class Front : IDependencyService, IScreenSharingServices
 {
     public readonly MobileHostTests.Platform Platform = new MobileHostTests.Platform();
@@ -43,16 +44,6 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
         public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
         public IDispatcher GetForCurrentThread() => this;
     }
-#pragma warning disable CS0612
-    private sealed class FontSizes : IFontNamedSizeService
-    {
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size == NamedSize.Large ? 20 : 14;
-    }
-    static Front()
-    {
-        DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
-    }
-#pragma warning restore CS0612
     private sealed class WindowView : WindowHandler { protected override object CreatePlatformElement() => new object(); }
     private sealed class PageView : PageHandler { protected override object CreatePlatformView() => new object(); }
     private sealed class NavView : NavigationViewHandler
@@ -79,6 +70,7 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
     public static Front Start(string savedSettings, Action<MobileHostTests.Platform> prepare = null)
     {
         DispatcherProvider.SetCurrent(new Dispatcher()); // the app tests put back whatever they found
+        AndroidStandIn.AndroidSystem.SetUpMaui();
         var front = new Front();
         prepare?.Invoke(front.Platform);
         MobileHostTests.Settings.Values.Clear();
@@ -129,6 +121,25 @@ internal sealed class Front : IDependencyService, IScreenSharingServices
     }
 
     public static T Find<T>(Page page, string name) => (T)page.FindByName(name);
+
+    // Taps as the platform delivers a user's tap: the page's toolbar item of that name, or the
+    // table cell that shows that text.
+    public static void Tap(Page page, string nameOrText)
+    {
+        if (page.FindByName(nameOrText) is ToolbarItem item)
+        {
+            ((IMenuItemController)item).Activate();
+            return;
+        }
+        foreach (TableView table in page.GetVisualTreeDescendants().OfType<TableView>())
+            foreach (Cell cell in table.Root.SelectMany(section => section))
+                if (cell is ViewCell { View: View view } && view.GetVisualTreeDescendants().OfType<Label>().Any(l => l.Text == nameOrText))
+                {
+                    table.Model.RowSelected(cell);
+                    return;
+                }
+        throw new ArgumentException("Nothing to tap: " + nameOrText);
+    }
 
     public static void Until(Func<bool> done)
     {

@@ -68,6 +68,11 @@ namespace AndroidStandIn
 
         internal static void CancelNotification(int id) => notifications.TryRemove(id, out _);
 
+        // What MAUI's Android layer gives the process: DeviceInfo (an Android phone), the share
+        // sheet and the named font sizes (stubs/Maui PlatformLayer). MauiApplication sets it up as
+        // it builds the app; a MAUI head without it (the tests' front-end harness) calls this.
+        public static void SetUpMaui() => Microsoft.Maui.AndroidPlatform.SetUp();
+
         // Creates the app's [Application] class and calls its OnCreate on the main thread.
         public static Application StartApplication(Assembly app)
         {

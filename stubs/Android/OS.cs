@@ -86,6 +86,7 @@ namespace Android.OS
 
     public static class Build
     {
+        public static string Manufacturer => "Android stand-in";
         public static string Model => "Android stand-in";
 
         public static class VERSION

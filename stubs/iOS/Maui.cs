@@ -3,11 +3,14 @@
 // net10.0-ios build. The delegate builds the MauiApp and its IApplication when launching, creates
 // the app's Window and forwards the iOS lifecycle to it as MAUI does (OnActivated Activated,
 // OnResignActivation Deactivated, DidEnterBackground Stopped, WillTerminate Destroying). No
-// platform view is made: there is no screen.
+// platform view is made: there is no screen. Before it builds the MauiApp, the delegate sets up what
+// MAUI's iOS layer gives the process (IOSPlatform).
 using System;
 using CoreFoundation;
 using Foundation;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Hosting;
 using UIKit;
@@ -31,6 +34,7 @@ namespace Microsoft.Maui
         public override bool WillFinishLaunching(UIApplication application, NSDictionary launchOptions)
         {
             DispatcherProvider.SetCurrent(new MainQueueDispatcher());
+            IOSPlatform.SetUp();
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
             return true;
@@ -47,6 +51,37 @@ namespace Microsoft.Maui
         public override void OnResignActivation(UIApplication application) => window?.Deactivated();
         public override void DidEnterBackground(UIApplication application) => window?.Stopped();
         public override void WillTerminate(UIApplication application) => window?.Destroying();
+    }
+
+    // MAUI's iOS layer for the process (stubs/Maui PlatformLayer): the device is an iPhone running
+    // UIDevice's system version; the named font sizes are those of MAUI's iOS FontNamedSizeService
+    // at the default text size (body 17 pt).
+    static class IOSPlatform
+    {
+        internal static void SetUp() => PlatformLayer.SetUp(new PlatformLayer.Device
+        {
+            Model = "iPhone",
+            Manufacturer = "Apple",
+            Name = UIDevice.CurrentDevice.Name,
+            VersionString = UIDevice.CurrentDevice.SystemVersion,
+            Platform = DevicePlatform.iOS,
+            Idiom = DeviceIdiom.Phone,
+        }, NamedSize);
+
+        static double NamedSize(NamedSize size, Type element) => size switch
+        {
+            Controls.NamedSize.Default => typeof(Button).IsAssignableFrom(element) ? 15 : 17,
+            Controls.NamedSize.Micro => 12,
+            Controls.NamedSize.Small => 14,
+            Controls.NamedSize.Medium => 17,
+            Controls.NamedSize.Large => 22,
+            Controls.NamedSize.Body => 17,
+            Controls.NamedSize.Caption => 12,
+            Controls.NamedSize.Header => 17,
+            Controls.NamedSize.Subtitle => 22,
+            Controls.NamedSize.Title => 28,
+            _ => throw new ArgumentOutOfRangeException(nameof(size)),
+        };
     }
 
     // The main thread's dispatcher: work goes to the main queue; other threads have none.

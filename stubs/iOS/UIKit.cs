@@ -103,7 +103,8 @@ namespace UIKit
     {
         public static UIDevice CurrentDevice { get; } = new UIDevice();
         public string Name => Environment.MachineName;
-        public string SystemVersion => Environment.OSVersion.Version.ToString();
+        // The stand-in device runs iOS 17.5.
+        public string SystemVersion => "17.5";
     }
 
     public class UIApplicationDelegate : UIResponder
