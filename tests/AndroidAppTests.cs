@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -11,6 +12,7 @@ using BrideNor;
 using BrideNor.Droid;
 using BrideNor.Interfaces;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Devices;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Transport.PrxNetClient;
 using Xunit;
@@ -240,5 +242,43 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         {
             settings.DisconnectIfNobodyConnectsAfter = after;
         }
+    }
+
+    // The user opens Settings from MainPage, from it the Logging page, and shares the logs.
+    [Fact]
+    public void SettingsAndLoggingOpenFromMainPage_ShareLogsSharesTheArchive()
+    {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        try
+        {
+            Assert.Equal(DevicePlatform.Android, DeviceInfo.Platform);
+            Open<BrideNor.Settings>("Settings");
+            Open<Settings_Logging>("Logging");
+
+            // "Share logs": the share sheet shows the archive of the logs, and the request completes.
+            Console.SetOut(TextWriter.Synchronized(output));
+            AndroidSystem.Run(() => Front.Tap(Top(), "ShareLogs"));
+            string shared = Regex.Match(output.ToString(), @"\[share\] Sharing Log Files Archive: (.+\.zip)").Groups[1].Value;
+            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(shared))
+                Assert.NotEmpty(zip.Entries);
+            Assert.IsType<Settings_Logging>(AndroidSystem.Run(Top));
+        }
+        finally
+        {
+            Console.SetOut(console);
+            AndroidSystem.Run(() => Top().Navigation.PopToRootAsync());
+            Front.Until(() => AndroidApp.Home() != null);
+        }
+    }
+
+    private static Page Top() => ((NavigationPage)((Microsoft.Maui.Controls.Application)Microsoft.Maui.MauiApplication.Current.Application).Windows[0].Page).CurrentPage;
+
+    // Taps a toolbar item or table cell on the top page and returns the page it opened.
+    private static T Open<T>(string tap) where T : Page
+    {
+        AndroidSystem.Run(() => Front.Tap(Top(), tap));
+        Front.Until(() => AndroidSystem.Run(Top) is T);
+        return (T)AndroidSystem.Run(Top);
     }
 }
