@@ -46,6 +46,7 @@ namespace Gateway
         private readonly WireProtocolAsf wire = new WireProtocolAsf(false);
         private readonly RingBufferStream incoming = new RingBufferStream();
         private readonly object mediumLock = new object();
+        private readonly SessionViewer viewer;
         private IAsfDataWriter writer;
         private Stream outgoing;
         private bool incomingStarted;
@@ -62,6 +63,10 @@ namespace Gateway
             new ConnectionNegotiatorMediumHandler(wire, new SharedSecret(listener.Secret), true);
             wire.RegisterIncomingMediumHandler(this);
             wire.RegisterOutgoingMediumHandler(this);
+            viewer = new SessionViewer(gateway, this);
+            wire.RegisterIncomingMediumHandler(viewer);
+            wire.RegisterOutgoingMediumHandler(viewer);
+            wire.ReqApplication += (s, e) => { Application = e.Application; Reference = e.Reference; };
             wire.PeerInfoAvailable += (s, e) => { Host = e.DisplayName; HostWorkstationId = e.WorkstationId; };
             wire.HandshakeComplete += (s, e) => OnHandshakeComplete();
             wire.Error += (s, e) => {
@@ -72,6 +77,7 @@ namespace Gateway
                 if (Interlocked.Exchange(ref disconnected, 1) != 0)
                     return;
                 Close();
+                viewer.Stop();
                 gateway.Print("disconnected: 0x{0:X8}", e.HResult);
                 gateway.OnDisconnected(this, e.HResult);
             };
@@ -84,6 +90,12 @@ namespace Gateway
 
         /// <summary>The host's workstation id.</summary>
         public Guid HostWorkstationId { get; private set; }
+
+        /// <summary>The application the host connected for: "rev-cHD" (control) or a session's (e.g. "rev-cMP4").</summary>
+        public string Application { get; private set; }
+
+        /// <summary>The reference the host gave with the application (a session's: its control connection's, "|", the application).</summary>
+        public string Reference { get; private set; }
 
         /// <summary>The status calls the host made on this connection.</summary>
         public int StatusReports { get; private set; }
@@ -142,6 +154,12 @@ namespace Gateway
 
         private void OnHandshakeComplete()
         {
+            // A session the gateway asked for: this end is the viewer's.
+            if (Application != null && Application != "rev-cHD") {
+                gateway.Print("session {0}: host \"{1}\" reference {2}", Application, Host, Reference);
+                viewer.Start();
+                return;
+            }
             gateway.Print("negotiated: host \"{0}\" workstation {1}", Host, HostWorkstationId);
             lock (mediumLock) {
                 // Ask the host for its control medium unless it already started it, and start ours.

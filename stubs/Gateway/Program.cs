@@ -4,9 +4,12 @@
 // over TCP, SSL or WebSocket (WS, WSS; SSL and WSS with a self-signed certificate it creates),
 // negotiates with the shared secret of that settings file, answers the host's status calls (and
 // ends the control connection of a host whose status then reads not running) and calls the host's
-// RPCs (HostRpcServer); when asked, it requests a session and prints the host's answer. Its end
-// of the connection is the project's own: WireProtocolAsf.Accept, ConnectionNegotiatorMediumHandler
-// as the negotiation server and a MsgServer.MessageServer.
+// RPCs (HostRpcServer); when asked, it requests a session and prints the host's answer. A session
+// connection a host opens on its listeners (e.g. "rev-cMP4", with the reference the request gave)
+// is negotiated the same way and taken as the viewer's end (SessionViewer): it starts the session's
+// mediums and prints the video that arrives (its size, key frames, then the frames and bytes when
+// the session ends). Its end of the connection is the project's own: WireProtocolAsf.Accept,
+// ConnectionNegotiatorMediumHandler as the negotiation server and a MsgServer.MessageServer.
 //
 //   dotnet run --project stubs/Gateway -- --settings FILE [--http PORT] [--listen PROTOCOL:PORT]...
 //       [--call FUNCTION[:ARG,...]]... [--session APP] [--time SECONDS]
@@ -22,7 +25,7 @@
 // --call       a host RPC (HostFunctions name) called on each control connection once it is up,
 //              arguments comma-separated, missing ones 0 or ""; e.g. --call StopHostInstance
 // --session    requests a session of that application (e.g. cMP4) on each control connection and
-//              prints the host's answer
+//              prints the host's answer (cMP4: CAP_E_USE_NOT_LICENSED, the host holds no licence)
 // --time       stop after that many seconds (default: run until Ctrl+C)
 using System;
 using System.Collections.Generic;

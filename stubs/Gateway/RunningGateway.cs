@@ -110,6 +110,9 @@ namespace Gateway
         /// <summary>A connection ended; 0 when it ended in order.</summary>
         public event Action<GatewayConnection, int> Disconnected;
 
+        /// <summary>A session connection's viewer received a media packet (video descriptor, data or batch).</summary>
+        public event Action<GatewayConnection, Proxy.Mono.Common.MediaDataStream.MediaPacket> SessionMedia;
+
         internal List<string> Calls { get; }
 
         internal string Session { get; }
@@ -151,6 +154,8 @@ namespace Gateway
             Connection = connection;
             ControlConnected?.Invoke(connection);
         }
+
+        internal void OnSessionMedia(GatewayConnection connection, Proxy.Mono.Common.MediaDataStream.MediaPacket media) => SessionMedia?.Invoke(connection, media);
 
         internal void OnStatusReported(GatewayConnection connection) => StatusReported?.Invoke(connection);
 
