@@ -87,6 +87,9 @@ public class PhServerTests : IDisposable
     {
         if (!stopped)
             Server.Instance.Stop();
+        // A stopped server is not started again: the next host gets new ones, as MobileHost's stop does.
+        Server.ResetInstance();
+        StatRptMobile.ResetInstance();
         gateway.Stop();
         File.Delete(file);
     }
