@@ -12,6 +12,7 @@ using BrideNor.Droid;
 using BrideNor.Interfaces;
 using Microsoft.Maui.Controls;
 using Proxy.Mono.Common.Host;
+using Proxy.Mono.Common.MediaDataStream;
 using Proxy.Mono.Transport.PrxNetClient;
 using Xunit;
 using PhSettings = Proxy.Mono.Host.PhSettings.Settings;
@@ -106,6 +107,59 @@ public class AndroidAppTests
         {
             gateway2?.Stop();
             File.Delete(file2);
+            gateway.Stop();
+            File.Delete(file);
+            restore();
+            PhSettings.Instance.GatewayConfigs.Clear();
+            MobileHostTests.Settings.Values.Clear();
+        }
+    }
+
+    // Behind the licence check: a session started as RequestReverseConnect does once its check has
+    // passed carries the stand-in screen, encoded by the service's MediaCodec at the Settings
+    // bitrate, to the gateway's viewer; the viewer leaving stops the capture and the status leaves SHARING.
+    [Fact]
+    public async Task SessionBehindLicenceCheck_SendsScreenAtSettingsBitrate_ViewerLeavingStopsCapture()
+    {
+        Action restore = Front.KeepProcessState();
+        MobileHostTests.SetUpSettings(null);
+        BrideNor.Host.MobileHost.MobileSettingsInstance.VideoSettings = new BrideNor.Host.VideoSettings(BrideNor.Host.VideoBitrate.Bitrate1_2Mbps);
+        App.MDMConfigurationWasLoadedOnThisLaunch = false;
+        string file = Path.Combine(Path.GetTempPath(), "android-session-" + Guid.NewGuid().ToString("N") + ".json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ControlConnected += c => connected.TrySetResult(c);
+        var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
+        gateway.SessionMedia += (c, m) => media.Add((c, m));
+        try
+        {
+            // The link starts sharing with the gateway it loads (consent given).
+            AndroidSystem.CaptureConsent = Result.Ok;
+            AndroidSystem.StartApplication(typeof(MainApplication).Assembly);
+            AndroidSystem.Launch(new Intent(Intent.ActionView, Android.Net.Uri.Parse("proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl))));
+            string Text(string name) => AndroidSystem.Run(() => Front.Find<Label>(Main(), name).Text);
+            await connected.Task.WaitAsync(Limit);
+            Front.Until(() => Text("status") == "CONNECTED");
+
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
+            (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
+            Assert.Equal(("rev-cMP4", 1080, 2340), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
+            PacketVideoData Frame() => (media.Take(new CancellationTokenSource(Limit).Token).Packet switch { PacketVideoDataBatch b => b.Packets, var p => new[] { (PacketVideoData)p } })
+                .FirstOrDefault(f => (f.Flags & PacketVideoData.MediaFlags.CodecConfig) == 0) ?? Frame();
+            PacketVideoData key = Frame(), next = Frame();
+            Assert.Equal((PacketVideoData.MediaFlags.KeyFrame, 0), (key.Flags, (int)next.Flags));
+            Assert.Equal((1200000 / 8 / 30, 1200000 / 8 / 30), (key.Data.Count, next.Data.Count));
+            Front.Until(() => Text("status") == "SHARING");
+            Assert.True(AndroidSystem.Capturing);
+
+            session.Close();
+            Front.Until(() => Text("status") == "CONNECTED");
+            Front.Until(() => !AndroidSystem.Capturing);
+            AndroidSystem.Run(() => Front.Find<Button>(Main(), "start_sharing").SendClicked());
+            Front.Until(() => AndroidSystem.Notifications.Count == 0);
+        }
+        finally
+        {
             gateway.Stop();
             File.Delete(file);
             restore();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using BrideNor.Host;
@@ -113,6 +114,25 @@ public class MobileHostTests
             Settings.Values["settings"] = WebUtility.UrlEncode(settingsJson);
         MobileHost.MobileSettingsInstance.Reset();
         return platform;
+    }
+
+    // Starts a cMP4 session as 017 HostRpcServer.RequestReverseConnect does once its licence check
+    // has passed (it never passes here: License holds no licence): the same wait for the session and
+    // StartReverseConnection call with its cMP4 parameters, on the host's control connection to the
+    // gateway; true once the host's application for the session started.
+    internal static bool StartSessionBehindLicenceCheck(long id)
+    {
+        ConnectionInfo ci = Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs
+            .Select(c => HostMessageServerManager.Instance.FindControlConnectionByReference(c.Key)).First(s => s != null).CurrentConnection;
+        string key = ci.Reference + "|rev-cMP4";
+        using var started = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
+        Server.Instance.RegisterReverseConnectionWaiting(key, started);
+        ServerMgr.Instance.StartReverseConnection(ci.Protocol, ci.Port, "rev-cMP4", ci.Station, key, id.ToString(), MediumType.MEDIUM_MOBILEHOSTMEDIA_CLIENT,
+            MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER, 3, new HostGatewayAuthenticationProxy(Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs.ByKey(ci.Reference)),
+            ci.CertErrorWithAction, true, false, null, "");
+        bool signalled = started.WaitOne(30000);
+        Server.Instance.UnregisterReverseConnectionWaiting(key, started);
+        return signalled;
     }
 
     // A host set up with the given settings JSON (null: none saved).

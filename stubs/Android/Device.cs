@@ -63,6 +63,9 @@ namespace AndroidStandIn
             }
         }
 
+        // Whether the screen is captured: a virtual display shows it on a surface (an encoder's).
+        public static bool Capturing { get { lock (Android.Hardware.Display.VirtualDisplay.Showing) return Android.Hardware.Display.VirtualDisplay.Showing.Count > 0; } }
+
         // Posted notifications by id (the notification shade).
         public static IReadOnlyDictionary<int, Notification> Notifications => notifications;
 

@@ -1,7 +1,11 @@
 // Stand-in for the device's screen and encoder: android.media.projection (MediaProjectionManager,
 // MediaProjection), android.hardware.display.VirtualDisplay, android.media (MediaCodec, MediaFormat,
 // MediaCodecInfo), android.view (window manager, display, surface) and DisplayMetrics. Plain: the
-// stand-in screen (1080x2340, 440 dpi, portrait) shows nothing, so the encoder puts out no frame;
+// stand-in screen is 1080x2340, 440 dpi, portrait. A started encoder puts out what an H.264 encoder
+// does, without encoding anything: the output format change (csd-0 SPS with width and height as
+// 16-bit big-endian, csd-1 PPS, each after a start code), a codec-config buffer, then frames at the
+// configured frame rate as time passes, each one NAL unit after a start code (type 5 for a key
+// frame, every i-frame-interval seconds from the first, else 1) of bitrate / 8 / frame rate bytes;
 // it ends its stream when the input is signalled to end, as a real encoder does.
 using System;
 using System.Collections.Generic;
@@ -66,9 +70,17 @@ namespace Android.Hardware.Display
 
     public sealed class VirtualDisplay : Java.Lang.Object
     {
+        // The displays whose screen goes to a surface (AndroidSystem.Capturing).
+        internal static readonly HashSet<VirtualDisplay> Showing = new HashSet<VirtualDisplay>();
+        Surface surface;
+
         internal VirtualDisplay() { }
 
-        public Surface Surface { get; set; }
+        public Surface Surface
+        {
+            get => surface;
+            set { surface = value; lock (Showing) { if (value != null) Showing.Add(this); else Showing.Remove(this); } }
+        }
 
         public void Resize(int width, int height, int densityDpi) { }
 
@@ -151,6 +163,10 @@ namespace Android.Media
 
         public void SetLong(string name, long value) => values[name] = value;
 
+        internal int Integer(string name) => values.TryGetValue(name, out var v) && v is int i ? i : 0;
+
+        internal void SetBytes(string name, byte[] value) => values[name] = value;
+
         public Java.Nio.ByteBuffer GetByteBuffer(string name) => values.TryGetValue(name, out var v) && v is byte[] b ? new Java.Nio.ByteBuffer(b) : null;
     }
 
@@ -181,7 +197,10 @@ namespace Android.Media
     {
         readonly string mime;
         MediaFormat format;
-        bool configured, started, endSignalled, endSent;
+        bool configured, started, endSignalled, endSent, formatSent, configSent;
+        long framesOut;
+        byte[] output = new byte[0];
+        System.Diagnostics.Stopwatch clock;
 
         MediaCodec(string mime) { this.mime = mime; }
 
@@ -208,7 +227,9 @@ namespace Android.Media
         {
             if (!configured) throw new Java.Lang.IllegalStateException("start before configure");
             started = true;
-            endSignalled = endSent = false;
+            endSignalled = endSent = formatSent = configSent = false;
+            framesOut = 0;
+            clock = System.Diagnostics.Stopwatch.StartNew();
         }
 
         public void Stop() => started = configured = false;
@@ -224,19 +245,48 @@ namespace Android.Media
         public int DequeueOutputBuffer(BufferInfo info, long timeoutUs)
         {
             CheckStarted();
-            if (!endSignalled || endSent) return (int)MediaCodecInfoState.TryAgainLater;
-            endSent = true;
+            int width = format.Integer("width"), height = format.Integer("height"), rate = Math.Max(1, format.Integer(MediaFormat.KeyFrameRate));
+            byte[] sps = { 0, 0, 0, 1, 0x67, 0x42, 0x00, 0x1F, (byte)(width >> 8), (byte)width, (byte)(height >> 8), (byte)height }, pps = { 0, 0, 0, 1, 0x68, 0xCE, 0x3C, 0x80 };
+            if (!formatSent && !endSignalled)
+            {
+                formatSent = true;
+                format.SetBytes("csd-0", sps);
+                format.SetBytes("csd-1", pps);
+                return (int)MediaCodecInfoState.OutputFormatChanged;
+            }
+            MediaCodecBufferFlags flags;
+            if (endSignalled)
+            {
+                if (endSent) return (int)MediaCodecInfoState.TryAgainLater;
+                endSent = true;
+                (output, flags) = (new byte[0], MediaCodecBufferFlags.EndOfStream);
+            }
+            else if (!configSent)
+            {
+                configSent = true;
+                (output, flags) = ([.. sps, .. pps], MediaCodecBufferFlags.CodecConfig);
+            }
+            else
+            {
+                if (framesOut > clock.ElapsedMilliseconds * rate / 1000) return (int)MediaCodecInfoState.TryAgainLater;
+                bool key = framesOut % (rate * Math.Max(1, format.Integer(MediaFormat.KeyIFrameInterval))) == 0;
+                output = new byte[Math.Max(5, format.Integer(MediaFormat.KeyBitRate) / 8 / rate)];
+                output[3] = 1;
+                output[4] = (byte)(key ? 0x65 : 0x41);
+                flags = key ? MediaCodecBufferFlags.KeyFrame : MediaCodecBufferFlags.None;
+                framesOut++;
+            }
             info.Offset = 0;
-            info.Size = 0;
-            info.PresentationTimeUs = 0;
-            info.Flags = MediaCodecBufferFlags.EndOfStream;
+            info.Size = output.Length;
+            info.PresentationTimeUs = Math.Max(0, framesOut - 1) * 1000000 / rate;
+            info.Flags = flags;
             return 0;
         }
 
         public Java.Nio.ByteBuffer GetOutputBuffer(int index)
         {
             CheckStarted();
-            return new Java.Nio.ByteBuffer(new byte[0]);
+            return new Java.Nio.ByteBuffer(output);
         }
 
         public void ReleaseOutputBuffer(int index, bool render) => CheckStarted();
