@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -10,6 +11,7 @@ using BrideNor.iOS.RemoteUI;
 using Foundation;
 using IOSStandIn;
 using Proxy.Mono.Common.Host;
+using Proxy.Mono.Common.MediaDataStream;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.PrxNetClient;
@@ -95,6 +97,49 @@ public class ExtensionTests
                 return Task.CompletedTask;
             }, userStops: false);
             Assert.Equal(("", 1), (result.LocalizedDescription, finishes));
+            AppShows(SharingState.ServiceStopped);
+        }
+        finally
+        {
+            restore();
+            gateway.Stop();
+            File.Delete(file);
+        }
+    }
+
+    // Behind the licence check: a session started as RequestReverseConnect does once its check has
+    // passed carries the broadcast's screen, encoded from SampleHandler's sample buffers through
+    // VideoCompressionSession, to the gateway's viewer; the viewer leaving stops the encoding and
+    // the app's status leaves SHARING.
+    [Fact]
+    public async Task SessionBehindLicenceCheck_SendsBroadcastScreen_ViewerLeavingStopsEncoding()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "ext-session-" + Guid.NewGuid().ToString("N") + ".json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ControlConnected += c => connected.TrySetResult(c);
+        var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
+        gateway.SessionMedia += (c, m) => media.Add((c, m));
+        Action restore = Keep();
+        try
+        {
+            await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
+            {
+                await connected.Task.WaitAsync(Limit);
+                AppShows(SharingState.ReverseConnectionEstablished);
+                Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
+                (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
+                Assert.Equal(("rev-cMP4", 180, 320), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
+                var key = (PacketVideoData)media.Take(new CancellationTokenSource(Limit).Token).Packet;
+                // The stand-in screen's 180x320 32BGRA bytes, after a start code and the NAL header.
+                Assert.Equal((PacketVideoData.MediaFlags.KeyFrame, 4 + 1 + 180 * 320 * 4), (key.Flags, key.Data.Count));
+                AppShows(SharingState.SharingStarted);
+                Assert.True(IOSSystem.Compressing);
+
+                session.Close();
+                AppShows(SharingState.SharingStopped);
+                Assert.True(SpinWait.SpinUntil(() => !IOSSystem.Compressing, Limit));
+            }, userStops: true);
             AppShows(SharingState.ServiceStopped);
         }
         finally

@@ -1,7 +1,7 @@
 // The system's side of the iOS stand-in, which the launchers drive: where the device keeps the
 // apps' files, the managed configuration an MDM server pushes, the URL the app is opened with, the
-// broadcast extension that the broadcast picker starts, the user's answer to alerts, and the user
-// closing the app.
+// broadcast extension that the broadcast picker starts, whether its encoder runs, the user's answer
+// to alerts, and the user closing the app.
 using System;
 using System.IO;
 using System.Text.Json.Nodes;
@@ -31,6 +31,9 @@ namespace IOSStandIn
 
         // The user's answer to the app's alerts: true taps the accept button, false the cancel one.
         public static bool AcceptAlerts { get; set; }
+
+        // Whether the device's video encoder has a compression session open.
+        public static bool Compressing => VideoToolbox.VTCompressionSession.Open > 0;
 
         // The user closes the app: UIApplication.Main ends its lifecycle and returns.
         public static void CloseApp() => Closed.Set();

@@ -6,7 +6,8 @@
 // otherwise) carrying the frame's plane bytes; the format description's parameter sets are an SPS
 // (0x67, baseline profile, level 3.1, then width and height as 16-bit big-endian) and a PPS.
 // Key frames: the first frame, every MaxKeyFrameInterval-th frame and forced ones. The output
-// handler is called on the encoding thread before EncodeFrame returns.
+// handler is called on the encoding thread before EncodeFrame returns. IOSSystem.Compressing tells
+// whether a session is open (created and not yet invalidated).
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -217,12 +218,14 @@ namespace VideoToolbox
         VTCompressionProperties properties = new VTCompressionProperties();
         long frameCount;
         bool invalid;
+        internal static int Open;
 
         VTCompressionSession(int width, int height, VTCompressionOutputHandler output)
         {
             this.width = width;
             this.height = height;
             this.output = output;
+            System.Threading.Interlocked.Increment(ref Open);
         }
 
         public static VTCompressionSession Create(int width, int height, CMVideoCodecType codecType, VTCompressionOutputHandler compressionOutputHandler) =>
@@ -273,8 +276,12 @@ namespace VideoToolbox
 
         public VTStatus CompleteFrames(CMTime completeUntilPresentationTimeStamp) => invalid ? VTStatus.Parameter : VTStatus.Ok;
 
-        public void Invalidate() => invalid = true;
+        public void Invalidate()
+        {
+            if (!invalid) System.Threading.Interlocked.Decrement(ref Open);
+            invalid = true;
+        }
 
-        protected override void Dispose(bool disposing) => invalid = true;
+        protected override void Dispose(bool disposing) => Invalidate();
     }
 }
