@@ -160,6 +160,7 @@ public class AndroidAppTests
         }
         finally
         {
+            AndroidSystem.CaptureConsent = Result.Canceled;
             gateway.Stop();
             File.Delete(file);
             restore();

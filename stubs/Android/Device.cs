@@ -71,13 +71,16 @@ namespace AndroidStandIn
 
         internal static void CancelNotification(int id) => notifications.TryRemove(id, out _);
 
-        // Creates the app's [Application] class and calls its OnCreate on the main thread.
+        // Creates the app's [Application] class and calls its OnCreate on the main thread, in a new
+        // process: the activities of an earlier start are destroyed, and its services are gone.
         public static Application StartApplication(Assembly app)
         {
             Type type = app.GetTypes().Single(t => typeof(Application).IsAssignableFrom(t) && t.IsDefined(typeof(ApplicationAttribute)));
             AppAssembly = app;
             return Run(() =>
             {
+                foreach (Activity old in activities.ToArray()) Destroy(old);
+                services.Clear();
                 var application = (Application)Activator.CreateInstance(type, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
                 Application.Context = application;
                 application.OnCreate();
@@ -194,17 +197,16 @@ namespace AndroidStandIn
 
         internal static bool IsGranted(string permission) { lock (granted) return granted.Contains(permission); }
 
-        internal static void Finish(Activity activity)
+        internal static void Finish(Activity activity) => Post(() => Destroy(activity));
+
+        static void Destroy(Activity activity)
         {
-            Post(() =>
-            {
-                if (activity.State < 1) return;
-                if (activity.State == 3) activity.OnPause();
-                if (activity.State >= 2) activity.OnStop();
-                activity.OnDestroy();
-                activity.State = -1;
-                activities.Remove(activity);
-            });
+            if (activity.State < 1) return;
+            if (activity.State == 3) activity.OnPause();
+            if (activity.State >= 2) activity.OnStop();
+            activity.OnDestroy();
+            activity.State = -1;
+            activities.Remove(activity);
         }
 
         // ---- services ----
