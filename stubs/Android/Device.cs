@@ -63,6 +63,9 @@ namespace AndroidStandIn
             }
         }
 
+        // Whether the screen is captured: a virtual display shows it on a surface (an encoder's).
+        public static bool Capturing { get { lock (Android.Hardware.Display.VirtualDisplay.Showing) return Android.Hardware.Display.VirtualDisplay.Showing.Count > 0; } }
+
         // Posted notifications by id (the notification shade).
         public static IReadOnlyDictionary<int, Notification> Notifications => notifications;
 
@@ -73,13 +76,16 @@ namespace AndroidStandIn
         // it builds the app; a MAUI head without it (the tests' front-end harness) calls this.
         public static void SetUpMaui() => Microsoft.Maui.AndroidPlatform.SetUp();
 
-        // Creates the app's [Application] class and calls its OnCreate on the main thread.
+        // Creates the app's [Application] class and calls its OnCreate on the main thread, in a new
+        // process: the activities of an earlier start are destroyed, and its services are gone.
         public static Application StartApplication(Assembly app)
         {
             Type type = app.GetTypes().Single(t => typeof(Application).IsAssignableFrom(t) && t.IsDefined(typeof(ApplicationAttribute)));
             AppAssembly = app;
             return Run(() =>
             {
+                foreach (Activity old in activities.ToArray()) Destroy(old);
+                services.Clear();
                 var application = (Application)Activator.CreateInstance(type, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
                 Application.Context = application;
                 application.OnCreate();
@@ -196,17 +202,16 @@ namespace AndroidStandIn
 
         internal static bool IsGranted(string permission) { lock (granted) return granted.Contains(permission); }
 
-        internal static void Finish(Activity activity)
+        internal static void Finish(Activity activity) => Post(() => Destroy(activity));
+
+        static void Destroy(Activity activity)
         {
-            Post(() =>
-            {
-                if (activity.State < 1) return;
-                if (activity.State == 3) activity.OnPause();
-                if (activity.State >= 2) activity.OnStop();
-                activity.OnDestroy();
-                activity.State = -1;
-                activities.Remove(activity);
-            });
+            if (activity.State < 1) return;
+            if (activity.State == 3) activity.OnPause();
+            if (activity.State >= 2) activity.OnStop();
+            activity.OnDestroy();
+            activity.State = -1;
+            activities.Remove(activity);
         }
 
         // ---- services ----
