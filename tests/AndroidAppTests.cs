@@ -15,6 +15,7 @@ using BrideNor.Interfaces;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Proxy.Mono.Common.Host;
+using Proxy.Mono.Common.MediaDataStream;
 using Proxy.Mono.Transport.PrxNetClient;
 using Xunit;
 using PhSettings = Proxy.Mono.Host.PhSettings.Settings;
@@ -281,5 +282,52 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         AndroidSystem.Run(() => Front.Tap(Top(), tap));
         Front.Until(() => AndroidSystem.Run(Top) is T);
         return (T)AndroidSystem.Run(Top);
+    }
+
+    // Behind the licence check: a session started as RequestReverseConnect does once its check has
+    // passed carries the stand-in screen, encoded by the service's MediaCodec at the Settings
+    // bitrate, to the gateway's viewer; the viewer leaving stops the capture and the status leaves SHARING.
+    [Fact]
+    public async Task SessionBehindLicenceCheck_SendsScreenAtSettingsBitrate_ViewerLeavingStopsCapture()
+    {
+        BrideNor.Host.MobileSettings settings = BrideNor.Host.MobileHost.MobileSettingsInstance;
+        var video = settings.VideoSettings;
+        settings.VideoSettings = new BrideNor.Host.VideoSettings(BrideNor.Host.VideoBitrate.Bitrate1_2Mbps);
+        var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
+        Action<Gateway.GatewayConnection, MediaPacket> onMedia = (c, m) => media.Add((c, m));
+        Gateway.RunningGateway gateway = app.Active;
+        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<Gateway.GatewayConnection> onControl = c => connected.TrySetResult(c);
+        gateway.SessionMedia += onMedia;
+        gateway.ControlConnected += onControl;
+        try
+        {
+            StartSharing();
+            Gateway.GatewayConnection control = await connected.Task.WaitAsync(Limit);
+            Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
+
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
+            (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
+            Assert.Equal(("rev-cMP4", 1080, 2340), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
+            PacketVideoData Frame() => (media.Take(new CancellationTokenSource(Limit).Token).Packet switch { PacketVideoDataBatch b => b.Packets, var p => new[] { (PacketVideoData)p } })
+                .FirstOrDefault(f => (f.Flags & PacketVideoData.MediaFlags.CodecConfig) == 0) ?? Frame();
+            PacketVideoData key = Frame(), next = Frame();
+            Assert.Equal((PacketVideoData.MediaFlags.KeyFrame, 0), (key.Flags, (int)next.Flags));
+            Assert.Equal((1200000 / 8 / 30, 1200000 / 8 / 30), (key.Data.Count, next.Data.Count));
+            Front.Until(() => AndroidApp.Text("status") == "SHARING");
+            Assert.True(AndroidSystem.Capturing);
+
+            session.Close();
+            Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
+            Front.Until(() => !AndroidSystem.Capturing);
+            StopSharing();
+        }
+        finally
+        {
+            gateway.SessionMedia -= onMedia;
+            gateway.ControlConnected -= onControl;
+            settings.VideoSettings = video;
+            AndroidSystem.CaptureConsent = Result.Canceled;
+        }
     }
 }

@@ -126,9 +126,9 @@ public class ExtensionTests
         {
             await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
             {
-                await connected.Task.WaitAsync(Limit);
+                Gateway.GatewayConnection control = await connected.Task.WaitAsync(Limit);
                 AppShows(SharingState.ReverseConnectionEstablished);
-                Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
+                Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
                 (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
                 Assert.Equal(("rev-cMP4", 180, 320), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
                 var key = (PacketVideoData)media.Take(new CancellationTokenSource(Limit).Token).Packet;

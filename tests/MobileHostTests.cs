@@ -119,11 +119,10 @@ public class MobileHostTests
     // Starts a cMP4 session as 017 HostRpcServer.RequestReverseConnect does once its licence check
     // has passed (it never passes here: License holds no licence): the same wait for the session and
     // StartReverseConnection call with its cMP4 parameters, on the host's control connection to the
-    // gateway; true once the host's application for the session started.
-    internal static bool StartSessionBehindLicenceCheck(long id)
+    // gateway (the gateway's end given); true once the host's application for the session started.
+    internal static bool StartSessionBehindLicenceCheck(long id, Gateway.GatewayConnection control)
     {
-        ConnectionInfo ci = Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs
-            .Select(c => HostMessageServerManager.Instance.FindControlConnectionByReference(c.Key)).First(s => s != null).CurrentConnection;
+        ConnectionInfo ci = HostMessageServerManager.Instance.FindControlConnectionByReference(control.Reference).CurrentConnection;
         string key = ci.Reference + "|rev-cMP4";
         using var started = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
         Server.Instance.RegisterReverseConnectionWaiting(key, started);
