@@ -40,6 +40,27 @@ public class ExtensionTests
         return restore;
     }
 
+    // Runs the test with a stand-in gateway on loopback, given with its first control connection,
+    // and the process state kept (Keep); the gateway stops and the state is put back after it.
+    private static async Task WithGateway(Func<Gateway.RunningGateway, Task<Gateway.GatewayConnection>, Task> test)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "ext-gw-" + Guid.NewGuid().ToString("N") + ".json");
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
+        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.ControlConnected += c => connected.TrySetResult(c);
+        Action restore = Keep();
+        try
+        {
+            await test(gateway, connected.Task);
+        }
+        finally
+        {
+            restore();
+            gateway.Stop();
+            File.Delete(file);
+        }
+    }
+
     // Runs a broadcast with the given gateway settings (null: none) until check returns, then stops
     // it as the user does (userStops) or leaves it to finish itself; returns what it finished with.
     private static async Task<(NSError Result, int Finishes)> Broadcast(string settingsJson, Func<SampleHandler, Task> check, bool userStops)
@@ -68,106 +89,74 @@ public class ExtensionTests
         Assert.True(SpinWait.SpinUntil(() => App.SharingState == state, Limit), App.SharingState.ToString());
 
     [Fact]
-    public async Task Broadcast_ConnectsAndAppShowsState_SessionUnlicensed_BroadcastFinishedAndStopAfterTimerStopHostAndFinishOnce()
+    public Task Broadcast_ConnectsAndAppShowsState_SessionUnlicensed_BroadcastFinishedAndStopAfterTimerStopHostAndFinishOnce() => WithGateway(async (gateway, connected) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "ext-gw-" + Guid.NewGuid().ToString("N") + ".json");
-        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
         string settings = MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP));
-        Action restore = Keep();
-        try
-        {
-            // The user stops it: BroadcastFinished stops the host; the system's end needs no finish request.
-            var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-            gateway.ControlConnected += c => connected.TrySetResult(c);
-            var (result, finishes) = await Broadcast(settings, async handler =>
-            {
-                Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
-                AppShows(SharingState.ReverseConnectionEstablished);
-                Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
-            }, userStops: true);
-            Assert.Equal((null, 0), (result, finishes));
-            AppShows(SharingState.ServiceStopped);
 
-            // Nobody connects: the stop-after timer stops the host and finishes the broadcast once.
-            (result, finishes) = await Broadcast(settings, handler =>
-            {
-                AppShows(SharingState.ReverseConnectionEstablished);
-                System.Timers.Timer timer = null;
-                Assert.True(SpinWait.SpinUntil(() => (timer = (System.Timers.Timer)typeof(SampleHandler).GetProperty("StopSharingAfterTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler)) != null, Limit));
-                timer.Interval = 50; // minutes in the settings: made short here
-                return Task.CompletedTask;
-            }, userStops: false);
-            Assert.Equal(("", 1), (result.LocalizedDescription, finishes));
-            AppShows(SharingState.ServiceStopped);
-        }
-        finally
+        // The user stops it: BroadcastFinished stops the host; the system's end needs no finish request.
+        var (result, finishes) = await Broadcast(settings, async handler =>
         {
-            restore();
-            gateway.Stop();
-            File.Delete(file);
-        }
-    }
+            Gateway.GatewayConnection connection = await connected.WaitAsync(Limit);
+            AppShows(SharingState.ReverseConnectionEstablished);
+            Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
+        }, userStops: true);
+        Assert.Equal((null, 0), (result, finishes));
+        AppShows(SharingState.ServiceStopped);
+
+        // Nobody connects: the stop-after timer stops the host and finishes the broadcast once.
+        (result, finishes) = await Broadcast(settings, handler =>
+        {
+            AppShows(SharingState.ReverseConnectionEstablished);
+            System.Timers.Timer timer = null;
+            Assert.True(SpinWait.SpinUntil(() => (timer = (System.Timers.Timer)typeof(SampleHandler).GetProperty("StopSharingAfterTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler)) != null, Limit));
+            timer.Interval = 50; // minutes in the settings: made short here
+            return Task.CompletedTask;
+        }, userStops: false);
+        Assert.Equal(("", 1), (result.LocalizedDescription, finishes));
+        AppShows(SharingState.ServiceStopped);
+    });
 
     // Behind the licence check: a session started as RequestReverseConnect does once its check has
     // passed carries the broadcast's screen, encoded from SampleHandler's sample buffers through
     // VideoCompressionSession, to the gateway's viewer; the viewer leaving stops the encoding and
     // the app's status leaves SHARING.
     [Fact]
-    public async Task SessionBehindLicenceCheck_SendsBroadcastScreen_ViewerLeavingStopsEncoding()
+    public Task SessionBehindLicenceCheck_SendsBroadcastScreen_ViewerLeavingStopsEncoding() => WithGateway(async (gateway, connected) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "ext-session-" + Guid.NewGuid().ToString("N") + ".json");
-        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
-        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        gateway.ControlConnected += c => connected.TrySetResult(c);
         var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
         gateway.SessionMedia += (c, m) => media.Add((c, m));
-        Action restore = Keep();
-        try
+        await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
         {
-            await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
-            {
-                Gateway.GatewayConnection control = await connected.Task.WaitAsync(Limit);
-                AppShows(SharingState.ReverseConnectionEstablished);
-                Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
-                (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
-                Assert.Equal(("rev-cMP4", 180, 320), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
-                var key = (PacketVideoData)media.Take(new CancellationTokenSource(Limit).Token).Packet;
-                // The stand-in screen's 180x320 32BGRA bytes, after a start code and the NAL header.
-                Assert.Equal((PacketVideoData.MediaFlags.KeyFrame, 4 + 1 + 180 * 320 * 4), (key.Flags, key.Data.Count));
-                AppShows(SharingState.SharingStarted);
-                Assert.True(IOSSystem.Compressing);
+            Gateway.GatewayConnection control = await connected.WaitAsync(Limit);
+            AppShows(SharingState.ReverseConnectionEstablished);
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
+            (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
+            Assert.Equal(("rev-cMP4", 180, 320), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
+            var key = (PacketVideoData)media.Take(new CancellationTokenSource(Limit).Token).Packet;
+            // The stand-in screen's 180x320 32BGRA bytes, after a start code and the NAL header.
+            Assert.Equal((PacketVideoData.MediaFlags.KeyFrame, 4 + 1 + 180 * 320 * 4), (key.Flags, key.Data.Count));
+            AppShows(SharingState.SharingStarted);
+            Assert.True(IOSSystem.Compressing);
 
-                session.Close();
-                AppShows(SharingState.SharingStopped);
-                Assert.True(SpinWait.SpinUntil(() => !IOSSystem.Compressing, Limit));
-            }, userStops: true);
-            AppShows(SharingState.ServiceStopped);
-        }
-        finally
-        {
-            restore();
-            gateway.Stop();
-            File.Delete(file);
-        }
-    }
+            session.Close();
+            AppShows(SharingState.SharingStopped);
+            Assert.True(SpinWait.SpinUntil(() => !IOSSystem.Compressing, Limit));
+        }, userStops: true);
+        AppShows(SharingState.ServiceStopped);
+    });
 
     [Fact]
-    public async Task Launcher_UserStops_ServiceStoppedSavedWhenProcessHasEnded()
+    public Task Launcher_UserStops_ServiceStoppedSavedWhenProcessHasEnded() => WithGateway(async (gateway, connected) =>
     {
-        string file = Path.Combine(Path.GetTempPath(), "ext-gw-" + Guid.NewGuid().ToString("N") + ".json");
-        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(file);
-        Action restore = Keep();
         Process extension = null;
         try
         {
-            var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            gateway.ControlConnected += c => connected.TrySetResult(true);
             var suite = new NSUserDefaults(AppPlatform.SharedSuiteName, NSUserDefaultsType.SuiteName);
             suite.SetString(WebUtility.UrlEncode(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP))), "settings");
             var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll") }, RedirectStandardInput = true };
             start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
             extension = Process.Start(start);
-            await connected.Task.WaitAsync(Limit);
+            await connected.WaitAsync(Limit);
             extension.StandardInput.WriteLine("stop");
             await extension.WaitForExitAsync().WaitAsync(Limit);
             Assert.Equal(nameof(SharingState.ServiceStopped), suite.StringForKey(AppPlatform.SharingStateKey));
@@ -176,11 +165,8 @@ public class ExtensionTests
         {
             if (extension is { HasExited: false })
                 extension.Kill();
-            restore();
-            gateway.Stop();
-            File.Delete(file);
         }
-    }
+    });
 
     [Fact]
     public async Task Broadcast_WithoutGateway_FinishesWithMissingGatewayError()

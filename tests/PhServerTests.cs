@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Common.PrxClipboard;
@@ -160,11 +158,7 @@ public class PhServerTests : IDisposable
     [Fact]
     public async Task FirstGatewayDown_WaitsAndConnectsToTheNext()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        StartHost(null, Gateways(Config(closed, Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
+        StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
         await connected.Task.WaitAsync(Limit);
         Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
     }

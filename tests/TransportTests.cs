@@ -93,13 +93,20 @@ public class TransportTests
         }
     }
 
-    [Fact]
-    public async Task Tcp_UnreachablePort_FailsRecoverableWithConnectionRefused()
+    // A loopback port that nothing listens on.
+    internal static int ClosedPort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Tcp_UnreachablePort_FailsRecoverableWithConnectionRefused()
+    {
+        int port = ClosedPort();
 
         var e = await Assert.ThrowsAsync<PrxNetClientException>(() => new TransportTCP().OpenAsync(TransportProtocols.TCP, "127.0.0.1", port, null).WaitAsync(Limit));
         Assert.Equal(unchecked((int)0xC004C04D), e.HResult);
