@@ -86,9 +86,11 @@ public class IOSAppTests
                 .SetString(nameof(SharingState.SharingStarted), BrideNor.iOS.Common.PlatformServices_iOS.SharingStateKey);
             Front.Until(() => Text("status") == "SHARING");
 
-            // A logging level saved in the defaults reaches the running app.
+            // A logging level saved in the settings reaches the running app when the defaults change.
+            MobileHostTests.Settings.Values["logLevel"] = "Debug";
             new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName).SetString("Debug", "logLevel");
             Assert.Equal(Proxy.Mono.Utility.PrxLog.LogLevel.Debug, Proxy.Mono.Utility.PrxLog.LogManager.LogLevel);
+            MobileHostTests.Settings.Values.Remove("logLevel");
         }
         finally
         {

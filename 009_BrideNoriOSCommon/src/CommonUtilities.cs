@@ -47,20 +47,10 @@ public static class CommonUtilities
     }
 
     /// <summary>
-    /// Takes the level and flags that MobileSettings.SaveLoggingSettings keeps in the config
+    /// Loads the level and flags that MobileSettings.SaveLoggingSettings keeps in the config
     /// whenever the defaults change.
     /// </summary>
-    public static void ProxyPortDefaultsChanged(NSNotification notification)
-    {
-        if (_platform == null)
-            return;
-        _platform.Config.GetValue("logLevel", out string level);
-        _platform.Config.GetValue("logFlags", out string flags);
-        if (!string.IsNullOrEmpty(level))
-            LogManager.LogLevel = DBG.StringToLogLevel(level);
-        if (ulong.TryParse(flags, out ulong debugFlags))
-            LogManager.DebugFlags = debugFlags;
-    }
+    public static void ProxyPortDefaultsChanged(NSNotification notification) => MobileHost.MobileSettingsInstance.LoadLoggingSettings();
 
     public static void FlushLogs() => _platform?.FileLogging.Flush();
 

@@ -76,16 +76,13 @@ namespace AndroidStandIn
         // it builds the app; a MAUI head without it (the tests' front-end harness) calls this.
         public static void SetUpMaui() => Microsoft.Maui.AndroidPlatform.SetUp();
 
-        // Creates the app's [Application] class and calls its OnCreate on the main thread, in a new
-        // process: the activities of an earlier start are destroyed, and its services are gone.
+        // Creates the app's [Application] class and calls its OnCreate on the main thread.
         public static Application StartApplication(Assembly app)
         {
             Type type = app.GetTypes().Single(t => typeof(Application).IsAssignableFrom(t) && t.IsDefined(typeof(ApplicationAttribute)));
             AppAssembly = app;
             return Run(() =>
             {
-                foreach (Activity old in activities.ToArray()) Destroy(old);
-                services.Clear();
                 var application = (Application)Activator.CreateInstance(type, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
                 Application.Context = application;
                 application.OnCreate();

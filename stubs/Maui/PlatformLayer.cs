@@ -65,13 +65,7 @@ namespace Microsoft.Maui
 
         sealed class ShareSheet : IShare
         {
-            public Task RequestAsync(ShareTextRequest request)
-            {
-                ArgumentNullException.ThrowIfNull(request);
-                if (string.IsNullOrEmpty(request.Text) && string.IsNullOrEmpty(request.Uri))
-                    throw new ArgumentException("Both the text and uri are invalid. Make sure to include at least one of them in the request.");
-                return Show(request.Title, string.Join(" ", new[] { request.Text, request.Uri }.Where(s => !string.IsNullOrEmpty(s))));
-            }
+            public Task RequestAsync(ShareTextRequest request) => Task.CompletedTask;
 
             public Task RequestAsync(ShareFileRequest request)
             {
@@ -81,13 +75,7 @@ namespace Microsoft.Maui
                 return Show(request.Title, request.File.FullPath);
             }
 
-            public Task RequestAsync(ShareMultipleFilesRequest request)
-            {
-                ArgumentNullException.ThrowIfNull(request);
-                if (request.Files == null || !request.Files.Any() || request.Files.Any(f => f == null))
-                    throw new ArgumentException("The share request files are invalid.", nameof(request));
-                return Show(request.Title, string.Join(", ", request.Files.Select(f => f.FullPath)));
-            }
+            public Task RequestAsync(ShareMultipleFilesRequest request) => Task.CompletedTask;
 
             static Task Show(string title, string what)
             {
