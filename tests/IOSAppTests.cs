@@ -223,4 +223,34 @@ public class IOSAppTests
         Front.Until(() => OnMain(IOSTop) is T);
         return (T)OnMain(IOSTop);
     }
+
+    // The managed configuration's settings are downloaded once when it is set and once more when it
+    // changes; another defaults change, such as the lock time MobileSettings writes when it saves
+    // the downloaded settings on a device, downloads nothing.
+    [Fact]
+    public void ManagedConfiguration_SettingsDownloadedOncePerChange() => WithIOSApp(() =>
+    {
+        var output = new StringWriter();
+        TextWriter gatewayOutput = TextWriter.Synchronized(output);
+        Gateway.RunningGateway gateway = MobileHostTests.StartGateway(Path.Combine(Directory.CreateDirectory(IOSSystem.Home).FullName, "gw.json"), gatewayOutput);
+        try
+        {
+            int Downloads() { lock (gatewayOutput) return Regex.Matches(output.ToString(), "http: GET").Count; }
+            void Change(Action change, int downloads)
+            {
+                OnMain(() => { change(); return 0; });
+                Front.Until(() => Downloads() >= downloads && !OnMain(() => Front.Find<Label>(IOSTop(), "active_gateway").Text).StartsWith("Loading"));
+                Thread.Sleep(1000);
+                Assert.Equal(downloads, Downloads());
+            }
+            string mdm = "{\"external_settings_url\":\"proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl) + "\"";
+            Change(() => IOSSystem.SetManagedConfiguration(mdm + "}"), 1);
+            Change(() => new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName).SetString(DateTime.Now.Ticks.ToString(), "writingToConfigLockTime"), 1);
+            Change(() => IOSSystem.SetManagedConfiguration(mdm + ",\"reset_gateways\":true}"), 2);
+        }
+        finally
+        {
+            gateway.Stop();
+        }
+    });
 }

@@ -94,10 +94,11 @@ public class MobileHostTests
         @"{""gatewayconfigs"":[{""stationspecifier"":""127.0.0.1"",""protocol"":""TCP"",""port"":" + port + @",""sharedsecret"":""s3cret""}]}";
 
     // Starts the stand-in gateway on a free loopback TCP port; the settings file it serves then names that port.
-    internal static Gateway.RunningGateway StartGateway(string file)
+    // What the gateway prints goes to output (none: nowhere).
+    internal static Gateway.RunningGateway StartGateway(string file, TextWriter output = null)
     {
         File.WriteAllText(file, Gateways(0));
-        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, TextWriter.Null);
+        Gateway.RunningGateway gateway = Gateway.Program.Start(new[] { "--settings", file, "--listen", "TCP:0" }, output ?? TextWriter.Null);
         File.WriteAllText(file, Gateways(gateway.PortOf(TransportProtocols.TCP)));
         return gateway;
     }

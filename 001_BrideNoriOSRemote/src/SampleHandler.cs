@@ -399,6 +399,7 @@ namespace BrideNor.iOS.Remote
       ResetStopSharingAfterTimer();
       ResetTimer();
       CallFinishBroadcast(ErrorToReport);
+      PlatformServices.FlushLogs();
     }
 
     /// <summary>

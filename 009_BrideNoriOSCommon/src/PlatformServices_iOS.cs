@@ -62,6 +62,11 @@ public sealed class PlatformServices_iOS : IPlatformServices
     private NSObject? _defaultsChangedObserver;
 
     /// <summary>
+    /// The managed configuration seen last: a defaults change raises the MDM change event only when it differs.
+    /// </summary>
+    private MDMConfiguration? _lastMDMConfiguration;
+
+    /// <summary>
     /// The app group's suite, shared with the broadcast extension, and the keys under which the
     /// extension saves its sharing state (a SharingState name), type (a SharingType name) and error.
     /// </summary>
@@ -203,6 +208,7 @@ public sealed class PlatformServices_iOS : IPlatformServices
             NSUserDefaults.DidChangeNotification, CommonUtilities.ProxyPortDefaultsChanged);
         _defaultsChangedObserver = NSNotificationCenter.DefaultCenter.AddObserver(
             NSUserDefaults.DidChangeNotification, DefaultsChangedAction);
+        _lastMDMConfiguration = GetMDMConfiguarion();
         SubscribedForMDMConfigurationChange = true;
     }
 
@@ -221,6 +227,10 @@ public sealed class PlatformServices_iOS : IPlatformServices
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DefaultsChangedAction(NSNotification notification) {
+        MDMConfiguration? mdmConfiguration = GetMDMConfiguarion();
+        if (Equals(mdmConfiguration, _lastMDMConfiguration))
+            return;
+        _lastMDMConfiguration = mdmConfiguration;
         _mdmConfigurationChanged?.Invoke(this, EventArgs.Empty);
     }
 
