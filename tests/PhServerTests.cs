@@ -163,6 +163,20 @@ public class PhServerTests : IDisposable
         Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
     }
 
+    // The next status pass retries the down gateway: its failure leaves the state at Connect.
+    [Fact]
+    public async Task FirstGatewayDown_RetriedWhileTheNextIsConnected_StaysConnected()
+    {
+        StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
+        Gateway.GatewayConnection c = await connected.Task.WaitAsync(Limit);
+        StatesUntil(StatRptMobile.State.Connect);
+        var retried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        ServerMgr.Instance.ReverseConnectionError += (h, e) => retried.TrySetResult();
+        Assert.Equal((int)ReturnValue.Success, (await Call(c, "ResendHostStatusToGateways")).Result);
+        await retried.Task.WaitAsync(Limit);
+        Assert.Empty(states);
+    }
+
     [Fact]
     public async Task GatewaySetsStationName_NextStatusReportCarriesIt()
     {

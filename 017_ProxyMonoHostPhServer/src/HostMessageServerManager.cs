@@ -51,6 +51,18 @@ namespace Proxy.Mono.Host.PhServer
         }
 
         /// <summary>
+        /// Whether a gateway's control connection is up.
+        /// </summary>
+        internal bool Connected
+        {
+            get
+            {
+                lock (servers)
+                    return servers.Count > 0;
+            }
+        }
+
+        /// <summary>
         /// The gateway control connection of a gateway config (its key is the connection's reference).
         /// </summary>
         public HostMessageServer FindControlConnectionByReference(string reference)
@@ -95,12 +107,12 @@ namespace Proxy.Mono.Host.PhServer
         }
 
         /// <summary>
-        /// A step of status reporting (ReportingModuleEventCode): connecting to a gateway is shown
-        /// as waiting.
+        /// A step of status reporting (ReportingModuleEventCode): connecting to a gateway while
+        /// none is connected is shown as waiting.
         /// </summary>
         public void onHostStatusReportProgress(int eventCode, string info)
         {
-            if (eventCode == (int)ReportingModuleEventCode.connectto)
+            if (eventCode == (int)ReportingModuleEventCode.connectto && !Connected)
                 StatRptMobile.Report(StatRptMobile.State.Wait);
         }
     }

@@ -198,21 +198,28 @@ namespace Proxy.Mono.Host.PhServer
         }
 
         /// <summary>
-        /// This host's applications send what the platform captures and can't pause it: false.
+        /// Hands the pause to the host applications of the context that can pause
+        /// (IHostRCApplication, the values in its order); false if none took it.
         /// </summary>
         public bool PauseScreenCapture(string context, int sessionID, string agentID, byte type, byte durationInSec, long id)
         {
-            Log.WriteInfo("PauseScreenCapture({0}, {1}, {2}, {3}, {4}, {5}): not supported", context, sessionID, agentID, type, durationInSec, id);
-            return false;
+            Log.WriteInfo("PauseScreenCapture({0}, {1}, {2}, {3}, {4}, {5})", context, sessionID, agentID, type, durationInSec, id);
+            List<IHostRCApplication> apps = RCApplications(context);
+            foreach (IHostRCApplication app in apps)
+                app.RequestPauseTime(sessionID, type, durationInSec, id, agentID);
+            return apps.Count > 0;
         }
 
         /// <summary>
-        /// See PauseScreenCapture: false.
+        /// Hands the end of that pause to the same applications; false if none took it.
         /// </summary>
         public bool ResumeScreenCapture(string context, long id)
         {
-            Log.WriteInfo("ResumeScreenCapture({0}, {1}): not supported", context, id);
-            return false;
+            Log.WriteInfo("ResumeScreenCapture({0}, {1})", context, id);
+            List<IHostRCApplication> apps = RCApplications(context);
+            foreach (IHostRCApplication app in apps)
+                app.RequestResumeTime(id);
+            return apps.Count > 0;
         }
 
         public void RegisterReverseConnectionWaiting(string key, EventWaitHandle handle)
@@ -288,7 +295,8 @@ namespace Proxy.Mono.Host.PhServer
         private void OnReverseConnectionError(string host, Exception ex)
         {
             StatusReport.ProcessMessageServerConnectionError(host, ex);
-            StatRptMobile.Report(Status.Instance.StatusReportingState == StatusReportingModuleState.error ? StatRptMobile.State.Die : StatRptMobile.State.Wait, ex);
+            if (!HostMessageServerManager.Instance.Connected)
+                StatRptMobile.Report(Status.Instance.StatusReportingState == StatusReportingModuleState.error ? StatRptMobile.State.Die : StatRptMobile.State.Wait, ex);
         }
 
         private void OnSettingsContextAdded(object sender, SettingsContextChangedEventArgs e)
@@ -326,6 +334,11 @@ namespace Proxy.Mono.Host.PhServer
                 }
             }
             return apps;
+        }
+
+        private List<IHostRCApplication> RCApplications(string context)
+        {
+            return HostApplications(context).FindAll(app => app is IHostRCApplication).ConvertAll(app => (IHostRCApplication)app);
         }
 
         private InstanceLogger Log

@@ -5,7 +5,7 @@ namespace Proxy.Mono.Host.PhServer
     /// <summary>
     /// The mobile host's view of its reporting to the gateway, for the front end (MobileHost): Listen
     /// once the server runs, Wait while a connection to the gateway is being made, Connect while
-    /// the control connection is up, Die when the connection to the last gateway left failed (with its error),
+    /// the control connection is up, Die when, with none up, the connection to the last gateway left failed (with its error),
     /// Unknown before the start and after the stop. Made on first use (HasInstance tells whether
     /// it was); the server and the message server manager report to it only then.
     /// </summary>
