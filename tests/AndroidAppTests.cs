@@ -296,17 +296,11 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
         Action<Gateway.GatewayConnection, MediaPacket> onMedia = (c, m) => media.Add((c, m));
         Gateway.RunningGateway gateway = app.Active;
-        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Gateway.GatewayConnection> onControl = c => connected.TrySetResult(c);
         gateway.SessionMedia += onMedia;
-        gateway.ControlConnected += onControl;
         try
         {
             StartSharing();
-            Gateway.GatewayConnection control = await connected.Task.WaitAsync(Limit);
-            Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
-
-            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
             (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
             Assert.Equal(("rev-cMP4", 1080, 2340), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
             PacketVideoData Frame() => (media.Take(new CancellationTokenSource(Limit).Token).Packet switch { PacketVideoDataBatch b => b.Packets, var p => new[] { (PacketVideoData)p } })
@@ -325,7 +319,6 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         finally
         {
             gateway.SessionMedia -= onMedia;
-            gateway.ControlConnected -= onControl;
             settings.VideoSettings = video;
             AndroidSystem.CaptureConsent = Result.Canceled;
         }

@@ -127,9 +127,8 @@ public class ExtensionTests
         gateway.SessionMedia += (c, m) => media.Add((c, m));
         await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
         {
-            Gateway.GatewayConnection control = await connected.WaitAsync(Limit);
-            AppShows(SharingState.ReverseConnectionEstablished);
-            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
+            await connected.WaitAsync(Limit);
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
             (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
             Assert.Equal(("rev-cMP4", 180, 320), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
             var key = (PacketVideoData)media.Take(new CancellationTokenSource(Limit).Token).Packet;

@@ -119,10 +119,13 @@ public class MobileHostTests
     // Starts a cMP4 session as 017 HostRpcServer.RequestReverseConnect does once its licence check
     // has passed (it never passes here: License holds no licence): the same wait for the session and
     // StartReverseConnection call with its cMP4 parameters, on the host's control connection to the
-    // gateway (the gateway's end given); true once the host's application for the session started.
-    internal static bool StartSessionBehindLicenceCheck(long id, Gateway.GatewayConnection control)
+    // saved gateway (found by its key, once the gateway has marked it); true once the host's
+    // application for the session started.
+    internal static bool StartSessionBehindLicenceCheck(long id)
     {
-        ConnectionInfo ci = HostMessageServerManager.Instance.FindControlConnectionByReference(control.Reference).CurrentConnection;
+        HostMessageServer control = null;
+        Front.Until(() => (control = HostMessageServerManager.Instance.FindControlConnectionByReference(Proxy.Mono.Host.PhSettings.Settings.Instance.GatewayConfigs[0].Key)) != null);
+        ConnectionInfo ci = control.CurrentConnection;
         string key = ci.Reference + "|rev-cMP4";
         using var started = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
         Server.Instance.RegisterReverseConnectionWaiting(key, started);

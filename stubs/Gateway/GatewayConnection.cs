@@ -66,7 +66,7 @@ namespace Gateway
             viewer = new SessionViewer(gateway, this);
             wire.RegisterIncomingMediumHandler(viewer);
             wire.RegisterOutgoingMediumHandler(viewer);
-            wire.ReqApplication += (s, e) => { Application = e.Application; Reference = e.Reference; };
+            wire.ReqApplication += (s, e) => Application = e.Application;
             wire.PeerInfoAvailable += (s, e) => { Host = e.DisplayName; HostWorkstationId = e.WorkstationId; };
             wire.HandshakeComplete += (s, e) => OnHandshakeComplete();
             wire.Error += (s, e) => {
@@ -93,9 +93,6 @@ namespace Gateway
 
         /// <summary>The application the host connected for: "rev-cHD" (control) or a session's (e.g. "rev-cMP4").</summary>
         public string Application { get; private set; }
-
-        /// <summary>The reference the host gave with the application (a session's: its control connection's, "|", the application).</summary>
-        public string Reference { get; private set; }
 
         /// <summary>The status calls the host made on this connection.</summary>
         public int StatusReports { get; private set; }
@@ -168,7 +165,7 @@ namespace Gateway
         {
             // A session the gateway asked for: this end is the viewer's.
             if (Application != null && Application != "rev-cHD") {
-                gateway.Print("session {0}: host \"{1}\" reference {2}", Application, Host, Reference);
+                gateway.Print("session {0}: host \"{1}\"", Application, Host);
                 viewer.Start();
                 return;
             }

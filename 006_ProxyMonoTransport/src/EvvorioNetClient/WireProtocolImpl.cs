@@ -340,11 +340,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// Sets the required application for the peers ASF App Name exchange
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public WireProtocolReqApplicationEventArgs(string app, string reference = null)
-        { Application = app; Reference = reference; }
-
-        /// <summary>The reference the peer gives with the application (a reverse connection's).</summary>
-        public string Reference { get; }
+        public WireProtocolReqApplicationEventArgs(string app)
+        { Application = app; }
 
         /// <summary>
         /// Get the application required by a peer via ASF App Names negotiation process, protected set

@@ -210,9 +210,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
             this.asfDataWriter.SendSysFyiAppOptions(new APPOPTION[0]);
         }
 
-        private void NotifyReqApplication(string p_application, string p_reference = null)
+        private void NotifyReqApplication(string p_application)
         {
-            this.ReqApplication?.Invoke(this, new WireProtocolReqApplicationEventArgs(p_application, p_reference));
+            this.ReqApplication?.Invoke(this, new WireProtocolReqApplicationEventArgs(p_application));
         }
 
         private void NotifyPeerAppSinkAttached()

@@ -483,7 +483,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     this.gotSysReqVersionCheck = true;
                     this.SendAsf(new ASF_FYI_ACP { AcceptResult = 0, PeerConnectionInfo = 65536 });
                     // The application the peer asks this end for.
-                    this.NotifyReqApplication(info.ApplicationName, info.AppReference);
+                    this.NotifyReqApplication(info.ApplicationName);
                     break;
             }
         }
