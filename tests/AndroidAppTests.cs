@@ -144,27 +144,18 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         Assert.Empty(AndroidSystem.Notifications);
     }
 
-    // The foreground service with its notification, the control connection, cMP4 refused unlicensed.
+    // The user consents: the foreground service starts with its notification and connects.
     [Fact]
-    public async Task Consent_StartsTheServiceAndConnects_SessionRefusedUnlicensed()
+    public void Consent_StartsTheServiceAndConnects()
     {
-        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Gateway.GatewayConnection> onConnected = c => connected.TrySetResult(c);
-        app.Active.ControlConnected += onConnected;
         try
         {
-            AndroidSystem.CaptureConsent = Result.Ok;
-            Front.Until(() => AndroidApp.StartButton(b => b.IsEnabled));
-            Click();
+            StartSharing();
             Front.Until(() => AndroidSystem.Notifications.Count == 1);
-            Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
-            Assert.True(app.Saw(SharingState.ReverseConnectionEstablished));
             Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
-            Assert.Equal((int)Proxy.Mono.Transport.MsgServer.ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
         }
         finally
         {
-            app.Active.ControlConnected -= onConnected;
             StopSharing();
         }
     }

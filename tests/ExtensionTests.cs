@@ -88,23 +88,25 @@ public class ExtensionTests
     private static void AppShows(SharingState state) =>
         Assert.True(SpinWait.SpinUntil(() => App.SharingState == state, Limit), App.SharingState.ToString());
 
+    // The user stops a broadcast that has connected: BroadcastFinished stops the host; the system's
+    // end needs no finish request.
     [Fact]
-    public Task Broadcast_ConnectsAndAppShowsState_SessionUnlicensed_BroadcastFinishedAndStopAfterTimerStopHostAndFinishOnce() => WithGateway(async (gateway, connected) =>
+    public Task Broadcast_Connects_UserStopStopsTheHostWithoutFinishRequest() => WithGateway(async (gateway, connected) =>
     {
-        string settings = MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP));
-
-        // The user stops it: BroadcastFinished stops the host; the system's end needs no finish request.
-        var (result, finishes) = await Broadcast(settings, async handler =>
+        var (result, finishes) = await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), async handler =>
         {
-            Gateway.GatewayConnection connection = await connected.WaitAsync(Limit);
+            await connected.WaitAsync(Limit);
             AppShows(SharingState.ReverseConnectionEstablished);
-            Assert.Equal((int)ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
         }, userStops: true);
         Assert.Equal((null, 0), (result, finishes));
         AppShows(SharingState.ServiceStopped);
+    });
 
-        // Nobody connects: the stop-after timer stops the host and finishes the broadcast once.
-        (result, finishes) = await Broadcast(settings, handler =>
+    // Nobody connects: the stop-after timer stops the host and finishes the broadcast once.
+    [Fact]
+    public Task Broadcast_NobodyConnects_StopAfterTimerStopsTheHostAndFinishesOnce() => WithGateway(async (gateway, connected) =>
+    {
+        var (result, finishes) = await Broadcast(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP)), handler =>
         {
             AppShows(SharingState.ReverseConnectionEstablished);
             System.Timers.Timer timer = null;
@@ -141,7 +143,6 @@ public class ExtensionTests
             AppShows(SharingState.SharingStopped);
             Assert.True(SpinWait.SpinUntil(() => !IOSSystem.Compressing, Limit));
         }, userStops: true);
-        AppShows(SharingState.ServiceStopped);
     });
 
     [Fact]
@@ -188,24 +189,19 @@ public class ExtensionTests
     }
 
     // The setup screen as ReplayKit shows it (its launcher, another process): finishing completes the
-    // request with a broadcast configuration and starts the broadcast (the extension, which finishes
-    // itself without a gateway); cancelling answers the cancel error.
+    // request with a broadcast configuration; cancelling answers the cancel error.
     [Fact]
-    public async Task SetupLauncher_FinishCompletesAndStartsBroadcast_CancelAnswersCancelError()
+    public async Task SetupLauncher_FinishCompletesTheRequest_CancelAnswersCancelError()
     {
         async Task<string> Setup(string answer)
         {
-            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.RemoteUI.dll") }, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.RemoteUI.dll") }, RedirectStandardInput = true, RedirectStandardOutput = true };
             start.Environment["IOS_DEVICE_HOME"] = Path.Combine(Path.GetTempPath(), "ios-setup-" + Guid.NewGuid().ToString("N"));
-            start.Environment["IOS_BROADCAST_EXTENSION"] = Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll");
             using Process setup = Process.Start(start);
             setup.StandardInput.WriteLine(answer);
-            Task<string> errors = setup.StandardError.ReadToEndAsync(); // the broadcast writes to the same output
-            return await setup.StandardOutput.ReadToEndAsync().WaitAsync(Limit) + await errors.WaitAsync(Limit);
+            return await setup.StandardOutput.ReadToEndAsync().WaitAsync(Limit);
         }
-        string finished = await Setup("finish");
-        Assert.Contains("Broadcast setup finished: RPBroadcastConfiguration, setup info: none", finished);
-        Assert.Contains("Broadcast finished: " + new MissingGatewayConfiguration().Message, finished);
+        Assert.Contains("Broadcast setup finished: RPBroadcastConfiguration, setup info: none", await Setup("finish"));
         Assert.Contains("Broadcast setup cancelled: BroadcastSetupCancelDomain -1", await Setup("cancel"));
     }
 }

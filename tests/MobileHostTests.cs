@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using BrideNor.Host;
 using BrideNor.Interfaces;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Common.MediaDataStream;
 using Proxy.Mono.Common.PrxClipboard;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Transport.MsgServer;
@@ -178,21 +177,18 @@ public class MobileHostTests
         }
     }
 
-    // RCApplication on a loopback session: the viewer's request starts the outgoing stream, video
-    // goes out as media packets, a restart from this end is told apart, and the session's end ends
-    // the sending.
+    // RCApplication on a loopback session (the session tests cover its sending and its end): a
+    // restart of the outgoing stream from this end is told apart from the viewer's.
     [Fact]
-    public async Task RCApplication_SendsVideo_RestartsItsStream_AndStopsWithTheSession()
+    public async Task RCApplication_RestartOutgoingStream_RaisesItsOwnRestart()
     {
         var (hostEnd, viewer) = await ServerMgrTests.Connect("rev-cMP4", "rc", MediumType.MEDIUM_MOBILEHOSTMEDIA_CLIENT, MediumType.MEDIUM_MOBILEHOSTMEDIA_SERVER, 3);
         var rc = new RCApplication(hostEnd, new MobileHost(new Platform()));
         var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var restarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         rc.OnStartOutgoing += (s, e) => started.TrySetResult();
         rc.OnRestartOutgoing += (s, e) => restarted.TrySetException(new Exception("not the viewer's restart"));
         rc.OnInternalRestartOutgoing += (s, e) => restarted.TrySetResult();
-        rc.ApplicationDisconnected += (s, e) => ended.TrySetResult();
         var reading = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         viewer.BeginReading += (s, e) => reading.TrySetResult();
         rc.Start();
@@ -203,19 +199,9 @@ public class MobileHostTests
         viewer.SendMediumStartSequence();
         await started.Task.WaitAsync(Limit);
 
-        var frame = new PacketVideoData(0, PacketVideoData.MediaFlags.KeyFrame, 33, 0, new byte[5000]);
-        rc.SendVideoData(frame);
-        byte[] bytes = new byte[frame.Size];
-        for (int done = 0, n; done < bytes.Length; done += n)
-            Assert.NotEqual(0, n = await viewer.IncomingStream.ReadAsync(bytes, done, bytes.Length - done).WaitAsync(Limit));
-        Assert.Equal(5000, ((PacketVideoData)MediaPacket.Parse(new MemoryStream(bytes), 3)).Data.Count);
-
         rc.RestartOutgoingStream();
         await restarted.Task.WaitAsync(Limit);
-
         viewer.Close();
-        await ended.Task.WaitAsync(Limit);
-        Assert.Throws<InvalidOperationException>(() => rc.SendVideoData(frame));
     }
 }
 }
