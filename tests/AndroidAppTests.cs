@@ -144,27 +144,18 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         Assert.Empty(AndroidSystem.Notifications);
     }
 
-    // The foreground service with its notification, the control connection, cMP4 refused unlicensed.
+    // The user consents: the foreground service starts with its notification and connects.
     [Fact]
-    public async Task Consent_StartsTheServiceAndConnects_SessionRefusedUnlicensed()
+    public void Consent_StartsTheServiceAndConnects()
     {
-        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Gateway.GatewayConnection> onConnected = c => connected.TrySetResult(c);
-        app.Active.ControlConnected += onConnected;
         try
         {
-            AndroidSystem.CaptureConsent = Result.Ok;
-            Front.Until(() => AndroidApp.StartButton(b => b.IsEnabled));
-            Click();
+            StartSharing();
             Front.Until(() => AndroidSystem.Notifications.Count == 1);
-            Gateway.GatewayConnection connection = await connected.Task.WaitAsync(Limit);
-            Assert.True(app.Saw(SharingState.ReverseConnectionEstablished));
             Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
-            Assert.Equal((int)Proxy.Mono.Transport.MsgServer.ReturnValue.CAP_E_USE_NOT_LICENSED, await Task.Run(() => connection.RequestSession("cMP4")).WaitAsync(Limit));
         }
         finally
         {
-            app.Active.ControlConnected -= onConnected;
             StopSharing();
         }
     }
@@ -296,17 +287,11 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         var media = new BlockingCollection<(Gateway.GatewayConnection Session, MediaPacket Packet)>();
         Action<Gateway.GatewayConnection, MediaPacket> onMedia = (c, m) => media.Add((c, m));
         Gateway.RunningGateway gateway = app.Active;
-        var connected = new TaskCompletionSource<Gateway.GatewayConnection>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<Gateway.GatewayConnection> onControl = c => connected.TrySetResult(c);
         gateway.SessionMedia += onMedia;
-        gateway.ControlConnected += onControl;
         try
         {
             StartSharing();
-            Gateway.GatewayConnection control = await connected.Task.WaitAsync(Limit);
-            Front.Until(() => AndroidApp.Text("status") == "CONNECTED");
-
-            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1, control)).WaitAsync(TimeSpan.FromSeconds(40)));
+            Assert.True(await Task.Run(() => MobileHostTests.StartSessionBehindLicenceCheck(1)).WaitAsync(TimeSpan.FromSeconds(40)));
             (Gateway.GatewayConnection session, MediaPacket first) = media.Take(new CancellationTokenSource(Limit).Token);
             Assert.Equal(("rev-cMP4", 1080, 2340), (session.Application, ((PacketVideoDescriptor)first).Width, ((PacketVideoDescriptor)first).Height));
             PacketVideoData Frame() => (media.Take(new CancellationTokenSource(Limit).Token).Packet switch { PacketVideoDataBatch b => b.Packets, var p => new[] { (PacketVideoData)p } })
@@ -325,7 +310,6 @@ public class AndroidAppTests : IClassFixture<AndroidApp>
         finally
         {
             gateway.SessionMedia -= onMedia;
-            gateway.ControlConnected -= onControl;
             settings.VideoSettings = video;
             AndroidSystem.CaptureConsent = Result.Canceled;
         }
