@@ -145,14 +145,18 @@ public class ExtensionTests
         }, userStops: true);
     });
 
+    // Once the user has stopped the broadcast, the extension's process has saved ServiceStopped, and
+    // its log file ends with the host's stop and that saved state, however little of the log's
+    // buffer they fill.
     [Fact]
-    public Task Launcher_UserStops_ServiceStoppedSavedWhenProcessHasEnded() => WithGateway(async (gateway, connected) =>
+    public Task Launcher_UserStops_ServiceStoppedSavedAndLogEndsWithIt() => WithGateway(async (gateway, connected) =>
     {
         Process extension = null;
         try
         {
             var suite = new NSUserDefaults(AppPlatform.SharedSuiteName, NSUserDefaultsType.SuiteName);
             suite.SetString(WebUtility.UrlEncode(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP))), "settings");
+            suite.SetString(ulong.MaxValue.ToString(), "logFlags");
             var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll") }, RedirectStandardInput = true };
             start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
             extension = Process.Start(start);
@@ -160,6 +164,8 @@ public class ExtensionTests
             extension.StandardInput.WriteLine("stop");
             await extension.WaitForExitAsync().WaitAsync(Limit);
             Assert.Equal(nameof(SharingState.ServiceStopped), suite.StringForKey(AppPlatform.SharingStateKey));
+            string log = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs"), "mhodextension_log-*")));
+            Assert.Matches(@"(?s)::Host_HostStopped\n.*SaveLastSharingStateSummary JSON: \{""LastState"":" + (int)SharingState.ServiceStopped + @",.*\n$", log);
         }
         finally
         {
@@ -204,30 +210,4 @@ public class ExtensionTests
         Assert.Contains("Broadcast setup finished: RPBroadcastConfiguration, setup info: none", await Setup("finish"));
         Assert.Contains("Broadcast setup cancelled: BroadcastSetupCancelDomain -1", await Setup("cancel"));
     }
-
-    // Once the user has stopped the broadcast (host stopped, state saved), its log file ends with
-    // those lines, however little of the log's buffer they fill.
-    [Fact]
-    public Task Launcher_UserStops_LogEndsWithHostStoppedAndSavedState() => WithGateway(async (gateway, connected) =>
-    {
-        var suite = new NSUserDefaults(AppPlatform.SharedSuiteName, NSUserDefaultsType.SuiteName);
-        suite.SetString(WebUtility.UrlEncode(MobileHostTests.Gateways(gateway.PortOf(TransportProtocols.TCP))), "settings");
-        suite.SetString(ulong.MaxValue.ToString(), "logFlags");
-        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "BrideNor.iOS.Remote.dll") }, RedirectStandardInput = true };
-        start.Environment["IOS_DEVICE_HOME"] = IOSSystem.Home;
-        using Process extension = Process.Start(start);
-        try
-        {
-            await connected.WaitAsync(Limit);
-            extension.StandardInput.WriteLine("stop");
-            await extension.WaitForExitAsync().WaitAsync(Limit);
-        }
-        finally
-        {
-            if (!extension.HasExited)
-                extension.Kill();
-        }
-        string log = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(IOSSystem.Home, "Documents", "ProxyDiagnosticLogs"), "mhodextension_log-*")));
-        Assert.Matches(@"(?s)::Host_HostStopped\n.*SaveLastSharingStateSummary JSON: \{""LastState"":" + (int)SharingState.ServiceStopped + @",.*\n$", log);
-    });
 }

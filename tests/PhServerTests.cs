@@ -155,21 +155,14 @@ public class PhServerTests : IDisposable
         Assert.False(connected.Task.IsCompleted);
     }
 
+    // The first gateway down: the host waits and connects to the next; the next status pass retries
+    // the down gateway, and its failure leaves the state at Connect.
     [Fact]
-    public async Task FirstGatewayDown_WaitsAndConnectsToTheNext()
-    {
-        StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
-        await connected.Task.WaitAsync(Limit);
-        Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
-    }
-
-    // The next status pass retries the down gateway: its failure leaves the state at Connect.
-    [Fact]
-    public async Task FirstGatewayDown_RetriedWhileTheNextIsConnected_StaysConnected()
+    public async Task FirstGatewayDown_WaitsAndConnectsToTheNext_ItsRetryLeavesConnect()
     {
         StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
         Gateway.GatewayConnection c = await connected.Task.WaitAsync(Limit);
-        StatesUntil(StatRptMobile.State.Connect);
+        Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
         var retried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         ServerMgr.Instance.ReverseConnectionError += (h, e) => retried.TrySetResult();
         Assert.Equal((int)ReturnValue.Success, (await Call(c, "ResendHostStatusToGateways")).Result);
