@@ -50,13 +50,13 @@ public class IOSAppTests
             void Change(Action change, int downloads)
             {
                 OnMain(() => { change(); return 0; });
-                Front.Until(() => Downloads() >= downloads && !OnMain(() => Front.Find<Label>(IOSTop(), "active_gateway").Text).StartsWith("Loading"));
+                Front.Until(() => Downloads() >= downloads && !Text("active_gateway").StartsWith("Loading"));
                 Thread.Sleep(1000);
                 Assert.Equal(downloads, Downloads());
             }
             string mdm = "{\"external_settings_url\":\"proxyremotehost://share?hod=" + Uri.EscapeDataString(gateway.SettingsUrl) + "\"";
             Change(() => IOSSystem.SetManagedConfiguration(mdm + "}"), 1);
-            Change(() => new NSUserDefaults(BrideNor.iOS.Common.PlatformServices_iOS.SharedSuiteName, NSUserDefaultsType.SuiteName).SetString(DateTime.Now.Ticks.ToString(), "writingToConfigLockTime"), 1);
+            Change(() => Suite().SetString(DateTime.Now.Ticks.ToString(), "writingToConfigLockTime"), 1);
             Change(() => IOSSystem.SetManagedConfiguration(mdm + ",\"reset_gateways\":true}"), 2);
         }
         finally

@@ -164,9 +164,17 @@ public class PhServerTests : IDisposable
         Gateway.GatewayConnection c = await connected.Task.WaitAsync(Limit);
         Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
         var retried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        ServerMgr.Instance.ReverseConnectionError += (h, e) => retried.TrySetResult();
-        Assert.Equal((int)ReturnValue.Success, (await Call(c, "ResendHostStatusToGateways")).Result);
-        await retried.Task.WaitAsync(Limit);
+        ServerMgr.ReverseConnectionErrorHandler onError = (h, e) => retried.TrySetResult();
+        ServerMgr.Instance.ReverseConnectionError += onError;
+        try
+        {
+            Assert.Equal((int)ReturnValue.Success, (await Call(c, "ResendHostStatusToGateways")).Result);
+            await retried.Task.WaitAsync(Limit);
+        }
+        finally
+        {
+            ServerMgr.Instance.ReverseConnectionError -= onError;
+        }
         Assert.Empty(states);
     }
 

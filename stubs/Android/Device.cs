@@ -199,16 +199,17 @@ namespace AndroidStandIn
 
         internal static bool IsGranted(string permission) { lock (granted) return granted.Contains(permission); }
 
-        internal static void Finish(Activity activity) => Post(() => Destroy(activity));
-
-        static void Destroy(Activity activity)
+        internal static void Finish(Activity activity)
         {
-            if (activity.State < 1) return;
-            if (activity.State == 3) activity.OnPause();
-            if (activity.State >= 2) activity.OnStop();
-            activity.OnDestroy();
-            activity.State = -1;
-            activities.Remove(activity);
+            Post(() =>
+            {
+                if (activity.State < 1) return;
+                if (activity.State == 3) activity.OnPause();
+                if (activity.State >= 2) activity.OnStop();
+                activity.OnDestroy();
+                activity.State = -1;
+                activities.Remove(activity);
+            });
         }
 
         // ---- services ----
