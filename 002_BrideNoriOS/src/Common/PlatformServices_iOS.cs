@@ -36,6 +36,7 @@ namespace BrideNor.iOS.Common
             var stream = NSUrlProtocol.RegisterClass(new Class("TLSCLientAuth"));
             Log.Information("Stream set via NSUrlProtocol");
 
+            if (enableLogging)
             {
                 var basedir = NSSearchPath.GetDirectories(NSSearchPathDirectory.DocumentDirectory, NSSearchPathDomain.User);
                 var logPath = new NSString(basedir[0]);
@@ -45,6 +46,7 @@ namespace BrideNor.iOS.Common
                 Log.Information("Logging will be done by native IPrxLog");
             }
 
+            if (enableLogging)
             {
                 FileLogging = new MobileLog(Serilog.RollingInterval.Day, 10485760 /*10 MB*/, new[] { $"{GetType().Namespace}*" }, 7 /*for a week*/);
                 Log.Information("Logging by MobileLog started");
@@ -54,7 +56,7 @@ namespace BrideNor.iOS.Common
         public void FlushLogs()
         {
             Log.Information("FlushLogs() called");
-            _fileLogging.Dispose();
+            _fileLogging?.Dispose();
         }
 
         public Version AppVersion { get; } = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"].VersionFromString();
@@ -77,6 +79,8 @@ namespace BrideNor.iOS.Common
             NSUserDefaults.StandardUserDefaults.IntForKey(Constants.KeyPushMDMSettings);
             NSUserDefaults.StandardUserDefaults.Synchronize();
             ConfigChangedCount = nint.MinValue;
+            if (_defaultsChangedObserver != null)
+                NSNotificationCenter.DefaultCenter.RemoveObserver(_defaultsChangedObserver);
             _defaultsChangedObserver = NSNotificationCenter.DefaultCenter.AddObserver(NSUserDefaults.DidChangeNotification, DefaultsChangedAction);
             SubscribedForMDMConfigurationChange = true;
         }
@@ -101,7 +105,7 @@ namespace BrideNor.iOS.Common
                 Log.Information("SubscribedForMDMConfigurationChange: ConfigChangedCount has = {Count}", ConfigChangedCount);
                 try { Log.Information($"{nameof(_mdmConfigurationChanged)} = {_mdmConfigurationChanged}"); }
                 catch (Exception ex) { Log.Error($"SubscribedForMDMConfigurationChange: ConfigChangedCount = {ConfigChangedCount} Exception = {ex.Message}"); }
-                ConfigChangedCount = nint.MinValue;
+                ConfigChangedCount++;
                 try
                 {
                     _mdmConfigurationChanged?.Invoke(this, new EventArgs());
@@ -123,7 +127,7 @@ namespace BrideNor.iOS.Common
         public void DeleteLogFiles()
         {
             Log.Information("DeleteLogFiles called");
-            _nativeLogger.DeleteLogFiles();
+            _nativeLogger?.DeleteLogFiles();
             Log.Information("DeleteLogFiles completed");
         }
         #endregion
