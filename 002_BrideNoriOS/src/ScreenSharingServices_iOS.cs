@@ -25,6 +25,7 @@ namespace BrideNor.iOS
                 {
                     if (_stateRefreshTimer != null)
                         _stateRefreshTimer.Elapsed -= OnTimedEvent;
+                    _stateRefreshTimer?.Close();
                 }
                 catch (Exception ex)
                 {
