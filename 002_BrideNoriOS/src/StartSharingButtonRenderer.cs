@@ -24,6 +24,8 @@ namespace BrideNor.iOS
                 // Apple recommends that apps use the Broadcasting extension's UI to provide the standard broadcast experience to users.
                 // An app view controller can call the presentBroadcastPicker(_:) method from any event handler to present the broadcast picker modally.
                 Log.Debug($"Note: StartSharing button found at {DateTime.Now}");
+                if (_broadcastPickerView == null)
+                    BroadcastPickerView = new RPSystemBroadcastPickerView(Control.Frame);
                 var size = _broadcastPickerView.SizeThatFits(new CoreGraphics.CGSize(300, 300));
                 _broadcastPickerView.ShowsMicrophoneButton = false;
                 _broadcastPickerView.AutosizesToFitContent = false;
@@ -32,8 +34,10 @@ namespace BrideNor.iOS
                 _broadcastPickerView.Layer.BackgroundColor = UIColor.Blue.CGColor;
 
                 Control.AddSubview(_broadcastPickerView);
-                UIAlertView alert = new UIAlertView("" + Control.GetType().ToString(), "", null, null);
+#if DEBUG
+                UIAlertView alert = new UIAlertView("" + Control.GetType().ToString(), "", null, "OK");
                 alert.Show();
+#endif
                 Log.Debug($"Note: StartSharing button found at {DateTime.Now}");
             }
         }
