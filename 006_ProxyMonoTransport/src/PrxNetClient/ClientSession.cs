@@ -1012,6 +1012,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void NotifyGeneralFailureError(Exception ex)
         {
+            bool wasIdleDown = this.IsIdleDown;
             this.UpdateSessionState(SessionState.IdleDown);
             
             if (this.GeneralFailureError_ != null)
@@ -1019,7 +1020,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                 var args = new ErrorEventArgs(ex);
                 this.GeneralFailureError_(this, args);
             }
-            else if (!this.IsIdleDown)
+            else if (!wasIdleDown)
             {
                 this.Close(false);
             }
@@ -1138,9 +1139,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
                     this.outgoingMediumId = Asf.MediumType.Invalid;
 
                     TransportProtocols proto = TransportProtocols.None;
+                    ICryptoV6 sessionCrypto = this.cryptoV6;
 
                     for (; ; )
                     {
+                        this.cryptoV6 = sessionCrypto;
                         proto = this.NextTransportProtocol(proto);
                         if (proto == TransportProtocols.None)
                         {
@@ -1168,16 +1171,24 @@ namespace Proxy.Mono.Transport.PrxNetClient
                                     this.useConnectionNegotiator = true;
                                     this.CreateClientWireProtocol();
                                     this.ApplyCredentialsToWireProtocol();
-                                    this.wireProtocol.Logon();
                                 }
                                 catch (SocketException e)
                                 {
                                     this.exceptionOnDisconnect = e;
+                                    continue;
                                 }
                                 break;
                             case TransportProtocols.Ssl:
                                 this.CreateTransport(TransportProtocols.Ssl);
-                                this.transport.Connect();
+                                try
+                                {
+                                    this.transport.Connect();
+                                }
+                                catch (Exception e)
+                                {
+                                    this.exceptionOnDisconnect = e;
+                                    continue;
+                                }
                                 break;
                             case TransportProtocols.Http:
                                 try
@@ -1185,19 +1196,36 @@ namespace Proxy.Mono.Transport.PrxNetClient
                                     this.CreateTransport(TransportProtocols.Http);
                                     this.transport.Connect();
                                 }
-                                catch (TransportException)
+                                catch (TransportException e)
                                 {
+                                    this.exceptionOnDisconnect = e;
                                     continue;
                                 }
                                 break;
                             case TransportProtocols.Https:
                                 this.CreateTransport(TransportProtocols.Https);
-                                this.transport.Connect();
+                                try
+                                {
+                                    this.transport.Connect();
+                                }
+                                catch (Exception e)
+                                {
+                                    this.exceptionOnDisconnect = e;
+                                    continue;
+                                }
                                 break;
                             case TransportProtocols.ReverseConnection:
                             case TransportProtocols.AdapterHost:
                                 this.CreateTransport(proto);
-                                this.transport.Connect();
+                                try
+                                {
+                                    this.transport.Connect();
+                                }
+                                catch (Exception e)
+                                {
+                                    this.exceptionOnDisconnect = e;
+                                    continue;
+                                }
                                 this.useConnectionNegotiator = false;
                                 
                                 this.CreateServerWireProtocol();
@@ -1208,12 +1236,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
                         if (!this.useConnectionNegotiator)
                         {
-                            if (proto == TransportProtocols.ReverseConnection || 
-                                proto == TransportProtocols.AdapterHost)
+                            if (proto != TransportProtocols.ReverseConnection &&
+                                proto != TransportProtocols.AdapterHost)
                             {
-                                continue;
+                                this.CreateClientWireProtocol();
                             }
-                            this.CreateClientWireProtocol();
                         }
 
                         this.ApplyCredentialsToWireProtocol();
@@ -1234,6 +1261,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                                 {
                                     this.connectionNegotiator.DetachWireProtocol();
                                     this.wireProtocol = null;
+                                    continue;
                                 }
                                 break;
                             
