@@ -126,7 +126,8 @@ public sealed class PlatformServices_iOS : IPlatformServices
         get
         {
             string? ver = NSBundle.MainBundle.InfoDictionary?["CFBundleVersion"]?.ToString();
-            return ver is null ? new Version() : new Version(ver);
+            if (Version.TryParse(ver, out Version? parsed)) return parsed;
+            return int.TryParse(ver, out int build) && build >= 0 ? new Version(build, 0) : new Version();
         }
     }
 
