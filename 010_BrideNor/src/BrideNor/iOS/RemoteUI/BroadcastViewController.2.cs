@@ -4,7 +4,7 @@ using UIKit;
 namespace BrideNor.iOS.RemoteUI
 {
     [Register("BroadcastViewController")]
-    public class BroadcastViewController : UIViewController
+    public partial class BroadcastViewController : UIViewController
     {
         public void UserDidFinishSetup()
         {
