@@ -173,10 +173,13 @@ namespace BrideNor.Host
 
             // Settings are loaded before the gateway check and the network name, because both read
             // the loaded values. If no gateway is found the method throws after the server is set
-            // up but before Start, and the handlers attached above are left in place.
+            // up but before Start, and the handlers attached above are removed first.
             LoadSettings();
             ActiveGatewayCfg = MobileSettingsInstance.GetActiveGatewayCfg();
             if (ActiveGatewayCfg == null) {
+                PhServerInstance.ExitInstance -= OnPhServerExitInstance;
+                PhServerInstance.StopHostInstance -= OnPhServerStopHostInstance;
+                StatRptMobile.Instance.ReportStateChanged -= OnReportStateChanged;
                 throw new MissingGatewayConfiguration();
             }
 
@@ -353,10 +356,11 @@ namespace BrideNor.Host
             Log.WriteInfo((UInt64)DebugConstants.DetailedFunctionTrace, "CurrentRCApp_ApplicationDisconnected Called");
 
             // The handler is removed before the reference is cleared so the app no longer calls
-            // back into this host. The sender is ignored, and CurrentRCApp is assumed to be the
-            // app that disconnected.
-            CurrentRCApp.ApplicationDisconnected -= CurrentRCApp_ApplicationDisconnected;
-            CurrentRCApp = null;
+            // back into this host. The sender is the app that disconnected; CurrentRCApp is
+            // cleared only when it is that app.
+            RCApplication disconnectedApp = sender as RCApplication ?? CurrentRCApp;
+            disconnectedApp.ApplicationDisconnected -= CurrentRCApp_ApplicationDisconnected;
+            if (disconnectedApp == CurrentRCApp) CurrentRCApp = null;
 
             // Deinitialize waits for this event before it can return true.
             RCApplicationStopped?.Invoke(this, new RCApplicationStoppedEventArgs());
