@@ -183,12 +183,13 @@ namespace BrideNor.Host
                 }
                 catch (Exception ex)
                 {
-                    // Any failure in locking, merging or writing lands here and is only logged. In
+                    // Any failure in locking, merging or writing lands here and is logged. In
                     // status-only mode a plain write of the in-memory settings follows without the
-                    // merge. In full mode nothing is written.
+                    // merge. In full mode nothing is written and FailedSaveSettingsException is thrown.
                     Log.WriteError(DBG.BRIDENOR, "SaveToConfig Caught exception saving to Config: {0}", ex.Message);
                     // this save the current state of settings to the config, when it is saved through the UI... doesn't save the merge.
                     if (SaveActiveGatewayConfigsStatusOnly) SaveSettingsToConfig(PhSettings.Settings.Instance, Config);
+                    else throw new FailedSaveSettingsException(String.Format("SaveToConfig() Failed to save settings to Config: {0}", ex.Message));
                 }
             }
             else
