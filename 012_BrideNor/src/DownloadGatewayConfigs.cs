@@ -87,7 +87,8 @@ namespace BrideNor
 
       public async Task<bool> AskForPermission(int permissionId, string title, string message, string accept, string cancel)
       {
-         await PermissionSemaphore.WaitAsync();
+         SemaphoreSlim semaphore = PermissionSemaphore;
+         await semaphore.WaitAsync();
          try
          {
             if (PermissionsUI == null || permissionId != SessionID)
@@ -106,7 +107,7 @@ namespace BrideNor
          }
          finally
          {
-            PermissionSemaphore.Release();
+            semaphore.Release();
          }
       }
 
@@ -238,13 +239,11 @@ namespace BrideNor
       {
          var args = new ConfigDownloadCompleteEventArgs(MDMConfiguration, ExternalResult, InternalResult, InvocationUrl, InvocationUrlResult);
 
-         lock (this)
+         lock (SyncRoot)
          {
             Downloading = false;
             UserPermissionWasGrantedInThisSession = false;
             UserWasAskedPermissionInThisSession = false;
-            PermissionSemaphore.Dispose();
-            PermissionSemaphore = null;
             MDMConfiguration = null;
             InvocationUrl = null;
             ExternalResult = null;
