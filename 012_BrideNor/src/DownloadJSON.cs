@@ -93,6 +93,7 @@ namespace BrideNor
                // Load settings
                using (HttpResponseMessage response = await client.GetAsync(url))
                {
+                  response.EnsureSuccessStatusCode();
                   using (HttpContent content = response.Content)
                   {
                      return await content.ReadAsStringAsync();
@@ -112,7 +113,7 @@ namespace BrideNor
             {
                if (error.InnerException != null)
                {
-                  if (error.InnerException.GetType().ToString() == "Javax.Net.Ssl.SSLHandshakeException" || error.InnerException.GetType().ToString() == "java.security.cert.CertPathValidatorException" || error.InnerException.GetType().ToString() == "Java.Security.Cert.CertificateException")
+                  if (error.InnerException.GetType().ToString() == "Javax.Net.Ssl.SSLHandshakeException" || error.InnerException.GetType().ToString() == "Java.Security.Cert.CertPathValidatorException" || error.InnerException.GetType().ToString() == "Java.Security.Cert.CertificateException")
                   {
                      LastCertificateValidationInfo = new CertificateValidationInfo("", SslPolicyErrors.RemoteCertificateChainErrors);
                   }
