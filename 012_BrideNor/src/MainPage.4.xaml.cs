@@ -95,7 +95,7 @@ namespace BrideNor
 
         private void PlatformServices_MDMConfigurationChanged(object e, EventArgs @as)
         {
-            Task.Run(() => ApplyMDMConfigurationChange());
+            Device.BeginInvokeOnMainThread(() => ApplyMDMConfigurationChange());
 
             async void ApplyMDMConfigurationChange()
             {
@@ -121,7 +121,7 @@ namespace BrideNor
                 SetupScreen();
                 if (@as.ConfigSource != ConfigDownloaderConfigSource.CommandLine && @as.ConfigSource != ConfigDownloaderConfigSource.QRCode)
                 {
-                    Task.Run(() => ProcessDownloadResult());
+                    Device.BeginInvokeOnMainThread(() => ProcessDownloadResult());
                 }
                 return;
 
