@@ -104,12 +104,15 @@ namespace BrideNor
 			if (!string.IsNullOrEmpty(invocationUrl)) {
 				if (SharingStarted || (DeviceInfo.Platform == DevicePlatform.Android && StatRptMobile.HasInstance && StatRptMobile.Instance.IsActive)) {
 					DisplayAlert("Wrong state", "If you want to launch connection to the new Gateway, stop ongoing connection first.", "OK");
+					if (null != mdmConfig)
+						App.MDMConfigurationWasLoadedOnThisLaunch = false;
 					return false;
 				}
 			}
 
 			if (null != mdmConfig) {
 				if (SharingStarted || (DeviceInfo.Platform == DevicePlatform.Android && StatRptMobile.HasInstance && StatRptMobile.Instance.IsActive)) {
+					App.MDMConfigurationWasLoadedOnThisLaunch = false;
 					return false;
 				}
 			}
@@ -228,7 +231,7 @@ namespace BrideNor
 				}
 			}
 			if (!string.IsNullOrEmpty(invocationUrl) && !invocationURLSettingsLoaded) {
-				await DisplayAlert("Failed to load settings from the Web Console", invocationUrlError.Message ?? "", "OK");
+				await DisplayAlert("Failed to load settings from the Web Console", invocationUrlError?.Message ?? "", "OK");
 			}
 
 			AfterLoadSettingsFromUrl();
