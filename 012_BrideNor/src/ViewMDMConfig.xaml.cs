@@ -43,7 +43,7 @@ public partial class ViewMDMConfig : ContentPage
 		else
         {
 			dic.Add("Configuration is empty.", "");
-			MDMErrorText.IsVisible = false;
+			MDMErrorElement.IsVisible = false;
         }
 		Items.Refresh(dic);    
 
