@@ -271,6 +271,7 @@ namespace BrideNor.Droid
             }
             ApplicationRestrictionsChangedReceiverInstance = new ApplicationRestrictionsChangedReceiver();
             ApplicationRestrictionsChangedReceiverInstance.AppRestrictionChanged += ApplicationRestrictionsChangedReceiverInstance_AppRestrictionChanged;
+            Application.Context.RegisterReceiver(ApplicationRestrictionsChangedReceiverInstance, new IntentFilter(Intent.ActionApplicationRestrictionsChanged));
         }
 
         public void UnsubscribeFromMDMConfigurationChange()
@@ -281,6 +282,7 @@ namespace BrideNor.Droid
             }
             // Detached, disposed and cleared, so a later subscribe call creates a fresh receiver.
             ApplicationRestrictionsChangedReceiverInstance.AppRestrictionChanged -= ApplicationRestrictionsChangedReceiverInstance_AppRestrictionChanged;
+            Application.Context.UnregisterReceiver(ApplicationRestrictionsChangedReceiverInstance);
             ApplicationRestrictionsChangedReceiverInstance.Dispose();
             ApplicationRestrictionsChangedReceiverInstance = null;
         }
