@@ -134,7 +134,7 @@ namespace BrideNor.Droid
 
 			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "StopScreenSharingService Called");
 
-			ScreenSharingService service = Current.ScreenSharingService;
+			ScreenSharingService service = ServiceConnection.Binder?.Service;
 			if (service != null)
 			{
 				Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "StopScreenSharingService Stopping the Screen Sharing");
