@@ -395,7 +395,8 @@ namespace BrideNor.Droid.Services
             this.CurrentSharingState = SharingState.SharingStopped;
             this.SharingStopped?.Invoke(this, new SharingStoppedEventArgs());
 
-            this.CheckAndFireServiceCanBeClosed();
+            if (!this.StopHostRequested)
+                this.CheckAndFireServiceCanBeClosed();
             this.SetStopSharingAfterTimer();
         }
 
@@ -753,10 +754,13 @@ namespace BrideNor.Droid.Services
                 try
                 {
                     this.VideoEncoder.Stop();
-                    this.VideoEncoder.Release();
                 }
                 catch (Java.Lang.IllegalStateException) 
                 {
+                }
+                finally
+                {
+                    this.VideoEncoder.Release();
                 }
 
                 this.VideoEncoder = null;
@@ -997,7 +1001,10 @@ namespace BrideNor.Droid.Services
 
         private void OnStopSharingAfterTimer(object sender, ElapsedEventArgs e)
         {
-            this.UserRequestedStop?.Invoke(this, System.EventArgs.Empty);
+            using (Handler handler = new Handler(Looper.MainLooper))
+            {
+                handler.Post(() => { this.UserRequestedStop?.Invoke(this, System.EventArgs.Empty); } );
+            }
         }
 
         public System.ValueTuple<SharingState, SharingType> GetCurrentStateAndSharingType()
