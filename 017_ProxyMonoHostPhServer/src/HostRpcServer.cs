@@ -26,7 +26,7 @@ namespace Proxy.Mono.Host.PhServer
 			}
 		}
 
-		private	static	Dictionary<string, BagOfParams> mappingTable = new Dictionary<string, BagOfParams> {
+		private	static	Dictionary<string, BagOfParams> mappingTable = new Dictionary<string, BagOfParams>(StringComparer.CurrentCultureIgnoreCase) {
 			{ "cRC2", new BagOfParams("rev-cRC2", Asf.MediumType.MEDIUM_INPUTCONTROL, Asf.MediumType.MEDIUM_SCREENDISPLAY, 2, false, false)},
 			{ "cRC*", new BagOfParams("rev-cRC2", Asf.MediumType.MEDIUM_INPUTCONTROL, Asf.MediumType.MEDIUM_SCREENDISPLAY, 2, false, false)},
 			{ "cFT", new BagOfParams("rev-cFT", Asf.MediumType.MEDIUM_FILETRANSFER_CLIENT, Asf.MediumType.MEDIUM_FILETRANSFER_SERVER) },
@@ -193,7 +193,6 @@ namespace Proxy.Mono.Host.PhServer
 			case (uint)HostFunctions.PauseScreenCapture:
 			{
 				Log.WriteInfo(LogMask, "Request got hostFnPauseScreenCapture");
-				RpcServer.Reply((int)ReturnValue.Success, request.ID, replyTarget);
 				
 				string context = null;
 				((HostMessageServer)hostServer).ApplicationParameters.TryGetValue("context", out context);
@@ -224,7 +223,6 @@ namespace Proxy.Mono.Host.PhServer
 			case (uint)HostFunctions.ResumeScreenCapture:
 			{
 				Log.WriteInfo(LogMask, "Request got hostFnResumeScreenCapture");
-				RpcServer.Reply((int)ReturnValue.Success, request.ID, replyTarget);
 				
 				string context = null;
 				((HostMessageServer)hostServer).ApplicationParameters.TryGetValue("context", out context);
@@ -285,6 +283,7 @@ namespace Proxy.Mono.Host.PhServer
 			System.Threading.EventWaitHandle reverseConnectionWaitingHandle =
 				new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
 			Server.Instance.RegisterReverseConnectionWaiting(key, reverseConnectionWaitingHandle);
+			try {
 
 			GatewayConfig config = Settings.Instance.GatewayConfigs.ByKey(ci.Reference);
 			HostGatewayAuthenticationProxy hostProxy = new HostGatewayAuthenticationProxy(config);
@@ -318,8 +317,12 @@ namespace Proxy.Mono.Host.PhServer
 
 			if (reverseConnectionWaitingHandle.WaitOne(30000) == false)
 				iRC = (int)ReturnValue.ConnectionTimeOut;
-			Server.Instance.UnregisterReverseConnectionWaiting(key, reverseConnectionWaitingHandle);
 			return iRC;
+			}
+			finally {
+				Server.Instance.UnregisterReverseConnectionWaiting(key, reverseConnectionWaitingHandle);
+				reverseConnectionWaitingHandle.Close();
+			}
 		}
 
 		struct BagOfParams {

@@ -281,9 +281,8 @@ namespace Proxy.Mono.Host.PhServer
 
             EventWaitHandle waiting;
             lock (thisLock)
-                reverseConnectionsWaiting.TryGetValue(clientApp.CurrentConnection.Reference ?? "", out waiting);
-            if (waiting != null)
-                waiting.Set();
+                if (reverseConnectionsWaiting.TryGetValue(clientApp.CurrentConnection.Reference ?? "", out waiting))
+                    waiting.Set();
         }
 
         private void OnApplicationDisconnected(object sender, AppIdEventArgs e)
