@@ -621,13 +621,14 @@ namespace Proxy.Mono.Host.PhServer
         private uint GetTimeToReportAfterIdle() {
             
             // The "ReportAfterIdle" configuration value, in milliseconds, replaces the 12-hour
-            // default; a non-numeric or out-of-range value makes Convert.ToUInt32 throw, and 0
+            // default; a non-numeric or out-of-range value keeps the default, and 0
             // turns off idle re-reporting because the loop requires a value above zero.
             uint   dwTime = 0x02932E00; // from config or 12 hours (12*60*60*1000)
             string strTime = "";
             Proxy.Mono.Utility.PrxConfig.Global.Handler.GetValue( "ReportAfterIdle", out strTime);
-            if ( strTime != null && strTime.Length > 0 ) {
-                dwTime = Convert.ToUInt32(strTime);
+            uint dwParsed;
+            if ( strTime != null && strTime.Length > 0 && uint.TryParse( strTime, out dwParsed ) ) {
+                dwTime = dwParsed;
             }
 
             // Logs only when the value changes, because the loop calls this for every idle record
@@ -1038,7 +1039,7 @@ namespace Proxy.Mono.Host.PhServer
                             // written and nothing changes.
                             if ( securityModel != 4 ) {
 
-                                if ( strSecret.Length != 0 ) {
+                                if ( !string.IsNullOrEmpty( strSecret ) ) {
                                     item.config.SecurityModelInternal = securityModel = item.securityModel = 1;
                                 }
                                 else {
@@ -1065,7 +1066,10 @@ namespace Proxy.Mono.Host.PhServer
 
             // Bits accumulate until the next UpdateStatusReportInternal takes them, which the loop
             // does on each pass.
-            g_dwInterruptEvents |= (int) dwEvent;
+            int nOldEvents;
+            do {
+                nOldEvents = g_dwInterruptEvents;
+            } while ( Interlocked.CompareExchange( ref g_dwInterruptEvents, nOldEvents | (int) dwEvent, nOldEvents ) != nOldEvents );
 
             // A zero event only logs; a non-zero one flags idle records at once and wakes the loop
             // to act on them.
@@ -1132,9 +1136,8 @@ namespace Proxy.Mono.Host.PhServer
                     uint dwWait = 30000U-(dwNow - dwStart);
 
                     // Each StatusReportSignalAdvancement sets this event, and a signal ends the
-                    // wait at once.
-                    if ( g_hEvent_ShutdownProcessed.WaitOne( (int)dwWait ) )
-                        break;
+                    // wait at once so completion is checked again.
+                    g_hEvent_ShutdownProcessed.WaitOne( (int)dwWait );
 
                     bReportingComplete = StatusReportInternal_IsShutdownReportingComplete(  );
 
@@ -1923,9 +1926,7 @@ namespace Proxy.Mono.Host.PhServer
 
                     hr = 0;
 
-                    var why = "";
-
-                    UpdateGWConfigWithStatus( 2, bstrGWSpecifier, cppPortProtocol, pItem.config, why, smBuildNum, 1, null, null );
+                    UpdateGWConfigWithStatus( 2, bstrGWSpecifier, cppPortProtocol, pItem.config, null, null, 1, null, null );
                 }
                 else {
                     // failed
@@ -1939,9 +1940,7 @@ namespace Proxy.Mono.Host.PhServer
                     Log.WriteInfo( 262144ul, "StatusReporting: UpdateKnownGatewayAddresses resolving ({0},{1}) for GWConfig[{2}] -> failed hr=0x{3:X}, retry in {4} ms",
                                    cppPortProtocol, bstrGWSpecifier, pItem.config.GatewayGUID, hr, delay );
 
-                    string why = "";
-
-                    UpdateGWConfigWithStatus( 2, bstrGWSpecifier, cppPortProtocol, pItem.config, null, why, hr, null, null );
+                    UpdateGWConfigWithStatus( 2, bstrGWSpecifier, cppPortProtocol, pItem.config, null, null, hr, null, null );
                 }
             }
 
@@ -2074,10 +2073,11 @@ namespace Proxy.Mono.Host.PhServer
                         server.ApplicationParameters["transience"] = ((uint)HostTransience.Background).ToString();
                     }
 
-                    // Unlocked before the counter and signals, so a woken shutdown waiter can take
+                    // Unlocked before the counters and signals, so a woken shutdown waiter can take
                     // the lock at once.
                     critSec_Lock.Unlock();
 
+                    Interlocked.Increment(ref g_nGatewaysProcessed);
                     Interlocked.Increment(ref g_nCreateClientAppFinished);
 
                     Log.WriteInfo( 262144ul, "StatusReporting: StatusReportSignalAdvancement in OnReverseConnectSucceededEx with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
@@ -2182,6 +2182,7 @@ namespace Proxy.Mono.Host.PhServer
             catch ( Exception ex )
             {
                 Log.WriteInfo( 262144ul, "StatusReporting: StartReverseConnect({0}, {1}) caught exception hr={2}", cppPortProtocol, bstrGWSpecifier, ex.HResult );
+                ServerMgr.Instance.SetNetworkNameTemplate( Settings.Instance.StationName );
                 hr = ex.HResult;
             }
 
