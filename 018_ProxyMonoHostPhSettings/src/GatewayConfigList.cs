@@ -79,6 +79,7 @@ namespace Proxy.Mono.Host.PhSettings
 			using (new SimpleLock(ref m_crit, true))
 				foreach (GatewayConfig each in this)
 				{
+					each.SettingsChanged		-= new GatewayConfig.OnChanged(gateway_SettingsChanged);
 					each.SettingsChanged		+= new GatewayConfig.OnChanged(gateway_SettingsChanged);
 				}
 		}
@@ -176,6 +177,7 @@ namespace Proxy.Mono.Host.PhSettings
 			using (new SimpleLock(ref m_crit, true))
 				foreach (var each in this)
 				{
+					each.SettingsChanged -= new GatewayConfig.OnChanged(gateway_SettingsChanged);
 					each.SettingsChanged += new GatewayConfig.OnChanged(gateway_SettingsChanged);
 				}
 
