@@ -387,6 +387,10 @@ namespace Proxy.Mono.Utility.PrxCom
             byte[] pData
             )
         {
+            if (pData.Length > UInt16.MaxValue)
+            {
+                throw new ArgumentException("Field data exceeds the maximum field length.", "pData");
+            }
             int nOffset = this.m_pData.Length;
             int nNewLength =
                 this.m_pData.Length +
