@@ -137,7 +137,7 @@ namespace Proxy.Mono.Utility.PrxConfig
             //
             Global.Handler.GetValue(PreferenceKeyDebugLevel, out string DiagMask);
 
-            if (DiagMask == null)
+            if (string.IsNullOrEmpty(DiagMask))
             {
                 LogManager.LogLevel = LogLevel.Warning;
             }
