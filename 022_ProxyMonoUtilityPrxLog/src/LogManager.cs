@@ -111,7 +111,7 @@ namespace Proxy.Mono.Utility.PrxLog
 					{
 						if (m_PrxLog == null)
 						{
-							return new SystemDiagnosticsLogger();
+							m_PrxLog = new SystemDiagnosticsLogger();
 						}
 					}
 				}
