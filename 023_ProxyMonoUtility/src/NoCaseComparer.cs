@@ -13,7 +13,7 @@ namespace Proxy.Mono.Utility
         }
         public int GetHashCode(string x)
         { 
-            return StringComparer.OrdinalIgnoreCase.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(x);
         }
     }
 }
