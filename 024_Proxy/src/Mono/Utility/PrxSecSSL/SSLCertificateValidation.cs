@@ -112,6 +112,8 @@ namespace Proxy.Mono.Utility.PrxSecSSL
                     && 
                     (CertErrorWithAction.Cert != null)
                     &&
+                    (certificate != null)
+                    &&
                     (Enumerable.SequenceEqual<byte>(CertErrorWithAction.Cert.Thumbprint, certificate.GetCertHash()))
                     )
                 {
@@ -230,6 +232,8 @@ namespace Proxy.Mono.Utility.PrxSecSSL
                     (CertErrorWithAction.Action == CertErrorAction.certAcceptCertWithError) 
                     && 
                     (CertErrorWithAction.Cert != null)
+                    &&
+                    (certificate != null)
                     &&
                     Enumerable.SequenceEqual<byte>(CertErrorWithAction.Cert.Thumbprint, certificate.GetCertHash()))
                 {
