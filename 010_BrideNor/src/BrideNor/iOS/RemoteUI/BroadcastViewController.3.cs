@@ -3,7 +3,7 @@ using UIKit;
 namespace BrideNor.iOS.RemoteUI
 {
     [Foundation.Register ("BroadcastViewController")]
-    public sealed class BroadcastViewController : UIViewController
+    public sealed partial class BroadcastViewController : UIViewController
     {
         [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UserDidFinishSetup ()
