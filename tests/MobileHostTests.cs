@@ -153,6 +153,14 @@ public class MobileHostTests
             var stopped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             gateway.ControlConnected += c => connected.TrySetResult(c);
 
+            // A host that found no gateway keeps no handlers: the next host's events reach only that host.
+            MobileHost failed = NewHost(null);
+            bool failedRaised = false;
+            failed.ConnectionStateChanged += (s, e) => failedRaised = true;
+            failed.StopHostInstance += (s, e) => failedRaised = true;
+            failed.HostStopped += (s, e) => failedRaised = true;
+            Assert.Throws<MissingGatewayConfiguration>(() => failed.Initialize(HostServerPlatform.Android, false));
+
             MobileHost host = NewHost(Gateways(gateway.PortOf(TransportProtocols.TCP)));
             host.ConnectionStateChanged += (s, e) => { if (e.State == ConnectionState.Connected) reported.TrySetResult(true); };
             host.StopHostInstance += (s, e) => stopAsked.TrySetResult(true);
@@ -170,6 +178,7 @@ public class MobileHostTests
             Assert.True(host.Deinitialize());
             gateway.Stop();
             await stopped.Task.WaitAsync(Limit);
+            Assert.False(failedRaised);
         }
         finally
         {
