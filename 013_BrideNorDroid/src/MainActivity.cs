@@ -29,7 +29,7 @@ namespace BrideNor.Droid
     /// proxyremotehost scheme open this activity.
     /// </summary>
     [Activity(Label = "@string/app_name", Icon = "@mipmap/icon", Theme = "@style/MainTheme", ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize, MainLauncher = true)]
-    [IntentFilter(new string[] { "android.intent.action.VIEW" }, Categories = new string[] { "android.intent.action.VIEW", "android.intent.category.DEFAULT", "android.intent.category.BROWSABLE" }, DataScheme = "proxyremotehost")]
+    [IntentFilter(new string[] { "android.intent.action.VIEW" }, Categories = new string[] { "android.intent.category.DEFAULT", "android.intent.category.BROWSABLE" }, DataScheme = "proxyremotehost")]
     public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         // Request code that ties the consent result in OnActivityResult to
