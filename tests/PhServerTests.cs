@@ -162,9 +162,11 @@ public class PhServerTests : IDisposable
     [Fact]
     public async Task FirstGatewayDown_WaitsAndConnectsToTheNext_ItsRetryLeavesConnect()
     {
-        StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
+        StartHost(null, Gateways(Config(TransportTests.ClosedPort(), Secret, more: @",""name"":""Sales gateway"",""address"":""gw.test"""), Config(gateway.PortOf(TransportProtocols.TCP), Secret)));
         Gateway.GatewayConnection c = await connected.Task.WaitAsync(Limit);
         Assert.DoesNotContain(StatRptMobile.State.Die, StatesUntil(StatRptMobile.State.Connect).ConvertAll(e => e.State));
+        GatewayConfig down = Settings.Instance.GatewayConfigs[0];
+        Assert.Equal(("Sales gateway", "gw.test"), (down.Name, down.Address));   // resolving it kept its saved name and address
         var retried = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         ServerMgr.ReverseConnectionErrorHandler onError = (h, e) => retried.TrySetResult();
         ServerMgr.Instance.ReverseConnectionError += onError;
