@@ -82,6 +82,10 @@ namespace Tests
                 {""stationspecifier"":""GW"",""protocol"":""tcp"",""port"":1}, {""protocol"":""TCP""},
                 {""stationspecifier"":""gw"",""protocol"":""TCP"",""port"":2}]"));
             Assert.Equal(new[] { "TCP:1", "TCP:2" }, loaded.Select(g => g.ProtocolForSerialization));
+            int changes = 0;
+            loaded.SettingsChanged += id => changes++;
+            loaded[0].SharedSecret = "new";
+            Assert.Equal(1, changes);   // a loaded gateway's change is told once
         }
 
         [Fact]
