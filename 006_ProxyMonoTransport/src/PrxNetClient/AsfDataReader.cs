@@ -33,11 +33,11 @@ namespace Proxy.Mono.Transport.PrxNetClient
 	internal sealed class AsfDataReader
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public AsfDataReader(IAsfMessagesAndDataHandler g) {
-			this.asfHandler = g;
+		public AsfDataReader(IAsfMessagesAndDataHandler handler) {
+			this.asfHandler = handler;
 		}
 
-		private ICryptoV6 ba;
+		private ICryptoV6 cryptography;
 		private IAsfMessagesAndDataHandler asfHandler;
 		private AsfState parsingState = AsfState.NeedAsfOpcode;
 		private int currentOpcode;
@@ -49,18 +49,18 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 		public ICryptoV6 Cryptography {
 			get {
-				return this.ba;
+				return this.cryptography;
 			}
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			private set {
-				this.ba = value;
+				this.cryptography = value;
 				this.decryptStream = value != null;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetCryptography(ICryptoV6 g) {
-			this.Cryptography = g;
+		public void SetCryptography(ICryptoV6 cryptography) {
+			this.Cryptography = cryptography;
 		}
 
 		/// <summary>
@@ -124,69 +124,69 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		}
 
 		private async Task Dispatch() {
-			byte[] g = this.currentMessage;
+			byte[] message = this.currentMessage;
 			this.parsingState = AsfState.NeedAsfOpcode;
 			if (this.currentOpcode >= (int)Opcode.ASFMSG_DATA_MIN && this.currentOpcode <= (int)Opcode.ASFMSG_DATA_MAX) {
-				await this.asfHandler.OnDataMessage(g);
+				await this.asfHandler.OnDataMessage(message);
 				return;
 			}
 			switch ((Opcode)this.currentOpcode) {
-				case Opcode.ASFMSG_TICK: this.OnAsfTick(g); break;
-				case Opcode.ASFMSG_TIME: this.OnAsfTime(g); break;
-				case Opcode.ASFMSG_MEDIUMSTART: this.OnMediumStart(g); break;
-				case Opcode.ASFMSG_MEDIUMCHANGE: this.OnMediumChange(g); break;
-				case Opcode.ASFMSG_MEDIUMSTOP: this.OnMediumStop(g); break;
+				case Opcode.ASFMSG_TICK: this.OnAsfTick(message); break;
+				case Opcode.ASFMSG_TIME: this.OnAsfTime(message); break;
+				case Opcode.ASFMSG_MEDIUMSTART: this.OnMediumStart(message); break;
+				case Opcode.ASFMSG_MEDIUMCHANGE: this.OnMediumChange(message); break;
+				case Opcode.ASFMSG_MEDIUMSTOP: this.OnMediumStop(message); break;
 				case Opcode.ASFMSG_MEDIUM_CONTROL:
-					switch (g.Length > 2 ? (MEDIUM_CONTROL_SUBCODE)g[2] : 0) {
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_START: this.OnMediumReqStart(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_STOP: this.OnMediumReqStop(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_SET_COMPRESSION: this.OnMediumSetCompression(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL: this.OnMediumFyiActualProtocol(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SHOWMESSAGE: this.OnMediumFyiShowMessage(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_RESTRICT_RIGHTS: this.OnMediumRestrictRights(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_AUTOCHECKPOINT: this.OnMediumRequestAutocheckpoint(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_COMMAND: this.OnMediumRequestCommand(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENCOMPLETE: this.OnMediumFyiScreenComplete(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_SCREENPARAMETERS: this.OnMediumRequestScreenparameters(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUALSCREENPARAMETERS: this.OnMediumFyiActualScreenParameters(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_METADATA: this.OnMediumFyiMetadata(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENRESOLUTION: this.OnMediumFyiScreenResolution(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_I64: this.OnMediumFyiControlIdI64(g); break;
-						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_GUID: this.OnMediumFyiControlIdGuid(g); break;
+					switch (message.Length > 2 ? (MEDIUM_CONTROL_SUBCODE)message[2] : 0) {
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_START: this.OnMediumReqStart(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_STOP: this.OnMediumReqStop(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_SET_COMPRESSION: this.OnMediumSetCompression(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL: this.OnMediumFyiActualProtocol(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SHOWMESSAGE: this.OnMediumFyiShowMessage(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_RESTRICT_RIGHTS: this.OnMediumRestrictRights(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_AUTOCHECKPOINT: this.OnMediumRequestAutocheckpoint(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_COMMAND: this.OnMediumRequestCommand(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENCOMPLETE: this.OnMediumFyiScreenComplete(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_SCREENPARAMETERS: this.OnMediumRequestScreenparameters(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUALSCREENPARAMETERS: this.OnMediumFyiActualScreenParameters(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_METADATA: this.OnMediumFyiMetadata(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_SCREENRESOLUTION: this.OnMediumFyiScreenResolution(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_I64: this.OnMediumFyiControlIdI64(message); break;
+						case MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_CONTROLID_GUID: this.OnMediumFyiControlIdGuid(message); break;
 					}
 					break;
 				case Opcode.ASFMSG_SYSTEM_CONTROL:
-					switch (g.Length > 1 ? (SYSTEM_CONTROL_SUBCODE)g[1] : 0) {
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_VERSIONCHECK: this.OnSysVersionCheck(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID: this.OnSysFyiUserId(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_ENCRYPTION: this.OnSysSetEncryption(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_ENCRYPTION: this.OnSysReqEncryption(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPSINKATTACHED: this.OnSysFyiAppSinkAttached(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPLICATION: this.OnSysReqApplication(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_KEEPALIVE: this.OnSysFyiKeepAlive(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_PAUSETIME: this.OnSysReqPauseTime(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_RESUMETIME: this.OnSysReqResumeTime(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID_EX: this.OnSysFyiUserIdEx(g); break;
+					switch (message.Length > 1 ? (SYSTEM_CONTROL_SUBCODE)message[1] : 0) {
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_VERSIONCHECK: this.OnSysVersionCheck(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID: this.OnSysFyiUserId(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_SET_ENCRYPTION: this.OnSysSetEncryption(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_ENCRYPTION: this.OnSysReqEncryption(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPSINKATTACHED: this.OnSysFyiAppSinkAttached(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPLICATION: this.OnSysReqApplication(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_KEEPALIVE: this.OnSysFyiKeepAlive(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_PAUSETIME: this.OnSysReqPauseTime(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_RESUMETIME: this.OnSysReqResumeTime(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_USERID_EX: this.OnSysFyiUserIdEx(message); break;
 						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_TLS: await this.asfHandler.OnSysReqTls(); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSION: this.OnSysFyiVersion(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_I64: this.OnSysFyiActiveIdI64(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_SESSIONLENGTH: this.OnSysFyiSessionLength(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ENDOFSESSION: this.OnSysFyiEndOfSession(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ERRORCODE: this.OnSysFyiErrorCode(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSIONDETAIL: this.OnSysFyiVersionDetail(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACP: this.OnSysFyiAcp(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPLICATIONS: this.OnSysFyiApplications(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TRIALINFORMATION: this.OnSysFyiTrialInformation(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_CONNECTPROGRESS: this.OnSysFyiConnectProgress(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_NONFATALERROR: this.OnSysFyiNonFatalError(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_GUID: this.OnSysFyiActiveIdGuid(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSION: this.OnSysFyiVersion(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_I64: this.OnSysFyiActiveIdI64(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_SESSIONLENGTH: this.OnSysFyiSessionLength(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ENDOFSESSION: this.OnSysFyiEndOfSession(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ERRORCODE: this.OnSysFyiErrorCode(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VERSIONDETAIL: this.OnSysFyiVersionDetail(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACP: this.OnSysFyiAcp(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPLICATIONS: this.OnSysFyiApplications(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TRIALINFORMATION: this.OnSysFyiTrialInformation(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_CONNECTPROGRESS: this.OnSysFyiConnectProgress(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_NONFATALERROR: this.OnSysFyiNonFatalError(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_ACTIVEID_GUID: this.OnSysFyiActiveIdGuid(message); break;
 						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_TLS: await this.asfHandler.OnSysFyiTls(); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPOPTIONS: this.OnSysReqAppOptions(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPOPTIONS: this.OnSysFyiAppOptions(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_I64: this.OnSysFyiViewerEnteredJointI64(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_I64: this.OnSysFyiViewerLeftJointI64(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_GUID: this.OnSysFyiViewerEnteredJointGuid(g); break;
-						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_GUID: this.OnSysFyiViewerLeftJointGuid(g); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_REQ_APPOPTIONS: this.OnSysReqAppOptions(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_APPOPTIONS: this.OnSysFyiAppOptions(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_I64: this.OnSysFyiViewerEnteredJointI64(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_I64: this.OnSysFyiViewerLeftJointI64(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_ENTERED_JOINT_GUID: this.OnSysFyiViewerEnteredJointGuid(message); break;
+						case SYSTEM_CONTROL_SUBCODE.SUBCODE_SYS_FYI_VIEWER_LEFT_JOINT_GUID: this.OnSysFyiViewerLeftJointGuid(message); break;
 					}
 					break;
 			}
@@ -195,16 +195,16 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		// System:FYI:ACP
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiAcp(byte[] g) {
+		private void OnSysFyiAcp(byte[] message) {
 			this.Log.WriteDebug("Calling raise event.");
-			this.asfHandler.OnSysFyiAcp(AsfCodec.Decode<ASF_FYI_ACP>(g));
+			this.asfHandler.OnSysFyiAcp(AsfCodec.Decode<ASF_FYI_ACP>(message));
 		}
 
 		// System:FYI:ErrorCode
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiErrorCode(byte[] g) {
-			ASF_FYI_ERRORCODE n = AsfCodec.Decode<ASF_FYI_ERRORCODE>(g);
+		private void OnSysFyiErrorCode(byte[] message) {
+			ASF_FYI_ERRORCODE n = AsfCodec.Decode<ASF_FYI_ERRORCODE>(message);
 
 			this.Log.WriteDebug("Error code: " + n.ErrorCode);
 			this.asfHandler.OnSysFyiErrorCode(n);
@@ -213,8 +213,8 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		// System:FYI:UserId
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiUserId(byte[] g) {
-			ASF_FYI_USER_ID n = AsfCodec.Decode<ASF_FYI_USER_ID>(g);
+		private void OnSysFyiUserId(byte[] message) {
+			ASF_FYI_USER_ID n = AsfCodec.Decode<ASF_FYI_USER_ID>(message);
 
 			this.Log.WriteDebug("user ident: " + n.UserLogin);
 			this.asfHandler.OnSysFyiUserId(n);
@@ -223,28 +223,28 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		// System:FYI:UserIdEx
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiUserIdEx(byte[] g) {
-			this.asfHandler.OnSysFyiUserIdEx(AsfCodec.Decode<ASF_FYI_USER_ID_EX>(g));
+		private void OnSysFyiUserIdEx(byte[] message) {
+			this.asfHandler.OnSysFyiUserIdEx(AsfCodec.Decode<ASF_FYI_USER_ID_EX>(message));
 		}
 
 		// System:VersionCheck
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysVersionCheck(byte[] g) {
-			this.asfHandler.OnSysReqVersionCheck(AsfCodec.Decode<ASF_REQ_VERSION_CHECK_WITH_STORAGE>(g));
+		private void OnSysVersionCheck(byte[] message) {
+			this.asfHandler.OnSysReqVersionCheck(AsfCodec.Decode<ASF_REQ_VERSION_CHECK_WITH_STORAGE>(message));
 		}
 
 		// System:FYI:Version
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiVersion(byte[] g) {
-			this.asfHandler.OnSysFyiVersion(AsfCodec.Decode<ASF_FYI_VERSION>(g));
+		private void OnSysFyiVersion(byte[] message) {
+			this.asfHandler.OnSysFyiVersion(AsfCodec.Decode<ASF_FYI_VERSION>(message));
 		}
 
 		// System:FYI:Keepalive
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiKeepAlive(byte[] g) {
+		private void OnSysFyiKeepAlive(byte[] message) {
 			this.Log.WriteDebug("Keep Alive");
 			this.asfHandler.OnSysFyiKeepAlive();
 		}
@@ -252,288 +252,288 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		// System:Req:Encryption
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysReqEncryption(byte[] g) {
-			this.asfHandler.OnSysReqEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(g));
+		private void OnSysReqEncryption(byte[] message) {
+			this.asfHandler.OnSysReqEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(message));
 		}
 
 		// System:Setting:Encryption
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysSetEncryption(byte[] g) {
-			this.asfHandler.OnSysSetEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(g));
+		private void OnSysSetEncryption(byte[] message) {
+			this.asfHandler.OnSysSetEncryption(AsfCodec.Decode<ASF_SET_OR_REQ_ENCRYPTION>(message));
 		}
 
 		// System:Req:Application
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysReqApplication(byte[] g) {
-			this.asfHandler.OnSysReqApplication(AsfCodec.Decode<ASF_REQ_APPLICATION>(g));
+		private void OnSysReqApplication(byte[] message) {
+			this.asfHandler.OnSysReqApplication(AsfCodec.Decode<ASF_REQ_APPLICATION>(message));
 		}
 
 		// System:FYI:Applications
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiApplications(byte[] g) {
-			this.asfHandler.OnSysFyiApplications(AsfCodec.Decode<ASF_FYI_APPLICATIONS>(g));
+		private void OnSysFyiApplications(byte[] message) {
+			this.asfHandler.OnSysFyiApplications(AsfCodec.Decode<ASF_FYI_APPLICATIONS>(message));
 		}
 
 		// System:FYI:ConnectProgress
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiConnectProgress(byte[] g) {
-			this.asfHandler.OnSysFyiConnectProgress(AsfCodec.Decode<ASF_FYI_CONNECTPROGRESS>(g));
+		private void OnSysFyiConnectProgress(byte[] message) {
+			this.asfHandler.OnSysFyiConnectProgress(AsfCodec.Decode<ASF_FYI_CONNECTPROGRESS>(message));
 		}
 
 		// System:FYI:AppSinkAttached
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiAppSinkAttached(byte[] g) {
-			this.asfHandler.OnSysFyiAppSinkAttached(AsfCodec.Decode<ASF_FYI_APPSINKATTACHED>(g));
+		private void OnSysFyiAppSinkAttached(byte[] message) {
+			this.asfHandler.OnSysFyiAppSinkAttached(AsfCodec.Decode<ASF_FYI_APPSINKATTACHED>(message));
 		}
 
 		// System:FYI:ViewerEnteredJoint:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiViewerEnteredJointI64(byte[] g) {
-			this.asfHandler.OnSysFyiViewerEnteredJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(g));
+		private void OnSysFyiViewerEnteredJointI64(byte[] message) {
+			this.asfHandler.OnSysFyiViewerEnteredJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(message));
 		}
 
 		// System:FYI:ViewerLeftJoint:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiViewerLeftJointI64(byte[] g) {
-			this.asfHandler.OnSysFyiViewerLeftJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(g));
+		private void OnSysFyiViewerLeftJointI64(byte[] message) {
+			this.asfHandler.OnSysFyiViewerLeftJointI64(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_I64>(message));
 		}
 
 		// System:FYI:ViewerEnteredJoint:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiViewerEnteredJointGuid(byte[] g) {
-			this.asfHandler.OnSysFyiViewerEnteredJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(g));
+		private void OnSysFyiViewerEnteredJointGuid(byte[] message) {
+			this.asfHandler.OnSysFyiViewerEnteredJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(message));
 		}
 
 		// System:FYI:ViewerLeftJoint:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiViewerLeftJointGuid(byte[] g) {
-			this.asfHandler.OnSysFyiViewerLeftJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(g));
+		private void OnSysFyiViewerLeftJointGuid(byte[] message) {
+			this.asfHandler.OnSysFyiViewerLeftJointGuid(AsfCodec.Decode<ASF_FYI_VIEWER_ENTERED_JOINT_GUID>(message));
 		}
 
 		// System:FYI:ActiveID:Guid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiActiveIdGuid(byte[] g) {
-			this.asfHandler.OnSysFyiActiveIdGuid(AsfCodec.Decode<ASF_FYI_ACTIVEID_GUID>(g));
+		private void OnSysFyiActiveIdGuid(byte[] message) {
+			this.asfHandler.OnSysFyiActiveIdGuid(AsfCodec.Decode<ASF_FYI_ACTIVEID_GUID>(message));
 		}
 
 		// System:FYI:ActiveID:int64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiActiveIdI64(byte[] g) {
-			this.asfHandler.OnSysFyiActiveIdI64(AsfCodec.Decode<ASF_FYI_ACTIVEID_I64>(g));
+		private void OnSysFyiActiveIdI64(byte[] message) {
+			this.asfHandler.OnSysFyiActiveIdI64(AsfCodec.Decode<ASF_FYI_ACTIVEID_I64>(message));
 		}
 
 		// System:FYI:VersionDetail
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiVersionDetail(byte[] g) {
-			this.asfHandler.OnSysFyiVersionDetail(AsfCodec.Decode<ASF_FYI_VERSIONDETAIL>(g));
+		private void OnSysFyiVersionDetail(byte[] message) {
+			this.asfHandler.OnSysFyiVersionDetail(AsfCodec.Decode<ASF_FYI_VERSIONDETAIL>(message));
 		}
 
 		// System:FYI:AppOptions
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiAppOptions(byte[] g) {
-			this.asfHandler.OnSysFyiAppOptions(AsfCodec.Decode<ASF_FYI_APPOPTIONS>(g));
+		private void OnSysFyiAppOptions(byte[] message) {
+			this.asfHandler.OnSysFyiAppOptions(AsfCodec.Decode<ASF_FYI_APPOPTIONS>(message));
 		}
 
 		// System:FYI:EndOfSession
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiEndOfSession(byte[] g) {
+		private void OnSysFyiEndOfSession(byte[] message) {
 			this.asfHandler.OnSysFyiEndOfSession();
 		}
 
 		// System:FYI:SessionLength
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiSessionLength(byte[] g) {
-			this.asfHandler.OnSysFyiSessionLength(AsfCodec.Decode<ASF_FYI_SESSIONLENGTH>(g));
+		private void OnSysFyiSessionLength(byte[] message) {
+			this.asfHandler.OnSysFyiSessionLength(AsfCodec.Decode<ASF_FYI_SESSIONLENGTH>(message));
 		}
 
 		// System:FYI:TrialInformation
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiTrialInformation(byte[] g) {
-			this.asfHandler.OnSysFyiTrialInformation(AsfCodec.Decode<ASF_FYI_TRIALINFORMATION>(g));
+		private void OnSysFyiTrialInformation(byte[] message) {
+			this.asfHandler.OnSysFyiTrialInformation(AsfCodec.Decode<ASF_FYI_TRIALINFORMATION>(message));
 		}
 
 		// System:FYI:NonFatalError
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysFyiNonFatalError(byte[] g) {
-			this.asfHandler.OnSysFyiNonFatalError(AsfCodec.Decode<ASF_FYI_NONFATALERROR>(g));
+		private void OnSysFyiNonFatalError(byte[] message) {
+			this.asfHandler.OnSysFyiNonFatalError(AsfCodec.Decode<ASF_FYI_NONFATALERROR>(message));
 		}
 
 		// System:Req:PauseTime
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysReqPauseTime(byte[] g) {
-			this.asfHandler.OnSysReqPauseTime(AsfCodec.Decode<ASF_REQ_PAUSETIME>(g));
+		private void OnSysReqPauseTime(byte[] message) {
+			this.asfHandler.OnSysReqPauseTime(AsfCodec.Decode<ASF_REQ_PAUSETIME>(message));
 		}
 
 		// System:Req:ResumeTime
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysReqResumeTime(byte[] g) {
-			this.asfHandler.OnSysReqResumeTime(AsfCodec.Decode<ASF_REQ_RESUMETIME>(g));
+		private void OnSysReqResumeTime(byte[] message) {
+			this.asfHandler.OnSysReqResumeTime(AsfCodec.Decode<ASF_REQ_RESUMETIME>(message));
 		}
 
 		// System:Req:AppOptions
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnSysReqAppOptions(byte[] g) {
-			this.asfHandler.OnSysReqAppOptions(AsfCodec.Decode<ASF_SYS_REQ_APPOPTIONS>(g));
+		private void OnSysReqAppOptions(byte[] message) {
+			this.asfHandler.OnSysReqAppOptions(AsfCodec.Decode<ASF_SYS_REQ_APPOPTIONS>(message));
 		}
 
 		// int16:Stop
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumStop(byte[] g) {
-			this.asfHandler.OnMediumStop(AsfCodec.Decode<ASF_MEDIUM_STOP>(g));
+		private void OnMediumStop(byte[] message) {
+			this.asfHandler.OnMediumStop(AsfCodec.Decode<ASF_MEDIUM_STOP>(message));
 		}
 
 		// int16:Start
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumStart(byte[] g) {
-			this.asfHandler.OnMediumStart(AsfCodec.Decode<ASF_MEDIUM_START>(g));
+		private void OnMediumStart(byte[] message) {
+			this.asfHandler.OnMediumStart(AsfCodec.Decode<ASF_MEDIUM_START>(message));
 		}
 
 		// int16:Change
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumChange(byte[] g) {
-			this.asfHandler.OnMediumChange(AsfCodec.Decode<ASF_MEDIUM_CHANGE>(g));
+		private void OnMediumChange(byte[] message) {
+			this.asfHandler.OnMediumChange(AsfCodec.Decode<ASF_MEDIUM_CHANGE>(message));
 		}
 
 		// int16:Req:Start
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumReqStart(byte[] g) {
-			this.asfHandler.OnMediumControlReqStart(AsfCodec.Decode<ASF_MEDIUM_REQ_START>(g));
+		private void OnMediumReqStart(byte[] message) {
+			this.asfHandler.OnMediumControlReqStart(AsfCodec.Decode<ASF_MEDIUM_REQ_START>(message));
 		}
 
 		// int16:Req:Stop
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumReqStop(byte[] g) {
-			this.asfHandler.OnMediumControlReqStop(AsfCodec.Decode<ASF_MEDIUM_REQ_STOP>(g));
+		private void OnMediumReqStop(byte[] message) {
+			this.asfHandler.OnMediumControlReqStop(AsfCodec.Decode<ASF_MEDIUM_REQ_STOP>(message));
 		}
 
 		// int16:Set:Compression
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumSetCompression(byte[] g) {
-			this.asfHandler.OnMediumControlSetCompression(AsfCodec.Decode<ASF_PAYLOAD_SET_COMPRESSION>(g));
+		private void OnMediumSetCompression(byte[] message) {
+			this.asfHandler.OnMediumControlSetCompression(AsfCodec.Decode<ASF_PAYLOAD_SET_COMPRESSION>(message));
 		}
 
 		// int32:fyi:actualProtocol
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiActualProtocol(byte[] g) {
-			this.asfHandler.OnMediumControlFyiActualProtocol(AsfCodec.Decode<ASF_MED_FYI_ACTUAL_PROTOCOL>(g));
+		private void OnMediumFyiActualProtocol(byte[] message) {
+			this.asfHandler.OnMediumControlFyiActualProtocol(AsfCodec.Decode<ASF_MED_FYI_ACTUAL_PROTOCOL>(message));
 		}
 
 		// int64:Req:RestrictRights
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumRestrictRights(byte[] g) {
-			this.asfHandler.OnMediumControlRestrictRights(AsfCodec.Decode<ASF_MED_RESTRICT_RIGHTS>(g));
+		private void OnMediumRestrictRights(byte[] message) {
+			this.asfHandler.OnMediumControlRestrictRights(AsfCodec.Decode<ASF_MED_RESTRICT_RIGHTS>(message));
 		}
 
 		// metadata
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiMetadata(byte[] g) {
-			this.asfHandler.OnMediumControlFyiMetadata(AsfCodec.Decode<ASF_MED_FYI_METADATA>(g));
+		private void OnMediumFyiMetadata(byte[] message) {
+			this.asfHandler.OnMediumControlFyiMetadata(AsfCodec.Decode<ASF_MED_FYI_METADATA>(message));
 		}
 
 		// dimensions:fyi:actualScreenParameters
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiActualScreenParameters(byte[] g) {
-			this.asfHandler.OnMediumControlFyiActualScreenParameters(AsfCodec.Decode<ASF_MED_FYI_ACTUALSCREENPARAMETERS>(g));
+		private void OnMediumFyiActualScreenParameters(byte[] message) {
+			this.asfHandler.OnMediumControlFyiActualScreenParameters(AsfCodec.Decode<ASF_MED_FYI_ACTUALSCREENPARAMETERS>(message));
 		}
 
 		// fyi:screenResolution
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiScreenResolution(byte[] g) {
-			this.asfHandler.OnMediumControlFyiScreenResolution(AsfCodec.Decode<ASF_MED_FYI_SCREENRESOLUTION>(g));
+		private void OnMediumFyiScreenResolution(byte[] message) {
+			this.asfHandler.OnMediumControlFyiScreenResolution(AsfCodec.Decode<ASF_MED_FYI_SCREENRESOLUTION>(message));
 		}
 
 		// fyi:screenComplete
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiScreenComplete(byte[] g) {
-			this.asfHandler.OnMediumControlFyiScreenComplete(AsfCodec.Decode<ASF_MED_FYI_SCREENCOMPLETE>(g));
+		private void OnMediumFyiScreenComplete(byte[] message) {
+			this.asfHandler.OnMediumControlFyiScreenComplete(AsfCodec.Decode<ASF_MED_FYI_SCREENCOMPLETE>(message));
 		}
 
 		// fyi:controlIdGuid
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiControlIdGuid(byte[] g) {
-			this.asfHandler.OnMediumControlFyiControlIdGuid(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_GUID>(g));
+		private void OnMediumFyiControlIdGuid(byte[] message) {
+			this.asfHandler.OnMediumControlFyiControlIdGuid(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_GUID>(message));
 		}
 
 		// fyi:controlIdI64
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiControlIdI64(byte[] g) {
-			this.asfHandler.OnMediumControlFyiControlIdI64(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_I64>(g));
+		private void OnMediumFyiControlIdI64(byte[] message) {
+			this.asfHandler.OnMediumControlFyiControlIdI64(AsfCodec.Decode<ASF_MED_FYI_CONTROLID_I64>(message));
 		}
 
 		// fyi:ShowMessage
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumFyiShowMessage(byte[] g) {
-			this.asfHandler.OnMediumControlFyiShowMessage(AsfCodec.Decode<ASF_MED_FYI_SHOWMESSAGE>(g));
+		private void OnMediumFyiShowMessage(byte[] message) {
+			this.asfHandler.OnMediumControlFyiShowMessage(AsfCodec.Decode<ASF_MED_FYI_SHOWMESSAGE>(message));
 		}
 
 		// download:Req:Autocheckpoint
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumRequestAutocheckpoint(byte[] g) {
-			this.asfHandler.OnMediumRequestAutocheckpoint(AsfCodec.Decode<ASF_MED_REQ_AUTOCHECKPOINT>(g));
+		private void OnMediumRequestAutocheckpoint(byte[] message) {
+			this.asfHandler.OnMediumRequestAutocheckpoint(AsfCodec.Decode<ASF_MED_REQ_AUTOCHECKPOINT>(message));
 		}
 
 		// dimensions:Req:ScreenParameters
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumRequestScreenparameters(byte[] g) {
-			this.asfHandler.OnMediumRequestScreenparameters(AsfCodec.Decode<ASF_MED_REQ_SCREENPARAMETERS>(g));
+		private void OnMediumRequestScreenparameters(byte[] message) {
+			this.asfHandler.OnMediumRequestScreenparameters(AsfCodec.Decode<ASF_MED_REQ_SCREENPARAMETERS>(message));
 		}
 
 		// download:Req:Command
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnMediumRequestCommand(byte[] g) {
-			this.asfHandler.OnMediumRequestCommand(AsfCodec.Decode<ASF_MED_REQ_COMMAND>(g));
+		private void OnMediumRequestCommand(byte[] message) {
+			this.asfHandler.OnMediumRequestCommand(AsfCodec.Decode<ASF_MED_REQ_COMMAND>(message));
 		}
 
 		// ASF timer pulse
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnAsfTick(byte[] g) {
-			this.asfHandler.OnAsfTick(AsfCodec.Decode<ASF_TICK>(g));
+		private void OnAsfTick(byte[] message) {
+			this.asfHandler.OnAsfTick(AsfCodec.Decode<ASF_TICK>(message));
 		}
 
 		// System:FYI:Time
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnAsfTime(byte[] g) {
-			this.asfHandler.OnAsfTime(AsfCodec.Decode<ASF_TIME>(g));
+		private void OnAsfTime(byte[] message) {
+			this.asfHandler.OnAsfTime(AsfCodec.Decode<ASF_TIME>(message));
 		}
 
 		private PrxLog.InstanceLogger Log {
