@@ -26,14 +26,14 @@ namespace Mono.Security.Cryptography
 		/// Releases resources held by the object
 		/// </summary>
 		/// 
-		/// <param name="g">Disposing (true), or disposed (false)</param>
+		/// <param name="disposing">Disposing (true), or disposed (false)</param>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		protected override sealed void Dispose (bool g)
+		protected override sealed void Dispose (bool disposing)
 		{
 			if (key != null) Array.Clear(key, 0, key.Length);
 			Array.Clear(state, 0, state.Length);
 			x = y = 0;
-			base.Dispose(g);
+			base.Dispose(disposing);
 		}
 
 		/// <summary>
@@ -68,15 +68,15 @@ namespace Mono.Security.Cryptography
 			Key = RandomNumberGenerator.GetBytes(KeySizeValue >> 3);
 		}
 
-		public override ICryptoTransform CreateEncryptor (byte[] rgbKey, byte[] rgvIV)
+		public override ICryptoTransform CreateEncryptor (byte[] rgbKey, byte[] rgbIV)
 		{
 			Key = rgbKey;
 			return this;
 		}
 
-		public override ICryptoTransform CreateDecryptor (byte[] rgbKey, byte[] rgvIV)
+		public override ICryptoTransform CreateDecryptor (byte[] rgbKey, byte[] rgbIV)
 		{
-			return CreateEncryptor(rgbKey, rgvIV);
+			return CreateEncryptor(rgbKey, rgbIV);
 		}
 
 		public bool CanReuseTransform { get { return false; } }
@@ -120,25 +120,25 @@ namespace Mono.Security.Cryptography
 		/// it.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void KeySetup(byte[] g)
+		private void KeySetup(byte[] keyBytes)
 		{
 			// RC4 key scheduling (KSA)
 			for (int i = 0; i < 256; i++) state[i] = (byte)i;
 			x = y = 0;
 			byte j = 0;
 			for (int i = 0; i < 256; i++) {
-				j = (byte)(j + state[i] + g[i % g.Length]);
+				j = (byte)(j + state[i] + keyBytes[i % keyBytes.Length]);
 				byte t = state[i]; state[i] = state[j]; state[j] = t;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void CheckInput (byte[] g, int p, int z) 
+		private void CheckInput (byte[] inputBuffer, int inputOffset, int inputCount) 
 		{
-			if (g == null) throw new ArgumentNullException("inputBuffer");
-			if (p < 0) throw new ArgumentOutOfRangeException("inputOffset");
-			if (z < 0) throw new ArgumentOutOfRangeException("inputCount");
-			if (p > g.Length - z) throw new ArgumentException("Overflow", "inputBuffer");
+			if (inputBuffer == null) throw new ArgumentNullException("inputBuffer");
+			if (inputOffset < 0) throw new ArgumentOutOfRangeException("inputOffset");
+			if (inputCount < 0) throw new ArgumentOutOfRangeException("inputCount");
+			if (inputOffset > inputBuffer.Length - inputCount) throw new ArgumentException("Overflow", "inputBuffer");
 		}
 	}
 }
