@@ -55,17 +55,17 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// 전송 개시 요구
         /// </summary>
         /// <param name="mediumType">매체 타입</param>
-        /// <param name="port">전송 개시를 요구하는 포트 번호</param>
+        /// <param name="protocolVersion">전송 개시를 요구하는 프로토콜 버전</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendMediumControlReqStart(MediumType mediumType, ushort port)
+        public void SendMediumControlReqStart(MediumType mediumType, ushort protocolVersion)
         {
             byte[] buffer =
             {
                 (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
                 (byte) mediumType,
                 (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_REQ_START,
-                (byte) (port >> 8),
-                (byte) (port & 0xFF)
+                (byte) (protocolVersion >> 8),
+                (byte) (protocolVersion & 0xFF)
             };
             Send(buffer);
         }
@@ -134,15 +134,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
         /// 실제 프로토콜 통지
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendMediumControlFyiActualProtocol(ushort port)
+        public void SendMediumControlFyiActualProtocol(ushort actualProtocol)
         {
             byte[] buffer =
             {
                 (byte) Opcode.ASFMSG_MEDIUM_CONTROL,
                 (byte) MediumType.MEDIUM_NONE,
                 (byte) MEDIUM_CONTROL_SUBCODE.SUBCODE_MED_FYI_ACTUAL_PROTOCOL,
-                (byte) (port >> 8),
-                (byte) (port & 0xFF)
+                (byte) (actualProtocol >> 8),
+                (byte) (actualProtocol & 0xFF)
             };
             Send(buffer);
         }
@@ -603,9 +603,9 @@ namespace Proxy.Mono.Transport.PrxNetClient
         public ICryptoV6 Cryptography { [MethodImpl(MethodImplOptions.NoInlining)] private set; [MethodImpl(MethodImplOptions.NoInlining)] get; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetCryptography(ICryptoV6 m)
+        public void SetCryptography(ICryptoV6 cryptography)
         {
-            Cryptography = m;
+            Cryptography = cryptography;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -16,7 +16,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		/// Order: 1. AsfMedControlReqStart, 2... OnAsfMedControlSetCompression
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void SendMediumControlReqStart(MediumType mediumId, UInt16 mediumIdReax);
+		void SendMediumControlReqStart(MediumType mediumId, UInt16 protocolVersion);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void SendMediumControlReqStop(MediumType mediumId);
@@ -30,7 +30,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		void SendMediumControlFyiControlIdGUID(MediumType mediumType, Guid controlIdGuid);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		void SendMediumControlFyiActualProtocol(UInt16 actualMedium);
+		void SendMediumControlFyiActualProtocol(UInt16 actualProtocol);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void SendMediumStart(MediumType mediumId);
