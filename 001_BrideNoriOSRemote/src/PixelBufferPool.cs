@@ -23,14 +23,14 @@ namespace BrideNor.iOS.Remote
         {
             int bytesToCopy = Math.Max(0, Math.Min(bytesPerRowSrc, bytesPerRowDest));
             byte[] row = new byte[bytesToCopy];
-            int num = 0;
-            while (num < height)
+            int rowIndex = 0;
+            while (rowIndex < height)
             {
                 Marshal.Copy(src, row, 0, bytesToCopy);
                 Marshal.Copy(row, 0, dest, bytesToCopy);
                 src = src + bytesPerRowSrc;
                 dest = dest + bytesPerRowDest;
-                num = num + 1;
+                rowIndex = rowIndex + 1;
             }
 
             return;
@@ -50,11 +50,11 @@ namespace BrideNor.iOS.Remote
                 src.Lock(CVPixelBufferLock.None);
                 if (src.IsPlanar)
                 {
-                    int num2 = 0;
-                    while (num2 < src.PlaneCount)
+                    int plane = 0;
+                    while (plane < src.PlaneCount)
                     {
-                        this.CopyPlane(src.GetBaseAddress(num2), (int)src.GetBytesPerRowOfPlane(num2), dest.GetBaseAddress(num2), (int)dest.GetBytesPerRowOfPlane(num2), (int)src.GetHeightOfPlane(num2));
-                        num2 = num2 + 1;
+                        this.CopyPlane(src.GetBaseAddress(plane), (int)src.GetBytesPerRowOfPlane(plane), dest.GetBaseAddress(plane), (int)dest.GetBytesPerRowOfPlane(plane), (int)src.GetHeightOfPlane(plane));
+                        plane = plane + 1;
                     }
                 }
                 else
