@@ -25,7 +25,7 @@ public static class CommonUtilities
 
     private static PlatformUtilitiesImpl? _platform;
 
-    public static void Initialize(bool startLogLevel, PlatformUtilitiesImpl platform)
+    public static void Initialize(bool enableLogging, PlatformUtilitiesImpl platform)
     {
         _platform = platform;
         Proxy.Mono.Utility.PrxConfig.Global.Handler = platform.Config;
@@ -42,7 +42,7 @@ public static class CommonUtilities
             platform.NativeLogger.WriteException(nameof(CommonUtilities) + "::" + nameof(Initialize), 0, ex);
             LogManager.PrxLog = platform.NativeLogger;
         }
-        LogManager.LogLevel = startLogLevel ? LogLevel.Info : LogLevel.None;
+        LogManager.LogLevel = enableLogging ? LogLevel.Info : LogLevel.None;
         Proxy.Mono.Utility.PrxConfig.Global.Version = platform.AppVersion;
     }
 

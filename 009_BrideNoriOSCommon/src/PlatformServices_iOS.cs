@@ -97,15 +97,15 @@ public sealed class PlatformServices_iOS : IPlatformServices
     /// <summary>
     /// Make Platform Generic.
     /// </summary>
-    /// <param name="startLogLevel">log level </param>
+    /// <param name="enableLogging">log level </param>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize(bool startLogLevel)
+    public void Initialize(bool enableLogging)
     {
         CommonUtilities.LaunchTunnelFrameworkEvents += _fileLogging!.OnLaunchTunnelFrameworkEvents;
         CommonUtilities.LaunchTunnelCoreEvents += _fileLogging!.OnLaunchTunnelCoreEvents;
         CommonUtilities.LaunchTunnelCoreEvents?.Invoke(this, EventArgs.Empty);
 
-        CommonUtilities.Initialize(startLogLevel, PlatformUtilitiesImpl.Instance);
+        CommonUtilities.Initialize(enableLogging, PlatformUtilitiesImpl.Instance);
     }
 
     /// <summary>
