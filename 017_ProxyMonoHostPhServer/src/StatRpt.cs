@@ -257,7 +257,7 @@ namespace Proxy.Mono.Host.PhServer
         /// and starts the status reporting thread.
         /// </summary>
         public void StatusReportStartup() {
-            Log.WriteInfo( 262144ul, "StatusReportStartup entered" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReportStartup entered" );
 
 
             // The lock is held across startup so that callbacks cannot change the records between
@@ -278,7 +278,7 @@ namespace Proxy.Mono.Host.PhServer
 
             }
 
-            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportStartup exited" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportStartup exited" );
         }
 
         /// <summary>Reports the shutdown to all the Gateways known to the local machine
@@ -288,7 +288,7 @@ namespace Proxy.Mono.Host.PhServer
         {
             // Order matters: the state goes offline first, then the shutdown report blocks for up
             // to 30 seconds, and only then is the loop stopped and joined.
-            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportShutdown entered" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportShutdown entered" );
 
             // Update the HostState to Offline
             status.State = HostState.stateNotRunning;
@@ -303,10 +303,10 @@ namespace Proxy.Mono.Host.PhServer
             // the list, so the count logged here is normally zero.
             using ( new SimpleLock( ref CritSec_, true ) )
             {
-                Log.WriteError( 262144ul, "StatusReporting: StatusReportShutdown exited but the Known Gateways count is: {0}", KnownGateways_.Count() );
+                Log.WriteError( DBG.STATRPT, "StatusReporting: StatusReportShutdown exited but the Known Gateways count is: {0}", KnownGateways_.Count() );
             }
 
-            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportShutdown exited" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportShutdown exited" );
         }
 
 
@@ -325,7 +325,7 @@ namespace Proxy.Mono.Host.PhServer
             using ( new SimpleLock( ref CritSec_, Lock:true ) )
             {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessOpenAdminConnection() ref={0}  bIsCtrlConn={1} hrCtrlConnReason=0x{2:X}, caller={3}",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessOpenAdminConnection() ref={0}  bIsCtrlConn={1} hrCtrlConnReason=0x{2:X}, caller={3}",
                                pServer.CurrentConnection.Reference ?? "<none>", bIsControlConnection, hrCtrlConnReason, caller );
 
 
@@ -343,7 +343,7 @@ namespace Proxy.Mono.Host.PhServer
                     if (strRef.Contains('|'))
                     {
                         // skip processing for pseudo gateway configs of non-control connections
-                        Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessOpenAdminConnection() ref={0} indicates normal admin connection, exiting", strRef );
+                        Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessOpenAdminConnection() ref={0} indicates normal admin connection, exiting", strRef );
                         return;
                     }
 
@@ -370,7 +370,7 @@ namespace Proxy.Mono.Host.PhServer
                         // which is why the peer id is prefixed before comparing.
                         if ( strWksID == strGWUID  &&  strRef == item.key ) {
 
-                            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessOpenAdminConnection FOUND ref={0} for Station={1} Wks={2}, setting bIsCtrlConn={3}",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessOpenAdminConnection FOUND ref={0} for Station={1} Wks={2}, setting bIsCtrlConn={3}",
                                            strRef, item.stationSpecifier, strWksID, bIsControlConnection );
 
                             item.isConnectionActive = true;
@@ -417,7 +417,7 @@ namespace Proxy.Mono.Host.PhServer
 
             using ( new SimpleLock( ref CritSec_, Lock:true ) ) {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessClosedAdminConnection() ref={0}", pServer.CurrentConnection.Reference ?? "<none>" );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessClosedAdminConnection() ref={0}", pServer.CurrentConnection.Reference ?? "<none>" );
 
                 // Was this a connection to one of the known gateways?
                 if ( pServer.CurrentConnection.Reference != null && pServer.CurrentConnection.Reference.Length > 0 ) {
@@ -438,7 +438,7 @@ namespace Proxy.Mono.Host.PhServer
 
                         if ( strWksID == strGWUID  &&  strRef == item.key )  {
 
-                            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessClosedAdminConnection() found matching Station={0} (bCtrlConnection={1})",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessClosedAdminConnection() found matching Station={0} (bCtrlConnection={1})",
                                            item.stationSpecifier, item.isCtrlConnection );
 
                             item.isConnectionActive = false;
@@ -464,7 +464,7 @@ namespace Proxy.Mono.Host.PhServer
                             // record keeps its current state.
                             if ( bNeedToReconnectToGateway  &&  g_bInShutdownMode == false ) {
 
-                                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessClosedAdminConnection[{0}] marking matching [{1}] GWConfig[{2}] as needing report Station={3} (bCtrlConnection={4})",
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessClosedAdminConnection[{0}] marking matching [{1}] GWConfig[{2}] as needing report Station={3} (bCtrlConnection={4})",
                                                pServer, nItem, item.config.GatewayGUID, item.stationSpecifier, pServer.IsGatewayControlConnection );
 
                                 item.state      = ActiveGatewayConfigState.need_report;
@@ -505,7 +505,7 @@ namespace Proxy.Mono.Host.PhServer
 
                                     dupitem.state = ActiveGatewayConfigState.need_report;
 
-                                    Log.WriteInfo( 262144ul, "StatusReporting: StatusReportProcessClosedAdminConnection[{0}] marking RELATED [{1}] GWConfig[{2}] as needing report Station={3}",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportProcessClosedAdminConnection[{0}] marking RELATED [{1}] GWConfig[{2}] as needing report Station={3}",
                                                    pServer, nDupitem, KnownGateways_[nDupitem].config.GatewayGUID, dupitem.stationSpecifier );
 
                                     bForceReinitialize = true;
@@ -516,7 +516,7 @@ namespace Proxy.Mono.Host.PhServer
                             // shutdown starts, so increments made before then do not count.
                             Interlocked.Increment( ref g_nGatewaysProcessed );
 
-                            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportSignalAdvancement in StatusReportProcessClosedAdminConnection with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportSignalAdvancement in StatusReportProcessClosedAdminConnection with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
                                            g_nGatewaysProcessed, g_nCreateClientAppStarted, g_nCreateClientAppFinished );
 
                             // The reinitialize rebuilds the list from settings; rebuilt records
@@ -593,7 +593,7 @@ namespace Proxy.Mono.Host.PhServer
 
             // A static method cannot use the instance Log property, so it writes to Debug.Log
             // directly.
-            Debug.Log.WriteInfo( 262144ul, "ComputeRetryDelay(hr=0x{0:x8}, {1}) => {2}", hr, nConsecutiveFailures, minDelay );
+            Debug.Log.WriteInfo( DBG.STATRPT, "ComputeRetryDelay(hr=0x{0:x8}, {1}) => {2}", hr, nConsecutiveFailures, minDelay );
 
             return minDelay;
         }
@@ -634,7 +634,7 @@ namespace Proxy.Mono.Host.PhServer
             // Logs only when the value changes, because the loop calls this for every idle record
             // on every pass.
             if ( dwTime != s_dwLastKnownTime ) {
-                Log.WriteInfo( 262144ul, "StatusReporting: Host will report after {0} ms of idle time (== {1} seconds == {2} minutes)", dwTime, dwTime/1000, dwTime/60000 );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: Host will report after {0} ms of idle time (== {1} seconds == {2} minutes)", dwTime, dwTime/1000, dwTime/60000 );
                 s_dwLastKnownTime = dwTime;
             }
             return dwTime;
@@ -696,7 +696,7 @@ namespace Proxy.Mono.Host.PhServer
             // recomputed state differs from it.
             StatusReportingModuleState prevState = statusReportingModuleState_;
 
-            Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState initial state {0}", prevState );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState initial state {0}", prevState );
 
             using ( new SimpleLock( ref CritSec_, Lock:true ) ) {
 
@@ -704,7 +704,7 @@ namespace Proxy.Mono.Host.PhServer
                 // give Failure only when ConnectByGateway is set, and Success otherwise.
                 if ( KnownGateways_.Count() == 0 ) {
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState found zero gateways" );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState found zero gateways" );
 
                     if ( ( Server.Instance.ServerMode == HostServerMode.TerminalServicesSession ) ||
                           ( Server.Instance.ServerMode == HostServerMode.ModularAlone ) ||
@@ -749,7 +749,7 @@ namespace Proxy.Mono.Host.PhServer
                             // gives new records until a result arrives.
                             if ( item.config.LastStatus == 1 ) {
 
-                                Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus is initializing (S_FALSE)",
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus is initializing (S_FALSE)",
                                                nnNdx, stationSpecifier, ctx );
                                 nCountInitializing++;
                             }
@@ -775,7 +775,7 @@ namespace Proxy.Mono.Host.PhServer
                                         if ( nnNdx != nnNdx2  &&  string.Compare( strGWUID, strGWUID2, ignoreCase:true) == 0 ) {
                                             int hr2 = item2.config.LastStatus;
                                             if ( HRESULT.SUCCEEDED( hr2 ) ) {
-                                                Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus {3} is an error but earlier KnownGateways_[{4}] is {5} (OK)",
+                                                Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus {3} is an error but earlier KnownGateways_[{4}] is {5} (OK)",
                                                                nnNdx, stationSpecifier, ctx, item.config.LastStatus, nnNdx2, hr2 );
                                                 bEarlierIsOk = true;
                                                 break;
@@ -788,25 +788,25 @@ namespace Proxy.Mono.Host.PhServer
                                         continue;
 
                                     nCountErrors++;
-                                    Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus {3} is an error",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus {3} is an error",
                                                    nnNdx, stationSpecifier, ctx, item.config.LastStatus );
                         
                                 }
                                 else
                                 {
-                                    Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus is 0 (S_OK)",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, config.LastStatus is 0 (S_OK)",
                                                    nnNdx, stationSpecifier, ctx );
                                 }
                             }
                         }
                         else
                         {
-                            Log.WriteError( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, has no config!!",
+                            Log.WriteError( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState KnownGateways_[{0}] is {1} in context {2}, has no config!!",
                                             nnNdx, stationSpecifier, ctx );
                         }
                     }
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState found {0} initializing, {1} errors", nCountInitializing, nCountErrors );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState found {0} initializing, {1} errors", nCountInitializing, nCountErrors );
 
                     // Example: one initializing record and two errors give Initializing; no
                     // initializing records and one error give Failure.
@@ -824,7 +824,7 @@ namespace Proxy.Mono.Host.PhServer
                     }
                 }
 
-            Log.WriteInfo( 262144ul, "StatusReporting: ReEvaluateStatusReportingModuleState new state = {0}", statusReportingModuleState_ );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: ReEvaluateStatusReportingModuleState new state = {0}", statusReportingModuleState_ );
 
             }
             // Published outside the lock; the console is notified only when the state actually
@@ -875,7 +875,7 @@ namespace Proxy.Mono.Host.PhServer
             // Names indexed by event code: 0 idle, 1 resolve, 2 resolve result, 3 connect, 4
             // connect result, 5 ping; the calls in this class use codes 0 to 5.
             string[] stateNames = new string[] { "Idle", "ResolveName", "ResolveName-Result", "ConnectTo", "ConnectTo-Result", "Ping", null };
-            Log.WriteInfo( 262144ul, "StatusReporting: OnStatusReportingProgressEvent: firing code {0} ({1}) for '{2}'", eventCode, stateNames[eventCode], wszInfo );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: OnStatusReportingProgressEvent: firing code {0} ({1}) for '{2}'", eventCode, stateNames[eventCode], wszInfo );
 
             if ( StatusReportingProgress != null ) {
                 // Handlers run on the thread pool, so a slow console handler does not block the
@@ -955,10 +955,10 @@ namespace Proxy.Mono.Host.PhServer
             }
 
             if ( bFound) {        
-                Log.WriteInfo( 262144ul, "GlobalGetBestConnectToSessionParameters returning protocol={0} gateway={1} station={2}", pbstrProtocol, pbstrGateway ?? "", pbstrStation );
+                Log.WriteInfo( DBG.STATRPT, "GlobalGetBestConnectToSessionParameters returning protocol={0} gateway={1} station={2}", pbstrProtocol, pbstrGateway ?? "", pbstrStation );
             }
             else                
-                Log.WriteWarning( 262144ul, "GlobalGetBestConnectToSessionParameters doesn't have any suggestions" );
+                Log.WriteWarning( DBG.STATRPT, "GlobalGetBestConnectToSessionParameters doesn't have any suggestions" );
 
             // The caller tests only for 0; the other value is a fixed failure code.
             return bFound ? 0 : -1978858752 ;
@@ -1012,7 +1012,7 @@ namespace Proxy.Mono.Host.PhServer
             // The whole lookup runs under the lock because it changes a record's security model.
             using ( new SimpleLock( ref this.CritSec_, Lock:true ) )
             {
-                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) ref={1}", pServer, pServer.CurrentConnection.Reference ?? "<none>" );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) ref={1}", pServer, pServer.CurrentConnection.Reference ?? "<none>" );
 
 
                 if ( pServer.CurrentConnection.Reference != null && pServer.CurrentConnection.Reference.Length > 0 ) {
@@ -1032,7 +1032,7 @@ namespace Proxy.Mono.Host.PhServer
                             string strSecret  = item.config.SharedSecret;
                             int  securityModel = item.config.SecurityModel;
 
-                            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) found securityModel = {1}  authIdentity={2}", pServer, securityModel, strIdentity );
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) found securityModel = {1}  authIdentity={2}", pServer, securityModel, strIdentity );
 
                             // Except for model 4, a present shared secret switches both the config
                             // and the record to model 1; without a secret only a log line is
@@ -1043,12 +1043,12 @@ namespace Proxy.Mono.Host.PhServer
                                     item.config.SecurityModelInternal = securityModel = item.securityModel = 1;
                                 }
                                 else {
-                                    Log.WriteInfo( 262144ul, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) unexpected case with GWSidentity = [{1}] and SharedSecret = [{2}]",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) unexpected case with GWSidentity = [{1}] and SharedSecret = [{2}]",
                                                    pServer, strIdentity ?? "", strSecret != null ? Misc.HideSecret(strSecret) : "" );
                                 }
                             }
 
-                            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) securityModel = {1}", pServer, securityModel );
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportReEvaluateSecurityModel({0:X}) securityModel = {1}", pServer, securityModel );
                         }
                     }
                 }
@@ -1062,7 +1062,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <param name="dwEvent"></param>
         public void UpdateStatusReportAtInterrupt( uint dwEvent ) {
 
-            Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReportAtInterrupt({0:X})", dwEvent );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReportAtInterrupt({0:X})", dwEvent );
 
             // Bits accumulate until the next UpdateStatusReportInternal takes them, which the loop
             // does on each pass.
@@ -1094,13 +1094,13 @@ namespace Proxy.Mono.Host.PhServer
             // into exactly one call.
             dwEvent |= (uint) System.Threading.Interlocked.Exchange( ref g_dwInterruptEvents, 0 );
 
-            Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport({0:X}) + InterruptEvents({1:X})", dwEventOrig, dwEvent );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReport({0:X}) + InterruptEvents({1:X})", dwEventOrig, dwEvent );
 
             // Bit 16 is shutdown. In Modular server mode the method returns here, so neither the
             // shutdown nor the interrupt bits just taken are flagged.
             if ( ( dwEvent & 16 ) != 0 ) {       // shutdown
                 if ( Server.Instance.ServerMode == HostServerMode.TerminalServicesSession ) {
-                    Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport(STATUSREPORT_SHUTDOWN) short-circuited because we're a TS instance" );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReport(STATUSREPORT_SHUTDOWN) short-circuited because we're a TS instance" );
                     return;
                 }
                 // Counters and the processed event are reset and shutdown mode is set before
@@ -1122,7 +1122,7 @@ namespace Proxy.Mono.Host.PhServer
                 g_hEvent_ReportToGateways.Set();
 
                 // wait for completion
-                Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport(0x{0:X}) - start waiting for SHUTDOWN report to be processed", dwEvent );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReport(0x{0:X}) - start waiting for SHUTDOWN report to be processed", dwEvent );
 
                 // Waits up to 30000 ms in total. Example: started at tick 1000 with now at 11000,
                 // the next wait is 30000 - 10000 = 20000 ms; TICK_COMPARE keeps the deadline valid
@@ -1144,12 +1144,12 @@ namespace Proxy.Mono.Host.PhServer
                     dwNow = GetStatReportTickCount( );
                 }
 
-                Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport(0x{0:X}) - done waiting for SHUTDOWN report to be processed (elapsed = {1} ms)", dwEvent, dwNow-dwStart );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReport(0x{0:X}) - done waiting for SHUTDOWN report to be processed (elapsed = {1} ms)", dwEvent, dwNow-dwStart );
 
                 // Status settings are saved after the wait, whether it ended by completion, a
                 // signal or the 30-second limit.
                 settings.NotifySettingsChanged( SettingsID.Status );
-                Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReport(0x{0:X}) - completed flush of settings to disk", dwEvent );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReport(0x{0:X}) - completed flush of settings to disk", dwEvent );
             }
         }
 
@@ -1157,7 +1157,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <summary>Forces the status reporting to reinitialize after a configuration change.</summary>
         public void UpdateStatusReportConfiguration() {
 
-            Log.WriteInfo( 262144ul, "StatusReporting: UpdateStatusReportConfiguration (including force Reinitialization)" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateStatusReportConfiguration (including force Reinitialization)" );
 
             // A configuration change leaves shutdown mode, so closed connections are rescheduled
             // again and records return to idle instead of completed.
@@ -1178,7 +1178,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <summary>Wakes up the status reporting thread.</summary>
         private void UpdateKnownGatewayAddresses() {
 
-            Log.WriteInfo( 262144ul, "StatusReporting: UpdateKnownGatewayAddresses" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateKnownGatewayAddresses" );
 
             g_hEvent_ReportToGateways.Set();
         }
@@ -1194,7 +1194,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <returns></returns>
         private bool IsKnownGateway( string Address, out int pSecurityModel, out string pbstrSharedSecret ) {
             
-            Log.WriteInfo( 262144ul, "IsKnownGateway called" );
+            Log.WriteInfo( DBG.STATRPT, "IsKnownGateway called" );
 
             pSecurityModel = 0;
             pbstrSharedSecret = null;
@@ -1228,7 +1228,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <returns></returns>
         private bool IsKnownGatewayByReference( string wszReference, out int pSecurityModel, out string pbstrSharedSecret ) {
 
-            Log.WriteInfo( 262144ul, "IsKnownGatewayByReference called for {0}", wszReference );
+            Log.WriteInfo( DBG.STATRPT, "IsKnownGatewayByReference called for {0}", wszReference );
 
             pSecurityModel = 0;
             pbstrSharedSecret = null;
@@ -1272,7 +1272,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <returns></returns>
         private bool IsKnownGatewayConnectionParmsByReference( string wszReference , out string bstrProtocol , out string bstrStationSpec,  out ProxyCertError ppCertError) {
             
-            Log.WriteInfo( 262144ul, "IsKnownGatewayConnectionParmsByReference called for {0}", wszReference );
+            Log.WriteInfo( DBG.STATRPT, "IsKnownGatewayConnectionParmsByReference called for {0}", wszReference );
 
             bstrProtocol = null;
             bstrStationSpec = null;
@@ -1319,7 +1319,7 @@ namespace Proxy.Mono.Host.PhServer
             // finished counters are left as they are.
             using ( new SimpleLock( ref CritSec_, Lock:true ) ) {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportInternal_InitializeShutdownState" );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportInternal_InitializeShutdownState" );
 
                 g_nGatewaysProcessed = 0;
                 g_bInShutdownMode = true;
@@ -1345,29 +1345,29 @@ namespace Proxy.Mono.Host.PhServer
 
             using ( new SimpleLock( ref CritSec_, Lock:true ) ) {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: StatusReportInternal_IsShutdownReportingComplete, nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportInternal_IsShutdownReportingComplete, nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
                                g_nGatewaysProcessed, g_nCreateClientAppStarted, g_nCreateClientAppFinished );
 
                 // Nothing to do if nothing known.
                 if (KnownGateways_.Count() == 0) {
-                    Log.WriteInfo( 262144ul, "StatusReporting: IsShutdownReportingComplete -> TRUE (no known Gateways)" );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: IsShutdownReportingComplete -> TRUE (no known Gateways)" );
                     return true;
                 }
 
                 // If we get here, we have known Gateways.  See if they've all gone through the reporting process.
                 if ( g_nGatewaysProcessed < KnownGateways_.Count() ) {
-                    Log.WriteInfo( 262144ul, "StatusReporting: IsShutdownReportingComplete -> FALSE processed({0}) < known({1})", g_nGatewaysProcessed, KnownGateways_.Count() );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: IsShutdownReportingComplete -> FALSE processed({0}) < known({1})", g_nGatewaysProcessed, KnownGateways_.Count() );
                     return false;
                 }
 
                 // All gateways have been "seen", now wait for them to all be processed.
                 if ( g_nCreateClientAppFinished < g_nCreateClientAppStarted ) {
-                    Log.WriteInfo( 262144ul, "StatusReporting: IsShutdownReportingComplete -> FALSE finished({0}) < started({1})", g_nCreateClientAppFinished, g_nCreateClientAppStarted );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: IsShutdownReportingComplete -> FALSE finished({0}) < started({1})", g_nCreateClientAppFinished, g_nCreateClientAppStarted );
                     return false;
                 }
 
                 // Everything is complete.
-                Log.WriteInfo( 262144ul, "StatusReporting: IsShutdownReportingComplete -> TRUE (all {0} Gateways processed)", KnownGateways_.Count() );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: IsShutdownReportingComplete -> TRUE (all {0} Gateways processed)", KnownGateways_.Count() );
                 return true;
             }
         }
@@ -1383,7 +1383,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <param name="ctx">the added settings context</param>
         public void ProcessSettingsContextAdded( SettingsContext ctx ) {
 
-            Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded({0})", ctx.Context );
+            Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded({0})", ctx.Context );
 
             // The whole merge runs under the lock; UpdateStatusReportConfiguration runs after the
             // lock is released.
@@ -1402,10 +1402,10 @@ namespace Proxy.Mono.Host.PhServer
                     GatewayConfig match = ctx.Settings.GatewayConfigs.Find( g => g.StationSpecifier == cfg.StationSpecifier && g.ProtocolForSerialization == cfg.ProtocolForSerialization );
 
                     if ( !(match is null) ) {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded: match found in ctx, retaining global GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded: match found in ctx, retaining global GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
                     }
                     else {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded: no match found in ctx, deleting global GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded: no match found in ctx, deleting global GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
                         Settings.Instance.DeleteGatewayConfig( cfg );
                     }
                 }
@@ -1416,7 +1416,7 @@ namespace Proxy.Mono.Host.PhServer
                     // Configs missing a key, protocol or station specifier are skipped; the loop
                     // also treats records with these values empty as invalid.
                     if ( cfg.Key == null  ||  cfg.Key.Length == 0  ||  cfg.Protocol == null  ||  cfg.Protocol.Length == 0  ||  cfg.StationSpecifier == null  ||  cfg.StationSpecifier.Length == 0 ) {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded: NOT Adding mal-formed GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded: NOT Adding mal-formed GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
                         continue;
                     }
 
@@ -1427,13 +1427,13 @@ namespace Proxy.Mono.Host.PhServer
                                                                                          g.ProtocolForSerialization == cfg.ProtocolForSerialization );
 
                     if ( !(globalCfg is null) ) {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded: match found in global, ignoring duplicate GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded: match found in global, ignoring duplicate GatewayConfig: {0}|{1}", cfg.StationSpecifier, cfg.ProtocolForSerialization );
                         // The context config takes the global config's key, so both share one key
                         // and connection references resolve to the same record.
                         cfg.Key = globalCfg.Key;
                     }
                     else {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextAdded: nomatc found in global, adding GatewayConfig: {0}|{1}, and forcing controlmodeAlways", cfg.StationSpecifier, cfg.ProtocolForSerialization );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextAdded: nomatc found in global, adding GatewayConfig: {0}|{1}, and forcing controlmodeAlways", cfg.StationSpecifier, cfg.ProtocolForSerialization );
                         // New global configs are created with control mode 1 and carry the context
                         // config's key, so references built from either config match.
                         Settings.Instance.AddGatewayConfig( ctx.Context, cfg.Protocol, cfg.Port, cfg.StationSpecifier, 1, cfg.Ordinal ).Key = cfg.Key;
@@ -1460,7 +1460,7 @@ namespace Proxy.Mono.Host.PhServer
                     // Context names are compared ignoring case; every global config of the deleted
                     // context is removed before the rebuild below.
                     if ( StringExtensions.EqualsNoCase( cfg.SettingsContext, ctx.Context ) ) {
-                        Log.WriteInfo( 262144ul, "StatRpt.ProcessSettingsContextDeleted: Deleting GatewayConfig: {0}|{1}", cfg.Key, cfg.StationSpecifier );
+                        Log.WriteInfo( DBG.STATRPT, "StatRpt.ProcessSettingsContextDeleted: Deleting GatewayConfig: {0}|{1}", cfg.Key, cfg.StationSpecifier );
                         Settings.Instance.DeleteGatewayConfig( cfg );
                     }
                 }
@@ -1498,7 +1498,7 @@ namespace Proxy.Mono.Host.PhServer
 
                     InFlagGateways = true;
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate (nGateways={0})", KnownGateways_.Count() );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate (nGateways={0})", KnownGateways_.Count() );
 
                     foreach ( ActiveGatewayConfig item in KnownGateways_ ) {
 
@@ -1516,26 +1516,26 @@ namespace Proxy.Mono.Host.PhServer
                                 // one last reported 5 minutes ago is due at once.
                                 item.lastReport = item.lastReport + 60 * 1000;
 
-                                Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate changed {0} from IDLE to NEED REPORT", item.stationSpecifier );
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate changed {0} from IDLE to NEED REPORT", item.stationSpecifier );
                             }
                         }
                         else
                         {
                             switch( item.state ) {
                             case ActiveGatewayConfigState.not_resolved :
-                                              Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is STATE_NOT_RESOLVED", item.stationSpecifier );
+                                              Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is STATE_NOT_RESOLVED", item.stationSpecifier );
                                               break;
                                         
                             case ActiveGatewayConfigState.need_report  :
-                                              Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is NEED REPORT (lastReport={1})", item.stationSpecifier, item.lastReport );
+                                              Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is NEED REPORT (lastReport={1})", item.stationSpecifier, item.lastReport );
                                               break;
                                         
                             case ActiveGatewayConfigState.completed    :
-                                              Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is STATE_COMPLETED", item.stationSpecifier );
+                                              Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is STATE_COMPLETED", item.stationSpecifier );
                                               break;
                                         
                             default                                    :
-                                              Log.WriteInfo( 262144ul, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is UNKNOWN(%d)", item.stationSpecifier, item.state );
+                                              Log.WriteInfo( DBG.STATRPT, "StatusReporting: FlagGatewaysThatNeedUpdate {0} is UNKNOWN(%d)", item.stationSpecifier, item.state );
                                               break;
                             }
                         }
@@ -1619,7 +1619,7 @@ namespace Proxy.Mono.Host.PhServer
             // compared and proceeds with 0.
             if ( stnSpecifier == "" ) {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] GUID is unresolved for station {2}",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] GUID is unresolved for station {2}",
                                nnNdx, pItem.key, pItem.config.StationSpecifier );
 
                 return( dwFlags );
@@ -1646,7 +1646,7 @@ namespace Proxy.Mono.Host.PhServer
 
                         if ( pItem.isCtrlConnection ) {
                             // This record is the one that's out of date
-                            Log.WriteInfo( 262144ul, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] triggered control connection drop due to GWConfig[{2}, key:{3}]",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] triggered control connection drop due to GWConfig[{2}, key:{3}]",
                                            nnNdx, pItem.config.GatewayGUID, nnNdx3, dupitem.config.GatewayGUID );
 
                             // Math.Max keeps the strongest outcome; 3 and 2 stop the scan, while 1
@@ -1659,7 +1659,7 @@ namespace Proxy.Mono.Host.PhServer
                         else
                         {
                             // The other record already handles this Gateway
-                            Log.WriteInfo( 262144ul, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] marked idle due to GWConfig[{2}, key:{3}]",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] marked idle due to GWConfig[{2}, key:{3}]",
                                            nnNdx, pItem.config.GatewayGUID, nnNdx3, dupitem.config.GatewayGUID );
 
                             dwFlags = Math.Max( dwFlags, 2 );
@@ -1675,7 +1675,7 @@ namespace Proxy.Mono.Host.PhServer
                         // An earlier record with a message server id still has a connection
                         // pending or open, so this record waits.
                         if ( dupitem.msgServerKey != Guid.Empty ) {
-                            Log.WriteInfo( 262144ul, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] postponed due to GWConfig[{2}, key:{3}]: has MsgServer id={4}",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] postponed due to GWConfig[{2}, key:{3}]: has MsgServer id={4}",
                                            nnNdx, pItem.config.GatewayGUID, nnNdx3, dupitem.config.GatewayGUID, dupitem.msgServerKey.ToString() );
 
                             dwFlags = Math.Max( dwFlags, 1 );
@@ -1685,7 +1685,7 @@ namespace Proxy.Mono.Host.PhServer
                             // When this record holds a control connection and the earlier one is
                             // still mid-report, the decision waits until the earlier one settles.
                             if ( pItem.isCtrlConnection  &&  dupitem.state != ActiveGatewayConfigState.idle  &&  dupitem.state != ActiveGatewayConfigState.completed ) {
-                                Log.WriteInfo( 262144ul, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] postponed due to GWConfig[{2}, key:{3}]: will reevaluate this control connection",
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting: CheckForEarlierDuplicateGatewayConfig GWConfig[{0}, key:{1}] postponed due to GWConfig[{2}, key:{3}]: will reevaluate this control connection",
                                                nnNdx, pItem.config.GatewayGUID, nnNdx3, dupitem.config.GatewayGUID );
 
                                 dwFlags = Math.Max( dwFlags, 1 );
@@ -1722,7 +1722,7 @@ namespace Proxy.Mono.Host.PhServer
                 // List of other connections that should be dropped.
                 List<Guid> connectionToDrop = new List<Guid>();
 
-                Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase starting (bNormal={0}) [bWereGateways={1}, # Gateways = {2}]",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase starting (bNormal={0}) [bWereGateways={1}, # Gateways = {2}]",
                                bNormalOperation, ifKnownGateways, KnownGateways_.Count() );
 
 
@@ -1738,7 +1738,7 @@ namespace Proxy.Mono.Host.PhServer
 
                     // 0 gateway configs
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase in case with NO GATEWAYs (bNormalOperation = {0}, nConfig = {1})", bNormalOperation, nConfigs );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase in case with NO GATEWAYs (bNormalOperation = {0}, nConfig = {1})", bNormalOperation, nConfigs );
 
                     // To reset the list of known gateways, we first close all control connections
                     List<Guid> ctrlConnectionToDrop = new List<Guid>();
@@ -1746,7 +1746,7 @@ namespace Proxy.Mono.Host.PhServer
                     foreach ( var item in KnownGateways_ ) {
 
                         if ( item.msgServerKey != Guid.Empty ) {
-                            Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase has control connection that will drop key={0} id={1}", item.key, item.msgServerKey );
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase has control connection that will drop key={0} id={1}", item.key, item.msgServerKey );
                             ctrlConnectionToDrop.Add( item.msgServerKey);
                         }
                     }
@@ -1758,7 +1758,7 @@ namespace Proxy.Mono.Host.PhServer
                     critSec_Lock.Unlock();
 
                     foreach( var item2 in ctrlConnectionToDrop) {
-                        Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase closing control connection id={0}", item2 );
+                        Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase closing control connection id={0}", item2 );
                         HostMessageServerManager.Instance.StopMatchingControlConnectionsById( item2, StopAction.StopNow );
                     }
 
@@ -1771,7 +1771,7 @@ namespace Proxy.Mono.Host.PhServer
 
                 uint now = GetStatReportTickCount();
 
-                Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase found {0} GWConfigs in collection", nConfigs );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase found {0} GWConfigs in collection", nConfigs );
 
                 // The old records are kept in a separate list to match against, and KnownGateways_
                 // is refilled in configuration order.
@@ -1800,7 +1800,7 @@ namespace Proxy.Mono.Host.PhServer
 
                         var item = activeGatewayConfig_wasABetterNameItem;
 
-                        Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase {0} reuse key={1} {2}/{3} control={4} security={5}",
+                        Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase {0} reuse key={1} {2}/{3} control={4} security={5}",
                                        KnownGateways_.Count(), item.key, item.protocol, item.stationSpecifier, item.controlMode, item.securityModel );
 
                         // Move the record to the new list.
@@ -1840,7 +1840,7 @@ namespace Proxy.Mono.Host.PhServer
                         gwconfig.IsControlConnection = false;
                         gwconfig.LastStatus = 1;             // initializing
 
-                        Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase {0} new GWConfig key={1} {2}/{3} control={4} security={5}",
+                        Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase {0} new GWConfig key={1} {2}/{3} control={4} security={5}",
                                        KnownGateways_.Count(), p.key, p.protocol, p.stationSpecifier, p.controlMode, p.securityModel );
 
                         KnownGateways_.Add(p);
@@ -1858,7 +1858,7 @@ namespace Proxy.Mono.Host.PhServer
                     clonedActiveGatewayConfigList_list.Remove( item );           // Take it out of the "things to clean up" list.
 
                     if ( item.msgServerKey != Guid.Empty ) {
-                        Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase old GWConfig has control connection that will drop key={0} id={1}", item.key, item.msgServerKey );
+                        Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase old GWConfig has control connection that will drop key={0} id={1}", item.key, item.msgServerKey );
                         connectionToDrop.Add( item.msgServerKey );
                     }
                 }
@@ -1869,7 +1869,7 @@ namespace Proxy.Mono.Host.PhServer
 
                 foreach( var id in connectionToDrop)
                 {
-                    Log.WriteInfo( 262144ul, "StatusReporting: UpdateGatewayDatabase closing control connection id={0}", id );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateGatewayDatabase closing control connection id={0}", id );
                     HostMessageServerManager.Instance.StopMatchingControlConnectionsById( id, StopAction.StopNow );
                 }
 
@@ -1902,7 +1902,7 @@ namespace Proxy.Mono.Host.PhServer
             ProtocolAndPort pp = new ProtocolAndPort(pItem.protocol, pItem.port);
             string cppPortProtocol = pp.ToString();
                 
-            Log.WriteInfo( 262144ul, "StatusReporting: ResolveGatewaySpecifier({0}, {1}, {2})...", pItem.config.GatewayGUID ?? "-", cppPortProtocol, bstrGWSpecifier );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: ResolveGatewaySpecifier({0}, {1}, {2})...", pItem.config.GatewayGUID ?? "-", cppPortProtocol, bstrGWSpecifier );
 
             string strEventDescription = bstrGWSpecifier + " via " + cppPortProtocol;
 
@@ -1920,7 +1920,7 @@ namespace Proxy.Mono.Host.PhServer
 
                     string smBuildNum = "";
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: ResolveGatewaySpecifier resolving ({0},{1}) for GWConfig -> {2} successful!", cppPortProtocol, bstrGWSpecifier, smBuildNum );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: ResolveGatewaySpecifier resolving ({0},{1}) for GWConfig -> {2} successful!", cppPortProtocol, bstrGWSpecifier, smBuildNum );
 
                     pItem.state = ActiveGatewayConfigState.need_report;
 
@@ -1937,7 +1937,7 @@ namespace Proxy.Mono.Host.PhServer
                     UInt32 delay  = ComputeRetryDelay( hr, pItem.consecutiveFailures );
                     pItem.lastReport = GetStatReportTickCount( ) + delay;
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: UpdateKnownGatewayAddresses resolving ({0},{1}) for GWConfig[{2}] -> failed hr=0x{3:X}, retry in {4} ms",
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: UpdateKnownGatewayAddresses resolving ({0},{1}) for GWConfig[{2}] -> failed hr=0x{3:X}, retry in {4} ms",
                                    cppPortProtocol, bstrGWSpecifier, pItem.config.GatewayGUID, hr, delay );
 
                     UpdateGWConfigWithStatus( 2, bstrGWSpecifier, cppPortProtocol, pItem.config, null, null, hr, null, null );
@@ -1955,7 +1955,7 @@ namespace Proxy.Mono.Host.PhServer
         {
             using (new SimpleLock(ref CritSec_, Lock:true)) {
 
-                Log.WriteInfo( 262144ul, "StatusReporting: ProcessMessageServerConnectionError (was: ReverseConnect::OnConnectFailed) reports reverse connect failed for id {0}{1}",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: ProcessMessageServerConnectionError (was: ReverseConnect::OnConnectFailed) reports reverse connect failed for id {0}{1}",
                                id, g_pPendingACTIVEGATEWAY != null ? " (" + g_pPendingACTIVEGATEWAY.stationSpecifier + ")" : "" );
 
                 // The pending record is taken and cleared under the lock, so a later callback
@@ -1995,7 +1995,7 @@ namespace Proxy.Mono.Host.PhServer
                 }
                 else
                 {
-                    Log.WriteError( 262144ul, "StatusReporting: ProcessMessageServerConnectionError reports no pending gateway config for id {0}", id );
+                    Log.WriteError( DBG.STATRPT, "StatusReporting: ProcessMessageServerConnectionError reports no pending gateway config for id {0}", id );
                 }
 
                 // Wakes the loop so it can move on to the next record.
@@ -2007,7 +2007,7 @@ namespace Proxy.Mono.Host.PhServer
             Interlocked.Increment(ref g_nGatewaysProcessed);
             Interlocked.Increment(ref g_nCreateClientAppFinished);
 
-            Log.WriteInfo( 262144ul, "StatusReporting: StatusReportSignalAdvancement in OnConnectFailedEx with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportSignalAdvancement in OnConnectFailedEx with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
                            g_nGatewaysProcessed, g_nCreateClientAppStarted, g_nCreateClientAppFinished );
 
             StatusReportSignalAdvancement();
@@ -2025,7 +2025,7 @@ namespace Proxy.Mono.Host.PhServer
         /// <returns>always 0</returns>
         public int ProcessNewMessageServerConnection(HostMessageServer server)
         {
-           Log.WriteInfo( 262144ul, "StatusReporting: ProcessNewMessageServerConnection (was: OnReverseConnectSucceeded) reports reverse connect succeeded for {0}", server.CurrentConnection.Station );
+           Log.WriteInfo( DBG.STATRPT, "StatusReporting: ProcessNewMessageServerConnection (was: OnReverseConnectSucceeded) reports reverse connect succeeded for {0}", server.CurrentConnection.Station );
 
             using (SimpleLock critSec_Lock = new SimpleLock(ref CritSec_, Lock:true))
             {
@@ -2080,7 +2080,7 @@ namespace Proxy.Mono.Host.PhServer
                     Interlocked.Increment(ref g_nGatewaysProcessed);
                     Interlocked.Increment(ref g_nCreateClientAppFinished);
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: StatusReportSignalAdvancement in OnReverseConnectSucceededEx with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: StatusReportSignalAdvancement in OnReverseConnectSucceededEx with nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
                                    g_nGatewaysProcessed, g_nCreateClientAppStarted, g_nCreateClientAppFinished );
 
                     StatusReportSignalAdvancement();
@@ -2105,7 +2105,7 @@ namespace Proxy.Mono.Host.PhServer
             ProtocolAndPort pp = new ProtocolAndPort(pItem.protocol, pItem.port);
             string cppPortProtocol = pp.ToString();
 
-            Log.WriteInfo( 262144ul, "StatusReporting: StartReverseConnect({0}, {1})...", cppPortProtocol, bstrGWSpecifier );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: StartReverseConnect({0}, {1})...", cppPortProtocol, bstrGWSpecifier );
 
             string strEventDescription = bstrGWSpecifier + " via " + cppPortProtocol;
 
@@ -2122,7 +2122,7 @@ namespace Proxy.Mono.Host.PhServer
                       ( Server.Instance.ServerMode == HostServerMode.ModularAlone ) ||
                         ( Server.Instance.ServerMode == HostServerMode.Service      ) ) {
 
-                    Log.WriteInfo( 262144ul, "StatusReporting: marking GWConfig {0} as controlmodeAlways due to transient mode", pItem.key );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting: marking GWConfig {0} as controlmodeAlways due to transient mode", pItem.key );
 
                     pItem.config.ControlModeInternal = pItem.controlMode = 1;
                 }
@@ -2181,7 +2181,7 @@ namespace Proxy.Mono.Host.PhServer
             }
             catch ( Exception ex )
             {
-                Log.WriteInfo( 262144ul, "StatusReporting: StartReverseConnect({0}, {1}) caught exception hr={2}", cppPortProtocol, bstrGWSpecifier, ex.HResult );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: StartReverseConnect({0}, {1}) caught exception hr={2}", cppPortProtocol, bstrGWSpecifier, ex.HResult );
                 ServerMgr.Instance.SetNetworkNameTemplate( Settings.Instance.StationName );
                 hr = ex.HResult;
             }
@@ -2210,7 +2210,7 @@ namespace Proxy.Mono.Host.PhServer
             ProtocolAndPort pp = new ProtocolAndPort(pItem.protocol, pItem.port);
             string cppPortProtocol = pp.ToString();
 
-            Log.WriteInfo( 262144ul, "StatusReporting: SendRpcToGateway({0}, {1}) in context {2}", cppPortProtocol, bstrGWSpecifier, pItem.settingsContext );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting: SendRpcToGateway({0}, {1}) in context {2}", cppPortProtocol, bstrGWSpecifier, pItem.settingsContext );
 
             string strEventDescription = bstrGWSpecifier + " via " + cppPortProtocol;
 
@@ -2249,7 +2249,7 @@ namespace Proxy.Mono.Host.PhServer
 
                 string strNetworkName = networkName.ToString();
 
-                Log.WriteInfo( 262144ul, "StatusReporting: SendRpcToGateway computed PROT={0}, PORT={1}, ADDR={2}, PIN={3}, NetworkName={4}, WorkstationID={5}",
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting: SendRpcToGateway computed PROT={0}, PORT={1}, ADDR={2}, PIN={3}, NetworkName={4}, WorkstationID={5}",
                                bstrProtocol, strPort, strAddress, pItem.hostPIN != null ? Misc.HideSecret( pItem.hostPIN ) : "", strNetworkName, pItem.workstationID );
 
                 // The computed network name and the record's workstation id replace the user id on
@@ -2261,7 +2261,7 @@ namespace Proxy.Mono.Host.PhServer
                 return new RpcClient( server, 101 ).Invoke();
             }
 
-            Log.WriteError( 262144ul, "StatusReporting: SendRpcToGateway Oops! Something went wrong... " );
+            Log.WriteError( DBG.STATRPT, "StatusReporting: SendRpcToGateway Oops! Something went wrong... " );
 
             // Without a control connection the record waits for another report.
             pItem.state = ActiveGatewayConfigState.need_report;
@@ -2273,9 +2273,9 @@ namespace Proxy.Mono.Host.PhServer
         /// <summary>Updates a Gateway config with the result of a reporting step and raises the progress event.</summary>
         public void UpdateGWConfigWithStatus( int nActionCode, string bstrGWSpecifier, string strProtocolAndPort, GatewayConfig config, string bstrDisplayName, string bstrNetworkAddr, int hr, string bstrWorkstationID, string bstrAuthenticatedIdentity)
         {
-            Log.WriteInfo( 262144ul, "UpdateGWConfigWithStatus(Action:{0}, GWS:{1}, PnP:{2}, Display:{3}, Addr:{4}, Status:{5}, WksID:{6}, Auth:{7})",
+            Log.WriteInfo( DBG.STATRPT, "UpdateGWConfigWithStatus(Action:{0}, GWS:{1}, PnP:{2}, Display:{3}, Addr:{4}, Status:{5}, WksID:{6}, Auth:{7})",
                            nActionCode, bstrGWSpecifier, strProtocolAndPort, bstrDisplayName, bstrNetworkAddr, hr, bstrWorkstationID, bstrAuthenticatedIdentity );
-            Log.WriteInfo( 262144ul, "UpdateGWConfigWithStatus(...) updating config GWS:{0}, WksID:{1} with LastStatus {2} in context:{3}",
+            Log.WriteInfo( DBG.STATRPT, "UpdateGWConfigWithStatus(...) updating config GWS:{0}, WksID:{1} with LastStatus {2} in context:{3}",
                            config.StationSpecifier, config.GatewayGUID, config.LastStatus, config.SettingsContext );
 
             // Null arguments leave the matching config fields unchanged, so callers pass null for
@@ -2310,7 +2310,7 @@ namespace Proxy.Mono.Host.PhServer
             config.LastStatus = hr;
 
 
-            Log.WriteInfo( 262144ul, "UpdateGWConfigWithStatus(...) updated LastStatus from {0} to {1}", oldHr, hr );
+            Log.WriteInfo( DBG.STATRPT, "UpdateGWConfigWithStatus(...) updated LastStatus from {0} to {1}", oldHr, hr );
 
             // LastUpdate is set on every call; LastConnect is set to the same UTC time only when
             // the resulting status is 0.
@@ -2396,7 +2396,7 @@ namespace Proxy.Mono.Host.PhServer
 
         private int Thread( object reference )
         {
-            Log.WriteInfo( 262144ul, "CStatusReportingThreadClass::Thread starting" );
+            Log.WriteInfo( DBG.STATRPT, "CStatusReportingThreadClass::Thread starting" );
 
             // Delays the first pass by 2 seconds after the loop starts.
             System.Threading.Thread.Sleep(2000);
@@ -2414,31 +2414,31 @@ namespace Proxy.Mono.Host.PhServer
             // Each pass starts at 300000 ms, and due times found while scanning can only lower it.
             UInt32     swSleeptime       = 300000;            // used to guarantee assignment prior to the wait
 
-            Log.WriteInfo( 262144ul, "StatusReporting Thread loop: setting Reinitialize event to ensure we do this first time in loop!" );
+            Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop: setting Reinitialize event to ensure we do this first time in loop!" );
 
             // Guarantees that the first pass rebuilds the records from settings.
             g_hEvent_Reinitialize.Set();  // Force immediate Reinitialize state at beginning of thread loop.
 
             while ( IsTimeToStop() == false) // while not stopped
             {
-                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: take it from the top!", nGwNdx );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: take it from the top!", nGwNdx );
 
                 // Initialize some or all of our bookkeeping tables after explicit or detected configuration changes.
                 if (g_hEvent_Reinitialize.WaitOne(0) == true) {
-                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: reinitialize state", nGwNdx );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: reinitialize state", nGwNdx );
                     ReinitializeStatusReportingState();
                     // The rebuilt list may differ in order and length, so scanning restarts at the
                     // first record.
                     nGwNdx = 0;
                 }
 
-                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: locking...", nGwNdx );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: locking...", nGwNdx );
 
                 // STEP 1 - find the next Gateway that needs action, under the lock
 
                 critSec_Lock.Lock();
 
-                Log.WriteInfo( 262144ul, "Known Gateways:" );
+                Log.WriteInfo( DBG.STATRPT, "Known Gateways:" );
 
                 // Starting from "Root" means records with an empty context still print a header,
                 // since "" differs from "Root".
@@ -2448,12 +2448,12 @@ namespace Proxy.Mono.Host.PhServer
                     if (item.settingsContext != ctx)
                     {
                         ctx = item.settingsContext;
-                        Log.WriteInfo( 262144ul, "[Context: {0}, WorkstationID: {1}, HostPIN: {2}]", ctx.Length>0?ctx:"Root", item.workstationID, item.hostPIN != null ? Misc.HideSecret(item.hostPIN) : "" );
-                        Log.WriteInfo( 262144ul, "{0,-42} {1,-28} {2,-8} {3,-12} {4,-6} {5,-7} {6,-9}", "Gateway", "StationSpecifier", "Protocol", "State", "Active", "Control", "MsgServer" );
+                        Log.WriteInfo( DBG.STATRPT, "[Context: {0}, WorkstationID: {1}, HostPIN: {2}]", ctx.Length>0?ctx:"Root", item.workstationID, item.hostPIN != null ? Misc.HideSecret(item.hostPIN) : "" );
+                        Log.WriteInfo( DBG.STATRPT, "{0,-42} {1,-28} {2,-8} {3,-12} {4,-6} {5,-7} {6,-9}", "Gateway", "StationSpecifier", "Protocol", "State", "Active", "Control", "MsgServer" );
                     }
-                    Log.WriteInfo( 262144ul, "{0,-42} {1,-28} {2,-8} {3,-12} {4,-6} {5,-7} {6,-9}", item.config.GatewayGUID, item.stationSpecifier, item.config.ProtocolForSerialization, item.state, item.isConnectionActive, item.isCtrlConnection, item.msgServerKey.ToString() );
+                    Log.WriteInfo( DBG.STATRPT, "{0,-42} {1,-28} {2,-8} {3,-12} {4,-6} {5,-7} {6,-9}", item.config.GatewayGUID, item.stationSpecifier, item.config.ProtocolForSerialization, item.state, item.isConnectionActive, item.isCtrlConnection, item.msgServerKey.ToString() );
                 }
-                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: locked. Starting STEP 1 processing...", nGwNdx );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: locked. Starting STEP 1 processing...", nGwNdx );
 
                 // Takes the pending interrupt bits; with event 0, records are flagged only if some
                 // bits were pending.
@@ -2469,7 +2469,7 @@ namespace Proxy.Mono.Host.PhServer
                 if ( KnownGateways_.Count() == 0 ) {               // No known gateways
                     // use default sleep time
 
-                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: no Gateways in list, nothing to do", nGwNdx );
+                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: no Gateways in list, nothing to do", nGwNdx );
 
                     eNextAction = ActionCode.wait;
                     swSleeptime = 300000;
@@ -2500,7 +2500,7 @@ namespace Proxy.Mono.Host.PhServer
                         // Records missing a key, protocol or specifier are made idle and counted
                         // as processed, so they do not block shutdown completion.
                         if ( cppKey == null  ||  cppKey.Length == 0  ||  cppProtocol == null  ||  cppProtocol.Length == 0  ||  cppGWSpecifier == null  ||  cppGWSpecifier.Length == 0 ) {
-                            Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] invalid - NULL strings, marking as idle, going to next item (State={2}, dwLastReport={3})",
+                            Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] invalid - NULL strings, marking as idle, going to next item (State={2}, dwLastReport={3})",
                                            nGwNdx, item.config.GatewayGUID, item.state, item.lastReport );
                             
                             item.state        = ActiveGatewayConfigState.idle;
@@ -2525,7 +2525,7 @@ namespace Proxy.Mono.Host.PhServer
                                 // 43200000 with lastReport 1000 is due once now reaches 43201000.
                                 if ( dwTimeToReportAfterIdle > 0  &&  !item.isCtrlConnection  &&  item.msgServerKey == Guid.Empty  &&  !item.isConnectionActive  &&
                                       TICK_COMPARE(dwNow, item.lastReport + dwTimeToReportAfterIdle) >= 0 ) {
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: {1} was idle, but exceeded idle time, so needs status report (dwNow={2}; dwLastReport={3}; dwTimeToReportAfterIdle={4}",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: {1} was idle, but exceeded idle time, so needs status report (dwNow={2}; dwLastReport={3}; dwTimeToReportAfterIdle={4}",
                                                    nGwNdx, item.stationSpecifier, dwNow, item.lastReport, dwTimeToReportAfterIdle );
                                     // The state tests below run in sequence on the same record, so
                                     // a record moved to need_report here is handled by STEP 1.3 in
@@ -2534,7 +2534,7 @@ namespace Proxy.Mono.Host.PhServer
                                 }
                                 else
                                 {
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: {1} is idle (dwNow={2}; dwLastReport={3}; dwTimeToReportAfterIdle={4}; isCtrlConn={5}; isConnActive={6})",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: {1} is idle (dwNow={2}; dwLastReport={3}; dwTimeToReportAfterIdle={4}; isCtrlConn={5}; isConnActive={6})",
                                                    nGwNdx, item.stationSpecifier, dwNow, item.lastReport, dwTimeToReportAfterIdle, item.isCtrlConnection, item.isConnectionActive );
                                 }
                             }
@@ -2547,7 +2547,7 @@ namespace Proxy.Mono.Host.PhServer
                                 // completed and counted, and the wait is capped at 30 seconds.
                                 if ( g_bInShutdownMode ) {
                                     item.state       = ActiveGatewayConfigState.completed;
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] not resolved; in ShutdownMode, marking as complete (State={2}, dwLastReport={3})",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] not resolved; in ShutdownMode, marking as complete (State={2}, dwLastReport={3})",
                                                    nGwNdx, item.config.GatewayGUID, item.state, item.lastReport );
 
                                     Interlocked.Increment(ref g_nGatewaysProcessed);
@@ -2561,12 +2561,12 @@ namespace Proxy.Mono.Host.PhServer
                                     // ms ahead caps the wait at 15000 ms.
                                     if ( TICK_COMPARE(dwNow, item.lastReport) >= 0 ) {
                                         eNextAction   = ActionCode.resolvespecifier;
-                                        Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: need RESOLVE for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
+                                        Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: need RESOLVE for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
 
                                         break;
                                     } else {
                                         // not waiting long enough, skip processing
-                                        Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: {1} is not resolved, but must wait {2} ms", nGwNdx, item.config.GatewayGUID, item.lastReport-dwNow );
+                                        Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: {1} is not resolved, but must wait {2} ms", nGwNdx, item.config.GatewayGUID, item.lastReport-dwNow );
 
                                         swSleeptime = Math.Min( swSleeptime, item.lastReport - dwNow );
                                     }
@@ -2590,7 +2590,7 @@ namespace Proxy.Mono.Host.PhServer
                                     item.state = g_bInShutdownMode ? ActiveGatewayConfigState.completed : ActiveGatewayConfigState.idle;
                                     item.lastReport = dwNow;
  
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: need to drop existing control connection for GWConfig[1]", nGwNdx, item.config.GatewayGUID );
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: need to drop existing control connection for GWConfig[1]", nGwNdx, item.config.GatewayGUID );
 
                                     break;
                                 }
@@ -2598,10 +2598,10 @@ namespace Proxy.Mono.Host.PhServer
                                 if ( retry == 2 ) {                                    // mark as complete
 
                                     if ( g_bInShutdownMode ) {
-                                        Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now COMPLETED, earlier GWConfig loop[{2}] handled this GWS", nGwNdx, item.config.GatewayGUID, nMatchItem );
+                                        Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now COMPLETED, earlier GWConfig loop[{2}] handled this GWS", nGwNdx, item.config.GatewayGUID, nMatchItem );
                                         item.state = ActiveGatewayConfigState.completed;
                                     } else {
-                                        Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now IDLE, earlier GWConfig loop[{2}] handled this GWS", nGwNdx, item.config.GatewayGUID, nMatchItem );
+                                        Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now IDLE, earlier GWConfig loop[{2}] handled this GWS", nGwNdx, item.config.GatewayGUID, nMatchItem );
                                         item.state = ActiveGatewayConfigState.idle;
                                     }
 
@@ -2627,7 +2627,7 @@ namespace Proxy.Mono.Host.PhServer
                                 }
 
                                 if ( retry == 1 ) {                                    // wait for a while, try item later
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] needs status report, but earlier GWConfig is processing", nGwNdx, item.config.GatewayGUID );
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] needs status report, but earlier GWConfig is processing", nGwNdx, item.config.GatewayGUID );
 
                                     // Postponed records are checked again within 60 seconds.
                                     swSleeptime    = Math.Min( swSleeptime, 60*1000 );
@@ -2640,7 +2640,7 @@ namespace Proxy.Mono.Host.PhServer
                                 // Failed records are skipped at shutdown but still counted as
                                 // processed, so the shutdown wait is not held up by them.
                                 if ( CheckForSkipGatewayConfigAtShutdown( item, nGwNdx ) ) {
-                                        Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now IDLE, skipped at shutdown due to previous error", nGwNdx, item.config.GatewayGUID );
+                                        Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] now IDLE, skipped at shutdown due to previous error", nGwNdx, item.config.GatewayGUID );
                                         item.state = ActiveGatewayConfigState.idle;
                                         Interlocked.Increment(ref g_nGatewaysProcessed);
                                         StatusReportSignalAdvancement();
@@ -2665,7 +2665,7 @@ namespace Proxy.Mono.Host.PhServer
                                             item.state  = g_bInShutdownMode ? ActiveGatewayConfigState.completed : ActiveGatewayConfigState.idle;
                                             item.lastReport = dwNow;
 
-                                            Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: need RPC-REPORT for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
+                                            Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: need RPC-REPORT for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
 
                                             break;
                                         }
@@ -2677,7 +2677,7 @@ namespace Proxy.Mono.Host.PhServer
                                             item.state  = ActiveGatewayConfigState.idle;
                                             item.lastReport = dwNow;
 
-                                            Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: need REVERSECONNECT for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
+                                            Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: need REVERSECONNECT for GWConfig[{1}]", nGwNdx, item.config.GatewayGUID );
 
                                             break;
                                         }
@@ -2685,7 +2685,7 @@ namespace Proxy.Mono.Host.PhServer
                                 }
 
                                 // not waiting long enough, skip processing
-                                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] needs status report, but must wait {2} ms", nGwNdx, item.config.GatewayGUID, item.lastReport-dwNow );
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] needs status report, but must wait {2} ms", nGwNdx, item.config.GatewayGUID, item.lastReport-dwNow );
 
                                 // The difference wraps when the record is overdue but blocked, for
                                 // example when lastReport is 1000 ms in the past, and Math.Min
@@ -2695,7 +2695,7 @@ namespace Proxy.Mono.Host.PhServer
 
                             if ( item.state == ActiveGatewayConfigState.completed ) {
 
-                                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] completed, going to next item (State={2}, dwLastReport={3})",
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] completed, going to next item (State={2}, dwLastReport={3})",
                                                nGwNdx, item.config.GatewayGUID, item.state, item.lastReport );
 
                                 // Completed records cap the wait at 30 seconds so the loop keeps
@@ -2707,14 +2707,14 @@ namespace Proxy.Mono.Host.PhServer
 
                             } else {
 
-                                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: GWConfig[{1}] idle OR not actionable, going to next item (State={2}, IsCtrlConn={3}, MsgServer={4}, dwLastReport={5}, dwNow-dwLast={6})",
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: GWConfig[{1}] idle OR not actionable, going to next item (State={2}, IsCtrlConn={3}, MsgServer={4}, dwLastReport={5}, dwNow-dwLast={6})",
                                                nGwNdx, item.config.GatewayGUID, item.state, item.isCtrlConnection, item.msgServerKey.ToString(), item.lastReport, dwNow-item.lastReport );
 
                                 ++nGwNdx;
                                 item = null;
 
                                 if (g_bInShutdownMode) 
-                                    Log.WriteInfo( 262144ul, "StatusReporting Thread loop: in Shutdown mode, nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
+                                    Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop: in Shutdown mode, nGatewaysProcessed = {0}, nCreateClientAppStarted = {1}, nCreateClientAppFinished = {2}",
                                                    g_nGatewaysProcessed, g_nCreateClientAppStarted, g_nCreateClientAppFinished );
                             }
                         }
@@ -2726,12 +2726,12 @@ namespace Proxy.Mono.Host.PhServer
                 critSec_Lock.Unlock();
 
                 // STEP 2 - act on the Gateway found in step 1, outside the lock
-                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: Processing Step 2...", nGwNdx );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: Processing Step 2...", nGwNdx );
 
                 switch( eNextAction ) {
 
                 case ActionCode.dropcontrolconnection:
-                              Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: drop existing control connection for GWConfig[{1}] spec={2} via {3}",
+                              Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: drop existing control connection for GWConfig[{1}] spec={2} via {3}",
                                              nGwNdx, KnownGateways_[nGwNdx].config.GatewayGUID, cppGWSpecifier, cppPortProtocol );
 
                               Guid cli = Guid.Empty;
@@ -2750,7 +2750,7 @@ namespace Proxy.Mono.Host.PhServer
                               break;
 
                 case ActionCode.resolvespecifier:
-                              Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: resolve GWSpecifier spec={1}", nGwNdx, cppGWSpecifier );
+                              Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: resolve GWSpecifier spec={1}", nGwNdx, cppGWSpecifier );
 
                               // ResolveGatewaySpecifier sets the record's state itself, so the
                               // loop only advances the index here.
@@ -2761,7 +2761,7 @@ namespace Proxy.Mono.Host.PhServer
 
                 case ActionCode.reverseconnect:
 
-                              Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: start Reverse Connection spec={1} via {2}", nGwNdx, cppGWSpecifier, cppProtocol );
+                              Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: start Reverse Connection spec={1} via {2}", nGwNdx, cppGWSpecifier, cppProtocol );
                               // Blocks until a connection callback, stop, shutdown or the 5-minute
                               // timeout.
                               nFailure = StartReverseConnect( KnownGateways_[nGwNdx], cppKey, cppProtocol, cppGWSpecifier);
@@ -2770,14 +2770,14 @@ namespace Proxy.Mono.Host.PhServer
                               break;
 
                 case ActionCode.rpctogws:
-                              Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: send RPC StatusRequest spec={1} via {2}", nGwNdx, cppGWSpecifier, cppProtocol );
+                              Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: send RPC StatusRequest spec={1} via {2}", nGwNdx, cppGWSpecifier, cppProtocol );
                               nFailure = SendRpcToGateway( KnownGateways_[nGwNdx], cppKey, cppProtocol, cppGWSpecifier);
 
                               // A failed status call puts the record back to need_report due 60
                               // seconds after the lastReport set in step 1.
                               if (HRESULT.FAILED(nFailure))  // try again later
                               {
-                                  Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: send RPC StatusRequest spec={1} FAILED hr=0x{2:X}", nGwNdx, cppGWSpecifier, nFailure );
+                                  Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: send RPC StatusRequest spec={1} FAILED hr=0x{2:X}", nGwNdx, cppGWSpecifier, nFailure );
                                   KnownGateways_[nGwNdx].state = ActiveGatewayConfigState.need_report;
                                   KnownGateways_[nGwNdx].lastReport = KnownGateways_[nGwNdx].lastReport + 60 * 1000;
                               }
@@ -2786,7 +2786,7 @@ namespace Proxy.Mono.Host.PhServer
                               break;
 
                 case ActionCode.wait:
-                              Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: wait for event (up to {1} ms)", nGwNdx, swSleeptime );
+                              Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: wait for event (up to {1} ms)", nGwNdx, swSleeptime );
                               // Fires an idle event, which is dropped if the previous event was
                               // also idle.
                               Fire_OnStatusReportingProgressEvent( 0, "");
@@ -2798,7 +2798,7 @@ namespace Proxy.Mono.Host.PhServer
                             dwrc = WaitHandle.WaitAny(arrWaits, (int)swSleeptime);
 
                               if ( dwrc == 3 ) {
-                                Log.WriteInfo( 262144ul, "StatusReporting Thread loop: woke up for Reinitialize!" );
+                                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop: woke up for Reinitialize!" );
 
                                   // Waking consumed the auto-reset reinitialize event, so it is
                                   // set again for the check at the top of the loop.
@@ -2808,7 +2808,7 @@ namespace Proxy.Mono.Host.PhServer
                               {
                                   var state = (dwrc == 0) ? "StopThread" : (dwrc == 1)? "Shutdown" : (dwrc == 2) ? "ReportToGateways" : (dwrc == WaitHandle.WaitTimeout) ? "Timeout" : string.Format( "dwrc={0} [0x{1:X}]", dwrc, dwrc );
 
-                                  Log.WriteInfo( 262144ul, "StatusReporting Thread loop: woke up for {0}", state );
+                                  Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop: woke up for {0}", state );
                               }
                               // Any wake-up restarts scanning at the first record.
                               nGwNdx = 0;  // start again with the first Gateway
@@ -2819,14 +2819,14 @@ namespace Proxy.Mono.Host.PhServer
                 // The best connect parameters are republished after every pass, including after
                 // waits.
                 UpdateSharedMemoryWithBestInfo();
-                Log.WriteInfo( 262144ul, "StatusReporting Thread loop[{0}]: Bottom of loop.  Returning to top...", nGwNdx );
+                Log.WriteInfo( DBG.STATRPT, "StatusReporting Thread loop[{0}]: Bottom of loop.  Returning to top...", nGwNdx );
             }
 
             // On exit the records are emptied and every connection they hold is dropped, and the
             // module state is recomputed for zero gateways.
             UpdateGatewayDatabase(false);
 
-            Log.WriteInfo( 262144ul, "CStatusReportingThreadClass::Thread exiting" );
+            Log.WriteInfo( DBG.STATRPT, "CStatusReportingThreadClass::Thread exiting" );
 
             return 0;
         }
