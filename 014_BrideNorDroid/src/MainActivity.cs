@@ -43,11 +43,11 @@ namespace BrideNor.Droid
 
             if (false == string.IsNullOrEmpty(UrlInvocationString))
             {
-                Log.WriteInfo(2097152ul, "OnCreate Called from URL " + UrlInvocationString);
+                Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnCreate Called from URL " + UrlInvocationString);
             }
             else
             {
-                Log.WriteInfo(2097152ul, "OnCreate Called");
+                Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnCreate Called");
             }
 
             // Hands this instance to the shared manager; OnDestroy sets it back to null.
@@ -64,7 +64,7 @@ namespace BrideNor.Droid
             if (intent?.Data is not null)
             {
                 string data = intent.Data.ToString();
-                Log.WriteInfo(2097152ul, "OnNewIntent Called from URL " + data);
+                Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnNewIntent Called from URL " + data);
 
                 if (data.Length > 0)
                 {
@@ -82,14 +82,14 @@ namespace BrideNor.Droid
 
         protected override void OnDestroy()
         {
-            Log.WriteInfo(2097152ul, "OnDestroy Called");
+            Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnDestroy Called");
             ScreenSharingMgr.Current.SetMainActivity(null);
             base.OnDestroy();
         }
 
         protected override void OnStart()
         {
-            Log.WriteInfo(2097152ul, "OnStart Called");
+            Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnStart Called");
             // Notification posting became a runtime permission only at API level 33, so older
             // versions skip the check; the request uses code 0 and its answer comes back through
             // OnRequestPermissionsResult.
@@ -110,7 +110,7 @@ namespace BrideNor.Droid
 
         protected override void OnStop()
         {
-            Log.WriteInfo(2097152ul, "OnStop Called");
+            Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnStop Called");
             // Flushes the manager's logs each time the activity stops being visible.
             ScreenSharingMgr.Current.FlushLogs();
             base.OnStop();
@@ -131,7 +131,7 @@ namespace BrideNor.Droid
         // back later in OnActivityResult under REQUEST_SCREEN_SHARING.
         public void RequestScreenSharingIntentAndStartService()
         {
-            Log.WriteInfo(2097152ul, "RequestScreenSharingIntentAndStartService Called");
+            Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "RequestScreenSharingIntentAndStartService Called");
             MediaProjectionManager mediaProjectionManager = (MediaProjectionManager)GetSystemService(Context.MediaProjectionService);
             Intent captureIntent = mediaProjectionManager.CreateScreenCaptureIntent();
             StartActivityForResult(captureIntent, REQUEST_SCREEN_SHARING);
@@ -141,13 +141,13 @@ namespace BrideNor.Droid
         {
             if (requestCode == REQUEST_SCREEN_SHARING)
             {
-                Log.WriteInfo(2097152ul, "OnActivityResult Got REQUEST_SCREEN_SHARING Result: {0}", resultCode);
+                Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnActivityResult Got REQUEST_SCREEN_SHARING Result: {0}", resultCode);
 
                 // Any result other than Ok, including a cancelled dialog, is treated as a refusal;
                 // on consent, the returned intent is given to the manager to start the service.
                 if (resultCode != Result.Ok)
                 {
-                    Log.WriteInfo(2097152ul, "OnActivityResult User didn't allow Screen Sharing");
+                    Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnActivityResult User didn't allow Screen Sharing");
                     ScreenSharingMgr.Current.OnUserDidntAllowScreenSharing();
                 }
                 else

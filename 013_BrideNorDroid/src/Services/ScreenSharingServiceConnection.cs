@@ -45,7 +45,7 @@ namespace BrideNor.Droid.Services
 		{
 			if (service is ScreenSharingServiceBinder _service)
 			{
-				Log.WriteInfo(2097152ul, "OnServiceConnected Service is bound");
+				Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnServiceConnected Service is bound");
 				binder = _service;
 				binder.IsBound = true;
 				ServiceConnected?.Invoke(this, new ServiceConnectedEventArgs() { Binder = service });
@@ -55,7 +55,7 @@ namespace BrideNor.Droid.Services
 		public void OnServiceDisconnected(ComponentName name)
 		{
 			binder.IsBound = false;
-			Log.WriteInfo(2097152ul, "OnServiceDisconnected Service is unbound");
+			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "OnServiceDisconnected Service is unbound");
 			ServiceDisconnected?.Invoke(this, EventArgs.Empty);
 		}
 	}
