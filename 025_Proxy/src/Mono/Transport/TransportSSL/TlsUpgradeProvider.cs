@@ -80,7 +80,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       }
       catch (IOException ex)
       {
-        Log.WriteError(0x100UL, "TlsUpgradeAsClient caught System.IO.IOException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "TlsUpgradeAsClient caught System.IO.IOException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
         if (LastCertError != null)
           throw new UntrustedCertificateException(LastCertError);
@@ -88,7 +88,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       }
       catch (System.Security.Authentication.AuthenticationException ex)
       {
-        Log.WriteError(0x100UL, "TlsUpgradeAsClient caught System.Security.Authentication.AuthenticationException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "TlsUpgradeAsClient caught System.Security.Authentication.AuthenticationException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
         if (LastCertError != null)
           throw new UntrustedCertificateException(LastCertError);
@@ -96,7 +96,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       }
       catch (Exception ex)
       {
-        Log.WriteError(0x100UL, "TlsUpgradeAsClient caught generic exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "TlsUpgradeAsClient caught generic exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
         if (LastCertError != null)
           throw new UntrustedCertificateException(LastCertError);
@@ -157,7 +157,7 @@ namespace Proxy.Mono.Transport.TransportSSL
 
       if (!certOK)
       {
-        Log.WriteError(0x100UL, "ValidateRemoteCertificate Certificate: {0} is not valid.", certificate.Subject);
+        Log.WriteError(DBG.TRANSPORT, "ValidateRemoteCertificate Certificate: {0} is not valid.", certificate.Subject);
         return false;
       }
       return true;

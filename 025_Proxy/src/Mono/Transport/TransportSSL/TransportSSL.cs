@@ -45,7 +45,7 @@ namespace Proxy.Mono.Transport.TransportSSL
 
     public TransportSSL()
     {
-      Log.WriteInfo(0x100UL, "TransportSSL Created"); 
+      Log.WriteInfo(DBG.TRANSPORT, "TransportSSL Created"); 
 
       tcpClient = new TcpClient(AddressFamily.InterNetworkV6);
       tcpClient.Client.DualMode = true;
@@ -81,7 +81,7 @@ namespace Proxy.Mono.Transport.TransportSSL
         _tcpClient = tcpClient;
       }
 
-      Log.WriteInfo(0x100UL, "Open(Protocol: {0}, Address: {1}, Port: {2})", protocol, address, port);
+      Log.WriteInfo(DBG.TRANSPORT, "Open(Protocol: {0}, Address: {1}, Port: {2})", protocol, address, port);
       HostName = address;
       CertErrorWithAction = certError;
       if (protocol != TransportProtocols.SSL)
@@ -93,7 +93,7 @@ namespace Proxy.Mono.Transport.TransportSSL
         await _tcpClient.ConnectAsync(addresses, port).TimeoutAfter(TimeSpan.FromSeconds (15));
         if (!_tcpClient.Connected)
         {
-          Log.WriteError(0x100UL, "OpenAsync Failed to connect.");
+          Log.WriteError(DBG.TRANSPORT, "OpenAsync Failed to connect.");
           throw new PrxNetClientException("Failed to connect.", recoverable:true);
         }
 
@@ -110,7 +110,7 @@ namespace Proxy.Mono.Transport.TransportSSL
         }
         catch (IOException ex)
         {
-          Log.WriteError(0x100UL, "OpenAsync caught System.IO.IOException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+          Log.WriteError(DBG.TRANSPORT, "OpenAsync caught System.IO.IOException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
           if (LastCertError != null)
             throw new UntrustedCertificateException(LastCertError);
@@ -118,7 +118,7 @@ namespace Proxy.Mono.Transport.TransportSSL
         }
         catch (System.Security.Authentication.AuthenticationException ex)
         {
-          Log.WriteError(0x100UL, "OpenAsync caught System.Security.Authentication.AuthenticationException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+          Log.WriteError(DBG.TRANSPORT, "OpenAsync caught System.Security.Authentication.AuthenticationException exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
           if (LastCertError != null)
             throw new UntrustedCertificateException(LastCertError);
@@ -126,7 +126,7 @@ namespace Proxy.Mono.Transport.TransportSSL
         }
         catch (Exception ex)
         {
-          Log.WriteError(0x100UL, "OpenAsync caught generic exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
+          Log.WriteError(DBG.TRANSPORT, "OpenAsync caught generic exception in SslStream.AuthenticateAsClientAsync: {0}", ex.Message);
 
           if (LastCertError != null)
             throw new UntrustedCertificateException(LastCertError);
@@ -136,19 +136,19 @@ namespace Proxy.Mono.Transport.TransportSSL
 
         PeerConnection peerData = ExtractPeerData(_tcpClient);
 
-        Log.WriteInfo(0x100UL, "OpenAsync Sucessfully connected to: {0}", peerData.Address.ToString());
+        Log.WriteInfo(DBG.TRANSPORT, "OpenAsync Sucessfully connected to: {0}", peerData.Address.ToString());
 
         TransportConnectionAttributes TransAttrb = new TransportConnectionAttributes(peerData, LastCertError);
         return TransAttrb;
       }
       catch (ArgumentException ex)
       {
-        Log.WriteError(0x100UL, "OpenAsync caught ArgumentException on TcpClient.ConnectAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "OpenAsync caught ArgumentException on TcpClient.ConnectAsync: {0}", ex.Message);
         throw new BadProtocolTargetException();
       }
       catch (SocketException ex)
       {
-        Log.WriteError(0x100UL, "OpenAsync caught SocketException on TcpClient.ConnectAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "OpenAsync caught SocketException on TcpClient.ConnectAsync: {0}", ex.Message);
         throw new PrxNetClientException(ex.Message, ConvertSocketErrorToHRESULT(ex.SocketErrorCode), recoverable:true);
       }
       catch (UntrustedCertificateException)
@@ -161,7 +161,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       }
       catch (Exception ex)
       {
-        Log.WriteError(0x100UL, "OpenAsync caught Exception on TcpClient.ConnectAsync: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "OpenAsync caught Exception on TcpClient.ConnectAsync: {0}", ex.Message);
         throw new PrxNetClientException(ex.Message, recoverable:true);
       }
     }
@@ -198,7 +198,7 @@ namespace Proxy.Mono.Transport.TransportSSL
       }
       catch (Exception ex)
       {
-        Log.WriteError(0x100UL, "Close caught Exception: {0}", ex.Message);
+        Log.WriteError(DBG.TRANSPORT, "Close caught Exception: {0}", ex.Message);
       }
     }
 
@@ -295,7 +295,7 @@ namespace Proxy.Mono.Transport.TransportSSL
 
       if (!certOK)
       {
-        Log.WriteError(0x100UL, "ValidateRemoteCertificate Certificate: {0} is not valid.", certificate.Subject);
+        Log.WriteError(DBG.TRANSPORT, "ValidateRemoteCertificate Certificate: {0} is not valid.", certificate.Subject);
         return false;
       }
       return true;
