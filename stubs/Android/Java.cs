@@ -238,7 +238,7 @@ namespace Javax.Crypto
             return null;
         }
 
-        // The shared secret as minimal-length big-endian unsigned bytes (see DESIGN.md, wire protocol).
+        // The shared secret as minimal-length big-endian unsigned bytes.
         public byte[] GenerateSecret()
         {
             if (secret < 0) throw new Java.Lang.IllegalStateException("Key agreement has not been completed yet");
