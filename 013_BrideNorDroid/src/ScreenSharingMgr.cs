@@ -134,7 +134,7 @@ namespace BrideNor.Droid
 
 			Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "StopScreenSharingService Called");
 
-			ScreenSharingService service = ServiceConnection.Binder?.Service;
+			ScreenSharingService service = Current.ScreenSharingService;
 			if (service != null)
 			{
 				Log.WriteInfo(PlatformLogFlags.AndroidLogFlag, "StopScreenSharingService Stopping the Screen Sharing");
@@ -175,8 +175,7 @@ namespace BrideNor.Droid
 		{
 			get
 			{
-				if (ServiceConnection.Binder == null) throw new Exception("Service not bound yet");
-				return ServiceConnection.Binder.Service;
+				return ServiceConnection.Binder?.Service;
 			}
 		}
 
