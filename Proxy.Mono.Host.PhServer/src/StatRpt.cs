@@ -1066,10 +1066,7 @@ namespace Proxy.Mono.Host.PhServer
 
             // Bits accumulate until the next UpdateStatusReportInternal takes them, which the loop
             // does on each pass.
-            int nOldEvents;
-            do {
-                nOldEvents = g_dwInterruptEvents;
-            } while ( Interlocked.CompareExchange( ref g_dwInterruptEvents, nOldEvents | (int) dwEvent, nOldEvents ) != nOldEvents );
+            Interlocked.Or( ref g_dwInterruptEvents, (int) dwEvent );
 
             // A zero event only logs; a non-zero one flags idle records at once and wakes the loop
             // to act on them.
