@@ -107,7 +107,14 @@ public class AsfTests
         WireProtocolysFyiVersionDetailEventArgs e = await detail.Task.WaitAsync(Limit);
         Assert.Equal(9, e.PlatformId);
         Assert.Equal(new ushort[] { 2, 5 }, e.SoftwareVersion);
+
+        // Asked for its options, the host answers and stays open: its close then ends the session.
+        var options = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        gateway.Wire.SysFyiAppOptions += (s, o) => options.TrySetResult();
+        gateway.Wire.SendAsf(new ASF_SYS_REQ_APPOPTIONS());
+        await options.Task.WaitAsync(Limit);
         host.Wire.Close();
+        Assert.Equal(0, await gateway.Disconnected.Task.WaitAsync(Limit));
     }
 
     [Fact]

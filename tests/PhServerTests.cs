@@ -124,10 +124,11 @@ public class PhServerTests : IDisposable
         foreach (string[] call in new[] {
             new[] { "SetAppName", "viewer" }, new[] { "ReEvaluateSecurityModel" }, new[] { "MarkHostStatusProcessComplete", "1", "0", "0" },
             new[] { "MarkAsGWSControlConnection" }, new[] { "EnableNotifications", "1", "1" }, new[] { "EnableChangeNotifications", "1", "1", "gw", "0" },
-            new[] { "TerminateConnection" }, new[] { "TestGatewayConnection", "TCP:" + gateway.PortOf(TransportProtocols.TCP), "gw" },
+            new[] { "TestGatewayConnection", "TCP:" + gateway.PortOf(TransportProtocols.TCP), "gw" },
             new[] { "ResendHostStatusToGateways" }, new[] { "StopHostInstance" } })
             Assert.True((int)ReturnValue.Success == (await Call(c, call[0], call[1..])).Result, call[0]);
-        // No screen session runs, so there is nothing to pause or resume.
+        // No screen session runs, so there is nothing to terminate, pause or resume.
+        Assert.Equal((int)ReturnValue.ConnectionClosed, (await Call(c, "TerminateConnection")).Result);
         Assert.Equal((int)ReturnValue.ConnectionClosed, (await Call(c, "PauseScreenCapture", "1", "agent", "0", "5")).Result);
         Assert.Equal((int)ReturnValue.ConnectionClosed, (await Call(c, "ResumeScreenCapture")).Result);
         await reported.Task.WaitAsync(Limit);

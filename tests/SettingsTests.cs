@@ -42,6 +42,11 @@ namespace Tests
             Assert.Equal(json, loaded.SaveSettings());
             Assert.Equal(gateway.LastUpdate, loaded.GatewayConfigs[0].LastUpdate);
             Assert.Equal("sales", loaded.ExtensionTagsAsDictionary["dept"]);
+
+            // A context loaded without settings is saved with none.
+            var contexts = new SettingsContextManager();
+            contexts.LoadSettingsContext("sales");
+            Assert.DoesNotContain(@"""settings""", contexts.Serialize());
         }
 
         [Fact]

@@ -156,7 +156,6 @@ namespace Proxy.Mono.Host.PhServer
 			case (uint)HostFunctions.TerminateConnection:
 			{
 				Log.WriteInfo(LogMask, "Request got hostFnTerminateConnection");
-				RpcServer.Reply((int)ReturnValue.Success, request.ID, replyTarget);
 				string context = null;
 				((HostMessageServer)hostServer).ApplicationParameters.TryGetValue("context", out context);
 				if (context == null || context == "")

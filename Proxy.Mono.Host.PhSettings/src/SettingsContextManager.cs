@@ -42,7 +42,7 @@ namespace Proxy.Mono.Host.PhSettings
             JsonObjectHelper.SetJsonString(jo, "context", Context);
             JsonObjectHelper.SetJsonString(jo, "workstationid", WorkstationID);
             JsonObjectHelper.SetJsonString(jo, "hostpin", HostPIN);
-            JsonObjectHelper.SetJsonString(jo, "settings", Settings.Serialize());
+            JsonObjectHelper.SetJsonString(jo, "settings", Settings?.Serialize());
         }
 
         public JsonObject SerializeInternal(bool Server)
@@ -51,7 +51,7 @@ namespace Proxy.Mono.Host.PhSettings
             JsonObjectHelper.SetJsonString(jo, "context", Context);
             JsonObjectHelper.SetJsonString(jo, "workstationid", WorkstationID);
             JsonObjectHelper.SetJsonString(jo, "hostpin", HostPIN);
-            JsonObjectHelper.SetJsonString(jo, "settings", Settings.SerializeInternal(Context, Server));
+            JsonObjectHelper.SetJsonString(jo, "settings", Settings?.SerializeInternal(Context, Server));
             return jo;
         }
 

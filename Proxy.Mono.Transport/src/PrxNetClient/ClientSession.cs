@@ -1263,7 +1263,7 @@ namespace Proxy.Mono.Transport.PrxNetClient
                                     this.wireProtocol = null;
                                     continue;
                                 }
-                                break;
+                                continue;
                             
                             default:
                                 continue;

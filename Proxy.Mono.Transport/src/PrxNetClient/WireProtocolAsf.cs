@@ -364,7 +364,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
             switch (this.OnSysReqAppOptions_Log(info))
             {
                 case Log.INF_OP:
-                    this.isClosing = true;
                     this.SendAppOptions(false);
                     break;
             }
