@@ -1261,7 +1261,6 @@ namespace Proxy.Mono.Transport.PrxNetClient
                                 {
                                     this.connectionNegotiator.DetachWireProtocol();
                                     this.wireProtocol = null;
-                                    continue;
                                 }
                                 continue;
                             
